@@ -245,7 +245,7 @@ namespace Ixretix.Validation
             {
                 // Several cultures share one currency; the first culture found sets the symbol for
                 // that code.
-                RegionInfo r = new RegionInfo(c.LCID);
+                RegionInfo r = new RegionInfo(c.Name);
                 if (!codes.ContainsKey(r.ISOCurrencySymbol)) codes.Add(r.ISOCurrencySymbol, r.CurrencySymbol);
             }
             return codes;

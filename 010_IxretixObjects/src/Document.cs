@@ -1,0 +1,9 @@
+namespace Ixretix.Objects
+{
+    /// <summary>
+    /// A document stored in an archive.
+    /// </summary>
+    public class Document
+    {
+    }
+}
