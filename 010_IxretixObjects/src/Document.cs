@@ -5,5 +5,12 @@ namespace Ixretix.Objects
     /// </summary>
     public class Document
     {
+        public int Id { get; set; }
+        /// <summary>
+        /// The id of the archive the document is stored in.
+        /// </summary>
+        public int Archive { get; set; }
+        public string ArchiveName { get; set; }
+        public Field[] Fields { get; set; }
     }
 }

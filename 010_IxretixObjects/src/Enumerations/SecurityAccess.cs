@@ -1,0 +1,10 @@
+namespace Ixretix.Objects.Enumerations
+{
+    /// <summary>
+    /// Access levels; anything above AccessDenied grants some access.
+    /// </summary>
+    public enum SecurityAccess
+    {
+        AccessDenied = 0
+    }
+}

@@ -1,0 +1,10 @@
+namespace Ixretix.Logging
+{
+    /// <summary>
+    /// The kind of a registration; 0 means not registered.
+    /// </summary>
+    public enum RegType
+    {
+        ReRegistration = 2
+    }
+}

@@ -1,0 +1,58 @@
+namespace Ixretix.Objects
+{
+    /// <summary>
+    /// The OCR words of a page.
+    /// </summary>
+    public class Data
+    {
+    }
+
+    /// <summary>
+    /// The settings of an OCR request.
+    /// </summary>
+    public class OcrSettings
+    {
+    }
+
+    /// <summary>
+    /// A capture workflow.
+    /// </summary>
+    public class CaptureWorkflow
+    {
+    }
+
+    /// <summary>
+    /// The login of a GlobalForms instance.
+    /// </summary>
+    public class GlobalFormsCredentials
+    {
+    }
+
+    /// <summary>
+    /// The access list of a GlobalForms submission.
+    /// </summary>
+    public class GlobalFormsSubmissionAccess
+    {
+    }
+
+    /// <summary>
+    /// A GlobalForms user.
+    /// </summary>
+    public class GlobalFormsUser
+    {
+    }
+
+    /// <summary>
+    /// A GlobalForms instance.
+    /// </summary>
+    public class GlobalFormsInstance
+    {
+    }
+
+    /// <summary>
+    /// A GlobalForms form.
+    /// </summary>
+    public class fForm
+    {
+    }
+}
