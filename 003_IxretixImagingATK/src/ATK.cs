@@ -15,7 +15,8 @@ namespace Ixretix.Imaging.ATK
 {
     /// <summary>
     /// The values are single bits so that several transforms can be combined in one argument, e.g.
-    /// Deskew | Despeckle = 3.
+    /// Deskew | Despeckle = 3. The later names share the bits of the older ones: Rotate90/FIX_90 turn
+    /// the page left (counter-clockwise), as FieldLogic moves field coordinates for FIX_90.
     /// </summary>
     [Flags]
     public enum ImageTransform : int
@@ -28,13 +29,39 @@ namespace Ixretix.Imaging.ATK
         RotateLeft = 32,
         RotateRight = 64,
         RotateFlip = 128,
-        MedianFilter = 256
+        MedianFilter = 256,
+        IterativeDeskew = 512,
+        ROTATE180 = 1024,
+        WHITELIST = 2048,
+        AUTO_WHITELIST_COORD = 4096,
+        None = 0,
+        NONE = None,
+        ColorDrop = ColorDropout,
+        RemoveColor = ColorDropout,
+        Rotate90 = RotateLeft,
+        Rotate180 = RotateFlip,
+        Rotate270 = RotateRight,
+        FIX_90 = Rotate90,
+        FIX_180 = Rotate180,
+        FIX_270 = Rotate270
     }
 
+    /// <summary>
+    /// Output of Merge.MergeImages: TIFF (Group 4 for 1-bit pages; LZW asks for LZW) or PDF.
+    /// </summary>
     public enum Encoders
     {
         tiffEncoder,
-        pdfEncoder
+        pdfEncoder,
+        TIFF,
+        Tiff = TIFF,
+        eTIFF = TIFF,
+        ghtTIF = TIFF,
+        CCITT4,
+        LZW,
+        PDF,
+        ePDF = PDF,
+        ghtPDF = PDF
     }
 
     public class TiffDoc
@@ -548,11 +575,12 @@ namespace Ixretix.Imaging.ATK
             {
                 // The Height and Width parameters are given in the reverse order to Size(width,
                 // height), and they are mapped accordingly here.
-                Thumbnail thumb = new Thumbnail(new Size(Width, Height)); 
+                var thumb = new Atalasoft.Imaging.ImageProcessing.Thumbnail(new Size(Width, Height)); 
                 AtalaImage img = thumb.Create(FilePath, Page);
                 MemoryStream fs = new MemoryStream(); 
                 JpegEncoder encoder = new JpegEncoder();
                 img.Save(fs, encoder, null); 
+                fs.Position = 0;
                 return fs; 
             }
             catch 

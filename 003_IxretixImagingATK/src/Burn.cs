@@ -4,7 +4,6 @@ using Atalasoft.Imaging;
 using Atalasoft.Imaging.Codec;
 using Atalasoft.Imaging.Codec.Pdf;
 using Atalasoft.Imaging.Codec.Tiff;
-using Atalasoft.Imaging.WinControls;
 using Atalasoft.Licensing;
 using Atalasoft.PdfDoc;
 using Atalasoft.PdfDoc.Generating;
@@ -308,8 +307,7 @@ namespace Ixretix.Imaging.ATK
 					MemoryStream ms = new MemoryStream();
 
 					bool isBitonal = false;
-					// Set once and never reset. After the first indexed page, every later burned
-					// page is converted to that indexed format.
+					// Reset for each burned page, so only indexed pages go back to their indexed format.
 					PixelFormat? indexPF = null;
 					for (int frame = 0; frame <= FrameCount; frame++)
 					{
@@ -318,6 +316,7 @@ namespace Ixretix.Imaging.ATK
 							if (controller.Layers[frame].Items.Count > 0)
 							{
 								AtalaImage img = new AtalaImage(tempFilePath, frame, null);
+								indexPF = null;
 
 								// if we have an indexed image, we must burn in simple color (can't burn in colors that aren't in the index)
 								viewer.Image = img;

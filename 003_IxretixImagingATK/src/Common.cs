@@ -1,10 +1,8 @@
 using Atalasoft.Imaging;
 using Atalasoft.Imaging.ImageProcessing;
-using Atalasoft.Imaging.ImageProcessing.Color;
 using Atalasoft.Imaging.ImageProcessing.Document;
 using Atalasoft.Imaging.ImageProcessing.Transforms;
 using Atalasoft.Licensing;
-using Atalasoft.Shared;
 using System;
 using System.Drawing;
 namespace Ixretix.Imaging.ATK
@@ -111,11 +109,14 @@ namespace Ixretix.Imaging.ATK
 				ImageResults acb = acc.Apply(ret);
 				ret = acb.Image;
 			}
-			if (transform.HasFlag(ImageTransform.Deskew))
+			if (transform.HasFlag(ImageTransform.Deskew) || transform.HasFlag(ImageTransform.IterativeDeskew))
 			{
 				AutoDeskewCommand ddsk = new AutoDeskewCommand { ApplyToAnyPixelFormat = true };
 				ImageResults dskb = ddsk.Apply(ret);
 				ret = dskb.Image;
+				// Iterative deskew runs a second pass to take out what the first one left.
+				if (transform.HasFlag(ImageTransform.IterativeDeskew))
+					ret = ddsk.Apply(ret).Image;
 			}
 			if (transform.HasFlag(ImageTransform.RotateLeft))
 			{
@@ -130,7 +131,7 @@ namespace Ixretix.Imaging.ATK
 				ImageResults rotb = rot.Apply(ret);
 				ret = rotb.Image;
 			}
-			else if (transform.HasFlag(ImageTransform.RotateFlip))
+			else if (transform.HasFlag(ImageTransform.RotateFlip) || transform.HasFlag(ImageTransform.ROTATE180))
 			{
 				RotateCommand rot = new RotateCommand { Angle = 180 };
 				ImageResults rotb = rot.Apply(ret);

@@ -48,6 +48,7 @@ namespace Ixretix.Imaging.ATK
                 </License>";
 
 			AtalaLicense.SetAssemblyLicense(licenseXml);
+			RegisteredDecoders.Decoders.Add(new PdfDecoder() { Resolution = 300 });
 		}
 
 		/// <summary>
@@ -67,12 +68,16 @@ namespace Ixretix.Imaging.ATK
 						switch (ImageEncoder)
 						{
 							case Encoders.tiffEncoder:
+							case Encoders.TIFF:
+							case Encoders.CCITT4:
+							case Encoders.LZW:
 								TiffEncoder te = new TiffEncoder();
-								// Group 4 compression applies only to 1-bit images.
-								te.Compression = Atalasoft.Imaging.Codec.TiffCompression.Group4FaxEncoding;
+								// Group 4 compression applies only to 1-bit images; LZW asks for LZW instead.
+								te.Compression = ImageEncoder == Encoders.LZW ? Atalasoft.Imaging.Codec.TiffCompression.Lzw : Atalasoft.Imaging.Codec.TiffCompression.Group4FaxEncoding;
 								te.Save(fs, src, null);
 								break;
 							case Encoders.pdfEncoder:
+							case Encoders.PDF:
 								PdfEncoder pe = new PdfEncoder();
 								pe.UseAdvancedImageCompression = true;
 								pe.Save(fs, src, null);

@@ -1,7 +1,6 @@
 using Atalasoft.Imaging;
 using Atalasoft.Imaging.Codec;
 using Atalasoft.Imaging.ImageProcessing;
-using Atalasoft.Imaging.WinControls;
 using Atalasoft.PdfDoc;
 using Atalasoft.PdfDoc.Repair;
 using Ixretix.IO;
@@ -35,7 +34,7 @@ namespace Ixretix.Imaging.ATK
         }
 
         /// <summary>
-        /// Returns a JPEG thumbnail with the stream positioned at its end, or null on any failure.
+        /// Returns a JPEG thumbnail with the stream positioned at its start, or null on any failure.
         /// </summary>
         public MemoryStream GetThumbnailJpg(string FilePath, int Page, int Height, int Width)
         {
@@ -46,6 +45,7 @@ namespace Ixretix.Imaging.ATK
                 MemoryStream ms = new MemoryStream();
                 Atalasoft.Imaging.Codec.JpegEncoder jpgEnc = new Atalasoft.Imaging.Codec.JpegEncoder();
                 nMyImage.Save(ms, jpgEnc, null);
+                ms.Position = 0;
                 return ms;
             }
             catch (Exception exy)
@@ -129,6 +129,7 @@ namespace Ixretix.Imaging.ATK
                     using (FileStream fs = System.IO.File.Create(repaired))
                     {
                         doc.Save(fs);
+                        fs.Seek(0, SeekOrigin.Begin);
                         Atalasoft.PdfDoc.PdfDocument.Separate(fs, new PdfStreamCreator(creator), null, null);
                     }
                     System.IO.File.Delete(repaired);

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Security;
 using Atalasoft.PdfDoc;
 using Atalasoft.PdfDoc.Generating;
-using Atalasoft.PdfDoc.Generating.Rendering;
 using Atalasoft.PdfDoc.MergeForms;
 using Atalasoft.PdfDoc.PdfA;
 using Atalasoft.PdfDoc.Repair;
