@@ -8,6 +8,9 @@ namespace Ixretix.CustomNode
         Complete,
         Ready,
         Validation,
-        Errored
+        Errored,
+        Kicked,
+        Error = Errored,
+        Waiting = Validation
     }
 }

@@ -6,6 +6,8 @@ namespace Ixretix.CustomNode
 	public enum ProcessType
 	{
 		GlobalCapture,
-		GlobalAction
+		GlobalAction,
+		Standard = GlobalCapture,
+		Action = GlobalAction
 	}
 }

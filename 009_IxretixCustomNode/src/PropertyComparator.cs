@@ -11,6 +11,13 @@ namespace Ixretix.CustomNode
 		GreaterThan,
 		GreaterThanOrEqualTo,
 		LessThan,
-		LessThanOrEqualTo
+		LessThanOrEqualTo,
+		Regex,
+		Equal = Equals,
+		NotEqual = NotEquals,
+		Greater = GreaterThan,
+		GreaterOrEqual = GreaterThanOrEqualTo,
+		Less = LessThan,
+		LessOrEqual = LessThanOrEqualTo
 	}
 }
