@@ -20,3 +20,4 @@ start()
     echo "$name: did not start (see /tmp/standin-$name.log)"; exit 1
 }
 start MongoDB 27017 MongoDB.StandIn.dll
+start IxretixApi 5080 IxretixApiStandIn.dll

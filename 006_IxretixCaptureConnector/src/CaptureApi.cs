@@ -2,7 +2,6 @@ using RestSharp;
 using RestSharp.Authenticators;
 using Ixretix.Capture.Objects;
 using Ixretix.Objects;
-using Ixretix.Workflows.Objects;
 using Ixretix.Serials;
 using System.Diagnostics;
 using RestSharp.Serializers;

@@ -563,10 +563,9 @@ namespace Ixretix.ApiConnector
         /// <returns></returns>
         public bool ContentIndexRebuild(int DatabaseID, int ArchiveID, string Token, ArchiveCount ArchiveCount)
         {
-            // No method is given, so RestSharp's default GET is used, and ArchiveCount is still
-            // serialized as the JSON body. The server's reply is deserialized as a bool and
-            // returned as is.
-            RestRequest request = new RestRequest("api/admin/databases/{db}/archives/{id}/indexrebuild");
+            // ArchiveCount is sent as the JSON body of a POST. The server's reply is deserialized as
+            // a bool and returned as is.
+            RestRequest request = new RestRequest("api/admin/databases/{db}/archives/{id}/indexrebuild", Method.POST);
             request.AddParameter("db", DatabaseID, ParameterType.UrlSegment);
             request.AddParameter("id", ArchiveID, ParameterType.UrlSegment);
             request.AddHeader("Auth-Token", Token);

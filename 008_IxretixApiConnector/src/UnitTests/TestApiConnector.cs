@@ -784,7 +784,7 @@ namespace Ixretix.ApiConnector.UnitTests
             Assert.IsNotNull(response);
         }
         
-        [TestFixtureSetUp, Description("")]
+        [OneTimeSetUp, Description("")]
         public void InitTestFixture()
         {
             // App settings are mocked before the api is built, so any configuration read during
@@ -796,7 +796,7 @@ namespace Ixretix.ApiConnector.UnitTests
                 );
         }
 
-        [TestFixtureTearDown]
+        [OneTimeTearDown]
         public void EndAllTests()
         {
 
@@ -872,7 +872,7 @@ namespace Ixretix.ApiConnector.UnitTests
 
             Token = api.Requests.Licenses.GetLicense().Token;
 
-            Assert.IsNotNullOrEmpty(Token);
+            Assert.That(Token, Is.Not.Null.And.Not.Empty);
         }
 
         [Test, Description("Get a list of all Archives")]
@@ -897,7 +897,7 @@ namespace Ixretix.ApiConnector.UnitTests
         public void TestGetListRequest()
         {
             Token = api.Requests.Licenses.GetLicense().Token;
-            List response = api.Requests.Lists.GetList(1, 1, Token);
+            Ixretix.Objects.List response = api.Requests.Lists.GetList(1, 1, Token);
             
             Assert.IsNotNull(response.Items);
         }
@@ -919,7 +919,7 @@ namespace Ixretix.ApiConnector.UnitTests
             // The first two arguments are the database and archive IDs. The string returned
             // identifies the upload and is what gets indexed later.
             response = api.Requests.Uploads.UploadFile(1, 2, "C:\\cwf\\SCAN2330_000.tif", Token);
-            Assert.IsNotNullOrEmpty(response);
+            Assert.That(response, Is.Not.Null.And.Not.Empty);
         }
 
         [Test, Description("Test the chunking code")]
@@ -958,7 +958,7 @@ namespace Ixretix.ApiConnector.UnitTests
             // The copy is deleted right after the upload returns and before the assertion, so a
             // failed assertion still leaves no temp file.
             File.Delete(temp);
-            Assert.IsNotNullOrEmpty(response);
+            Assert.That(response, Is.Not.Null.And.Not.Empty);
             // Indexes the uploaded file using the identifier returned by UploadFile. It only makes
             // sense after the upload assertion has passed.
             api.Requests.Documents.IndexDocument(1, 3, fields, response, Token);
@@ -972,7 +972,7 @@ namespace Ixretix.ApiConnector.UnitTests
             // This overload has no archive ID, because the file goes to an inbox rather than an
             // archive.
             response = api.Requests.Uploads.UploadFile(1, "C:\\cwf\\12.pdf", Token);
-            Assert.IsNotNullOrEmpty(response);
+            Assert.That(response, Is.Not.Null.And.Not.Empty);
             // Adds the upload to inbox 1 without the token.
             api.Requests.Inboxes.AddDocumentToInbox(1, response);
         }
@@ -1017,7 +1017,7 @@ namespace Ixretix.ApiConnector.UnitTests
             Token = api.Requests.Licenses.GetLicense().Token;
             // The arguments are database, archive and document ID.
             string response = api.Requests.Documents.GetDocumentSecureID(1, 3, 3, Token);
-            Assert.IsNotNullOrEmpty(response);
+            Assert.That(response, Is.Not.Null.And.Not.Empty);
         }
 
         [Test, Description("Move a document from one archive to another")]
@@ -1143,7 +1143,7 @@ namespace Ixretix.ApiConnector.UnitTests
 
             string success = api.Requests.UserAdmin.PostArchiveSecurity(newInfo, Token);
             
-            Assert.IsNotNullOrEmpty(success);
+            Assert.That(success, Is.Not.Null.And.Not.Empty);
         }
 
         [Test, Description("Add users and groups to database security for one or more databases")]
@@ -1158,7 +1158,7 @@ namespace Ixretix.ApiConnector.UnitTests
 
             string success = api.Requests.UserAdmin.PostDatabaseSecurity(newInfo, Token);
 
-            Assert.IsNotNullOrEmpty(success);
+            Assert.That(success, Is.Not.Null.And.Not.Empty);
         }
 
         [Test, Description("Give users or groups view permissions to a search")]
@@ -1173,7 +1173,7 @@ namespace Ixretix.ApiConnector.UnitTests
 
             string success = api.Requests.UserAdmin.PostSearchSecurity(newInfo, Token);
 
-            Assert.IsNotNullOrEmpty(success);
+            Assert.That(success, Is.Not.Null.And.Not.Empty);
         }
 
         [Test, Description("Add search settings for users or groups in for an archive.")]
@@ -1189,7 +1189,7 @@ namespace Ixretix.ApiConnector.UnitTests
 
             string success = api.Requests.UserAdmin.PostSearchSettings(newInfo, Token);
 
-            Assert.IsNotNullOrEmpty(success);
+            Assert.That(success, Is.Not.Null.And.Not.Empty);
         }
 
 
@@ -1206,7 +1206,7 @@ namespace Ixretix.ApiConnector.UnitTests
 
             // For user create, delete and update, success is an empty or null reply. This is why
             // these tests assert the opposite of the posting tests above.
-            Assert.IsNullOrEmpty(success);
+            Assert.That(success, Is.Null.Or.Empty);
         }
 
         [Test, Description("Delete a Ixretix user")]
@@ -1218,7 +1218,7 @@ namespace Ixretix.ApiConnector.UnitTests
 
             string success = api.Requests.UserAdmin.DeleteS9User(userName, Token);
 
-            Assert.IsNullOrEmpty(success);
+            Assert.That(success, Is.Null.Or.Empty);
         }
 
         [Test, Description("Update a Ixretix user's password")]
@@ -1234,7 +1234,7 @@ namespace Ixretix.ApiConnector.UnitTests
             user.name = "IxretixUser";
             string succes = api.Requests.UserAdmin.UpdateS9UserPassword(user, "IxretixUser", Token);
 
-            Assert.IsNullOrEmpty(succes);
+            Assert.That(succes, Is.Null.Or.Empty);
 
         }
 
@@ -1251,7 +1251,7 @@ namespace Ixretix.ApiConnector.UnitTests
 
             Data doc = api.Requests.Documents.PostDocumentWords(json, ocr, ocrPage);
 
-            Assert.IsNotNullOrEmpty(doc.ToString());
+            Assert.That(doc.ToString(), Is.Not.Null.And.Not.Empty);
         }
 
         [Test, Description("Get a document stored in the webportalcache")]
@@ -1265,7 +1265,7 @@ namespace Ixretix.ApiConnector.UnitTests
             // returned string is the local path.
             string path = api.Requests.Uploads.GetTempfile(fileId, savePath, convertPdf);
 
-            Assert.IsNotNullOrEmpty(path);
+            Assert.That(path, Is.Not.Null.And.Not.Empty);
         }
 
         [Test, Description("Get the current email for a user-- db determines if it's the delegate or the user")]
@@ -1277,7 +1277,7 @@ namespace Ixretix.ApiConnector.UnitTests
             // delegate.
             string email = api.Requests.UserAdmin.GetUserRecipient(1, "jdoe", Token);
 
-            Assert.IsNotNullOrEmpty(email);
+            Assert.That(email, Is.Not.Null.And.Not.Empty);
         }
     }
 }
