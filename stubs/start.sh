@@ -21,3 +21,4 @@ start()
 }
 start MongoDB 27017 MongoDB.StandIn.dll
 start IxretixApi 5080 IxretixApiStandIn.dll
+start SqlServer 1433 SqlServerStandIn.dll
