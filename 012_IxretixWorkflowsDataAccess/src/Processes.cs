@@ -16,6 +16,7 @@ using Ixretix.Workflows.Objects.APIModels;
 using Ixretix.Workflows.Objects.Properties;
 using Flow = Ixretix.Workflows.Objects.APIModels.Workflow;
 using Doc = Ixretix.Workflows.Objects.Document;
+using Process = Ixretix.Workflows.Objects.Process;
 
 namespace Ixretix.Workflows.DataAccess
 {
@@ -107,7 +108,7 @@ namespace Ixretix.Workflows.DataAccess
                 keys.Add("FirstAccessed");
                 keys.Add("LastAccessed");
                 keys.Add("SSDocument.SSArchiveID");
-                keys.Add("SSDocument.DBID");
+                keys.Add("SSDocument.SSDBID");
                 keys.Add("SSDocument.SSDocumentID");
                 keys.Add("Status");
                 // These fields back the date sorting, the document lookup, and the status filters
@@ -132,7 +133,7 @@ namespace Ixretix.Workflows.DataAccess
             {
                 var values = _collection.Find(p => p.ID == id);
                 if (!history) values = values.Project<Process>(Builders<Process>.Projection.Exclude(p => p.History));
-                if (excludeOcr) values = values.Project<Process>(Builders<Process>.Projection.Exclude("FilePages.OCRData"));
+                if (excludeOcr) values = values.Project<Process>(history ? Builders<Process>.Projection.Exclude("FilePages.OCRData") : Builders<Process>.Projection.Exclude(p => p.History).Exclude("FilePages.OCRData"));
                 return values.FirstOrDefault();
             }
             catch (Exception e)
@@ -530,7 +531,7 @@ namespace Ixretix.Workflows.DataAccess
         /// <summary>
         /// An empty workflowId searches all workflows for the status.
         /// </summary>
-        public List<Process> GetProcessByStatus(ProcessStatus status, string workflowId = "")
+        public List<Process> GetProcessByStatus(int status, string workflowId = "")
         {
             IFindFluent<Process, Process> processes;
             List<Process> values;
@@ -799,7 +800,7 @@ namespace Ixretix.Workflows.DataAccess
 
                 // OCR data is always excluded from list results.
                 var processes = _collection.Find(finalFilter).Sort(Builders<Process>.Sort.Descending(p => p.FirstAccessed)).Project<Process>(Builders<Process>.Projection.Exclude("FilePages.OCRData"));
-                if (!history) processes = processes.Project<Process>(Builders<Process>.Projection.Exclude(p => p.History));
+                if (!history) processes = processes.Project<Process>(Builders<Process>.Projection.Exclude("FilePages.OCRData").Exclude(p => p.History));
                 // Example: page 2, count 25 skips 25 and returns at most 25.
                 var values = processes.Skip(page > 0 ? (page - 1) * count : 0).Limit(count).ToList();
                 return values;
@@ -845,7 +846,7 @@ namespace Ixretix.Workflows.DataAccess
             {
                 Sort = Builders<Process>.Sort.Ascending(p => p.FirstAccessed),
             };
-            process = _collection.FindOneAndUpdate(p => string.IsNullOrEmpty(p.EngineID) && workflowIds.Contains(p.WorkflowID) && p.Status == 5, update, options);
+            process = _collection.FindOneAndUpdate(Builders<Process>.Filter.Where(p => string.IsNullOrEmpty(p.EngineID) && workflowIds.Contains(p.WorkflowID) && p.Status == 5), update, options);
             return process != null;
         }
 
@@ -864,7 +865,7 @@ namespace Ixretix.Workflows.DataAccess
                 collection.UpdateMany(p => p.Status == 2 &&
                                             p.EngineID == EngineID &&
                                             !ActiveProcesses.Keys.Contains(p.ID) &&
-                                            p.LastAccessed.AddMinutes(1) < DateTime.Now, update);
+                                            p.LastAccessed < DateTime.Now.AddMinutes(-1), update);
             }
             catch
             {
@@ -985,7 +986,7 @@ namespace Ixretix.Workflows.DataAccess
             return values;
         }
 
-        public void UpdateProcessStatus(int id, ProcessStatus status)
+        public void UpdateProcessStatus(int id, int status)
         {
             try
             {
@@ -1028,13 +1029,13 @@ namespace Ixretix.Workflows.DataAccess
         /// Like the wait timer sweep, but for validation nodes at status 9. The duration and target
         /// edge come from the node's first timer action.
         /// </summary>
-        public List<Process> UpdateExpiredTimerProcesses(Dictionary<string, List<Validation>> timerNodes)
+        public List<Process> UpdateExpiredTimerProcesses(Dictionary<string, List<Objects.Nodes.Validation>> timerNodes)
         {
             List<Process> ret = new List<Process>();
 
-            foreach (KeyValuePair<string, List<Validation>> timerNode in timerNodes)
+            foreach (KeyValuePair<string, List<Objects.Nodes.Validation>> timerNode in timerNodes)
             {
-                foreach (Validation node in timerNode.Value)
+                foreach (Objects.Nodes.Validation node in timerNode.Value)
                 {
                     while (true)
                     {

@@ -55,7 +55,7 @@ namespace Ixretix.Workflows.DataAccess
                     client = new MongoClient(connection);
                 var databaseInstance = client.GetDatabase(database);
                 var op = new EvalOperation(databaseInstance.DatabaseNamespace, new BsonJavaScript(javascript), null);
-                using (var binding = new WritableServerBinding(client.Cluster))
+                using (var binding = new WritableServerBinding(client.Cluster, NoCoreSession.NewHandle()))
                     op.Execute(binding, CancellationToken.None);
             }
             catch (Exception ex)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using MongoDB.Driver;
+using MongoDB.Driver.Linq;
 using System.Configuration;
 using System.IO;
 using System.Linq;
@@ -220,7 +221,7 @@ namespace Ixretix.Workflows.DataAccess
             var intersectFilter = filter.And(new List<FilterDefinition<ValidResult>>() { resultIdQuery, fieldResultQuery });
 
             //Replace the field result with the new value
-            var update = Builders<ValidResult>.Update.Set(r => r.FieldResults[-1], result);
+            var update = Builders<ValidResult>.Update.Set(r => r.FieldResults.FirstMatchingElement(), result);
             _collection.UpdateOne(intersectFilter, update);
         }
 
