@@ -30,14 +30,14 @@ namespace Ixretix.Workflows.Logic
                         // The thumbnail is written next to the page as name_thumb.png and
                         // overwrites any existing file of that name; the Bitmap is never disposed.
                         new Bitmap(new Ixretix.Imaging.ATK.TiffDoc().GetThumbnailJpg(ip.value, 0))
-                            .Save(Path.GetDirectoryName(ip.value) + @"\" + Path.GetFileNameWithoutExtension(ip.value) + @"_thumb.png");
-                        returnPages.Last().Thumbnail = Path.GetDirectoryName(ip.value) + @"\" + Path.GetFileNameWithoutExtension(ip.value) + @"_thumb.png";
+                            .Save(Path.Combine(Path.GetDirectoryName(ip.value), Path.GetFileNameWithoutExtension(ip.value) + @"_thumb.png"));
+                        returnPages.Last().Thumbnail = Path.Combine(Path.GetDirectoryName(ip.value), Path.GetFileNameWithoutExtension(ip.value) + @"_thumb.png");
                     }
                     else
                     {
                         new Bitmap(new Ixretix.Imaging.ATK.PdfDoc().GetThumbnailJpg(ip.value, 0))
-                            .Save(Path.GetDirectoryName(ip.value) + @"\" + Path.GetFileNameWithoutExtension(ip.value) + @"_thumb.png");
-                        returnPages.Last().Thumbnail = Path.GetDirectoryName(ip.value) + @"\" + Path.GetFileNameWithoutExtension(ip.value) + @"_thumb.png";
+                            .Save(Path.Combine(Path.GetDirectoryName(ip.value), Path.GetFileNameWithoutExtension(ip.value) + @"_thumb.png"));
+                        returnPages.Last().Thumbnail = Path.Combine(Path.GetDirectoryName(ip.value), Path.GetFileNameWithoutExtension(ip.value) + @"_thumb.png");
                     }
                 }
             }
@@ -135,7 +135,7 @@ namespace Ixretix.Workflows.Logic
 
                 ///this accounts for semi-colon separated documents without extensions
                 ///come in from ecommerce, so there is nothing to search except semi-colon...
-                if (divPosition > extPosition)
+                if (divPosition >= 0 && (extPosition < 0 || divPosition < extPosition))
                 {
                     returnAtt.Add(attachmentString.Substring(0, divPosition));
                     attachmentString = attachmentString.Substring(divPosition + 1);

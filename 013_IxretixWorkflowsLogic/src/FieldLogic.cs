@@ -493,10 +493,10 @@ namespace Ixretix.Workflows.Logic
                     else if(process.Properties[iProp].MValue != null && process.Properties[iProp].MValue.Count > 0)
                     {
                         FieldList fl = null;
-                        // In this multi-value branch the list is fetched only when the type is not
-                        // "dropdown", the opposite of the single-value test. Only a fixed ListId
-                        // is used here, with no primary/secondary mapping.
-                        if (propertyField.List.Type != "dropdown")
+                        // In this multi-value branch the list is fetched, as in the single-value
+                        // test, only for a "dropdown". Only a fixed ListId is used here, with no
+                        // primary/secondary mapping.
+                        if (propertyField.List.Type == "dropdown")
                         {
                             int listId = 0;
                             if (propertyField.List.ListId > 0)

@@ -119,8 +119,8 @@ namespace Ixretix.Workflows.Logic
                                 break;
                             }
                         }
-                        // Non-primary templates, taken in priority order, get the primary's zones
-                        // appended and a link to the primary. The primary template itself is never
+                        // Non-primary templates, taken in priority order, get copies of the primary's
+                        // zones appended and a link to the primary. The primary template itself is never
                         // added to the result.
                         foreach (var templateBind in templateGroup.TemplateBinds.OrderBy(x=> x.Priority))
                         {
@@ -128,7 +128,7 @@ namespace Ixretix.Workflows.Logic
                             {
                                 foreach(var zone in primaryZones)
                                 {
-                                    templateBind.OcrTemplate.OcrTemplateZones.Add(zone);
+                                    templateBind.OcrTemplate.OcrTemplateZones.Add(new OcrTemplateZone { BarCode = zone.BarCode, IsSeparator = zone.IsSeparator, Pages = zone.Pages });
                                 }
                                 templateBind.OcrTemplate.PrimaryTemplateID = primaryGuid;
                                 templateList.Add(templateBind.OcrTemplate);

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Security.Principal;
 using System.Threading;
 using Ixretix.Workflows.Objects.Properties;
+using Document = Ixretix.Workflows.Objects.Document;
 
 namespace Ixretix.Workflows.Logic
 {
@@ -121,7 +122,7 @@ namespace Ixretix.Workflows.Logic
 			var queueProcesses = dataprocess.GetProcessByStatus(ProcessStatus.Queued, workflowId);
 			if (!string.IsNullOrEmpty(queueKey))
 			{
-				queueProcesses = queueProcesses.Where(p=> p.Queue.Key == queueKey).ToList();
+				queueProcesses = queueProcesses.Where(p=> p.Queue?.Key == queueKey).ToList();
 			}
 			foreach (var process in queueProcesses)
 			{
@@ -227,18 +228,17 @@ namespace Ixretix.Workflows.Logic
                 foreach (var table in prop.TableFields ?? new Dictionary<int, List<FieldValue>>())
                     table.Value.Where(row => !idxOrder.Contains(row.Page)).ToList().ForEach(row => row.ClearCoordinates());
             }
-            for(int i = 0; i < process.FilePages.Count; i++)
+            // Each page number is mapped once through the old order, so a value moved to a page
+            // is not moved again when that page's old number comes up (e.g. order [3,1,2]).
+            foreach(var prop in process.Properties)
             {
-                foreach(var prop in process.Properties)
-                {
-                    if (prop.Page == process.FilePages[i].Index)
-                        prop.Page = i + 1;
-                    prop.MValue?.Where(mv => mv.Page == process.FilePages[i].Index).ToList().ForEach(mv => mv.Page = i + 1);
-                    foreach (var table in prop.TableFields ?? new Dictionary<int, List<FieldValue>>())
-                        table.Value.Where(row => row.Page == process.FilePages[i].Index).ToList().ForEach(row => row.Page = i + 1);
-                }
-                process.FilePages[i].Index = i + 1;
+                prop.Page = Array.IndexOf(idxOrder, prop.Page) + 1;
+                prop.MValue?.ForEach(mv => mv.Page = Array.IndexOf(idxOrder, mv.Page) + 1);
+                foreach (var table in prop.TableFields ?? new Dictionary<int, List<FieldValue>>())
+                    table.Value.ForEach(row => row.Page = Array.IndexOf(idxOrder, row.Page) + 1);
             }
+            for(int i = 0; i < process.FilePages.Count; i++)
+                process.FilePages[i].Index = i + 1;
         }
 
 		/// <summary>
@@ -301,7 +301,7 @@ namespace Ixretix.Workflows.Logic
 			// Only positive-ID properties are stored as fields.
 			if (success)
 				dvr.InsertResult(new ValidResult(updatedProcess.Properties.First(p => p.ID == -4).Value,
-					updatedProcess.Properties.FirstOrDefault(p => p.ID == -10).MValue?.Select(f => f.Value).ToList(), process.FilePages,
+					updatedProcess.Properties.FirstOrDefault(p => p.ID == -10)?.MValue?.Select(f => f.Value).ToList(), process.FilePages,
 					updatedProcess.Properties.Where(p=> p.ID > 
 						0).ToList()));
         }

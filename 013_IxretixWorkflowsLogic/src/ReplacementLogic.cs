@@ -216,9 +216,9 @@ namespace Ixretix.Workflows.Logic
                 toReplace = string.Empty;
 
                 // Replace all {TODAY} {NOW} and {LASTUSERMODIFIED}
-                if (Replaceables.Any(l => expression[i].ToUpper().Contains(l)))
+                if (Replaceables.Any(l => expression[i].ToUpper().Contains("{" + l + "}")))
                 {
-                    toReplace = "{" + Replaceables.FirstOrDefault(l => expression[i].ToUpper().Contains(l)) + "}";
+                    toReplace = "{" + Replaceables.FirstOrDefault(l => expression[i].ToUpper().Contains("{" + l + "}")) + "}";
                     switch (toReplace)
                     {
                         case "{" + TODAY + "}":

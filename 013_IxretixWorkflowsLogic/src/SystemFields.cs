@@ -25,7 +25,23 @@ namespace Ixretix.Workflows.Logic
             dateEntered = 4,
             lastModified = 8,
             fileType = 16,
-            all = 31
+            all = 31,
+            // The names the nodes pass, each selecting the fields its step changes.
+            PageCount = pageCount,
+            ClearPage = pageCount,
+            FileExtension = fileType,
+            FileMimeType = fileType,
+            FileName = fileType,
+            FilePath = pageCount | fileType,
+            FilesAndPath = pageCount | fileType,
+            CleanUp = pageCount | fileType,
+            BatchName = indexedBy | dateEntered,
+            ProcessFields = indexedBy | lastModified,
+            DXC = indexedBy | lastModified,
+            GlobalExports = lastModified,
+            DocumentID = lastModified,
+            EndOfProduction = all,
+            All = all
         }
         /// <summary>
         /// Only properties with a positive ID that are not tables are considered. A field is

@@ -45,16 +45,16 @@ namespace Ixretix.Workflows.Logic
 
             foreach (var workflow in usedWorkflows)
             {
-                var workflowNodes = workflow.Nodes.Where(n => n.Value.GetType() == typeof(Validation));
+                var workflowNodes = workflow.Nodes.Where(n => n.Value.GetType() == typeof(Objects.Nodes.Validation));
 
                 if (property != null)
-                    workflowNodes = workflowNodes.Where(n => ((Validation)n.Value).ShownFields.Any(sf => sf.PortalId == property.PID &&
+                    workflowNodes = workflowNodes.Where(n => ((Objects.Nodes.Validation)n.Value).ShownFields.Any(sf => sf.PortalId == property.PID &&
                                                                                               sf.FieldId == property.FieldID &&
                                                                                               sf.DBID == property.DBID));
 
                 foreach (var node in workflowNodes)
                 {
-                    Validation validate = (Validation)node.Value;
+                    Objects.Nodes.Validation validate = (Objects.Nodes.Validation)node.Value;
 
                     // Nodes without a secured-user list get no check, so their processes are later
                     // dropped and never matched by the filter.
@@ -192,12 +192,12 @@ namespace Ixretix.Workflows.Logic
 
                 ProcessNotationPermissions = new Dictionary<int, Permissions>();
 
-                if (node.Value.GetType() != typeof(Validation))
+                if (node.Value.GetType() != typeof(Objects.Nodes.Validation))
                     throw new Exception("Can only check permissions on a validate node");
 
                 Permissions = Permissions.NoAccess;
 
-                Validation validationNode = (Validation)node.Value;
+                Objects.Nodes.Validation validationNode = (Objects.Nodes.Validation)node.Value;
 
                 // Type values below 4 are the non-notation kinds; user notations are resolved
                 // later per process.

@@ -58,7 +58,7 @@ namespace Ixretix.Workflows.Logic
         /// A dictionary of errors keyed by node key, or "general" for errors not relating to a node.
         /// </returns>
         public Dictionary<string, string> ValidateWorkflowData(Workflow workflow,
-            List<FullCustomAssemblyConfig> customNodes, List<Workflow> workflows)
+            List<FullCustomAssemblyConfig> customNodes = null, List<Workflow> workflows = null)
         {
             int InitiatorCount = 0;
             int EndCount = 0;
@@ -1667,9 +1667,12 @@ namespace Ixretix.Workflows.Logic
 
             // If the current node is already the target, the method returns true without looking
             // at any node. Otherwise it only ever follows Edges[0], so other branches are never
-            // explored.
+            // explored; a walk that comes back to a node it has seen never reaches the target.
+            HashSet<string> Visited = new HashSet<string>();
             while (TargetNodeKey != CurrentNodeKey)
             {
+                if (!Visited.Add(CurrentNodeKey))
+                    return false;
                 WorkflowNode CurrentNode = Workflow.Nodes[CurrentNodeKey];
 
                 if (CertianRejectNodeCategories.IndexOf(CurrentNode.Category) != -1)

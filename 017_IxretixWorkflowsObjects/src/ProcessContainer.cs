@@ -23,7 +23,7 @@ namespace Ixretix.Workflows.Objects
         /// <summary>
         /// A container for the process on the given engine, with its OCR engine.
         /// </summary>
-        public ProcessContainer(Process process, KeyValuePair<int, AbbyyLoader> ocrLoader, string serviceName, string uid) : this(process)
+        public ProcessContainer(Process process, KeyValuePair<int, AbbyyLoader> ocrLoader, string serviceName, int uid) : this(process)
         {
             OCRLoader = ocrLoader;
             ServiceName = serviceName;
@@ -33,7 +33,7 @@ namespace Ixretix.Workflows.Objects
         /// <summary>
         /// A container for the process on the given engine and portal, with its OCR engine.
         /// </summary>
-        public ProcessContainer(Process process, KeyValuePair<int, AbbyyLoader> ocrLoader, string serviceName, string uid, int gsPortalId) : this(process, ocrLoader, serviceName, uid)
+        public ProcessContainer(Process process, KeyValuePair<int, AbbyyLoader> ocrLoader, string serviceName, int uid, int gsPortalId) : this(process, ocrLoader, serviceName, uid)
         {
             GSPortalID = gsPortalId;
         }
@@ -47,7 +47,7 @@ namespace Ixretix.Workflows.Objects
         /// <summary>
         /// Machine identity of the engine.
         /// </summary>
-        public string UID { get; set; }
+        public int UID { get; set; }
         /// <summary>
         /// The OCR engine lent to this run, by its slot number.
         /// </summary>

@@ -15,7 +15,7 @@ using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 
-namespace Ixretix.Imaging.Tests
+namespace Ixretix.Tests.Imaging
 {
     /// <summary>
     /// One test per job of Ixretix.Imaging.ATK, on a 3-page TIFF (1-bit, red, blue pages), a 2-page

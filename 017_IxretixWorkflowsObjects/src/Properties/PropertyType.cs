@@ -2,7 +2,7 @@ namespace Ixretix.Workflows.Objects.Properties
 {
     /// <summary>
     /// Data type of a property. Several names are kept for one kind because the parts use them
-    /// all: String = Character, Double = Decimal, Dates = Date, Table = TableField =
+    /// all: String = Character, Double = Decimal, Dates = Date, Table = TableField = DynamicList =
     /// PropertyTypeTable.
     /// </summary>
     public enum PropertyType
@@ -15,7 +15,7 @@ namespace Ixretix.Workflows.Objects.Properties
         Decimal = 4,
         Double = Decimal,
         Currency = 5,
-        DynamicList = 6,
+        DynamicList = Table,
         Table = 7,
         TableField = Table,
         PropertyTypeTable = Table,
