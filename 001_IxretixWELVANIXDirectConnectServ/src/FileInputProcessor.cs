@@ -1,10 +1,8 @@
 using Ixretix.CaptureConnector;
-using Ixretix.CustomNode.Models;
 using Ixretix.Cryptography;
 using Ixretix.Mail;
 using Ixretix.Workflows.Objects;
 using Ixretix.Workflows.Objects.Audit;
-using Ixretix.Workflows.Objects.Plugins;
 using Ixretix.Workflows.Objects.Properties;
 using Ixretix.Workflows.ProcessEngine;
 using System;

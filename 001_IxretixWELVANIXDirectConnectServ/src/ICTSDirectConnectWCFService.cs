@@ -1,4 +1,3 @@
-using Ixretix.CustomNode.Models;
 using System.Collections.Generic;
 using System.ServiceModel;
 

@@ -17,7 +17,7 @@ namespace Ixretix.WELVANIXDirectConnectService
         private ServiceInstaller WELVANIXDirectConnectServiceInstaller;
 
         readonly string shortcutFileName = @"WELVANIX DirectConnect.lnk";
-        readonly string passwordToken = "ENCRYPTION_TOKEN_PLACEHOLDER";
+        readonly string passwordToken = "<encryption-passphrase>";
         private IContainer components = null;
         System.Configuration.Configuration m_configFile;
         public System.Configuration.Configuration Configuration

@@ -1,4 +1,4 @@
-using Ixretix.CustomNode.Models;
+using Ixretix.Workflows.Objects;
 using Ixretix.Workflows.Objects.Graph;
 using Ixretix.Workflows.Objects.Nodes;
 using Ixretix.Workflows.Objects.Properties;

@@ -33,7 +33,9 @@ public class Store
     static readonly HashSet<string> Collections = new(StringComparer.OrdinalIgnoreCase)
     { "databases", "archives", "fields", "tablefields", "lists", "searches", "dxc", "inboxes", "stamps", "workflow",
       "field", "tablefield", "list", "portal", "template", "templategroup", "gfinstances", "process", "templates" };
-    const string Version = "5.2.1", CaptureVersion = "3.0.0";
+    const string Version = "5.2.1";
+    // The capture server version it reports: 3.0.0, or the environment variable IXRETIX_CAPTURE_VERSION.
+    static readonly string CaptureVersion = Environment.GetEnvironmentVariable("IXRETIX_CAPTURE_VERSION") ?? "3.0.0";
 
     readonly Dictionary<string, JsonNode> items = new(StringComparer.OrdinalIgnoreCase);
     readonly Dictionary<string, JsonObject> users = new(StringComparer.OrdinalIgnoreCase);
