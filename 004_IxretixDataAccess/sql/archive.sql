@@ -19,7 +19,7 @@ CREATE TABLE ssDefaults (IID int NOT NULL, Value varchar(512) NULL);
 CREATE TABLE ssinfo (Name varchar(100) NOT NULL, Value varchar(255) NULL);
 CREATE TABLE ssInboxes (IID int IDENTITY(1,1) NOT NULL, Name varchar(255) NOT NULL, Path varchar(512) NOT NULL);
 CREATE TABLE ssSecurity (FolderID int NOT NULL, [User] varchar(255) NOT NULL, SecurityLevel int NOT NULL DEFAULT 0, [Type] int NOT NULL DEFAULT 0);
-CREATE TABLE ssInboxSecurity (InboxID int NULL, FolderID int NULL, [User] varchar(255) NOT NULL, SecurityLevel int NOT NULL DEFAULT 0, [Type] int NOT NULL DEFAULT 0);
+CREATE TABLE ssInboxSecurity (InboxID int NULL, [User] varchar(255) NOT NULL, SecurityLevel int NOT NULL DEFAULT 0, [Type] int NOT NULL DEFAULT 0);
 CREATE TABLE ssAudit (IID int IDENTITY(1,1) NOT NULL, DocID int NOT NULL, ArchiveID int NOT NULL, [Date] datetime NOT NULL, [Action] varchar(1000) NULL, UserName varchar(255) NULL);
 CREATE TABLE ssNotification (Host varchar(255) NULL, Port int NULL, [User] varchar(255) NULL, Password varchar(255) NULL);
 CREATE TABLE ssSearches (IID int IDENTITY(1,1) NOT NULL, Name varchar(100) NULL, Parent int NOT NULL DEFAULT 0, SearchNested bit NOT NULL DEFAULT 0,

@@ -27,11 +27,11 @@ namespace Ixretix.DataAccess
             sqlcon.Open();
             var cmd = new SqlCommand();
             cmd.Connection = sqlcon;
-            // This branch only sets CommandText, which the next line overwrites, so the update
-            // never executes.
+            // A moved document's earlier audit rows are first carried over to its new id.
             if (LogItem.OldArchiveID != 0 & LogItem.OldDocID != 0)
             {
                 cmd.CommandText = "Update ssAudit set DocID=" + LogItem.DocumentID + ", ArchiveID=" + LogItem.ArchiveID + " where DocID=" + LogItem.OldDocID + " and ArchiveID=" + LogItem.OldArchiveID;
+                cmd.ExecuteNonQuery();
             }
             cmd.CommandText = "insert into ssAudit ([DocID],[ArchiveID],[Date],[Action],[UserName]) values (@docid, @archiveid, @currentDateTime, @auditMessage, @user)";
             cmd.Parameters.AddWithValue("@docid", LogItem.DocumentID);

@@ -111,7 +111,7 @@ WHERE sec.[Type] >= 2 AND sec.[User]=@Username AND sea.[Name] IS NOT NULL";
         /// Type. Returns 1, or -1 on the first failure. Entries handled before a failure stay
         /// changed.
         /// </summary>
-        public static int SetSearchSecurity( string DbConnectionString, List<Security> oSec, bool remove = false )
+        public static int SetSearchSecurity( string DbConnectionString, List<Ixretix.Objects.Security> oSec, bool remove = false )
         {
             try
             {
@@ -230,7 +230,7 @@ WHERE sec.[Type] >= 2 AND sec.[User]=@Username AND sea.[Name] IS NOT NULL";
         /// user. Returns 1 on success and -1 on any failure. Updates already run are not undone
         /// when a later one fails, because no transaction is used.
         /// </summary>
-        public static int ClearNeighborSearchTypeSecurity( string ConnectionString, int Id, string User, Enumerations.ArchiveSecurityType Type )
+        public static int ClearNeighborSearchTypeSecurity( string ConnectionString, int Id, string User, Ixretix.Objects.Enumerations.ArchiveSecurityType Type )
         {
             List<int> Higher = new List<int>();
             List<int> Lower = new List<int>();
@@ -264,7 +264,7 @@ WHERE sec.[Type] >= 2 AND sec.[User]=@Username AND sea.[Name] IS NOT NULL";
                                 {
                                     Higher.Add( dbid );
                                 }
-                                else if ( Type == ( Enumerations.ArchiveSecurityType )8 && type == 3 )
+                                else if ( Type == ( Ixretix.Objects.Enumerations.ArchiveSecurityType )8 && type == 3 )
                                 {
                                     Lower.Add( dbid );
                                 }

@@ -1517,7 +1517,7 @@ namespace Ixretix.DataAccess
 		/// <remarks></remarks>
 		private string InjectContentSearchResult(ContentSearchResults[] csResult, string SqlQuery, int archiveId, FolderOptions archiveOptions)
 		{
-			string tempTableCreateQuery = "create table #cs (DocID int, HITS int)";
+			string tempTableCreateQuery = "IF OBJECT_ID('tempdb..#cs') IS NOT NULL DROP TABLE #cs; create table #cs (DocID int, HITS int)";
 
 			using (SqlCommand command = new SqlCommand(tempTableCreateQuery, oConn))
 				command.ExecuteNonQuery();

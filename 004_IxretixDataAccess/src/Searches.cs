@@ -335,7 +335,7 @@ namespace Ixretix.DataAccess
                 cmd.Connection = oConn;
                 foreach (Search search in searches) {
                     if (search != null) {
-                        cmd.CommandText = "delete from ssSecurity where FolderId = @ID";
+                        cmd.CommandText = "delete from ssSecurity where FolderId = @ID and [Type] > 1";
                         cmd.Parameters.AddWithValue("@ID", search.Id);
                         cmd.CommandType = CommandType.Text;
                         cmd.ExecuteNonQuery();

@@ -529,9 +529,7 @@ namespace Ixretix.DataAccess
                 SqlCommand cmd = new SqlCommand();
                 if (FolderType == 1)
                 {
-                    // The inbox table is filtered on FolderID here, while other queries on the
-                    // same table use InboxID.
-                    cmd.CommandText = "Select [User],[SecurityLevel],[Type] from ssInboxSecurity where FolderID=@Folder";
+                    cmd.CommandText = "Select [User],[SecurityLevel],[Type] from ssInboxSecurity where InboxID=@Folder";
                 }
                 else if (FolderType == 2)
                 {
@@ -610,7 +608,7 @@ namespace Ixretix.DataAccess
                         {
                             if (FolderSecurityItems.FolderType == 1)
                             {
-                                cmd.CommandText = "Delete from ssInboxSecurity where FolderID=@Folder";
+                                cmd.CommandText = "Delete from ssInboxSecurity where InboxID=@Folder";
                                 cmd.ExecuteNonQuery();
 
                                 foreach (var item in FolderSecurityItems.Items)
@@ -668,16 +666,13 @@ namespace Ixretix.DataAccess
 
         /// <summary>
         /// The command is reused across items, so the previous item's values are removed before
-        /// they are added again. RemoveAt throws if a name is missing, so this depends on the
-        /// ArgumentException it raises the first time being...
+        /// they are added again.
         /// </summary>
         private void SetFolderSecurityItemParameters(SqlCommand cmd, Ixretix.Objects.FolderSecurityItem item)
         {
-            // The first call has no @User yet, so RemoveAt throws and SetFolderSecurity's catch
-            // reports the failure after the delete has already run.
-            cmd.Parameters.RemoveAt("@User");
-            cmd.Parameters.RemoveAt("@SecurityLevel");
-            cmd.Parameters.RemoveAt("@Type");
+            if (cmd.Parameters.Contains("@User")) cmd.Parameters.RemoveAt("@User");
+            if (cmd.Parameters.Contains("@SecurityLevel")) cmd.Parameters.RemoveAt("@SecurityLevel");
+            if (cmd.Parameters.Contains("@Type")) cmd.Parameters.RemoveAt("@Type");
             cmd.Parameters.AddWithValue("@User", item.Name ?? string.Empty);
             cmd.Parameters.AddWithValue("@SecurityLevel", item.SecurityLevel);
             cmd.Parameters.AddWithValue("@Type", item.Type);
