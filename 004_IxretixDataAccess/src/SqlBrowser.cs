@@ -47,9 +47,10 @@ namespace Ixretix.DataAccess
             byte[] data = BitConverter.GetBytes(0x02);
             local = new UdpClient();
             local.EnableBroadcast = true;
+            // The AppSettings key SqlBrowser, where set, names the address asked instead of the broadcast.
             local.Send(
                 data, data.Length,
-                new IPEndPoint(IPAddress.Broadcast, 1434)
+                new IPEndPoint(IPAddress.Parse(System.Configuration.ConfigurationManager.AppSettings["SqlBrowser"] ?? IPAddress.Broadcast.ToString()), 1434)
             );
             Receive();
         }
