@@ -22,3 +22,4 @@ start()
 start MongoDB 27017 MongoDB.StandIn.dll
 start IxretixApi 5080 IxretixApiStandIn.dll
 start SqlServer 1433 SqlServerStandIn.dll
+start Smtp 2525 SmtpSink.dll

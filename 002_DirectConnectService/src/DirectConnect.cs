@@ -14,8 +14,8 @@ using System.Diagnostics;
 using System.Reflection;
 using System.IO;
 using System.Configuration;
-using Ixretix.Tools;
-using CachedData;
+using Archive = Ixretix.Objects.Archive;
+using Document = Ixretix.Objects.XMLImport.Document;
 
 namespace DirectConnectService
 {
@@ -46,7 +46,8 @@ namespace DirectConnectService
         // In order to support debugging and running in Console Mode, we will create this custom Main() method.
         static void Main(string[] args)
         {
-            if (Environment.UserInteractive)
+            // Mono reports UserInteractive as false, and Unix has no service control manager: run as a console there.
+            if (Environment.UserInteractive || Environment.OSVersion.Platform == PlatformID.Unix)
             {
                 Start(args);
                 while (System.Console.ReadLine().ToUpper() != "EXIT")
@@ -378,8 +379,7 @@ namespace DirectConnectService
                         }
 
                         // A file that fails the idle check leaves its slot in archiveData.Document
-                        // null. The array was sized to the full file count, so the import can
-                        // receive null entries.
+                        // null; the empty slots are dropped before the import.
                         if (IdleCheckPassed)
                         {
 
@@ -414,6 +414,7 @@ namespace DirectConnectService
                             archiveData.Document[x] = docData;
                         }
                     }
+                    archiveData.Document = archiveData.Document.Where(d => d != null).ToArray();
                     xmlImport.Archive = new Ixretix.Objects.XMLImport.Archive[] { archiveData };
 
                     // Create Processor Object 

@@ -83,19 +83,15 @@ namespace DirectConnectService
                         
                         if (doc.Fields != null && archiveFields != null)
                         {
-                            // When the document supplies a different number of fields than the
-                            // archive defines, null values become "" so later Trim calls and the
-                            // save path see a string.
-                            if (doc.Fields.Length != archiveFields.Count)
+                            // Null values become "" so later Trim calls and the save path see a
+                            // string.
+                            foreach (FeedField field in doc.Fields)
                             {
-                                foreach (FeedField field in doc.Fields)
-                                {
-                                    //Found an issue with the fields not being saved  Field value
-                                    //has to be "" in order for the the data to save.
+                                //Found an issue with the fields not being saved  Field value
+                                //has to be "" in order for the the data to save.
 
-                                    if (field.value == null) { 
-                                        field.value = ""; 
-                                    }
+                                if (field.value == null) { 
+                                    field.value = ""; 
                                 }
                             }
                         }

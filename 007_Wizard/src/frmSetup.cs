@@ -195,6 +195,10 @@ namespace Wizard {
         /// The flag serviceRunning stays false unless the service was Running at that moment.
         /// </summary>
         private void CheckService() {
+            // Mono has no service control manager on Unix (GetServices throws there), so no service is installed.
+            if (Environment.OSVersion.Platform == PlatformID.Unix) {
+                return;
+            }
             using (ServiceController controller = (from s in ServiceController.GetServices()
                                                    where s.ServiceName == "DirectConnect Import Engine"
                                                    select s).FirstOrDefault<ServiceController>()) {

@@ -162,11 +162,14 @@ public class Store
         var h = r.Http.Headers.Authorization.ToString();
         if (!h.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase)) return null;
         var p = Encoding.UTF8.GetString(Convert.FromBase64String(h.Substring(6).Trim())).Split(':', 2);
+        p[0] = p[0].Substring(p[0].LastIndexOf('\\') + 1); // DOMAIN\user signs in as user
         return p.Length == 2 && users.TryGetValue(p[0], out var u) && Str(G(u, "password")) == p[1] ? p[0] : null;
     }
 
     Res Route(Req r)
     {
+        // the document web API is also served under /ixretixapi/, the path the setup wizard (007) writes
+        if (r.L.Length > 1 && r.L[0] == "ixretixapi") (r.S, r.L) = (r.S[1..], r.L[1..]);
         if (r.L.Length > 0 && (r.L[0] == "api" || r.L[0] == "captureapi"))
         {
             r.Capture = r.L[0] == "captureapi";
@@ -374,10 +377,11 @@ public class Store
     Res ArchiveFields(Req r, string db, string arch)
     {
         var a = Item($"api/admin/databases/{db}/archives/{arch}");
-        if (a == null) return Err(r, 404, "Archive not found.");
-        var ids = (G(a, "Fields") as JsonArray)?.Select(Int) ?? Enumerable.Empty<int>();
+        if (a == null && arch != "0") return Err(r, 404, "Archive not found.");
+        // archive 0: the database's root field list
+        var ids = arch == "0" ? Children($"api/admin/databases/{db}/fields").Select(f => Int(G(f, "ID"))) : (G(a, "Fields") as JsonArray)?.Select(Int) ?? Enumerable.Empty<int>();
         return J(new JsonArray(ids.Select(id => Item($"api/admin/databases/{db}/fields/{id}")).Where(f => f != null)
-            .Select(f => Project(f, "Name", "Type", "Parent")).ToArray()));
+            .Select(f => Project(f, "Name", "Type", "Parent", "Prop", "Mask")).ToArray()));
     }
 
     Res CreateOrUpdateArchive(Req r, string db)
