@@ -85,7 +85,7 @@ namespace Ixretix.Workflows.Logic.Tests
         }
 
         [Test]
-        public void SmartSearchFieldLabelReadsTheRepositoryDocument()
+        public void RepositoryFieldLabelReadsTheDocument()
         {
             IxretixApi api = new IxretixApi(Fixtures.Url, "admin", "admin");
             string token = api.Requests.Licenses.GetLicense().Token;
