@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using RestSharp;
 using Ixretix.Objects;
+using ResponseErrors = Ixretix.ApiConnector.ResponseErrors;
 
 namespace Ixretix.CaptureConnector
 {

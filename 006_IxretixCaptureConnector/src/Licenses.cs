@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using RestSharp;
+using ResponseErrors = Ixretix.ApiConnector.ResponseErrors;
 
 namespace Ixretix.CaptureConnector
 {

@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using RestSharp;
 using Ixretix.Objects;
 using Ixretix.Workflows.Objects;
+using ResponseErrors = Ixretix.ApiConnector.ResponseErrors;
 
 namespace Ixretix.CaptureConnector
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using RestSharp;
 using Ixretix.Capture.Objects.Models;
+using ResponseErrors = Ixretix.ApiConnector.ResponseErrors;
 
 namespace Ixretix.CaptureConnector
 {

@@ -5,15 +5,15 @@ using Ixretix.Objects;
 namespace Ixretix.ApiConnector
 {
     /// <summary>
-    /// The error mapping of the licence, search and user calls.
+    /// The error mapping of the licence, search and user calls (and of 006's capture calls).
     /// </summary>
-    internal static class ResponseErrors
+    public static class ResponseErrors
     {
         /// <summary>
         /// Returns on 200; otherwise throws NotFoundException for 404, LicenseExpiredException for 499 or a
         /// "LicenseExpired" body, and ApiException for anything else.
         /// </summary>
-        internal static void ThrowOnError(IRestResponse response, string message)
+        public static void ThrowOnError(IRestResponse response, string message)
         {
             if (response.StatusCode == HttpStatusCode.OK)
                 return;

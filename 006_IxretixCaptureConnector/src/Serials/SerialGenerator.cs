@@ -25,5 +25,15 @@ namespace Ixretix.Serials
                 return text.ToString();
             }
         }
+
+        /// <summary>
+        /// The fields of a feature serial (a line of ssFeatures.lic); field 1 is the feature code.
+        /// The serial format belongs to the product and is not known here, so nothing is decrypted:
+        /// every field is empty and no serial grants a feature.
+        /// </summary>
+        public static string[] DecryptFeatureSerial(string serial)
+        {
+            return new string[3];
+        }
     }
 }
