@@ -19,7 +19,8 @@ namespace Ixretix.DataAccess
         {
             Archive = 1,
             Inbox = 2,
-            SecuredSearch = 3
+            SecuredSearch = 3,
+            File = Archive
         }
         public string DbConnectionString { get; set; }
 

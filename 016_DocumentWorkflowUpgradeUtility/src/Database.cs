@@ -9,6 +9,8 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using DocumentWorkflowUpgradeUtility.DWObjects;
+using Workflow = Ixretix.Workflows.Objects.Workflow;
+using Fields = Ixretix.DataAccess.Fields;
 
 namespace DocumentWorkflowUpgradeUtility
 {
@@ -81,7 +83,7 @@ namespace DocumentWorkflowUpgradeUtility
                     {
                         // Category is stored as text. int.Parse throws on a non-numeric category,
                         // and the catch below rethrows it as a plain Exception.
-                        if (int.Parse(node.Category).Equals((int)WorkflowNode.NodeCategory.Initiator))
+                        if (int.Parse(node.Category).Equals((int)NodeCategory.Initiator))
                         {
                             int searchId = ((Initiator)node).ID;
                             Search search = GetSearch(searchId);
@@ -271,7 +273,7 @@ namespace DocumentWorkflowUpgradeUtility
             {
                 foreach (WorkflowNode n in a.Nodes.Values)
                 {
-                    if (int.Parse(n.Category).Equals((int)WorkflowNode.NodeCategory.Initiator))
+                    if (int.Parse(n.Category).Equals((int)NodeCategory.Initiator))
                     {
                         // A workflow counts as already converted when an initiator description
                         // carries both the utility marker and the tag "[dw" + ID + "]". The
@@ -840,12 +842,12 @@ namespace DocumentWorkflowUpgradeUtility
             List<Search> searchList = new List<Search>();
             foreach (WorkflowNode node in gaWorkflow.Nodes.Values)
             {
-                if (int.Parse(node.Category).Equals((int)WorkflowNode.NodeCategory.Initiator))
+                if (int.Parse(node.Category).Equals((int)NodeCategory.Initiator))
                 {
                     Initiator initiator = (Initiator)node;
                     searchList.Add(GetSearch(initiator.ID));
                 }
-                else if (int.Parse(node.Category).Equals((int)WorkflowNode.NodeCategory.Conditional))
+                else if (int.Parse(node.Category).Equals((int)NodeCategory.Conditional))
                 {
                     Conditional conditional = (Conditional)node;
                     foreach (Condition condition in conditional.Conditions)

@@ -6,6 +6,7 @@ using System.ComponentModel;
 using System.Configuration;
 using System.Drawing;
 using System.Windows.Forms;
+using Workflow = Ixretix.Workflows.Objects.Workflow;
 
 namespace DocumentWorkflowUpgradeUtility
 {

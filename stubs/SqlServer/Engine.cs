@@ -29,7 +29,7 @@ namespace SqlServerStandIn
                 {
                     d = new Database(name);
                     all[name] = d;
-                    string kind = name.Equals("GetSys", StringComparison.OrdinalIgnoreCase) ? "system"
+                    string kind = name.Equals("GetSys", StringComparison.OrdinalIgnoreCase) || name.Equals("SSMaster", StringComparison.OrdinalIgnoreCase) ? "system"
                         : name.IndexOf("roles", StringComparison.OrdinalIgnoreCase) >= 0 ? "roles"
                         : name.Equals("master", StringComparison.OrdinalIgnoreCase) || name.Equals("tempdb", StringComparison.OrdinalIgnoreCase) ? null : "archive";
                     if (kind != null) d.Load(Path.Combine(Engine.SqlDir, kind + ".sql"));
