@@ -5,16 +5,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Ixretix.Capture.Objects;
-using Ixretix.Workflows.Logic.Authentication;
-using Ixretix.Workflows.Utilities;
 using System.IO;
 using System.Net.Sockets;
 using Ixretix.Imaging.eDoc;
 using Ixretix.Mail;
-using Ixretix.Workflows.Objects.Nodes.LogicV3;
 using Ixretix.Workflows.Objects.Properties;
 using GdPicture12;
-using ATKImgBasic;
 
 namespace Ixretix.Workflows.Objects.Nodes
 {

@@ -1,12 +1,9 @@
-using Ixretix.Workflows.Objects.Nodes.LogicV3;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
 using Ixretix.Workflows.Logic;
 using Ixretix.Workflows.Objects.Properties;
-using Ixretix.Workflows.Logic.Authentication;
-using Ixretix.Workflows.Utilities;
 using Ixretix.Workflows.Objects.Graph;
 using Ixretix.Imaging.ATK;
 using System.Configuration;

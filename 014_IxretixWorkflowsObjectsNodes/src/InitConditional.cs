@@ -6,7 +6,6 @@ using Ixretix.Validation;
 using Ixretix.Workflows.Logic;
 using Ixretix.Workflows.Objects;
 using Ixretix.Workflows.Objects.Graph;
-using Ixretix.Workflows.Objects.Nodes.Actions;
 using Ixretix.Workflows.Objects.Properties;
 using System;
 using System.Collections.Generic;
@@ -302,7 +301,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                         case Comparator.Is:
                         case Comparator.Contains:
                         case Comparator.IsNot:
-                            goto case Objects.Properties.PropertyType.String;
+                            break;
                         case Comparator.GreaterThan:
                             return val > val2;
                         case Comparator.GreaterThanOrEqual:

@@ -11,7 +11,8 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
-using static Ixretix.Workflows.Nodes.CustomAssembly;
+using Ixretix.Workflows.Nodes.CustomAssembly;
+using static Ixretix.Workflows.Nodes.CustomAssembly.NodePackage;
 
 namespace Ixretix.Workflows.Objects.Nodes
 {

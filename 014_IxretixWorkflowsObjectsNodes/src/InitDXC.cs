@@ -1,6 +1,6 @@
 using Ixretix.CaptureConnector;
-using Ixretix.Validation.Dates;
-using Ixretix.Validation.Decimals;
+using static Ixretix.Validation.Dates;
+using static Ixretix.Validation.Decimals;
 using Ixretix.Workflows.Objects.Graph;
 using Ixretix.Workflows.Objects.Properties;
 using System;
@@ -95,14 +95,14 @@ namespace Ixretix.Workflows.Objects.Nodes
                                     Ixretix.Objects.AdminField field = FieldLogic.GetField(processProperty, captureApi);
                                     if (processProperty.Type == PropertyType.Date)
                                     {
-                                        DateValidation validation = DateUtils.Validate(result, field.Format, true);
+                                        DateValidation validation = Validate(result, field.Format, true);
                                         // A date that fails validation against the field format is
                                         // stored exactly as the database returned it.
                                         if (validation.Valid) result = validation.Iso;
                                     }
                                     else if (processProperty.Type == PropertyType.Double)
                                     {
-                                        if (DecimalUtils.TryParseDecimal(result, field.Format, out DecimalValidation validation, false)) result = validation.Unmasked;
+                                        if (TryParseDecimal(result, field.Format, out DecimalValidation validation, false)) result = validation.Unmasked;
                                     }
 
                                     FieldLogic.ClearCoordinates(processProperty);

@@ -11,7 +11,6 @@ using Ixretix.Mail;
 using Ixretix.Objects;
 using Ixretix.Workflows.Logic;
 using Ixretix.Workflows.Objects.Graph;
-using Ixretix.Workflows.Objects.Nodes.Actions;
 using Ixretix.Workflows.Objects.Properties;
 using Ixretix.IO;
 using Ixretix.Imaging.ATK;
@@ -111,7 +110,7 @@ namespace Ixretix.Workflows.Objects.Nodes
 						{
 							try
 							{
-								api.Requests.Documents.GetDocumentFile(Processor.Process.SSDocument.SSDBID, Processor.Process.SSDocument.SSArchiveID, Processor.Process.SSDocument.SSDocumentID, Ixretix.ApiConnector.Documents.GetDocumentType.PDF, tempFile, withAnnotations, convertToBW, token, secureID);
+								api.Requests.Documents.GetDocumentFile(Processor.Process.SSDocument.SSDBID, Processor.Process.SSDocument.SSArchiveID, Processor.Process.SSDocument.SSDocumentID, Ixretix.ApiConnector.Documents.GetDocumentType.DownloadPDF, tempFile, withAnnotations, convertToBW, token, secureID);
 								mailMessage.AddAttachments(tempFile);
 							}
 							catch (LicenseExpiredException)

@@ -8,7 +8,6 @@ using Ixretix.Validation;
 using Ixretix.Workflows.Logic;
 using Ixretix.Workflows.Objects;
 using Ixretix.Workflows.Objects.Properties;
-using Ixretix.Workflows.Objects.XMLBindings.ImportConfiguration;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -48,7 +47,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                     {
                         exportResult.Docs = ssApi.Requests.Documents.GetDocumentRecord(Processor.Process.SSDocument.SSDBID,
                                             Processor.Process.SSDocument.SSArchiveID, Processor.Process.SSDocument.SSDocumentID,
-                                            licenseToken, secureId);
+                                            licenseToken, secureId, true);
                         exportResult.Fields = ssApi.Requests.Archives.GetArchiveFields(Processor.Process.SSDocument.SSDBID,
                             Processor.Process.SSDocument.SSArchiveID, licenseToken);
                     }

@@ -7,8 +7,6 @@ using System.Xml.Serialization;
 using Ixretix.Workflows.Logic;
 using Ixretix.Workflows.Objects.Nodes;
 using Ixretix.Workflows.Objects.Graph;
-using Ixretix.Workflows.NodeResources;
-using Ixretix.Workflows.NodeResources.Wrappers;
 using System.Configuration;
 
 namespace Ixretix.Workflows.Objects.Nodes

@@ -8,7 +8,6 @@ using Ixretix.Validation;
 using Ixretix.Workflows.Logic;
 using Ixretix.Workflows.Objects;
 using Ixretix.Workflows.Objects.Graph;
-using Ixretix.Workflows.Objects.Nodes.Actions;
 using Ixretix.Workflows.Objects.Properties;
 using System;
 using System.Collections.Generic;

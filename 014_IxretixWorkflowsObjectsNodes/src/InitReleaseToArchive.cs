@@ -248,7 +248,7 @@ namespace Ixretix.Workflows.Objects.Nodes
             if (targetArchive == null && !string.IsNullOrEmpty(validateArchiveName(property.Value)))
             {
 
-                var Fields = api.Requests.Archives.GetArchiveFields(DbId, ArchiveId, token, InstanceId, false);
+                var Fields = api.Requests.Archives.GetArchiveFields(DbId, ArchiveId, token);
 
                 List<int> targetFields = new List<int>();
 
@@ -305,7 +305,7 @@ namespace Ixretix.Workflows.Objects.Nodes
         private void ValidateRequiredFields(ref ProcessContainer Processor)
         {
             List<Property> props = Processor.Process.Properties;
-            var Fields = api.Requests.Archives.GetArchiveFields(DbId, ArchiveId, token, InstanceId, false);
+            var Fields = api.Requests.Archives.GetArchiveFields(DbId, ArchiveId, token);
 
             if (Fields == null)
                 throw new Exception("Failed to obtain fields from archive");
@@ -371,9 +371,9 @@ namespace Ixretix.Workflows.Objects.Nodes
             List<Property> egProps = Processor.Process.Properties;
             // Archive ID 0 is passed here. The table-column list below comes from the target
             // archive and holds only fields with a parent.
-            var Fields = api.Requests.Archives.GetArchiveFields(DbId, 0, token, InstanceId, false);
+            var Fields = api.Requests.Archives.GetArchiveFields(DbId, 0, token);
 
-            List<Ixretix.Objects.Field> tablefieldsCheck = api.Requests.Archives.GetArchiveFields(DbId, ArchiveId, token, InstanceId, false).Where(x => x.Parent != 0).ToList();
+            List<Ixretix.Objects.Field> tablefieldsCheck = api.Requests.Archives.GetArchiveFields(DbId, ArchiveId, token).Where(x => x.Parent != 0).ToList();
 
             if (Fields == null)
                 throw new Exception("Failed to obtain fields from archive");

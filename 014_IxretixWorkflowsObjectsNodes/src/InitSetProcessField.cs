@@ -1,8 +1,8 @@
 using Ixretix.CaptureConnector;
 using Ixretix.Objects;
 using Ixretix.Validation;
-using Ixretix.Validation.Dates;
-using Ixretix.Validation.Decimals;
+using static Ixretix.Validation.Dates;
+using static Ixretix.Validation.Decimals;
 using Ixretix.Workflows.Logic;
 using Ixretix.Workflows.Objects.Graph;
 using Ixretix.Workflows.Objects.Properties;

@@ -2,19 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Ixretix.Capture.Objects.Models;
-using Ixretix.Capture.Objects.Models.Fields;
 using Ixretix.CaptureConnector;
 using Ixretix.Objects;
-using Ixretix.Workflow.Objects.Interfaces;
-using Ixretix.Workflow.Objects.types;
-using Ixretix.Workflow.Objects.Audit;
-using Ixretix.Workflow.Objects.Types;
-using Ixretix.Workflow.Objects.WebServices;
-using Ixretix.Workflow.Objects.Extensions;
-using Ixretix.Workflow.Processing;
 using Ixretix.Workflows.Objects.Properties;
 using Ixretix.Workflows.Logic;
-using Ixretix.Workflows.Objects.Nodes.Base;
 using Ixretix.Workflows.Objects;
 using Ixretix.Workflows.Objects.Graph;
 
@@ -62,7 +53,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                             // All three must hold: the user has permission, the action name
                             // matches, and the action has a non-empty edge. Otherwise the loop
                             // keeps looking and falls through to the automatic checks.
-                            if (perms > 0 && Processor.Process.PendingAction.User == action.Name && !string.IsNullOrEmpty(action.Edge))
+                            if (perms > 0 && Processor.Process.PendingAction.ActionName == action.Name && !string.IsNullOrEmpty(action.Edge))
                             {
 
                                 this.OnLogHistory(new AuditArgs(this.Title, this.Category, $"Pending Action Detected, {Processor.Process.PendingAction.User} has taken the {Processor.Process.PendingAction.ActionName} action", AuditType.WorkflowStatus, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using Ixretix.CaptureConnector;
 using Ixretix.Objects;
-using Ixretix.Workflow.Objects.Types;
-using Ixretix.Workflows.Objects.Nodes.Base;
 using Ixretix.Workflows.Logic;
 using Ixretix.Workflows.Objects;
 using Ixretix.Workflows.Objects.Graph;

@@ -69,7 +69,7 @@ namespace Ixretix.Workflows.Engine.Processors
                     return JsonConvert.DeserializeObject<InitDXC>(json);
                 case ImageCleanUp node:
                     return JsonConvert.DeserializeObject<InitImageCleanUp>(json);
-                case Validation node:
+                case Objects.Nodes.Validation node:
                     return JsonConvert.DeserializeObject<InitValidation>(json);
                 case Separation node:
                     return JsonConvert.DeserializeObject<InitSeparation>(json);

@@ -33,6 +33,8 @@ namespace Ixretix.Mail
                     Subject = msg.Subject;
                     Date = msg.SentOn?.DateTime ?? DateTime.MinValue;
                     Priority = (msg.Importance ?? MessageImportance.Normal).ToString();
+                    BodyHtml = msg.BodyHtml;
+                    BodyText = msg.BodyText;
                     foreach (Storage.Attachment part in msg.Attachments.OfType<Storage.Attachment>())
                     {
                         (part.IsInline ? inlineAttachments : attachments).Add(new KeyValuePair<string, byte[]>(part.FileName, part.Data));
@@ -49,6 +51,8 @@ namespace Ixretix.Mail
                 Subject = eml.Headers.Subject;
                 Date = eml.Headers.DateSent.LocalDateTime;
                 Priority = eml.Headers.Importance.ToString();
+                BodyHtml = eml.HtmlBody?.GetBodyAsText();
+                BodyText = eml.TextBody?.GetBodyAsText();
                 foreach (MessagePart part in eml.Attachments ?? Enumerable.Empty<MessagePart>())
                 {
                     (part.IsInline ? inlineAttachments : attachments).Add(new KeyValuePair<string, byte[]>(part.FileName, part.Body));
@@ -93,6 +97,16 @@ namespace Ixretix.Mail
         /// File names of the attachments, in the order GetAttachmentById counts them.
         /// </summary>
         public string Attachments { get; private set; }
+
+        /// <summary>
+        /// The message text as HTML, or null when it has none.
+        /// </summary>
+        public string BodyHtml { get; private set; }
+
+        /// <summary>
+        /// The message text as plain text, or null when it has none.
+        /// </summary>
+        public string BodyText { get; private set; }
 
         /// <summary>
         /// Counts the inline parts (images in the body) as attachments too, after the others.

@@ -14,9 +14,9 @@ namespace Ixretix.Workflows.Objects.Properties
         /// </summary>
         public class PropertySourceType
         {
-            public const int Created = 0;
-            public const int Field = 1;
-            public const int Remote = 2;
+            public const int Field = 0;
+            public const int Remote = 1;
+            public const int Created = 2;
         }
 
         /// <summary>

@@ -15,6 +15,9 @@ using Ixretix.Objects;
 using Ixretix.Workflows.Objects.Graph;
 using Ixretix.Workflows.Logic;
 using Ixretix.CustomNode;
+using Process = Ixretix.Workflows.Objects.Process;
+using Workflow = Ixretix.Workflows.Objects.Workflow;
+using ProcessStatus = Ixretix.CustomNode.ProcessStatus;
 
 namespace Ixretix.Workflows.Nodes.CustomAssembly
 {

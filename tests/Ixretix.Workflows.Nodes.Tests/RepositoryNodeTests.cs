@@ -1,0 +1,126 @@
+using System.Collections.Generic;
+using System.Linq;
+using Ixretix.Capture.Objects.Models;
+using Ixretix.Workflows.Objects;
+using Ixretix.Workflows.Objects.Graph;
+using Ixretix.Workflows.Objects.Nodes;
+using Ixretix.Workflows.Objects.Properties;
+using NUnit.Framework;
+using static Ixretix.Workflows.Nodes.Tests.Fixtures;
+using ValidationNode = Ixretix.Workflows.Objects.Nodes.Validation;
+
+namespace Ixretix.Workflows.Nodes.Tests
+{
+    /// <summary>
+    /// Jobs of the nodes that work on a repository document (J1-J3, J10, J11), each node run through
+    /// NodeExecute.OverrideExecute against the document API stand-in.
+    /// </summary>
+    [TestFixture]
+    public class RepositoryNodeTests
+    {
+        [Test]
+        public void J1_LifecycleNodesAuditQueueWaitAndEnd()
+        {
+            Repository repo = new Repository();
+            ProcessContainer c = repo.Container();
+
+            Assert.That(Run(new Initiator { Key = "i", Edges = { To("q") } }, c), Is.EqualTo("q"));
+            Assert.That(c.Process.Status, Is.EqualTo(Node.Statuses.Running));
+            Assert.That(Run(new Queue { Key = "q", Title = "Review", Edges = { To("a", "12") } }, c), Is.EqualTo(""));
+            Assert.That(c.Process.Status, Is.EqualTo(Node.Statuses.Queued));
+            Assert.That(c.Process.Queue.Actions[0].Key, Is.EqualTo("a"));
+            Assert.That(Run(new QueueAction { Key = "a", Title = "Approve", Edges = { To("w") } }, c), Is.EqualTo("w"));
+            Assert.That(c.Process.Status, Is.EqualTo(Node.Statuses.STATUS_SUCCESS));
+
+            Wait wait = new Wait { Key = "w", Duration = 5, Edges = { To("e") } };
+            Assert.That(Run(wait, c), Is.EqualTo("e"));
+            Assert.That(c.Process.Status, Is.EqualTo(Node.Statuses.QueueEvent));
+            Assert.That(Run(wait, c), Is.EqualTo("w"));
+            c.Process.WaitStart = System.DateTime.Now.AddMinutes(-6);
+            Assert.That(Run(wait, c), Is.EqualTo("e"));
+            Assert.That(c.Process.Wait, Is.EqualTo(0));
+
+            Assert.That(Run(new End { Key = "e" }, c), Is.EqualTo(""));
+            Assert.That(c.Process.Status, Is.EqualTo(Node.Statuses.Completed));
+            Assert.That(c.Process.Queue, Is.Null);
+        }
+
+        [Test]
+        public void J2_MoveSendsTheDocumentToAnotherArchive()
+        {
+            Repository repo = new Repository("INV-2");
+            int target = repo.NewArchive("Paid");
+            ProcessContainer c = repo.Container();
+
+            Assert.That(Run(new Move { Key = "m", ID = target, Edges = { To("e") } }, c), Is.EqualTo("e"));
+            Assert.That(c.Process.SSDocument.SSArchiveID, Is.EqualTo(target));
+            Assert.That(repo.Fields(target)[repo.Invoice], Is.EqualTo("INV-2"));
+        }
+        [Test]
+        public void J3_ConditionalAndValidationChooseTheRoute()
+        {
+            Repository repo = new Repository("INV-3");
+            ProcessContainer c = repo.Container();
+            c.Process.Properties.Add(new Property { ID = 1, Name = "Total", Type = PropertyType.Number, Value = "12", SourceType = Property.PropertySourceType.Created });
+            Conditional conditional = new Conditional { Key = "c", TrueEdge = "yes", FalseEdge = "no", Conditions = new List<Condition>
+            {
+                new Condition { Type = PropertyLocation.Document, ID = repo.Invoice, Conditional = Comparator.Is, Value = "inv-3" },
+                new Condition { Type = PropertyLocation.Global, ID = 1, Conditional = Comparator.Is, Value = "12" }
+            } };
+            Assert.That(Run(conditional, c), Is.EqualTo("yes"));
+            conditional.Conditions[1].Conditional = Comparator.GreaterThan;
+            conditional.Conditions[1].Value = "20";
+            Assert.That(Run(conditional, c), Is.EqualTo("no"));
+
+            int field = Base + 30;
+            string user = "jo" + Base;
+            Put("captureapi/field/" + field, "{'Name':'Amount','Type':'Decimal','Length':20,'List':{}}");
+            Put("api/admin/users", "{'name':'" + user + "','password':'pw'}", "POST");
+            ProcessContainer v = Fixtures.Capture(new Property { ID = 1, Name = "Amount", FieldID = field, Value = "12.50", Confidence = 90 });
+            ValidationNode validation = new ValidationNode { Key = "v", Edges = { To("review") }, SecuredUsers = new List<SecuredUser>(), Actions = new List<ValidationAction>
+            {
+                new ValidationAction { Name = "Approve", Edge = "approved", SecuredUsers = new List<SecuredUser> { new SecuredUser(user, UserOrGroupTypes.User, Permissions.Read) } },
+                new ValidationAction { Name = "Check", Edge = "ok", Confidence = true, MinConfidence = 80, DataType = true }
+            } };
+            Assert.That(Run(validation, v), Is.EqualTo("ok"));
+            v.Process.Properties[0].Value = "12.x";
+            Assert.That(Run(validation, v), Is.EqualTo("review"));
+            Assert.That(v.Process.Status, Is.EqualTo(Node.Statuses.Notation));
+            v.Process.PendingAction = new PendingAction { CurrentNode = "v", User = user, ActionName = "Approve" };
+            Assert.That(Run(validation, v), Is.EqualTo("approved"));
+        }
+
+        [Test]
+        public void J10_SetProcessFieldSetsAndReplacesProperties()
+        {
+            Repository repo = new Repository();
+            ProcessContainer c = Fixtures.Capture(new Property { ID = 1, Name = "Vendor", SourceType = 1, PortalID = repo.Portal, DBID = repo.Db, FieldID = repo.Invoice, Value = "old" },
+                new Property { ID = 2, Name = "Ref", SourceType = 1, PortalID = repo.Portal, DBID = repo.Db, FieldID = repo.Invoice, Value = "AB-12-CD" });
+            SetProcessField node = new SetProcessField { Key = "s", Edges = { To("e") }, Operations = new List<SetFieldOperation>
+            {
+                new SetFieldOperation { FieldId = 1, Type = SetFieldOperationType.Set, Value = "Acme {P_Ref}" },
+                new SetFieldOperation { FieldId = 2, Type = SetFieldOperationType.ReplaceRegex, Match = "[0-9]+", Value = "#" }
+            } };
+
+            Assert.That(Run(node, c), Is.EqualTo("e"));
+            Assert.That(c.Process.Properties.Take(2).Select(p => p.Value), Is.EqualTo(new[] { "Acme AB-12-CD", "AB-#-CD" }));
+        }
+
+        [Test]
+        public void J11_SetFieldSavesTheArchiveFields()
+        {
+            Repository repo = new Repository("INV-11");
+            ProcessContainer c = repo.Container();
+            SetField node = new SetField { Key = "s", Edges = { To("e") }, Operations = new List<SetFieldOperation>
+            {
+                new SetFieldOperation { FieldId = repo.Amount, Type = SetFieldOperationType.Set, Value = "12.50" },
+                new SetFieldOperation { FieldId = repo.Invoice, Type = SetFieldOperationType.RegexSet, Match = "INV", Value = "PAID" }
+            } };
+
+            Assert.That(Run(node, c), Is.EqualTo("e"));
+            Dictionary<int, string> fields = repo.Fields();
+            Assert.That(fields[repo.Invoice], Is.EqualTo("PAID-11"));
+            Assert.That(fields[repo.Amount], Is.EqualTo("12.50"));
+        }
+    }
+}
