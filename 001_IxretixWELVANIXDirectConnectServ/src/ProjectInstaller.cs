@@ -79,7 +79,7 @@ namespace Ixretix.WELVANIXDirectConnectService
                 Configuration.AppSettings.Settings["workflowLogPath"].Value = Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + "\\Square 9 Beltanix\\WELVANIX DirectConnect\\" + "WELVANIXDirectConnectLog.log";
                 Configuration.AppSettings.Settings["WorkflowsPath"].Value = Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + "\\Square 9 Beltanix\\WELVANIX DirectConnect\\" + "Workflows.txt";
                 Configuration.AppSettings.Settings["WorkflowsDBPath"].Value = Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + "\\Square 9 Beltanix\\WELVANIX DirectConnect\\" + "Workflows.db";
-                Configuration.AppSettings.Settings["CaptureAPI"].Value = captureAPIEndpoint;
+                Configuration.AppSettings.Settings["CaptureApi"].Value = captureAPIEndpoint;
                 Configuration.AppSettings.Settings["Username"].Value = username;
                 Configuration.AppSettings.Settings["EncryptedPassword"].Value = encryptedPassword;
 

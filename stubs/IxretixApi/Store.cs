@@ -1,7 +1,7 @@
 // Stand-in for the product's two web APIs, written for this project's tests: the in-memory store and
 // the routes of the document web API (008) and the capture API (006). JSON is handled generically:
 // what is POSTed or PUT is kept as sent and read back; a few routes compute their reply from it.
-// Licence features and registration always answer "not licensed"; GET api/licenses hands out tokens.
+// Licence features and registration always answer "not licensed"; GET api/licenses hands out tokens (the all-zero one passes with a valid Basic login).
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -34,6 +34,7 @@ public class Store
     { "databases", "archives", "fields", "tablefields", "lists", "searches", "dxc", "inboxes", "stamps", "workflow",
       "field", "tablefield", "list", "portal", "template", "templategroup", "gfinstances", "process", "templates" };
     const string Version = "5.2.1";
+    const string Zero = "00000000-0000-0000-0000-000000000000";
     // The capture server version it reports: 3.0.0, or the environment variable IXRETIX_CAPTURE_VERSION.
     static readonly string CaptureVersion = Environment.GetEnvironmentVariable("IXRETIX_CAPTURE_VERSION") ?? "3.0.0";
 
@@ -197,13 +198,14 @@ public class Store
         }
         if ((v = M(r, "GET", "licenses/*")) != null)
             return tokens.TryGetValue(v[0], out var owner) ? J(new JsonObject { ["Token"] = v[0], ["UserName"] = owner }) : Expired(r);
-        if ((v = M(r, "DELETE", "licenses/*")) != null) return tokens.Remove(v[0]) ? J(true) : Expired(r);
+        // The all-zero token stands for the request's own Basic login (the release nodes use it): accepted, its release a no-op.
+        if ((v = M(r, "DELETE", "licenses/*")) != null) return v[0] == Zero || tokens.Remove(v[0]) ? J(true) : Expired(r);
 
         // every call that carries a token needs a live one (header, token=..., or the bare query of the archive-create route)
         bool bare = M(r, "POST", "dbs/*/admin/archives") != null;
         var header = r.Http.Headers["Auth-Token"].ToString();
         var token = header.Length > 0 ? header : bare ? r.RawQuery : r.Q1("token");
-        if ((header.Length > 0 || bare || r.Q.ContainsKey("token")) && (token == null || !tokens.ContainsKey(token))) return Expired(r);
+        if ((header.Length > 0 || bare || r.Q.ContainsKey("token")) && (token == null || !tokens.ContainsKey(token)) && token != Zero) return Expired(r);
 
         // ---- user administration ----
         if (M(r, "GET", "admin/users") != null) return J(UsersAndGroups(r.Q1("type")));

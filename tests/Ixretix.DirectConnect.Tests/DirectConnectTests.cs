@@ -84,5 +84,33 @@ namespace Ixretix.DirectConnect.Tests
             Assert.That(mail, Does.Contain("required fields"));
             Assert.That(File.Exists(Path.Combine(Path.GetDirectoryName(file), "_d.pdf")), Is.True);
         }
+
+        [Test]
+        public void SyncArchivesMirrorsTheArchiveTreeAsFolders()
+        {
+            IxretixApi api = StandIns.Api();
+            string token = api.Requests.Licenses.GetLicense(false).Token;
+            api.Requests.Archives.CreateOrUpdateArchive(StandIns.Db, new Ixretix.Objects.Archive { Name = "Signed", Parent = StandIns.Contracts }, new int[0], token);
+            api.Requests.Licenses.ReleaseLicense(token);
+
+            typeof(DirectConnectService.DirectConnect).GetMethod("SyncArchives", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+
+            string db = Path.Combine(Path.GetFullPath(System.Configuration.ConfigurationManager.AppSettings["ImportBase"]), StandIns.DbName);
+            Assert.That(Directory.Exists(Path.Combine(db, "Locked")), Is.True);
+            Assert.That(Directory.Exists(Path.Combine(db, "Contracts", "Signed")), Is.True);
+        }
+
+        [Test]
+        public void CreateNewArchiveByNameMakesTheSubArchiveOnce()
+        {
+            IxretixApi api = StandIns.Api();
+            string token = api.Requests.Licenses.GetLicense(false).Token;
+            ImportUtility utility = new ImportUtility(token);
+
+            string id = utility.CreateNewArchiveByName("Batch 7", StandIns.Db, StandIns.Invoices);
+            Assert.That(utility.CreateNewArchiveByName("batch 7", StandIns.Db, StandIns.Invoices), Is.EqualTo(id));
+            Ixretix.Objects.Archive sub = api.Requests.Archives.GetArchiveList(StandIns.Db, StandIns.Invoices, token).Archives.Single();
+            Assert.That(sub.Id + "/" + sub.Name + "/" + sub.Permissions, Is.EqualTo(id + "/Batch 7/2"));
+        }
     }
 }

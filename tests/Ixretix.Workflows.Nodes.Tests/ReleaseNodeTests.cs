@@ -1,8 +1,12 @@
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Net;
+using Ixretix.Objects;
 using Ixretix.Workflows.Objects;
 using Ixretix.Workflows.Objects.Nodes;
+using Newtonsoft.Json.Linq;
 using Ixretix.Workflows.Objects.Properties;
 using NUnit.Framework;
 using PdfSharp.Pdf.IO;
@@ -29,6 +33,39 @@ namespace Ixretix.Workflows.Nodes.Tests
             string released = c.Process.Properties.Single(p => p.ID == -6).Value;
             Assert.That(released, Is.EqualTo(Path.Combine(target, "invoice.pdf")));
             Assert.That(PdfReader.Open(released, PdfDocumentOpenMode.Import).PageCount, Is.EqualTo(2));
+        }
+
+        [Test]
+        public void J12_ReleaseToArchiveIndexesTheMergedFile()
+        {
+            Repository repo = new Repository("INV-12");
+            int archive = repo.NewArchive("Released");
+            Put("captureapi/field/" + (Base + 12), "{'Name':'Invoice','Type':'Character','Length':20,'List':{}}");
+            ProcessContainer c = Fixtures.Capture(new Property { ID = 1, FieldID = Base + 12, Name = "Invoice", Value = "INV-12A" });
+            c.Process.FilePages = Pages(2);
+
+            Assert.That(Run(new ReleaseToArchive { Key = "a", InstanceId = repo.Portal, DbId = repo.Db, ArchiveId = archive, Edges = { To("n") } }, c), Is.EqualTo("n"));
+            int search = repo.Api.Requests.Admin.CreateAdminSearch(repo.Db, new AdminSearch { Name = "All", Archives = new List<int> { archive } }, repo.Token).ID;
+            string hash = repo.Api.Requests.Searches.GetSearch(repo.Db, search, repo.Token).Hash;
+            Result found = repo.Api.Requests.Searches.RunSearch(repo.Db, archive, search, hash, repo.Token, new Dictionary<int, string>(), 1, 0, false);
+            Assert.That(found.Docs.Single().Fields.Single(f => f.ID == repo.Invoice).VAL, Is.EqualTo("INV-12A"));
+        }
+
+        [Test]
+        public void J12_ReleaseToInboxAddsTheMergedFile()
+        {
+            Repository repo = new Repository("INV-12");
+            int inbox = Base + 12;
+            Put("api/admin/inboxes/" + inbox, "{'ID':" + inbox + ",'Name':'Scans'}");
+            ProcessContainer c = Fixtures.Capture();
+            c.Process.FilePages = Pages(2);
+
+            Assert.That(Run(new ReleaseToInbox { Key = "i", InstanceId = repo.Portal, InboxId = inbox, Edges = { To("n") } }, c), Is.EqualTo("n"));
+            using (WebClient web = new WebClient())
+            {
+                web.Headers[HttpRequestHeader.Authorization] = "Basic YWRtaW46YWRtaW4=";
+                Assert.That(JObject.Parse(web.DownloadString(Url + "api/inboxes/" + inbox))["Files"].Single().ToString(), Does.EndWith(".pdf"));
+            }
         }
 
         [Test]
