@@ -311,7 +311,7 @@ namespace Ixretix.Imaging.ATK
 					PixelFormat? indexPF = null;
 					for (int frame = 0; frame <= FrameCount; frame++)
 					{
-						if (controller.Layers.Count > frame)
+						if (controller.Layers.Count > frame && controller.Layers[frame].Items.Count > 0)
 						{
 							if (controller.Layers[frame].Items.Count > 0)
 							{
@@ -389,8 +389,8 @@ namespace Ixretix.Imaging.ATK
 						}
 						else
 						{
-							// Pages with no layer are still written out when not a TIFF, so the
-							// merged result keeps every page.
+							// Pages with no annotations are still written out when not a TIFF, so
+							// the merged result keeps every page.
 							if(!isTiff)
 							{
 								AtalaImage img = new AtalaImage(tempFilePath, frame, null);

@@ -227,6 +227,7 @@ namespace Ixretix.Tests.Imaging
             string burnedPdf = new Burn().BurnAnnotations(pdf, pdfAnno);
             Assert.That(Pdf(burnedPdf), Is.EqualTo(new[] { "144x216", "144x216" }));
             Assert.That(new PdfDoc().GetBitmapPage(burnedPdf, 1).GetPixel(450, 650).ToArgb(), Is.EqualTo(Color.Red.ToArgb()));
+            Assert.That(Tiff(new Burn().BurnAnnotations(jpeg, Annotations("jpeg.ssa", ""))).Length, Is.EqualTo(1));
         }
 
         [Test]

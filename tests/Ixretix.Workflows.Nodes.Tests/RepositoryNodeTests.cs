@@ -62,10 +62,12 @@ namespace Ixretix.Workflows.Nodes.Tests
             Repository repo = new Repository("INV-3");
             ProcessContainer c = repo.Container();
             c.Process.Properties.Add(new Property { ID = 1, Name = "Total", Type = PropertyType.Number, Value = "12", SourceType = Property.PropertySourceType.Created });
+            c.Process.Properties.Add(new Property { ID = 2, Name = "Net", Type = PropertyType.Decimal, Value = "12.50", SourceType = Property.PropertySourceType.Created });
             Conditional conditional = new Conditional { Key = "c", TrueEdge = "yes", FalseEdge = "no", Conditions = new List<Condition>
             {
                 new Condition { Type = PropertyLocation.Document, ID = repo.Invoice, Conditional = Comparator.Is, Value = "inv-3" },
-                new Condition { Type = PropertyLocation.Global, ID = 1, Conditional = Comparator.Is, Value = "12" }
+                new Condition { Type = PropertyLocation.Global, ID = 1, Conditional = Comparator.Is, Value = "12" },
+                new Condition { Type = PropertyLocation.Global, ID = 2, Conditional = Comparator.GreaterThan, Value = "10.25" }
             } };
             Assert.That(Run(conditional, c), Is.EqualTo("yes"));
             conditional.Conditions[1].Conditional = Comparator.GreaterThan;

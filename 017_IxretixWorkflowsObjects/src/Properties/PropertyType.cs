@@ -2,7 +2,7 @@ namespace Ixretix.Workflows.Objects.Properties
 {
     /// <summary>
     /// Data type of a property. Several names are kept for one kind because the parts use them
-    /// all: String = Character, Double = Decimal, Dates = Date, Table = TableField = DynamicList =
+    /// all: String = Character, Double = Currency = Decimal, Dates = Date, Table = TableField = DynamicList =
     /// PropertyTypeTable.
     /// </summary>
     public enum PropertyType
@@ -14,7 +14,7 @@ namespace Ixretix.Workflows.Objects.Properties
         Dates = Date,
         Decimal = 4,
         Double = Decimal,
-        Currency = 5,
+        Currency = Decimal,
         DynamicList = Table,
         Table = 7,
         TableField = Table,
