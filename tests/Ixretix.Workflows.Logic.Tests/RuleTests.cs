@@ -118,7 +118,7 @@ namespace Ixretix.Workflows.Logic.Tests
             Assert.That(FieldLogic.ValidField("F", PropertyType.Date, "31/31/2026", 20, "MM/dd/yyyy", null), Does.Contain("date"));
             Assert.That(FieldLogic.ValidField("F", PropertyType.Decimal, "12.50", 20, "", null), Is.Empty);
             Assert.That(FieldLogic.ValidField("F", PropertyType.Decimal, "12.x", 20, "", null), Does.Contain("decimal"));
-            Assert.That(FieldLogic.ValidField("F", PropertyType.Currency, "1", 20, "", null), Does.Contain("unknown type"));
+            Assert.That(FieldLogic.ValidField("F", PropertyType.Button, "1", 20, "", null), Does.Contain("unknown type"));
             Assert.That(new[] { "Character", "Integer", "Numeric", "Date", "Decimal" }.Select(FieldLogic.StringType),
                 Is.EqualTo(new[] { PropertyType.Character, PropertyType.Number, PropertyType.Number, PropertyType.Date, PropertyType.Decimal }));
         }
