@@ -1029,13 +1029,13 @@ namespace Ixretix.Workflows.DataAccess
         /// Like the wait timer sweep, but for validation nodes at status 9. The duration and target
         /// edge come from the node's first timer action.
         /// </summary>
-        public List<Process> UpdateExpiredTimerProcesses(Dictionary<string, List<Objects.Nodes.Validation>> timerNodes)
+        public List<Process> UpdateExpiredTimerProcesses(Dictionary<string, List<Validation>> timerNodes)
         {
             List<Process> ret = new List<Process>();
 
-            foreach (KeyValuePair<string, List<Objects.Nodes.Validation>> timerNode in timerNodes)
+            foreach (KeyValuePair<string, List<Validation>> timerNode in timerNodes)
             {
-                foreach (Objects.Nodes.Validation node in timerNode.Value)
+                foreach (Validation node in timerNode.Value)
                 {
                     while (true)
                     {

@@ -113,6 +113,17 @@ namespace Ixretix.Workflows.DataAccess
             }
         }
 
+        /// <summary>
+        ///     Initializes a new instance of the <see cref="Workflows" /> class on the MongoDB at the given URL.
+        /// </summary>
+        public Workflows(string url)
+        {
+            _connection = url;
+            _client = new MongoClient(url);
+            _database = _client.GetDatabase("WorkflowEngine", null);
+            _collection = _database.GetCollection<Workflow>("workflows", null);
+        }
+
         #endregion
 
         #region GET
@@ -372,11 +383,11 @@ namespace Ixretix.Workflows.DataAccess
         ///     Gets all workflows with at least one Validation node with an action timer enabled.
         /// </summary>
         /// <returns></returns>
-        public Dictionary<string, List<Objects.Nodes.Validation>> GetValidateWaitNodes(string engineId)
+        public Dictionary<string, List<Validation>> GetValidateWaitNodes(string engineId)
         {
             try
             {
-                var toReturn = new Dictionary<string, List<Objects.Nodes.Validation>>();
+                var toReturn = new Dictionary<string, List<Validation>>();
                 // Only type 1 workflows that list this engine anywhere in Engines are searched,
                 // published or not.
                 var workflows = _collection
@@ -385,8 +396,8 @@ namespace Ixretix.Workflows.DataAccess
                 foreach (var workflow in workflows)
                 {
                     //Get all nodes that are Validation nodes with one or more Validation Actions that use the wait timer.
-                    var waitNodes = workflow.Nodes.Where(n => n.Value.GetType().Equals(typeof(Objects.Nodes.Validation))
-                                                              && ((Objects.Nodes.Validation) n.Value).Actions.Any(a => a.Timer)).Select(n => (Objects.Nodes.Validation) n.Value).ToList();
+                    var waitNodes = workflow.Nodes.Where(n => n.Value.GetType().Equals(typeof(Validation))
+                                                              && ((Validation) n.Value).Actions.Any(a => a.Timer)).Select(n => (Validation) n.Value).ToList();
                     if (waitNodes.Any())
                         toReturn.Add(workflow.Id, waitNodes);
                 }

@@ -238,7 +238,7 @@ namespace DocumentWorkflowUpgradeUtility
                 {
                     Log("Retrieving published GlobalAction workflows...", Color.Black);
                     Ixretix.Workflows.DataAccess.Workflows wfCollection =
-                        new Ixretix.Workflows.DataAccess.Workflows();
+                        new Ixretix.Workflows.DataAccess.Workflows(GetMongo());
                     var wfList = wfCollection.GetPublishedGaWorkflowList();
                     // Published is compared with PublishAllowed for the limit checks and shown as
                     // the used count.
@@ -286,9 +286,9 @@ namespace DocumentWorkflowUpgradeUtility
                     //cache ga wf
                     foreach (Database db in dbList.Values)
                     {
-                        // Each database gets its own Workflows instance, and the Mongo setting is
-                        // re-read for each one.
-                        db.CacheWorkflowList(new Ixretix.Workflows.DataAccess.Workflows());
+                        // Each database gets its own Workflows instance, and GetMongo is re-read
+                        // from the registry and mongo.xml for each one.
+                        db.CacheWorkflowList(new Ixretix.Workflows.DataAccess.Workflows(GetMongo()));
 
                         using (var daDatabase = new DADatabase(db.ConnectionString))
                         {
