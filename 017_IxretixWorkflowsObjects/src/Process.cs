@@ -24,7 +24,8 @@ namespace Ixretix.Workflows.Objects
 
         /// <summary>
         /// The numbers stored in ProcessType: 1 an action (GlobalAction) process on a repository
-        /// document, 2 a capture process.
+        /// document, 2 a capture process in flight, 3 a process on a document a capture has
+        /// already released to the repository.
         /// </summary>
         public class ProcessTypes
         {
@@ -32,7 +33,7 @@ namespace Ixretix.Workflows.Objects
             public const int Initialize = 1;
             public const int Repository = 1;
             public const int InFlight = 2;
-            public const int PostCapture = 2;
+            public const int PostCapture = 3;
         }
 
         /// <summary>

@@ -43,7 +43,7 @@ namespace Ixretix.Workflows.DataAccess.Tests
 
         private Process New(int status, string node, Action<Process> set)
         {
-            Process process = new Process("Flow " + flow, flow, new Document(1, 2, 3), node, new List<Property>(), Process.ProcessTypes.PostCapture) { Status = status };
+            Process process = new Process("Flow " + flow, flow, new Document(1, 2, 3), node, new List<Property>(), Process.ProcessTypes.InFlight) { Status = status };
             set?.Invoke(process);
             return process;
         }

@@ -117,6 +117,9 @@ namespace Ixretix.Workflows.Nodes.Tests
             ProcessContainer e = repo.Container();
             Assert.That(Run(new CallAssembly { Key = "a", Edges = { To("n") } }, e), Is.EqualTo(""));
             Assert.That(e.Process.Status, Is.EqualTo(Node.Statuses.Error));
+            ProcessContainer f = Fixtures.Capture();
+            Assert.That(Run(new CallAssembly { Key = "a", Edges = { To("n") } }, f), Is.EqualTo(""));
+            Assert.That(f.Process.Status, Is.EqualTo(Node.Statuses.Error));
         }
         [Test]
         public void TemplateOcrReadsOnlyTheTemplatesPages()

@@ -124,7 +124,7 @@ namespace Ixretix.Workflows.Nodes.CustomAssembly
             if (file == null)
                 properties.Add(file = new Property { ID = -1, Name = "FilePath" });
             file.Value = path;
-            Process process = new Process(workflow.Name, workflow.Id, new Document(0, 0, 0), start.Key, properties, Process.ProcessTypes.PostCapture) { PageCount = 1 };
+            Process process = new Process(workflow.Name, workflow.Id, new Document(0, 0, 0), start.Key, properties, Process.ProcessTypes.InFlight) { PageCount = 1 };
             return new FullProcessHelper(process, workflow, CaptureApi, Node.Title, Node.Category, Path.Combine(directory, "processes"));
         }
 
