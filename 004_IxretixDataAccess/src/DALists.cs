@@ -433,7 +433,7 @@ namespace Ixretix.DataAccess
             }
             if (ListID > 0)
             {
-                oList = GetList(ListID, null);
+                oList = GetList(ListID);
             }
             else
             {

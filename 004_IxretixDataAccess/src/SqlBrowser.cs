@@ -78,9 +78,7 @@ namespace Ixretix.DataAccess
             try
             {
                 var source = new IPEndPoint(0, 0);
-                // A synchronous Receive inside the async callback reads the next packet and does
-                // not complete BeginReceive, and a packet may already be consumed.
-                byte[] recieve_byte_array = local.Receive(ref source);
+                byte[] recieve_byte_array = local.EndReceive(result, ref source);
                 string received = Encoding.ASCII.GetString(recieve_byte_array);
 
                 var match = pattern.Match(received);

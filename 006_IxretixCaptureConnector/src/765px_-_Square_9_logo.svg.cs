@@ -56,7 +56,7 @@ namespace Ixretix.CaptureConnector
         public Ixretix.Workflows.Objects.FullCustomAssemblyConfig GetCustomNodeConfig(string assemblyId)
         {
             // Build the request.
-            RestRequest request = new RestRequest("/customNode/" + assemblyId + "/config" + assemblyId, Method.GET);
+            RestRequest request = new RestRequest("/customNode/" + assemblyId + "/config", Method.GET);
 
             // Execute the request.
             IRestResponse response = ApiClient.Execute(request);

@@ -166,7 +166,7 @@ namespace Ixretix.Workflows.DataAccess
         }
         
         /// <summary>
-        /// This filters on the process ID, so at most the single document with that ID is returned.
+        /// The sub-processes split off the process with this ID (those whose ParentID is the ID).
         /// </summary>
         public List<Process> GetProcessesByParentId(int id, bool history = false)
         {
@@ -174,7 +174,7 @@ namespace Ixretix.Workflows.DataAccess
             List<Process> values;
             try
             {
-                processes = _collection.Find(p => p.ID == id);
+                processes = _collection.Find(p => p.ParentID == id);
 
                 if (!history)
                     processes = processes.Project<Process>(Builders<Process>.Projection.Exclude(p => p.History));

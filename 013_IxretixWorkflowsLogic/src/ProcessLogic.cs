@@ -283,7 +283,7 @@ namespace Ixretix.Workflows.Logic
 					if (!System.IO.File.Exists(page.Thumbnail))
 					{
 						System.Drawing.Bitmap bit = new System.Drawing.Bitmap(new Imaging.ATK.TiffDoc().GetThumbnailJpg(page.Path, 0));
-					    bit.Save(basePath + "\\" + id + "\\thumb\\" + page.Index + ".png");
+					    bit.Save(System.IO.Path.Combine(basePath, id, "thumb", page.Index + ".png"));
 					}
 					else
 					{

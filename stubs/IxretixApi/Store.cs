@@ -625,7 +625,7 @@ public class Store
             var path = Path.Combine(dir, "customnode-" + Path.GetFileName(v[0]));
             return File.Exists(path) ? J(JsonValue.Create(Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path))))) : Err(r, 404, "Custom node not found");
         }
-        if ((v = M(r, null, "customnode/*/config*")) != null) return Generic(r, $"captureapi/customnode/{v[0]}/config");
+        if ((v = M(r, null, "customnode/*/config")) != null) return Generic(r, $"captureapi/customnode/{v[0]}/config");
         if ((v = M(r, "GET", "portal/*/database/*/*/*")) != null && r.L[4] is "field" or "tablefield" or "list")
         {
             var n = Item($"api/admin/databases/{v[1]}/{r.L[4]}s/{v[3]}");

@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Principal;
+using System.Text;
 using Ixretix.DataAccess;
 using Ixretix.Objects;
 using Ixretix.Objects.Docusign;
@@ -217,9 +220,19 @@ namespace Ixretix.DataAccess.Tests
         }
 
         [Test]
-        public void FindsNoSqlServerBrowserOnTheLoopback()
+        public void FindsTheSqlServerBrowserThatAnswers()
         {
-            Assert.That(SqlBrowser.GetInstances(), Is.Empty);
+            using (UdpClient browser = new UdpClient(new IPEndPoint(IPAddress.Loopback, 1434)))
+            {
+                browser.BeginReceive(r =>
+                {
+                    IPEndPoint client = null;
+                    browser.EndReceive(r, ref client);
+                    byte[] answer = Encoding.ASCII.GetBytes("\x05ServerName;DOCS;InstanceName;ARCHIVE;IsClustered;No;Version;15.0;tcp;1433;;");
+                    browser.Send(answer, answer.Length, client);
+                }, null);
+                Assert.That(SqlBrowser.GetInstances(), Is.EqualTo(new[] { @"DOCS\ARCHIVE" }));
+            }
         }
     }
 }

@@ -68,6 +68,8 @@ namespace Ixretix.DataAccess.Tests
             Assert.That(list.Name, Is.EqualTo("Suppliers"));
             Assert.That(list.Items, Is.EqualTo(new[] { "Acme", "Globex" }));
             Assert.That(lists.GetLists().Select(l => l.ID), Does.Contain(id));
+            StandIn.Exec(Db, "INSERT INTO ssListMapping (FieldID, Filter1Value, ListID) VALUES (@p0, 'UK', @p1)", InvoiceField, id);
+            Assert.That(lists.GetDynamicList(InvoiceField, "UK", null).Items, Is.EqualTo(new[] { "Acme", "Globex" }));
             Assert.That(lists.DeleteList(id), Is.EqualTo(1));
             Assert.That(lists.GetList(id), Is.Null);
         }

@@ -153,7 +153,7 @@ namespace Ixretix.Workflows.DataAccess.Tests
         public void FinishedSubProcessesAndQueuedProcessesAreFound()
         {
             Process parent = Store(2, set: p => p.PageCount = 2);
-            Process done = Store(4, sub: true);
+            Process done = Store(4, sub: true, set: p => p.ParentID = parent.ID);
             Process failed = Store(3, sub: true);
             Store(2, sub: true);
             Process queued = Store(1, set: p => p.Queue = new Queued { Key = "queue" });
@@ -161,6 +161,7 @@ namespace Ixretix.Workflows.DataAccess.Tests
             CollectionAssert.AreEquivalent(new[] { done.ID, failed.ID }, processes.GetFinishedSubProcesses(Flows).Select(p => p.ID));
             var subs = new Dictionary<int, List<Process>> { { parent.ID, new List<Process> { done, failed } } };
             Assert.AreEqual(parent.ID, processes.GetFinishedParentSubProcesses(subs).Single().ID);
+            Assert.AreEqual(new[] { done.ID }, processes.GetProcessesByParentId(parent.ID).Select(p => p.ID));
             Assert.AreEqual(new[] { queued.ID }, processes.GetProcessByStatus(Node.Statuses.Queued, flow).Select(p => p.ID));
             Assert.Contains(queued.ID, processes.GetQueuedProcesses().Select(p => p.ID).ToList());
         }

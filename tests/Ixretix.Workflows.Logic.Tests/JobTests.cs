@@ -99,6 +99,21 @@ namespace Ixretix.Workflows.Logic.Tests
         }
 
         [Test]
+        public void StoresAValidationSampleWithItsThumbnails()
+        {
+            string page = Path.Combine(Fixtures.Folder(), "1.tif");
+            using (System.Drawing.Bitmap scan = new System.Drawing.Bitmap(80, 100))
+                scan.Save(page, System.Drawing.Imaging.ImageFormat.Tiff);
+            File.WriteAllText(Path.ChangeExtension(page, "ocr"), "INV-1");
+            Process process = new Process { Properties = { new Property { ID = -4, Value = Guid.NewGuid().ToString() } }, FilePages = { new Page(1, page) } };
+            process.ID = new DataAccess.Processes().InsertProcess(process);
+
+            new ProcessLogic("corp").InsertValidationProcess(process);
+            Page stored = new DataAccess.ValidationResults().GetResultByID(process.Properties[0].Value).FilePages.Single();
+            Assert.That(File.Exists(stored.Path) && File.Exists(stored.Thumbnail), Is.True);
+        }
+
+        [Test]
         public void J14_ReplacesLabelsAndDoesArithmetic()
         {
             Process process = new Process { ID = 42, LastActionUser = "jdoe", SSDocument = new Document(3, 4, 5),

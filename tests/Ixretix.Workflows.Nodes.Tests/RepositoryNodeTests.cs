@@ -93,6 +93,27 @@ namespace Ixretix.Workflows.Nodes.Tests
         }
 
         [Test]
+        public void ValidationUserNamedByAFieldSeesTheProcess()
+        {
+            string user = "ann" + Base;
+            ValidationNode node = new ValidationNode { Key = "v", Category = "19", Edges = { To("review") }, Actions = new List<ValidationAction>(),
+                SecuredUsers = new List<SecuredUser> { new SecuredUser("{P_Approver}", UserOrGroupTypes.Field, Permissions.Read) } };
+            Workflow workflow = new Workflow { Name = "Validate " + Base, Type = 1, Nodes = { { "v", node } } };
+            ProcessContainer c = Fixtures.Capture(new Property { ID = 1, Name = "Approver", Value = user });
+            c.Process.WorkflowID = new DataAccess.Workflows().InsertWorkflow(workflow);
+            c.Process.WorkflowName = workflow.Name;
+            c.Process.CurrentNode = "v";
+
+            Assert.That(Run(node, c), Is.EqualTo("review"));
+            DataAccess.Processes processes = new DataAccess.Processes();
+            int id = processes.InsertProcess(c.Process);
+            List<Process> seen = new Logic.ValidationPermissions(user, new string[0]).ApplyPermissions(new List<Process> { processes.GetProcessById(id) });
+            Assert.That(seen.Single().Permissions, Is.EqualTo(Permissions.Read));
+            processes.DeleteProcessById(id);
+            new DataAccess.Workflows().DeleteWorkflowById(c.Process.WorkflowID);
+        }
+
+        [Test]
         public void J10_SetProcessFieldSetsAndReplacesProperties()
         {
             Repository repo = new Repository();

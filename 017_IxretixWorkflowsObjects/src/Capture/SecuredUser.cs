@@ -31,14 +31,15 @@ namespace Ixretix.Capture.Objects.Models
     }
 
     /// <summary>
-    /// Kind of a SecuredUser entry. The notation kinds (resolved per process) come last, from 4.
+    /// Kind of a SecuredUser entry. The notation kinds (resolved per process) come last, from 4;
+    /// Field is the node's name for a user notation.
     /// </summary>
     public enum UserOrGroupTypes
     {
         Empty = 0,
         User = 1,
         Group = 2,
-        Field = 3,
+        Field = 4,
         UserNotation = 4,
         GroupNotation = 5
     }
