@@ -32,7 +32,7 @@ CREATE TABLE ssListValues (ListID int NOT NULL, Value varchar(255) NULL);
 CREATE TABLE ssListMapping (FieldID int NOT NULL, Filter1Value varchar(255) NULL, Filter2Value varchar(255) NULL, ListID int NOT NULL);
 CREATE TABLE ssArchiveWorkflows (IID int IDENTITY(1,1) NOT NULL, ArchiveID int NOT NULL, WFName varchar(255) NOT NULL, WFDescription varchar(1000) NULL,
     isSystemWorkflow bit NOT NULL DEFAULT 0, SetFields bit NOT NULL DEFAULT 0, MoveToArchive bit NOT NULL DEFAULT 0, NotifyUser bit NOT NULL DEFAULT 0,
-    NotifyFrom varchar(255) NULL, NotifyTo varchar(1000) NULL, NotifySubject varchar(255) NULL, NotifyBody varchar(max) NULL,
+    NotifyFrom varchar(255) NULL, NotifyTo int NULL, NotifySubject varchar(255) NULL, NotifyBody varchar(max) NULL,
     MoveToArchiveID int NULL, MoveToArchiveField int NULL, hasCheckCriteria bit NOT NULL DEFAULT 0, Options int NOT NULL DEFAULT 0, CSVExport bit NOT NULL DEFAULT 0);
 CREATE TABLE ssWFCriteria (IID int IDENTITY(1,1) NOT NULL, WorkflowID int NOT NULL, FieldID int NOT NULL, Operator int NOT NULL, Value varchar(1000) NULL);
 CREATE TABLE ssWFCheckPoints (IID int IDENTITY(1,1) NOT NULL, WorkflowID int NOT NULL, CheckArchiveID int NOT NULL, Description varchar(255) NULL);

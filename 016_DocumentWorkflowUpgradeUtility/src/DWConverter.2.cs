@@ -53,6 +53,7 @@ namespace DocumentWorkflowUpgradeUtility
             {
                 setField.NewValue = ReplaceNotations(field.ID, setField.NewValue);
             }
+            setField.Operations = new System.Collections.Generic.List<SetFieldOperation> { new SetFieldOperation { FieldId = field.ID, Type = SetFieldOperationType.Set, Value = setField.NewValue } };
             return setField;
         }
 

@@ -1,12 +1,21 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using Ixretix.ApiConnector;
+using Ixretix.Objects;
+using Ixretix.Workflows.Objects;
 using Microsoft.Win32;
+using Process = System.Diagnostics.Process;
+using Document = Ixretix.Workflows.Objects.Document;
 using NUnit.Framework;
 
 namespace Ixretix.UpgradeUtility.Tests
@@ -59,7 +68,9 @@ namespace Ixretix.UpgradeUtility.Tests
             InvoicesId = Insert(Db, "insert into ssArchives (Name) values ('Invoices')", "ssArchives");
             PaidId = Insert(Db, "insert into ssArchives (Name) values ('Paid')", "ssArchives");
             Exec(Db, "insert into ssSecurity (FolderID, [User], SecurityLevel, [Type]) values (@p0, 'jdoe', 1, 0)", InvoicesId);
-            int big = Insert(Db, "insert into ssArchiveWorkflows (ArchiveID, WFName, WFDescription, SetFields) values (@p0, 'Big invoices', 'Amount of 1000 or more', 1)", "ssArchiveWorkflows", InvoicesId);
+            int clerk = Insert(Db, "insert into ssUsers (Name, Email) values ('jdoe', 'jdoe@example.com')", "ssUsers");
+            int big = Insert(Db, "insert into ssArchiveWorkflows (ArchiveID, WFName, WFDescription, SetFields, NotifyUser, NotifyFrom, NotifyTo, NotifySubject, NotifyBody) " +
+                "values (@p0, 'Big invoices', 'Amount of 1000 or more', 1, 1, 'dms@example.com', @p1, 'Big invoice', 'Please check #Invoice#')", "ssArchiveWorkflows", InvoicesId, clerk);
             Exec(Db, "insert into ssWFCriteria (WorkflowID, FieldID, Operator, Value) values (@p0, @p1, 3, '1000')", big, AmountField);
             Exec(Db, "insert into ssWFSetFields (WorkflowID, FieldID, Value) values (@p0, @p1, 'checked by @username')", big, InvoiceField);
             int paid = Insert(Db, "insert into ssArchiveWorkflows (ArchiveID, WFName, WFDescription, MoveToArchive, MoveToArchiveID) values (@p0, 'Paid invoices', 'Move the paid ones', 1, @p1)", "ssArchiveWorkflows", InvoicesId, PaidId);
@@ -132,6 +143,61 @@ namespace Ixretix.UpgradeUtility.Tests
             {
                 Application.DoEvents();
                 Thread.Sleep(20);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A document of an archive "Invoices" in the document API stand-in, whose fields carry the archive database's
+    /// field IDs, and a capture portal pointing at it: what a converted workflow's nodes run on.
+    /// </summary>
+    internal class Repository
+    {
+        private const string Url = "http://127.0.0.1:5080/";
+        private readonly IxretixApi api = new IxretixApi(Url, "admin", "admin");
+        private readonly string token;
+        private readonly int db, archive, doc, portal;
+
+        internal Repository()
+        {
+            token = api.Requests.Licenses.GetLicense().Token;
+            db = api.Requests.Admin.CreateAdminDatabase(new AdminDatabase { Name = Setup.DbName }, token).ID;
+            Put("api/admin/databases/" + db + "/fields/" + Setup.InvoiceField, "{'Name':'Invoice','Type':'Character','Length':40}");
+            Put("api/admin/databases/" + db + "/fields/" + Setup.AmountField, "{'Name':'Amount','Type':'Numeric','Length':20}");
+            archive = api.Requests.Archives.CreateOrUpdateArchive(db, new Archive { Name = "Invoices" }, new[] { Setup.InvoiceField, Setup.AmountField }, token);
+            string scan = Path.GetTempFileName();
+            File.WriteAllText(scan, "scan");
+            doc = api.Requests.Documents.IndexDocument(db, archive, new List<FieldItem> { new FieldItem { ID = Setup.InvoiceField, VAL = "INV-1" } },
+                api.Requests.Uploads.UploadFile(db, archive, scan, token), token, true).Single();
+            portal = new Random().Next(100000, 999999);
+            Put("captureapi/portal/" + portal, "{'Id':" + portal + ",'URL':'" + Url + "','User':'admin','Pass':'admin'}");
+        }
+
+        /// <summary>
+        /// An action process on the document, last worked by jdoe.
+        /// </summary>
+        internal ProcessContainer Container()
+        {
+            return new ProcessContainer(new Ixretix.Workflows.Objects.Process { ID = 1, ProcessType = Ixretix.Workflows.Objects.Process.ProcessTypes.GlobalAction, Username = "admin", Password = "admin",
+                SSDocument = new Document(db, archive, doc), LicenseToken = token, LastActionUser = "jdoe" }) { GSPortalID = portal };
+        }
+
+        /// <summary>
+        /// The document's Invoice value.
+        /// </summary>
+        internal string Invoice()
+        {
+            string secure = api.Requests.Documents.GetDocumentSecureID(db, archive, doc, token);
+            return api.Requests.Documents.GetFieldIndexData(db, archive, doc, token, secure).First(f => f.ID == Setup.InvoiceField).VAL;
+        }
+
+        private static void Put(string path, string json)
+        {
+            using (WebClient web = new WebClient())
+            {
+                web.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:admin"));
+                web.Headers[HttpRequestHeader.ContentType] = "application/json";
+                web.UploadString(Url + path, "PUT", json.Replace('\'', '"'));
             }
         }
     }

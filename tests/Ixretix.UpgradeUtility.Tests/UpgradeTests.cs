@@ -8,6 +8,8 @@ using System.Windows.Forms;
 using DocumentWorkflowUpgradeUtility;
 using Ixretix.DataAccess;
 using Ixretix.Objects;
+using Ixretix.Workflows.Engine.Processors;
+using Ixretix.Workflows.Objects;
 using Ixretix.Workflows.Objects.Nodes;
 using Microsoft.Win32;
 using NUnit.Framework;
@@ -76,6 +78,9 @@ namespace Ixretix.UpgradeUtility.Tests
             Assert.That(big.ArchiveName, Is.EqualTo("Invoices"));
             Assert.That(big.Criteria.Single().Value, Is.EqualTo("1000"));
             Assert.That(big.SetFields.Single().ID, Is.EqualTo(Setup.InvoiceField));
+            Assert.That(big.NotifyTo.Email, Is.EqualTo("jdoe@example.com"));
+            db.CacheWorkflowList(new WorkflowStore());
+            Assert.That(db.ValidateDocumentWorkflow(big).Select(e => e.Key), Has.No.Member(Constants.STATUS_INVALID));
             Assert.That(db.DocWorkflowList.Values.First(w => w.Name == "Paid invoices").MoveToFolderName, Is.EqualTo("Paid"));
         }
 
@@ -112,7 +117,9 @@ namespace Ixretix.UpgradeUtility.Tests
                 // Either criterion or both: one queue per outcome, each offering the matching workflows to the archive's users.
                 Assert.That(stored.Nodes.Values.OfType<Queue>().Select(q => q.UsersAndGroups), Has.Exactly(3).EqualTo(new[] { "jdoe" }));
                 Assert.That(stored.Nodes.Values.OfType<QueueAction>().Count(), Is.EqualTo(4));
-                Assert.That(stored.Nodes.Values.OfType<SetField>().Single().NewValue, Is.EqualTo("checked by {LASTUSERMODIFIED}"));
+                Assert.That(stored.Nodes.Values.OfType<Email>().Single().To, Is.EqualTo("jdoe@example.com"));
+                SetField set = stored.Nodes.Values.OfType<SetField>().Single();
+                Assert.That(set.NewValue, Is.EqualTo("checked by {LASTUSERMODIFIED}"));
                 Assert.That(stored.Nodes.Values.OfType<Move>().Single().ID, Is.EqualTo(Setup.PaidId));
 
                 int searchId = stored.Nodes.Values.OfType<Initiator>().Single().ID;
@@ -121,6 +128,12 @@ namespace Ixretix.UpgradeUtility.Tests
                 Assert.That(search.Detail.Select(d => d.VAL), Is.EquivalentTo(new[] { "1000", "PAID" }));
                 Assert.That(search.Grouping, Is.EqualTo("1 or 2"));
                 Assert.That(Setup.Scalar(Setup.Db, "select count(*) from ssSecurity where FolderID = @p0 and [User] = 'SSAdmin' and [Type] = 2", searchId), Is.EqualTo(1));
+
+                // The converted Set Field step, run by the engine on a document of the archive in the document API.
+                Repository repo = new Repository();
+                ProcessContainer container = repo.Container();
+                Assert.That(NodeExecute.OverrideExecute(set).Execute(ref container), Is.EqualTo(set.Edges.Single().TargetNode));
+                Assert.That(repo.Invoice(), Is.EqualTo("checked by jdoe"));
             }
             finally
             {
