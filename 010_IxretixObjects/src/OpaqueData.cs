@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Ixretix.Objects
 {
     /// <summary>
@@ -5,6 +7,19 @@ namespace Ixretix.Objects
     /// </summary>
     public class Data
     {
+        public List<Word> Words { get; set; }
+    }
+
+    /// <summary>
+    /// A word read on a page and its box in pixels.
+    /// </summary>
+    public class Word
+    {
+        public string Text { get; set; }
+        public int Left { get; set; }
+        public int Top { get; set; }
+        public int Right { get; set; }
+        public int Bottom { get; set; }
     }
 
     /// <summary>

@@ -285,8 +285,10 @@ namespace Atalasoft.Imaging.Codec
             }
             FieldValue[] xres = tif.GetField(TiffTag.XRESOLUTION);
             FieldValue[] yres = tif.GetField(TiffTag.YRESOLUTION);
+            FieldValue[] unit = tif.GetField(TiffTag.RESOLUTIONUNIT);
+            float perInch = unit != null && unit[0].ToInt() == (int)ResUnit.CENTIMETER ? 2.54f : 1f;
             if (xres != null && yres != null && xres[0].ToFloat() > 0 && yres[0].ToFloat() > 0)
-                bmp.SetResolution(xres[0].ToFloat(), yres[0].ToFloat());
+                bmp.SetResolution(xres[0].ToFloat() * perInch, yres[0].ToFloat() * perInch);
             return bmp;
         }
 

@@ -457,9 +457,12 @@ namespace Atalasoft.Imaging
             }
         }
 
+        /// <summary>
+        /// A path argument, quoted, as Mono maps it (MONO_IOMAP does not reach the tools' arguments).
+        /// </summary>
         internal static string Quote(string path)
         {
-            return "\"" + path + "\"";
+            return "\"" + path.Replace('\\', Path.DirectorySeparatorChar) + "\"";
         }
     }
 }

@@ -305,7 +305,7 @@ namespace Atalasoft.PdfDoc
             try
             {
                 File.WriteAllBytes(damaged, data);
-                Tools.Run("pdftocairo", "-pdf " + (password != null ? "-upw " + Tools.Quote(password) + " " : "") + Tools.Quote(damaged) + " " + Tools.Quote(repaired));
+                Tools.Run("pdftocairo", "-pdf " + (password != null ? "-upw \"" + password + "\" " : "") + Tools.Quote(damaged) + " " + Tools.Quote(repaired));
                 return PdfReader.Open(new MemoryStream(File.ReadAllBytes(repaired)), mode);
             }
             finally

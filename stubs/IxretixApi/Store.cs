@@ -2,6 +2,8 @@
 // the routes of the document web API (008) and the capture API (006). JSON is handled generically:
 // what is POSTed or PUT is kept as sent and read back; a few routes compute their reply from it.
 // Licence features and registration always answer "not licensed"; GET api/licenses hands out tokens (the all-zero one passes with a valid Basic login).
+// The OCR words of a cached file's page are read by tesseract (PDF pages rendered by pdftoppm first).
+using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -343,7 +345,11 @@ public class Store
             var path = Path.Combine(dir, Path.GetFileName(r.Q1("cachedFile") ?? ""));
             return File.Exists(path) ? Raw(File.ReadAllBytes(path)) : Err(r, 404, "Cached file not found.");
         }
-        if (M(r, "POST", "tempfiles") != null) return Err(r, 501, "OCR is not available in the stand-in.");
+        if (M(r, "POST", "tempfiles") != null)
+        {
+            var path = Path.Combine(dir, Path.GetFileName(r.Q1("cachedFile") ?? ""));
+            return File.Exists(path) ? Words(r, path, Int(JsonValue.Create(r.Q1("Page")))) : Err(r, 404, "Cached file not found.");
+        }
         if (r.L[0] == "freeforms")
             return Generic(r, "api/" + string.Join('/', r.S) + (r.Q.ContainsKey("formName") ? "/" + r.Q1("formName") : ""));
         return Generic(r, "api/" + string.Join('/', r.S));
@@ -402,7 +408,14 @@ public class Store
     JsonObject FindDoc(string db, string arch, string id) =>
         docs.FirstOrDefault(d => Str(d["Database"]) == db && Str(d["Archive"]) == arch && Str(d["Id"]) == id);
 
-    static JsonNode DocReply(JsonObject d) => new JsonObject { ["Id"] = Copy(d["Id"]), ["Hash"] = Copy(d["Hash"]), ["Fields"] = Copy(d["Fields"]) };
+    JsonNode DocReply(JsonObject d) => new JsonObject { ["Id"] = Copy(d["Id"]), ["Hash"] = Copy(d["Hash"]), ["Fields"] = Fields(d) };
+
+    /// <summary>A document's fields in its archive's field order, whatever order they were saved in.</summary>
+    JsonArray Fields(JsonObject d)
+    {
+        var order = ((G(Item($"api/admin/databases/{d["Database"]}/archives/{d["Archive"]}"), "Fields") as JsonArray) ?? new JsonArray()).Select(Int).ToList();
+        return new JsonArray(((JsonArray)d["Fields"]).OrderBy(f => order.IndexOf(Int(G(f, "ID"))) is var i && i < 0 ? int.MaxValue : i).Select(Copy).ToArray());
+    }
 
     /// <summary>Indexing turns uploaded files into documents carrying the posted field values.</summary>
     Res Index(Req r, string db, string arch)
@@ -444,12 +457,12 @@ public class Store
         switch (r.Method, op)
         {
             case ("GET", ""):
-                return r.Q1("AllData") == "True" ? J(Copy(d["Fields"])) : J(new JsonObject { ["Docs"] = new JsonArray(DocReply(d)) });
+                return r.Q1("AllData") == "True" ? J(Fields(d)) : J(new JsonObject { ["Docs"] = new JsonArray(DocReply(d)) });
             case ("GET", "move"):
                 var dest = r.Q1("DestinationArchive");
                 if (Item($"api/admin/databases/{v[0]}/archives/{dest}") == null) return Err(r, 404, "Destination archive not found.");
                 d["Archive"] = int.Parse(dest);
-                return Text(dest);
+                return Text(d["Id"]);
             case ("GET", "filesize"):
                 return Text(new FileInfo(Str(d["File"])).Length);
             case ("GET", "file" or "email" or "print" or "export" or "launch" or "downloadpdf"):
@@ -546,6 +559,45 @@ public class Store
         return name;
     }
 
+    /// <summary>The words tesseract reads on a page (from 1) of a PDF or TIFF file, each with its position in pixels.</summary>
+    Res Words(Req r, string path, int page)
+    {
+        var image = path;
+        var temp = Path.Combine(Path.GetTempPath(), "ixretix-ocr-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            if (File.ReadAllBytes(path).Take(4).SequenceEqual("%PDF"u8.ToArray()))
+            {
+                if (Run("pdftoppm", $"-r 300 -png -singlefile -f {page} -l {page} \"{path}\" \"{temp}\"") != null || !File.Exists(temp + ".png"))
+                    return Err(r, 400, $"Page {page} of the file cannot be read.");
+                (image, page) = (temp + ".png", 1);
+            }
+            var tsv = Run("tesseract", $"\"{image}\" stdout tsv") is string error ? null : File.ReadAllText(temp + ".tsv");
+            if (tsv == null) return Err(r, 400, "The file cannot be read by OCR.");
+            var words = tsv.Split('\n').Skip(1).Select(l => l.TrimEnd('\r').Split('\t'))
+                .Where(c => c.Length == 12 && c[0] == "5" && c[1] == page.ToString() && c[11].Trim().Length > 0)
+                .Select(c => (JsonNode)new JsonObject { ["Text"] = c[11], ["Left"] = int.Parse(c[6]), ["Top"] = int.Parse(c[7]),
+                    ["Right"] = int.Parse(c[6]) + int.Parse(c[8]), ["Bottom"] = int.Parse(c[7]) + int.Parse(c[9]) });
+            return J(new JsonObject { ["Words"] = new JsonArray(words.ToArray()) });
+        }
+        finally
+        {
+            foreach (var f in Directory.GetFiles(Path.GetTempPath(), Path.GetFileName(temp) + "*")) File.Delete(f);
+        }
+
+        // Runs the program with its standard output in temp.tsv; null when it ends well, else its error text.
+        string Run(string program, string arguments)
+        {
+            var info = new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true, RedirectStandardError = true };
+            using var process = Process.Start(info);
+            var output = process.StandardOutput.ReadToEndAsync();
+            var error = process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            File.WriteAllText(temp + ".tsv", output.Result);
+            return process.ExitCode == 0 ? null : error;
+        }
+    }
+
     // ---- security ----
     JsonObject FindGrant(string kind, string db, string id, string user) =>
         grants.FirstOrDefault(g => Str(g["kind"]) == kind && Str(g["database"]) == db && Str(g["id"]) == id
@@ -613,7 +665,8 @@ public class Store
         }
         if ((v = M(r, "GET", "portal/*/workflow/*")) != null) return Generic(r, "captureapi/workflow/" + v[1]);
         if ((v = M(r, "GET", "portals/workflows/*")) != null)
-            return J(new JsonArray(Children("captureapi/workflow").Where(w => w.ToJsonString().Contains(v[0], StringComparison.OrdinalIgnoreCase)).Select(Copy).ToArray()));
+            return J(new JsonArray(Children("captureapi/workflow").Where(w => G(w, "Nodes") is JsonObject nodes
+                && nodes.Any(n => string.Equals(Str(G(n.Value, "AssemblyID")), v[0], StringComparison.OrdinalIgnoreCase))).Select(Copy).ToArray()));
         if ((v = M(r, null, "customnode/*")) != null)
         {
             var path = Path.Combine(dir, "customnode-" + Path.GetFileName(v[0]));

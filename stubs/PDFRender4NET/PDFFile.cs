@@ -20,8 +20,9 @@ namespace O2S.Components.PDFRender4NET
         /// </summary>
         public static PDFFile Open(string Path)
         {
-            PDFFile file = new PDFFile { path = Path };
-            file.PageCount = int.Parse(Regex.Match(Run("pdfinfo", "\"" + Path + "\""), @"^Pages:\s+(\d+)", RegexOptions.Multiline).Groups[1].Value);
+            // pdfinfo and pdftoppm get the path as Mono maps it (MONO_IOMAP does not reach their arguments).
+            PDFFile file = new PDFFile { path = Path.Replace('\\', System.IO.Path.DirectorySeparatorChar) };
+            file.PageCount = int.Parse(Regex.Match(Run("pdfinfo", "\"" + file.path + "\""), @"^Pages:\s+(\d+)", RegexOptions.Multiline).Groups[1].Value);
             return file;
         }
 

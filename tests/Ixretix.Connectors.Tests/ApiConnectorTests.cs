@@ -117,7 +117,7 @@ namespace Ixretix.Connectors.Tests
             string secureId = api.Requests.Documents.GetDocumentSecureID(db, archive, doc, token);
             api.Requests.Documents.UpdateDocumentData(db, archive, doc, new List<FieldItem> { new FieldItem { ID = customerField, VAL = "Beta" } }, token, secureId);
             api.Requests.Documents.WriteDocumentAuditLogEntry(db, archive, doc, new LogEntry { Message = "checked", UserName = "test", Time = DateTime.Now }, token, secureId);
-            Assert.That(api.Requests.Documents.MoveDocument(db, archive, doc, target, token, secureId), Is.EqualTo(target));
+            Assert.That(api.Requests.Documents.MoveDocument(db, archive, doc, target, token, secureId), Is.EqualTo(doc));
             Doc moved = api.Requests.Documents.GetDocumentRecord(db, target, doc, token, secureId);
             Assert.That(moved.Fields.Single(f => f.ID == customerField).VAL, Is.EqualTo("Beta"));
         }
@@ -141,7 +141,10 @@ namespace Ixretix.Connectors.Tests
             string name = api.Requests.Uploads.PostFile(StandIn.TempFile("cached"));
             string local = api.Requests.Uploads.GetTempfile(name, Path.GetTempPath(), false);
             Assert.That(File.ReadAllText(local), Is.EqualTo("cached"));
-            Assert.Throws<ApiException>(() => api.Requests.Documents.PostDocumentWords(name, new OcrSettings(), 0));
+            Assert.Throws<ApiException>(() => api.Requests.Documents.PostDocumentWords("missing.pdf", new OcrSettings(), 1));
+            Data words = api.Requests.Documents.PostDocumentWords(api.Requests.Uploads.PostFile(StandIn.TextPdf("INVOICE ALPHA", "RECEIPT OMEGA")), new OcrSettings(), 1);
+            Assert.That(words.Words.Select(w => w.Text), Is.EqualTo(new[] { "INVOICE", "ALPHA" }));
+            Assert.That(words.Words[1].Left, Is.GreaterThan(words.Words[0].Right));
         }
 
         [Test]

@@ -56,7 +56,7 @@ namespace Ixretix.Connectors.Tests
         public void ReadsWorkflows()
         {
             string id = "5f1a2b3c4d5e6f7a8b9c0d1e";
-            StandIn.Put("captureapi/workflow/" + id, "{\"Name\":\"Mailroom\",\"Description\":\"WELVANIXDirectConnect import\",\"PortalID\":1}");
+            StandIn.Put("captureapi/workflow/" + id, "{\"Name\":\"Mailroom\",\"PortalID\":1,\"Nodes\":{\"dc\":{\"Key\":\"dc\",\"AssemblyID\":\"WELVANIXDirectConnect\"}}}");
             Assert.That(capture.Requests.Workflows.GetWorkflowById(id, 1).Name, Is.EqualTo("Mailroom"));
             Assert.That(capture.Requests.Workflows.GetWELVANIXDirectConnectWorkflows().Select(w => w.Id), Has.Member(id));
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -88,6 +89,34 @@ namespace Ixretix.Connectors.Tests
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + extension);
             File.WriteAllText(path, text);
             return path;
+        }
+
+        /// <summary>
+        /// A new local PDF with one page per text, printed in large Helvetica.
+        /// </summary>
+        public static string TextPdf(params string[] pages)
+        {
+            List<string> objects = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>",
+                "<< /Type /Pages /Count " + pages.Length + " /Kids [" + string.Join(" ", pages.Select((p, i) => (4 + 2 * i) + " 0 R")) + "] >>",
+                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>" };
+            foreach (string page in pages)
+            {
+                string content = "BT /F1 36 Tf 72 650 Td (" + page + ") Tj ET";
+                objects.Add("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 3 0 R >> >> /Contents " + (objects.Count + 2) + " 0 R >>");
+                objects.Add("<< /Length " + content.Length + " >>\nstream\n" + content + "\nendstream");
+            }
+            StringBuilder pdf = new StringBuilder("%PDF-1.4\n");
+            List<int> offsets = new List<int>();
+            for (int i = 0; i < objects.Count; i++)
+            {
+                offsets.Add(pdf.Length);
+                pdf.Append(i + 1).Append(" 0 obj\n").Append(objects[i]).Append("\nendobj\n");
+            }
+            int xref = pdf.Length;
+            pdf.Append("xref\n0 ").Append(objects.Count + 1).Append("\n0000000000 65535 f \n");
+            offsets.ForEach(o => pdf.Append(o.ToString("D10")).Append(" 00000 n \n"));
+            pdf.Append("trailer\n<< /Size ").Append(objects.Count + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
+            return TempFile(pdf.ToString(), ".pdf");
         }
     }
 }

@@ -30,6 +30,11 @@ namespace Ixretix.Workflows.Nodes.Tests
             Assert.That(Path.GetExtension(pdf), Is.EqualTo(".pdf"));
             Assert.That(File.Exists(pdf) && !File.Exists(eml), Is.True);
             Assert.That(c.Process.PageCount, Is.GreaterThanOrEqualTo(1));
+
+            // The next step reads the PDF where the initiator left it.
+            c.Process.TargetFile = new Page(1, pdf);
+            Assert.That(Run(new DataExtraction { Key = "x", Edges = { To("n") } }, c), Is.EqualTo("n"));
+            Assert.That(File.ReadAllText(Path.ChangeExtension(pdf, ".ocr")), Does.Contain("Hello"));
         }
 
         [Test]

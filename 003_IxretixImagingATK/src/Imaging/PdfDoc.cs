@@ -28,7 +28,8 @@ namespace Ixretix.Imaging
         /// </summary>
         public void OpenPdfRenderer(string FilePath)
         {
-            filePath = FilePath;
+            // Kept as Mono maps it, since pdftoppm gets it (MONO_IOMAP does not reach its arguments).
+            filePath = FilePath.Replace('\\', Path.DirectorySeparatorChar);
             document = PdfReader.Open(FilePath, PdfDocumentOpenMode.Import);
         }
 

@@ -17,6 +17,9 @@ namespace Ixretix.OCR
         /// </summary>
         public static List<string> Render(string Pdf, string Prefix, int Page = -1)
         {
+            // pdftoppm gets the paths as Mono maps them (MONO_IOMAP does not reach its arguments).
+            Pdf = Pdf.Replace('\\', Path.DirectorySeparatorChar);
+            Prefix = Prefix.Replace('\\', Path.DirectorySeparatorChar);
             string range = Page < 0 ? "" : "-f " + (Page + 1) + " -l " + (Page + 1) + " ";
             ProcessStartInfo info = new ProcessStartInfo("pdftoppm", "-r 300 -png " + range + "\"" + Pdf + "\" \"" + Prefix + "\"") { UseShellExecute = false, RedirectStandardError = true };
             using (Process process = Process.Start(info))

@@ -17,6 +17,8 @@ namespace Ixretix.Imaging.eDoc
         /// </summary>
         public static void Convert(string Source, string Target, string Format = null, string InFilter = null)
         {
+            // LibreOffice gets the path as Mono maps it (MONO_IOMAP does not reach its arguments).
+            Source = Source.Replace('\\', Path.DirectorySeparatorChar);
             string work = Path.Combine(Path.GetTempPath(), "soffice_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(work);
             try

@@ -17,7 +17,9 @@ namespace Ixretix.OCR.Zonal
         /// </summary>
         public void Recognize(string Image, string OutputBase, params string[] Formats)
         {
-            ProcessStartInfo info = new ProcessStartInfo("tesseract", "\"" + Image + "\" \"" + OutputBase + "\" " + string.Join(" ", Formats)) { UseShellExecute = false, RedirectStandardError = true };
+            // tesseract gets the paths as Mono maps them (MONO_IOMAP does not reach its arguments).
+            string image = Image.Replace('\\', System.IO.Path.DirectorySeparatorChar), output = OutputBase.Replace('\\', System.IO.Path.DirectorySeparatorChar);
+            ProcessStartInfo info = new ProcessStartInfo("tesseract", "\"" + image + "\" \"" + output + "\" " + string.Join(" ", Formats)) { UseShellExecute = false, RedirectStandardError = true };
             using (Process process = Process.Start(info))
             {
                 string error = process.StandardError.ReadToEnd();
