@@ -572,7 +572,7 @@ public class Store
                     return Err(r, 400, $"Page {page} of the file cannot be read.");
                 (image, page) = (temp + ".png", 1);
             }
-            var tsv = Run("tesseract", $"\"{image}\" stdout tsv") is string error ? null : File.ReadAllText(temp + ".tsv");
+            var tsv = Run("tesseract", $"\"{image}\" stdout tsv") == null ? File.ReadAllText(temp + ".tsv") : null;
             if (tsv == null) return Err(r, 400, "The file cannot be read by OCR.");
             var words = tsv.Split('\n').Skip(1).Select(l => l.TrimEnd('\r').Split('\t'))
                 .Where(c => c.Length == 12 && c[0] == "5" && c[1] == page.ToString() && c[11].Trim().Length > 0)
