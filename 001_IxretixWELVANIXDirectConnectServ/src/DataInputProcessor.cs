@@ -171,8 +171,11 @@ namespace Ixretix.WELVANIXDirectConnectService
                             }
                             finally
                             {
-                                sr.Close();
-                                sr.Dispose();
+                                if (sr != null)
+                                {
+                                    sr.Close();
+                                    sr.Dispose();
+                                }
                             }
 
                             if (!fileCopyError)
@@ -239,7 +242,14 @@ namespace Ixretix.WELVANIXDirectConnectService
                                                             catch (Exception ex)
                                                             {
                                                                 error = true;
-                                                                File.Move(destDocFilePath, sourceDocFilePath);
+                                                                if (CustomImportSettings.PreserveImage == false)
+                                                                {
+                                                                    File.Move(destDocFilePath, sourceDocFilePath);
+                                                                }
+                                                                else
+                                                                {
+                                                                    File.Delete(destDocFilePath);
+                                                                }
                                                                 historyLogger.VerboseLogging(DateTime.Now.ToString() + " " + ex.Message);
                                                             }
 
@@ -355,7 +365,14 @@ namespace Ixretix.WELVANIXDirectConnectService
                                                             catch (Exception ex)
                                                             {
                                                                 error = true;
-                                                                File.Move(destDocFilePath, sourceDocFilePath);
+                                                                if (CustomImportSettings.PreserveImage == false)
+                                                                {
+                                                                    File.Move(destDocFilePath, sourceDocFilePath);
+                                                                }
+                                                                else
+                                                                {
+                                                                    File.Delete(destDocFilePath);
+                                                                }
                                                                 historyLogger.VerboseLogging(DateTime.Now.ToString() + " " + ex.Message);
                                                             }
 
@@ -470,7 +487,14 @@ namespace Ixretix.WELVANIXDirectConnectService
                                                             catch (Exception ex)
                                                             {
                                                                 error = true;
-                                                                File.Move(destDocFilePath, sourceDocFilePath);
+                                                                if (CustomImportSettings.PreserveImage == false)
+                                                                {
+                                                                    File.Move(destDocFilePath, sourceDocFilePath);
+                                                                }
+                                                                else
+                                                                {
+                                                                    File.Delete(destDocFilePath);
+                                                                }
                                                                 historyLogger.VerboseLogging(DateTime.Now.ToString() + " " + ex.Message);
                                                             }
 
@@ -634,6 +658,7 @@ namespace Ixretix.WELVANIXDirectConnectService
                         }
 
                         bool fileCopyError = false;
+                        bool endImport = false;
                         if (!dontProcess)
                         {
                             bool errorOpeningCSV = false;
@@ -647,6 +672,7 @@ namespace Ixretix.WELVANIXDirectConnectService
                             {
                                 historyLogger.VerboseLogging(DateTime.Now.ToString() + "\tUnable to open file for read.\t" + ex.Message);
                                 errorOpeningCSV = true;
+                                fileCopyError = true;
                             }
 
                             string ln;
@@ -658,7 +684,7 @@ namespace Ixretix.WELVANIXDirectConnectService
                             csvattempt.FieldDelimeter = CustomImportSettings.FieldDelimiter;
                             bool header = CustomImportSettings.Header;
 
-                            if (header == true)
+                            if (header == true && sr != null)
                             {
                                 if ((ln = sr.ReadLine()) != null)
                                 {
@@ -674,11 +700,10 @@ namespace Ixretix.WELVANIXDirectConnectService
                             historyLogger.VerboseLogging(DateTime.Now.ToString() + "\tReading CSV lines.");
 
                             int lineCounter = 0;
-                            while ((ln = sr.ReadLine()) != null)
+                            while (sr != null && (ln = sr.ReadLine()) != null)
                             {
                                 if (ln == string.Empty)
                                 {
-                                    if (lineCounter == 0) emptyFiles++;
                                     break;
                                 }
 
@@ -724,6 +749,7 @@ namespace Ixretix.WELVANIXDirectConnectService
                                         {
                                             historyLogger.VerboseLogging(DateTime.Now.ToString() + "\tUnable to move file referenced in CSV.\t" + ex.Message);
                                             errorOpeningCSV = true;
+                                            fileCopyError = true;
                                         }
 
                                         if (!errorOpeningCSV)
@@ -742,7 +768,14 @@ namespace Ixretix.WELVANIXDirectConnectService
                                             catch (Exception ex)
                                             {
                                                 error = true;
-                                                File.Move(destDocFilePath, sourceDocFilePath);
+                                                if (CustomImportSettings.PreserveImage == false)
+                                                {
+                                                    File.Move(destDocFilePath, sourceDocFilePath);
+                                                }
+                                                else
+                                                {
+                                                    File.Delete(destDocFilePath);
+                                                }
                                                 historyLogger.VerboseLogging(DateTime.Now.ToString() + " " + ex.Message);
                                             }
 
@@ -800,11 +833,14 @@ namespace Ixretix.WELVANIXDirectConnectService
                             {
                                 emptyFiles++;
                             }
-                            sr.Close();
-                            sr.Dispose();
+                            if (sr != null)
+                            {
+                                sr.Close();
+                                sr.Dispose();
+                            }
                             if (emptyFiles >= newFilesList.Count)
                             {
-                                throw new Exception("Ending Data and Doc Import");
+                                endImport = true;
                             }
                         }
                         else
@@ -845,6 +881,11 @@ namespace Ixretix.WELVANIXDirectConnectService
                         catch (Exception ex)
                         {
                             historyLogger.VerboseLogging(DateTime.Now.ToString() + "\tPost-batch processing error. " + ex.Message);
+                        }
+
+                        if (endImport)
+                        {
+                            throw new Exception("Ending Data and Doc Import");
                         }
                     });
 
