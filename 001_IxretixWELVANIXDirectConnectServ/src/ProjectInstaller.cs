@@ -41,15 +41,9 @@ namespace Ixretix.WELVANIXDirectConnectService
         public override void Install(System.Collections.IDictionary stateSaver)
         {
             base.Install(stateSaver);
-            try
-            {
-                AddConfigurationValues();
-                CopyShortcuts();
-            }
-            catch (Exception)
-            {
-                Rollback(stateSaver);
-            }
+            // A failure here fails the install, and the installer then rolls it back.
+            AddConfigurationValues();
+            CopyShortcuts();
         }
 
         /// <summary>
@@ -106,7 +100,7 @@ namespace Ixretix.WELVANIXDirectConnectService
                 string destinationPath = Path.Combine(desktopDest, shortcutFileName);
                 if (File.Exists(sourcePath) && !string.IsNullOrEmpty(createShortcut))
                 {
-                    File.Copy(sourcePath, destinationPath);
+                    File.Copy(sourcePath, destinationPath, true);
                 }
 
                 string createStartMenuShortcut = Context.Parameters["STARTMENUTSHORTCUT"];
@@ -115,7 +109,7 @@ namespace Ixretix.WELVANIXDirectConnectService
                 string startMenuPath = Path.Combine(startMenuDest, shortcutFileName);
                 if (File.Exists(sourcePath) && !string.IsNullOrEmpty(createStartMenuShortcut))
                 {
-                    File.Copy(sourcePath, startMenuPath);
+                    File.Copy(sourcePath, startMenuPath, true);
                 }
             }
             catch
