@@ -182,11 +182,18 @@ namespace Ixretix.WELVANIXDirectConnectService
                 return;
             }
 
-            var timerInfo = Timers.FirstOrDefault(t => t.ID == workflow.ID);
-            // The timer is paused while this run prepares the import, so a slow call is not
-            // overlapped by the next tick.
-            timerInfo.Timer.Change(System.Threading.Timeout.InfiniteTimeSpan, System.Threading.Timeout.InfiniteTimeSpan);
-            timerInfo.IsExecuting = true;
+            WorkflowTimer timerInfo;
+            lock (Timers)
+            {
+                timerInfo = Timers.FirstOrDefault(t => t.ID == workflow.ID);
+                // A timer already removed from the list no longer schedules this workflow.
+                if (timerInfo == null)
+                    return;
+                // The timer is paused while this run prepares the import, so a slow call is not
+                // overlapped by the next tick.
+                timerInfo.Timer.Change(System.Threading.Timeout.InfiniteTimeSpan, System.Threading.Timeout.InfiniteTimeSpan);
+                timerInfo.IsExecuting = true;
+            }
 
             try
             {
@@ -194,9 +201,12 @@ namespace Ixretix.WELVANIXDirectConnectService
                 // removed, so it will not restart until it is scheduled again.
                 if (string.IsNullOrEmpty(currentWorkflow.SourcePath))
                 {
-                    timerInfo.IsExecuting = false;
-                    timerInfo.Timer.Dispose();
-                    Timers.Remove(timerInfo);
+                    lock (Timers)
+                    {
+                        timerInfo.IsExecuting = false;
+                        timerInfo.Timer.Dispose();
+                        Timers.Remove(timerInfo);
+                    }
 
                     return;
                 }
@@ -342,6 +352,7 @@ namespace Ixretix.WELVANIXDirectConnectService
             }
             else
             {
+                lock (Timers)
                 foreach (UtilityWorkflow workflow in PublishedWorkflows)
                 {
                     // An existing timer means the workflow is already scheduled, so it is never
@@ -543,28 +554,31 @@ namespace Ixretix.WELVANIXDirectConnectService
         /// </summary>
         public string RunWorkflowImport(string workflowId, bool runImmediately = false)
         {
-            var timerInfo = Timers.FirstOrDefault(t => t.ID == workflowId);
-
-            if (timerInfo != null && timerInfo.IsExecuting)
+            lock (Timers)
             {
-                historyLogger.VerboseLogging(System.DateTime.Now.ToString() + " The import is currently running");
-                return "The import is currently running";
+                var timerInfo = Timers.FirstOrDefault(t => t.ID == workflowId);
+
+                if (timerInfo != null && timerInfo.IsExecuting)
+                {
+                    historyLogger.VerboseLogging(System.DateTime.Now.ToString() + " The import is currently running");
+                    return "The import is currently running";
+                }
+
+                //remove the current timer if it exists
+                if (timerInfo != null)
+                {
+                    timerInfo.Timer.Change(-1, -1);
+                    timerInfo.Timer.Dispose();
+                    Timers.Remove(timerInfo);
+                }
+
+                //immediately import
+                var workflow = AllWorkflows.Find(wf => wf.ID == workflowId);
+                Timer timer = new Timer(RunWorkflowImport, workflow, TimeSpan.Zero, workflow.Frequency);
+                Timers.Add(new WorkflowTimer(timer, workflow.ID, workflow.Frequency));
+
+                return "Successfully ran workflow";
             }
-
-            //remove the current timer if it exists
-            if (timerInfo != null)
-            {
-                timerInfo.Timer.Change(-1, -1);
-                timerInfo.Timer.Dispose();
-                Timers.Remove(timerInfo);
-            }
-
-            //immediately import
-            var workflow = AllWorkflows.Find(wf => wf.ID == workflowId);
-            Timer timer = new Timer(RunWorkflowImport, workflow, TimeSpan.Zero, workflow.Frequency);
-            Timers.Add(new WorkflowTimer(timer, workflow.ID, workflow.Frequency));
-
-            return "Successfully ran workflow";
         }
 
         /// <summary>
@@ -601,6 +615,7 @@ namespace Ixretix.WELVANIXDirectConnectService
         private void RemoveNotExecutingTimers()
         {
             // Walks backwards so RemoveAt does not shift entries not yet visited.
+            lock (Timers)
             for (int i = Timers.Count-1; i >= 0; i--)
             {
                 if (!Timers[i].IsExecuting)
@@ -633,6 +648,7 @@ namespace Ixretix.WELVANIXDirectConnectService
                 }
             }
 
+            lock (Timers)
             try
             {
                 dataAccess.UpdateWorkflowSourcePath(workflowId, sourcePath);
@@ -738,14 +754,14 @@ namespace Ixretix.WELVANIXDirectConnectService
                         config.AppSettings.Settings["CaptureApi"].Value = serviceSettings.CaptureApiEndpoint;
                         config.AppSettings.Settings["Username"].Value = serviceSettings.Username;
                         config.AppSettings.Settings["EncryptedPassword"].Value = serviceSettings.EncryptedPassword;
-                        // The new client is used by this class's own calls, while dataAccess keeps
-                        // the client set in Initialize.
+                        // The new client is used by this class's own calls and by dataAccess.
                         captureApi = new CaptureApi(
                             serviceSettings.CaptureApiEndpoint,
                             serviceSettings.Username,
                             StringCipher.Decrypt(serviceSettings.EncryptedPassword, passphrase), 
                             true
                         );
+                        dataAccess.CaptureApi = captureApi;
                         config.AppSettings.Settings["UpdateFrequency"].Value = intResult.ToString();
                         // Hours to milliseconds, e.g. 24 gives 86,400,000. Above 596 hours it
                         // overflows int.
