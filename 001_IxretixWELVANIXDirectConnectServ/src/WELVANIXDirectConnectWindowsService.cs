@@ -53,6 +53,7 @@ namespace Ixretix.WELVANIXDirectConnectService
             catch (Exception ex)
             {
                 this.historyLogger.VerboseLogging(DateTime.Now.ToString() + " " + ex.Message);
+                throw;
             }
         }
         /// <summary>
