@@ -149,7 +149,11 @@ namespace Ixretix.Imaging.ATK
                 AtalaImage result = GetAtalaImageTiff(FilePath, Page);
 
                 if (result != null)
-                    return (Bitmap)result.ToBitmap().Clone(); 
+                {
+                    using (result)
+                    using (Bitmap bmp = result.ToBitmap())
+                        return (Bitmap)bmp.Clone();
+                }
                 else
                     return null; 
             }
