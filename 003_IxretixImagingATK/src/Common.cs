@@ -73,14 +73,14 @@ namespace Ixretix.Imaging.ATK
 			{
 				BinarizeCommand cd = new BinarizeCommand();
 				ImageResults cdb = cd.Apply(ret);
-				ret = cdb.Image;
+				ret = ReplaceImage(ret, cdb);
 
 			}
 			if (transform.HasFlag(ImageTransform.MedianFilter))
 			{
 				DocumentMedianCommand med = new DocumentMedianCommand { ApplyToAnyPixelFormat = true };
 				ImageResults medb = med.Apply(ret);
-				ret = medb.Image;
+				ret = ReplaceImage(ret, medb);
 			}
 			if (transform.HasFlag(ImageTransform.Despeckle))
 			{
@@ -92,7 +92,7 @@ namespace Ixretix.Imaging.ATK
 					ApplyToAnyPixelFormat = true
 				};
 				ImageResults speckb = speck.Apply(ret);
-				ret = speckb.Image;
+				ret = ReplaceImage(ret, speckb);
 			}
 			// The order matters: cleanup runs before cropping, cropping before deskew, and
 			// rotation last. Only one rotation is applied, with left taking priority over right,
@@ -101,43 +101,53 @@ namespace Ixretix.Imaging.ATK
 			{
 				AutoBorderCropCommand abcc = new AutoBorderCropCommand { ApplyToAnyPixelFormat = true };
 				ImageResults abb = abcc.Apply(ret);
-				ret = abb.Image;
+				ret = ReplaceImage(ret, abb);
 			}
 			if (transform.HasFlag(ImageTransform.CropWhite))
 			{
 				AutoCropCommand acc = new AutoCropCommand { OverrideColor = Color.White };
 				ImageResults acb = acc.Apply(ret);
-				ret = acb.Image;
+				ret = ReplaceImage(ret, acb);
 			}
 			if (transform.HasFlag(ImageTransform.Deskew) || transform.HasFlag(ImageTransform.IterativeDeskew))
 			{
 				AutoDeskewCommand ddsk = new AutoDeskewCommand { ApplyToAnyPixelFormat = true };
 				ImageResults dskb = ddsk.Apply(ret);
-				ret = dskb.Image;
+				ret = ReplaceImage(ret, dskb);
 				// Iterative deskew runs a second pass to take out what the first one left.
 				if (transform.HasFlag(ImageTransform.IterativeDeskew))
-					ret = ddsk.Apply(ret).Image;
+					ret = ReplaceImage(ret, ddsk.Apply(ret));
 			}
 			if (transform.HasFlag(ImageTransform.RotateLeft))
 			{
 				// Angles are clockwise, so 270 turns the page left.
 				RotateCommand rot = new RotateCommand { Angle = 270 };
 				ImageResults rotb = rot.Apply(ret);
-				ret = rotb.Image;
+				ret = ReplaceImage(ret, rotb);
 			}
 			else if (transform.HasFlag(ImageTransform.RotateRight))
 			{
 				RotateCommand rot = new RotateCommand { Angle = 90 };
 				ImageResults rotb = rot.Apply(ret);
-				ret = rotb.Image;
+				ret = ReplaceImage(ret, rotb);
 			}
 			else if (transform.HasFlag(ImageTransform.RotateFlip) || transform.HasFlag(ImageTransform.ROTATE180))
 			{
 				RotateCommand rot = new RotateCommand { Angle = 180 };
 				ImageResults rotb = rot.Apply(ret);
-				ret = rotb.Image;
+				ret = ReplaceImage(ret, rotb);
 			}
 			return ret;
+		}
+
+		private static AtalaImage ReplaceImage(AtalaImage current, ImageResults results)
+		{
+			AtalaImage next = results.Image;
+			if (current != null && !ReferenceEquals(current, next))
+			{
+				current.Dispose();
+			}
+			return next;
 		}
 	}
 }
