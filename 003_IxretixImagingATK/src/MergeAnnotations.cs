@@ -85,6 +85,8 @@ namespace Ixretix.Imaging.ATK
                     {
                         ///Create file
                         string emptyFile = CreateEmptyAnnotationFile(strStartingFile, iPageCount);
+                        if (!string.IsNullOrEmpty(emptyFile))
+                            return emptyFile;
                         annoXml.Load(strStartingFile);
 
                         layerDataCollectionList = annoXml.GetElementsByTagName("LayerDataCollection");
@@ -135,6 +137,9 @@ namespace Ixretix.Imaging.ATK
                     ///Check if it exists
                     if (!System.IO.File.Exists(tmpFile))
                         ret = CreateEmptyAnnotationFile(tmpFile, iPageCount);
+
+                    if (!string.IsNullOrEmpty(ret))
+                        return ret;
 
                     if (string.IsNullOrEmpty(ret))
                     {
