@@ -94,8 +94,10 @@ namespace Ixretix.Imaging.ATK
         {
             try
             {
-                AtalaImage nMyImage = new AtalaImage(FilePath, Page, null);
-                return nMyImage.ToBitmap();
+                using (AtalaImage nMyImage = new AtalaImage(FilePath, Page, null))
+                {
+                    return nMyImage.ToBitmap();
+                }
             }
             catch (Exception exy)
             {
@@ -122,6 +124,7 @@ namespace Ixretix.Imaging.ATK
             }
             catch (PdfException exy)
             {
+                paths = new List<string>();
                 using (FileStream openStream = System.IO.File.Open(newPath, FileMode.Open))
                 {
                     String repaired = Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path) + "_repaired.pdf");
