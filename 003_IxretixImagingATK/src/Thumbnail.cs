@@ -29,8 +29,10 @@ namespace Ixretix.Imaging.ATK
             if (File.Exists(FilePath))
             {
                 // Only the first frame of a multi-page image is used.
-                AtalaImage Image = new AtalaImage(FilePath, 0, null);
-                return CreateThumbnail(FileType, Image, ThumbnailPath);
+                using (AtalaImage Image = new AtalaImage(FilePath, 0, null))
+                {
+                    return CreateThumbnail(FileType, Image, ThumbnailPath);
+                }
             }
             else
             {
@@ -43,7 +45,10 @@ namespace Ixretix.Imaging.ATK
             AtalaImage ThumbImage = AtalaImage.FromBitmap(Image);
             if (ThumbImage != null)
             {
-                return CreateThumbnail(FileType, ThumbImage, ThumbnailPath);
+                using (ThumbImage)
+                {
+                    return CreateThumbnail(FileType, ThumbImage, ThumbnailPath);
+                }
             }
             else
             {
@@ -57,7 +62,10 @@ namespace Ixretix.Imaging.ATK
             ThumbnailPath = System.IO.Path.ChangeExtension(ThumbnailPath, FileType.ToString());
 
             Atalasoft.Imaging.ImageProcessing.Thumbnail t = new Atalasoft.Imaging.ImageProcessing.Thumbnail(new System.Drawing.Size(_thumbnailSize, _thumbnailSize * 3));
-            t.Create(Image).Save(ThumbnailPath.ToString(), GetEncoder(FileType), null);
+            using (AtalaImage created = t.Create(Image))
+            {
+                created.Save(ThumbnailPath.ToString(), GetEncoder(FileType), null);
+            }
             return ThumbnailPath;
         } 
 
