@@ -159,6 +159,7 @@ namespace Ixretix.DataAccess
 
                     _Archives.Add(_Archive);
                 }
+                oReader.Close();
                 oCmd.Dispose();
                 // An empty result returns null rather than an empty list, so callers must check
                 // for null.
@@ -190,6 +191,7 @@ namespace Ixretix.DataAccess
                     _Archive.Name = oReader.GetString(1);
                     _Archive.Properties = oReader.GetInt32(2);
                 }
+                oReader.Close();
                 oCmd.Dispose();
 
                 return _Archive;
@@ -335,6 +337,7 @@ namespace Ixretix.DataAccess
                     _Archive.Permissions = oReader.GetInt32(3);
                     _Archive.Properties = oReader.GetInt32(4);
                 }
+                oReader.Close();
                 oCmd.Dispose();
                 return _Archive;
             }
@@ -368,6 +371,7 @@ namespace Ixretix.DataAccess
                     _Archive.Properties = oReader.GetInt32(3);
                     if (oReader.IsDBNull(4) == false) _Archive.FullTextPath = oReader.GetString(4);
                 }
+                oReader.Close();
                 oCmd.Dispose();
                 return _Archive;
             }
