@@ -113,7 +113,7 @@ namespace Ixretix.DataAccess
             SQLComm.Parameters.AddWithValue("@ID", ID);
             SQLComm.Connection = SQLConn;
             SQLConn.Open();
-            URL = SQLComm.ExecuteScalar().ToString();
+            URL = Convert.ToString(SQLComm.ExecuteScalar());
             SQLConn.Close();
             return URL;
         }
