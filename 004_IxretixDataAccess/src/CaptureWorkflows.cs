@@ -27,8 +27,8 @@ namespace Ixretix.DataAccess
                 if (System.IO.Directory.Exists(path))
                 {
                     // Every file in the folder is taken regardless of extension, and each folder
-                    // replaces the list from the previous one.
-                    xomlPathList = Directory.GetFiles(path).ToList();
+                    // adds to the list from the previous ones.
+                    xomlPathList.AddRange(Directory.GetFiles(path));
                     if (ImortScansOnly)
                     {
                         string data = string.Empty;
@@ -46,9 +46,9 @@ namespace Ixretix.DataAccess
                 }
             }
 
-            // Only matching import-scan files are returned. When ImortScansOnly is false the
-            // result is always empty.
-            xomlPathList = importScanPaths;
+            // When ImortScansOnly is true only matching import-scan files are returned. When it
+            // is false all files found in the capture folders are returned.
+            if (ImortScansOnly) { xomlPathList = importScanPaths; }
 
             return xomlPathList;
         }
