@@ -119,6 +119,7 @@ namespace Ixretix.DataAccess
                         Source.ConnectionString = reader.GetString(2);
                         Source.TableName = reader.GetString(3);
                     }
+                    reader.Close();
                     Source.Mapping = GetDXCMapping(Source.ID, connection);
                 }
             }
@@ -161,7 +162,7 @@ namespace Ixretix.DataAccess
                 foreach (FieldItem v in Values)
                 {
                     Query = Query + " ?,";
-                    if (v.MVAL != null)
+                    if (v.MVAL != null && ((List<string>)v.MVAL).Count > 0)
                     {
                         parameters.Add(i, ((List<string>)v.MVAL)[0]);
                     }
@@ -235,7 +236,7 @@ namespace Ixretix.DataAccess
                 {
                     if (IsProcedure)
                     {
-                        command.CommandType = CommandType.StoredProcedure;
+                        command.CommandType = CommandType.Text;
                     }
                     for (int j = 1; j < i; j++)
                     {
@@ -269,7 +270,7 @@ namespace Ixretix.DataAccess
 
         internal bool IsStoredProcedure(DataXChangeSource Source)
         {
-            string query = "select name from SysObjects where Name = ?";
+            string query = "select name from SysObjects where Name = ? and xtype = 'P'";
             string tableName = Source.TableName.Trim('[', ']');
             using (System.Data.OleDb.OleDbConnection connection = new System.Data.OleDb.OleDbConnection(Source.ConnectionString))
             {
