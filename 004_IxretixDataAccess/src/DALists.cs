@@ -115,6 +115,13 @@ namespace Ixretix.DataAccess
                 {
                     ErrorInfo = e.Message;
                 }
+                finally
+                {
+                    if (rdr != null && !rdr.IsClosed)
+                    {
+                        rdr.Close();
+                    }
+                }
             }
             return oNewList;
         }
@@ -204,8 +211,8 @@ namespace Ixretix.DataAccess
                             {
                                 ListMapping oMapping = new ListMapping();
                                 oMapping.ParentID = ListID;
-                                oMapping.Filter1Value = rdr.GetString(0);
-                                oMapping.Filter2Value = rdr.GetString(1);
+                                oMapping.Filter1Value = rdr.IsDBNull(0) ? null : rdr.GetString(0);
+                                oMapping.Filter2Value = rdr.IsDBNull(1) ? null : rdr.GetString(1);
                                 oMapping.ListID = rdr.GetInt32(2);
                                 oPickList.Mapping.Add(oMapping);
                             }
@@ -347,22 +354,26 @@ namespace Ixretix.DataAccess
                 {
                     cmd.Parameters.AddWithValue("@listID", S9List.ID);
                     con.Open();
+                    SqlTransaction tran = con.BeginTransaction();
+                    cmd.Transaction = tran;
                     cmd.ExecuteNonQuery();
                     for (int i = 0; i < S9List.Items.Count; i++)
                     {
                         cmd.CommandText = "insert into ssListValues(ListID, [Value]) values (@listID, @listValue)";
                         cmd.Parameters.Clear();
                         cmd.Parameters.AddWithValue("@listID", S9List.ID);
-                        cmd.Parameters.AddWithValue("@listValue", S9List.Items[i].Replace("'","''"));
+                        cmd.Parameters.AddWithValue("@listValue", S9List.Items[i]);
                         try
                         {
                             cmd.ExecuteNonQuery();
                         }
                         catch (Exception){
+                            tran.Rollback();
                             return null;
                         }
                         
                     }
+                    tran.Commit();
                 }
             }
             return S9List;
