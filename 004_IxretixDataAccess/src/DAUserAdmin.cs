@@ -485,8 +485,8 @@ WHERE sec.[Type] >= 2 AND sec.[User]=@Username AND sea.[Name] IS NOT NULL";
                     using ( SqlCommand cmd = new SqlCommand( "UPDATE [aspnet_Users] SET [Email] = @Email, [MobileAlias] = @Mobile WHERE [UserName] = @UserName", conn ) { CommandType = CommandType.Text } )
                     {
                         cmd.Parameters.AddWithValue( "@UserName", user.UserName );
-                        cmd.Parameters.AddWithValue( "@Mobile", user.Mobile );
-                        cmd.Parameters.AddWithValue( "@Email", user.Email );
+                        cmd.Parameters.AddWithValue( "@Mobile", ( object )user.Mobile ?? DBNull.Value );
+                        cmd.Parameters.AddWithValue( "@Email", ( object )user.Email ?? DBNull.Value );
                         cmd.ExecuteNonQuery();
                     }
 
