@@ -385,7 +385,7 @@ namespace Ixretix.DataAccess
                     int ValuePlusExisting = ExistingInfo;
                     if (Value == 0)
                     {
-                        ValuePlusExisting = ValuePlusExisting - 1;
+                        ValuePlusExisting = ValuePlusExisting & ~1;
                     }
                     Value = ValuePlusExisting | Value;
                 }
