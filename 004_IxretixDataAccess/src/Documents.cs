@@ -37,7 +37,7 @@ namespace Ixretix.DataAccess
 			if (!string.IsNullOrEmpty(UserName))
 				AuthenticatedUser = UserName;
 
-			return DocumentListByContent(tag, new int[1] { filterArchive }, contentPath, "");
+			return DocumentListByContent(tag, filterArchive == -1 ? new int[0] : new int[1] { filterArchive }, contentPath, "");
 		}
 
 		/// <summary>
@@ -1297,6 +1297,12 @@ namespace Ixretix.DataAccess
 						foreach (string key in GridParameter.AllKeys)
 						{
 							string fSearchId = ParseFieldID(key);
+							int gridFieldId;
+							if (!int.TryParse(fSearchId, NumberStyles.None, CultureInfo.InvariantCulture, out gridFieldId))
+							{
+								continue;
+							}
+							fSearchId = gridFieldId.ToString(CultureInfo.InvariantCulture);
 							parseValue = GridParameter[key];
 							string gridValueName = "@gridValue" + pCounter;
 							if (pCounter == 0)
@@ -1401,6 +1407,8 @@ namespace Ixretix.DataAccess
 						DocListFromReader(ref oReader, ref selectedDocuments, bFoundParam, bUsingMv);
 						oReader.Close();
 					}
+					if (oReader != null)
+						oReader.Close();
 					oCmd.Dispose();
 
 					// grab output terms if we have a content search
@@ -2507,6 +2515,7 @@ namespace Ixretix.DataAccess
 				myVersion.Version = Convert.ToInt32(oReader.GetValue(1));
 				revisions.Add(myVersion);
 			}
+			oReader.Close();
 
 			oCmd.Parameters.Clear();
 
@@ -2595,6 +2604,7 @@ namespace Ixretix.DataAccess
 				filePath = objSdr.GetString(0);
 				fileType = objSdr.GetString(1);
 			}
+			objSdr.Close();
 
 			sqlCmd.Dispose();
 
@@ -3764,6 +3774,7 @@ namespace Ixretix.DataAccess
                 {
                     archiveID.Add(oReader.GetInt32(0));
                 }
+                oReader.Close();
             }
             catch (Exception ex)
             {
