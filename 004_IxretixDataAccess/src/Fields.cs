@@ -40,9 +40,8 @@ namespace Ixretix.DataAccess
                 cmd.Parameters.AddWithValue("@ArchiveId", ArchiveId);
                 cmd.Connection = oConn;
 
-                // The reader stays open on oConn, so another command on that connection fails
-                // until it is closed, unless the connection string enables multiple active result
-                // sets.
+                // The reader is closed after the loop, since another command on oConn fails while
+                // it is open, unless the connection string enables multiple active result sets.
                 SqlDataReader rd = cmd.ExecuteReader();
 
                 while(rd.Read())
@@ -74,6 +73,7 @@ namespace Ixretix.DataAccess
                     outFields.Add(nf);
 
                 }
+                rd.Close();
                 cmd.Dispose();
                 if (outFields.Count == 0) return null;
                 return outFields;
@@ -121,6 +121,7 @@ namespace Ixretix.DataAccess
 
                     outFields.Add(nf);
                 }
+                rd.Close();
                 cmd.Dispose();
                 return outFields;
             }
@@ -167,8 +168,11 @@ namespace Ixretix.DataAccess
                         outField.ListF2 = rd.GetInt32(10);
                     }
 
+                    rd.Close();
+                    cmd.Dispose();
                     return outField;
                 }
+                rd.Close();
                 cmd.Dispose();
                 return null;
             }
@@ -355,6 +359,7 @@ namespace Ixretix.DataAccess
                 {
                     retVal.Add(rd.GetString(0));
                 }
+                rd.Close();
                 if (retVal.Count == 0)
                 {
                     ErrorInfo = "List count returned no items.";
