@@ -61,6 +61,7 @@ namespace Ixretix.DataAccess
                     Search oSearch = this.GetSearch(SearchId);
                     oSearches.Add(oSearch);
                 }
+                rdr.Close();
                 if (oSearches.Count > 0)
                     return oSearches;
                 else
@@ -114,6 +115,7 @@ namespace Ixretix.DataAccess
 
                     }
                 }   
+                rdr.Close();
                 if (oSearches.Count > 0)
                     return oSearches[0];
                 else
@@ -324,6 +326,7 @@ namespace Ixretix.DataAccess
                 {
                     queryId = rdr.GetInt32(0);
                 }
+                rdr.Close();
             }
             cmd.Dispose();
             return queryId;
