@@ -462,7 +462,7 @@ namespace Ixretix.DataAccess
                         if (AC.DataType == 3) // date need different treatment for between
                         {
                             AC.Value = ISDates.CreateBetweenStatement(AC.Value);
-                            s += "(DocID not in (select docid from ssmvfields where Field" + AC.FieldID + " @field" + AC.FieldID + i + " and DocID=@DocID and ArchiveID=@ArchiveID)) ";
+                            s += "(DocID not in (select docid from ssmvfields where Field" + AC.FieldID + " " + AC.Value + " and DocID=@DocID and ArchiveID=@ArchiveID)) ";
                         }
                         else
                         {
@@ -474,7 +474,7 @@ namespace Ixretix.DataAccess
                     case 6: //IsNull,
                         if (AC.DataType == 1) // treat strings like empty strings
                         {
-                            s += "(DocID not in (select docid from ssmvfields where (Field" + AC.FieldID + " is not null or Field" + AC.FieldID + " <> '''') and DocID=@DocID and ArchiveID=@ArchiveID)) ";
+                            s += "(DocID not in (select docid from ssmvfields where (Field" + AC.FieldID + " is not null and Field" + AC.FieldID + " <> '') and DocID=@DocID and ArchiveID=@ArchiveID)) ";
                         }
                         else
                         {
@@ -750,7 +750,7 @@ namespace Ixretix.DataAccess
                         case 6: //Is Null, 
                             if (AC.DataType == 1) // treat strings like empty strings
                             {
-                                s += "(Field" + AC.FieldID + " " + this.getOperator(AC.Operator) + " or Field" + AC.FieldID + " = '''')";
+                                s += "(Field" + AC.FieldID + " " + this.getOperator(AC.Operator) + " or Field" + AC.FieldID + " = '')";
                             }
                             else
                             {
@@ -774,7 +774,7 @@ namespace Ixretix.DataAccess
                             if (AC.Operator == 2)
                             {
                                 s += "DocID in (select DocID from ssMVFields where Field" + AC.FieldID + " " + this.getOperator(AC.Operator) + " ";
-                                s += "@field" + AC.FieldID + i + " and DocID=@DocID and ArchiveID=@BaseArchiveID)";
+                                s += "@field" + AC.FieldID + i + " and ArchiveID=@CheckArchiveID)";
 
                                 oCmd.Parameters.Add(new SqlParameter("@field" + AC.FieldID + i, "%" + AC.Value + "%"));
                             }
@@ -802,7 +802,7 @@ namespace Ixretix.DataAccess
                                     }
 
                                     s += "DocID in (select DocID from ssMVFields where Field" + AC.FieldID + " " + this.getOperator(AC.Operator) + " ";
-                                    s += "@field" + AC.FieldID + i + " and DocID=@DocID and ArchiveID=@BaseArchiveID)";
+                                    s += "@field" + AC.FieldID + i + " and ArchiveID=@CheckArchiveID)";
 
                                     oCmd.Parameters.Add(new SqlParameter("@field" + AC.FieldID + i, ACValue));
                                 }
