@@ -317,8 +317,13 @@ namespace Ixretix.IO
                         }
                         else
                         {
-                            // If other attributes exist but the requested one is missing, nothing
-                            // is added and 0 is still returned.
+                            // If other attributes exist but the requested one is missing, it is
+                            // added alongside them.
+                            if (!xElement.HasAttribute(Attribute))
+                            {
+                                xElement.SetAttribute(Attribute, Value);
+                                blnDocChanged = true;
+                            }
                             for (int attrCtr = 0; attrCtr < xElement.Attributes.Count; attrCtr++)
                             {
                                 if (xElement.Attributes[attrCtr].Name == Attribute)
