@@ -223,6 +223,9 @@ namespace Wizard {
                 switch (key) {
                     case "IxretixApi": {
                         string apiUrl = this.txtUrl.Text;
+                        if (apiUrl.IndexOf(Uri.SchemeDelimiter) < 0) {
+                            apiUrl = Uri.UriSchemeHttp + Uri.SchemeDelimiter + apiUrl;
+                        }
                         Uri uri = new Uri(apiUrl);
                         string authority = uri.Scheme + Uri.SchemeDelimiter + uri.Host;
                         if (((uri.Scheme.ToUpper() == "HTTP") && (uri.Port != 80)) || ((uri.Scheme.ToUpper() == "HTTPS") && (uri.Port != 0x1bb))) {
