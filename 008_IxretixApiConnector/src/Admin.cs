@@ -236,6 +236,7 @@ namespace Ixretix.ApiConnector
         public AdminDatabase CreateAdminDatabase(AdminDatabase DatabaseInfo, string Token)
         {
             RestRequest request = new RestRequest("api/admin/databases", Method.POST);
+            request.AddHeader("Auth-Token", Token);
             request.RequestFormat = DataFormat.Json;
             // The Json request format must be set before AddBody in every create and update call
             // below, or the body is not serialized as JSON.
@@ -260,6 +261,7 @@ namespace Ixretix.ApiConnector
         public AdminDatabase UpdateAdminDatabase(AdminDatabase DatabaseInfo, string Token)
         {
             RestRequest request = new RestRequest("api/admin/databases/{db}", Method.PUT);
+            request.AddHeader("Auth-Token", Token);
             // The URL id is taken from DatabaseInfo.ID, so the object must carry the id of the
             // database to update. The same object is also sent as the body.
             request.AddParameter("db", DatabaseInfo.ID, ParameterType.UrlSegment);
@@ -285,6 +287,7 @@ namespace Ixretix.ApiConnector
         public bool DeleteAdminDatabase(int DatabaseID, string Token)
         {
             RestRequest request = new RestRequest("api/admin/databases/{db}", Method.DELETE);
+            request.AddHeader("Auth-Token", Token);
             request.AddParameter("db", DatabaseID, ParameterType.UrlSegment);
             // The typed Execute is used, but its Data is ignored, so the delete reports success
             // only through the status code and returns true.
@@ -314,6 +317,7 @@ namespace Ixretix.ApiConnector
             // parameter, so {drop} is replaced textually. A bool renders as "True" or "False", for
             // example Drop=True.
             RestRequest request = new RestRequest("api/admin/databases/{db}?Drop={drop}", Method.DELETE);
+            request.AddHeader("Auth-Token", Token);
             request.AddParameter("db", DatabaseID, ParameterType.UrlSegment);
             request.AddParameter("drop", dropDB, ParameterType.UrlSegment);
             IRestResponse<AdminDatabase> response = ApiClient.Execute<AdminDatabase>(request);
@@ -404,6 +408,7 @@ namespace Ixretix.ApiConnector
         public AdminArchive CreateAdminArchive(int DatabaseID, AdminArchive ArchiveInfo, string Token)
         {
             RestRequest request = new RestRequest("api/admin/databases/{db}/archives", Method.POST);
+            request.AddHeader("Auth-Token", Token);
             request.AddParameter("db", DatabaseID, ParameterType.UrlSegment);
             request.RequestFormat = DataFormat.Json;
             request.AddBody(ArchiveInfo);
@@ -427,6 +432,7 @@ namespace Ixretix.ApiConnector
         public AdminArchive UpdateAdminArchive(int DatabaseID, AdminArchive ArchiveInfo, string Token)
         {
             RestRequest request = new RestRequest("api/admin/databases/{db}/archives/{id}", Method.PUT);
+            request.AddHeader("Auth-Token", Token);
             request.AddParameter("db", DatabaseID, ParameterType.UrlSegment);
             // The archive id in the URL comes from ArchiveInfo.ID, while the database comes from
             // the separate DatabaseID argument. Both must point to the same existing archive.
@@ -454,6 +460,7 @@ namespace Ixretix.ApiConnector
         public bool DeleteAdminArchive(int DatabaseID, int ArchiveID, string Token)
         {
             RestRequest request = new RestRequest("api/admin/databases/{db}/archives/{id}", Method.DELETE);
+            request.AddHeader("Auth-Token", Token);
             request.AddParameter("db", DatabaseID, ParameterType.UrlSegment);
             request.AddParameter("id", ArchiveID, ParameterType.UrlSegment);
             IRestResponse<AdminArchive> response = ApiClient.Execute<AdminArchive>(request);
@@ -596,6 +603,7 @@ namespace Ixretix.ApiConnector
         public AdminInbox CreateAdminInbox(AdminInbox InboxInfo, string Token)
         {
             RestRequest request = new RestRequest("api/admin/inboxes", Method.POST);
+            request.AddHeader("Auth-Token", Token);
             request.RequestFormat = DataFormat.Json;
             request.AddBody(InboxInfo);
             IRestResponse<AdminInbox> response = ApiClient.Execute<AdminInbox>(request);
@@ -619,6 +627,7 @@ namespace Ixretix.ApiConnector
         public bool DeleteAdminInbox(int InboxID, string Token)
         {
             RestRequest request = new RestRequest("api/admin/inboxes/{id}", Method.DELETE);
+            request.AddHeader("Auth-Token", Token);
             request.AddParameter("id", InboxID, ParameterType.UrlSegment);
             IRestResponse<AdminInbox> response = ApiClient.Execute<AdminInbox>(request);
             ///This should throw an exception if can't be resolved.
@@ -701,6 +710,7 @@ namespace Ixretix.ApiConnector
         public AdminField CreateAdminField(int DatabaseID, AdminField FieldInfo, string Token)
         {
             RestRequest request = new RestRequest("api/admin/databases/{db}/fields", Method.POST);
+            request.AddHeader("Auth-Token", Token);
             request.AddParameter("db", DatabaseID, ParameterType.UrlSegment);
             request.RequestFormat = DataFormat.Json;
             request.AddBody(FieldInfo);
@@ -724,6 +734,7 @@ namespace Ixretix.ApiConnector
         public AdminField UpdateAdminField(int DatabaseID, AdminField FieldInfo, string Token)
         {
             RestRequest request = new RestRequest("api/admin/databases/{db}/fields/{id}", Method.PUT);
+            request.AddHeader("Auth-Token", Token);
             request.AddParameter("db", DatabaseID, ParameterType.UrlSegment);
             // The field id in the URL is read from FieldInfo.ID, so an unset id addresses field 0.
             request.AddParameter("id", FieldInfo.ID, ParameterType.UrlSegment);
@@ -750,6 +761,7 @@ namespace Ixretix.ApiConnector
         public bool DeleteAdminField(int DatabaseID, int FieldID, string Token)
         {
             RestRequest request = new RestRequest("api/admin/databases/{db}/fields/{id}", Method.DELETE);
+            request.AddHeader("Auth-Token", Token);
             request.AddParameter("db", DatabaseID, ParameterType.UrlSegment);
             request.AddParameter("id", FieldID, ParameterType.UrlSegment);
             // Only the status of this delete matters, so the untyped Execute is enough.
@@ -825,6 +837,7 @@ namespace Ixretix.ApiConnector
         public TableField CreateAdminTableField(int DatabaseID, TableField TableFieldInfo, string Token)
         {
             RestRequest request = new RestRequest("api/admin/databases/{db}/tablefields", Method.POST);
+            request.AddHeader("Auth-Token", Token);
             request.AddParameter("db", DatabaseID, ParameterType.UrlSegment);
             request.RequestFormat = DataFormat.Json;
             request.AddBody(TableFieldInfo);
@@ -848,6 +861,7 @@ namespace Ixretix.ApiConnector
         public TableField UpdateAdminTableField(int DatabaseID, int TableFieldID, TableField TableFieldInfo, string Token)
         {
             RestRequest request = new RestRequest("api/admin/databases/{db}/tablefields/{id}", Method.PUT);
+            request.AddHeader("Auth-Token", Token);
             request.AddParameter("db", DatabaseID, ParameterType.UrlSegment);
             // Unlike the other updates, the table-field id is passed separately and is not read
             // from TableFieldInfo. The URL decides which record changes.
@@ -875,6 +889,7 @@ namespace Ixretix.ApiConnector
         public bool DeleteAdminTableField(int DatabaseID, int TableFieldID, string Token)
         {
             RestRequest request = new RestRequest("api/admin/databases/{db}/tablefields/{id}", Method.DELETE);
+            request.AddHeader("Auth-Token", Token);
             request.AddParameter("db", DatabaseID, ParameterType.UrlSegment);
             request.AddParameter("id", TableFieldID, ParameterType.UrlSegment);
             IRestResponse<TableField> response = ApiClient.Execute<TableField>(request);
@@ -949,6 +964,7 @@ namespace Ixretix.ApiConnector
         public FieldList CreateAdminFieldList(int DatabaseID, FieldList FieldListInfo, string Token)
         {
             RestRequest request = new RestRequest("api/admin/databases/{db}/lists", Method.POST);
+            request.AddHeader("Auth-Token", Token);
             request.AddParameter("db", DatabaseID, ParameterType.UrlSegment);
             request.RequestFormat = DataFormat.Json;
             request.AddBody(FieldListInfo);
@@ -972,6 +988,7 @@ namespace Ixretix.ApiConnector
         public FieldList UpdateAdminFieldList(int DatabaseID, int FieldListID, FieldList fieldListInfo, string Token)
         {
             RestRequest request = new RestRequest("api/admin/databases/{db}/lists/{id}", Method.PUT);
+            request.AddHeader("Auth-Token", Token);
             request.AddParameter("db", DatabaseID, ParameterType.UrlSegment);
             // The list id comes from the FieldListID argument, not from the body object.
             request.AddParameter("id", FieldListID, ParameterType.UrlSegment);
@@ -998,6 +1015,7 @@ namespace Ixretix.ApiConnector
         public bool DeleteAdminFieldList(int DatabaseID, int FieldListID, string Token)
         {
             RestRequest request = new RestRequest("api/admin/databases/{db}/lists/{id}", Method.DELETE);
+            request.AddHeader("Auth-Token", Token);
             request.AddParameter("db", DatabaseID, ParameterType.UrlSegment);
             request.AddParameter("id", FieldListID, ParameterType.UrlSegment);
             IRestResponse<FieldList> response = ApiClient.Execute<FieldList>(request);
