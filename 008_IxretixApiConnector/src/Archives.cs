@@ -66,7 +66,9 @@ namespace Ixretix.ApiConnector
                         // indexes in place, so the backward walk never revisits the children it
                         // just added. The result is depth-first: each flagged archive is directly
                         // followed by its whole subtree.
-                        result.Archives.InsertRange(i + 1, GetAllArchives(DatabaseID, Token, result.Archives[i].Id).Archives);                        
+                        var children = GetAllArchives(DatabaseID, Token, result.Archives[i].Id);
+                        if (children != null && children.Archives != null)
+                            result.Archives.InsertRange(i + 1, children.Archives);
                     }
                 }
             }
