@@ -124,7 +124,7 @@ namespace Ixretix.ApiConnector
                             var newFieldItem = new FieldItem
                             {
                                 ID = f.ID,
-                                VAL = Results[i].Fields.ToList<FieldItem>().FirstOrDefault(field => field.ID == f.ID).VAL
+                                VAL = Results[i].Fields.ToList<FieldItem>().FirstOrDefault(field => field.ID == f.ID)?.VAL
                             };
                             fieldItems.Add(newFieldItem);
                         }
