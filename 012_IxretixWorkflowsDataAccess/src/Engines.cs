@@ -183,12 +183,13 @@ namespace Ixretix.Workflows.DataAccess
         //sets the version for the selected engine
         public Version UpdateEngineVersion(string id, string version)
         {
+            Version parsedVersion = Version.Parse(version);
             var defn = Builders<ServiceEngine>.Update.Set(e => e.Version, version);
-            // The string is stored before it is checked, so an invalid version is saved and
-            // Version.Parse then throws. A missing ID updates nothing but still returns the parsed
+            // The string is checked before it is stored, so Version.Parse throws on an invalid
+            // version and nothing is saved. A missing ID updates nothing but still returns the parsed
             // version.
             _collection.WithWriteConcern(WriteConcern.Acknowledged).UpdateOne(e=>e.ID == id, defn);
-            return Version.Parse(version);
+            return parsedVersion;
         }
 
         public Version GetHighestEngineVersion()
