@@ -1,3 +1,4 @@
+using MongoDB.Bson;
 using MongoDB.Driver;
 using Ixretix.AuthenticationSettings;
 using Ixretix.Objects;
@@ -169,9 +170,10 @@ namespace Ixretix.Workflows.DataAccess
         {
             if (_database == null)
                 throw new Exception("Error: Unable to create mongo server instance.");
-            // Constructing a client does not contact the server, so this only checks that the
-            // connection string can be parsed.
+            // Constructing a client does not contact the server, so this checks that the
+            // connection string can be parsed; the ping below contacts the server.
             var _ = new MongoClient(_connection);
+            _database.RunCommand<BsonDocument>(new BsonDocument("ping", 1));
         }
     }
 }
