@@ -669,7 +669,7 @@ namespace Ixretix.Workflows.DataAccess
             if (_database == null)
                 throw new Exception("Error: Unable to create mongo server instance.");
 
-            var test = new MongoClient(_connection);
+            var test = _database.RunCommand<BsonDocument>(new BsonDocument("ping", 1));
         }
 
         #endregion
