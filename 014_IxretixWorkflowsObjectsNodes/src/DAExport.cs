@@ -148,9 +148,9 @@ namespace Ixretix.Workflows.Objects.Nodes
             {
                 sqlCommand.CommandText += i == 0 ? "" : ",";
                 sqlCommand.CommandText += "@SourceValue" + i;
-                // AddWithValue infers the SQL type from the value. A null cell value leaves the
-                // parameter without a value.
-                sqlCommand.Parameters.AddWithValue("@SourceValue" + i, SQLRow.Cells[i].Value);
+                // AddWithValue infers the SQL type from the value. A null cell value is sent as
+                // DBNull.
+                sqlCommand.Parameters.AddWithValue("@SourceValue" + i, (object)SQLRow.Cells[i].Value ?? DBNull.Value);
             }
             sqlCommand.CommandText += ");";
             try
