@@ -71,8 +71,9 @@ namespace Ixretix.Workflows.Objects.Nodes
                             {
                                 if(Processor.Process.FilePages.Count > 0 && MergeDocuments)
                                 {
+                                    string fileBeforeMerge = Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value;
                                     MergePages(ref Processor);
-                                    FileResultIsFromMerge = true;
+                                    FileResultIsFromMerge = fileBeforeMerge != Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value;
                                 }
                             }
 
@@ -184,7 +185,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                 if (!mergeTool.MergeAsPdfs(filesToMerge, resultFileName))
                     throw new Exception(mergeTool.ErrorMessage);
             }
-            else if(filesToMerge.All(p => p.EndsWith("tif", StringComparison.CurrentCultureIgnoreCase)) || filesToMerge.All(p => p.EndsWith("tiff", StringComparison.CurrentCultureIgnoreCase)))
+            else if(filesToMerge.All(p => p.EndsWith("tif", StringComparison.CurrentCultureIgnoreCase) || p.EndsWith("tiff", StringComparison.CurrentCultureIgnoreCase)))
             {
                 resultFileName = Path.GetDirectoryName(filesToMerge[0]) + "\\" + Path.GetFileNameWithoutExtension(resultFileName) + ".tif";
                 Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value = resultFileName;
