@@ -183,10 +183,12 @@ namespace Ixretix.Workflows.Objects.Nodes
                         }
                         else if (Processor.Process.TargetFile != null)
                         {
+                            file = AppendEmailPages(file);
                             Processor.Process.TargetFile.Path = file;
                         }
                         else if (Processor.Process.FilePages.Count == 1)
                         {
+                            file = AppendEmailPages(file);
                             Processor.Process.FilePages[0].Path = file;
                         }
                     }
@@ -211,6 +213,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                 {
                     OnLogHistory(new AuditArgs(Title, Category, "Starting conversion", Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue == null ? "" : Processor.Process.Queue.Name));
                     string ext = "";
+                    int ocrType = Type;
 
                     switch (Type)
                     {
@@ -218,7 +221,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                             ext = ".rtf";
                             // RTF output is sent to the OCR engine as Type 0; from here on the
                             // merge step and the final status check both treat it as 0.
-                            Type = 0;
+                            ocrType = 0;
                             break;
                         case 3:
                             ext = ".xls";
@@ -245,10 +248,9 @@ namespace Ixretix.Workflows.Objects.Nodes
                     }
 
                     // Before OCR, the pages of an editable-format job are merged into one file in
-                    // Index order, as a PDF with LZW or as a TIFF with CCITT4. Mixed extensions
-                    // match neither branch, and the pages are still deleted and cleared
-                    // afterwards.
-                    if ((Processor.Process.FilePages.Count > 0) && (Type == 0 || Type == 3 || Type == 8 || Type == 9 || Type == 10 || Type == 12 || Type == 14))
+                    // Index order, as a PDF with LZW or as a TIFF with CCITT4. Pages matching
+                    // neither branch fail the merge and are kept.
+                    if ((Processor.Process.FilePages.Count > 0) && (ocrType == 0 || Type == 3 || Type == 8 || Type == 9 || Type == 10 || Type == 12 || Type == 14))
                     {
                         try
                         {
@@ -272,13 +274,15 @@ namespace Ixretix.Workflows.Objects.Nodes
                                     throw new Exception(m.ErrorMessage);
 
                             }
-                            else if (files.All(p => p.EndsWith("tif", StringComparison.CurrentCultureIgnoreCase)) || files.All(p => p.EndsWith("tiff", StringComparison.CurrentCultureIgnoreCase)))
+                            else if (files.All(p => p.EndsWith("tif", StringComparison.CurrentCultureIgnoreCase) || p.EndsWith("tiff", StringComparison.CurrentCultureIgnoreCase)))
                             {
                                 file = Path.GetDirectoryName(file) + @"\" + Path.GetFileNameWithoutExtension(file) + ".tif";
                                 m.ImageEncoder = Encoders.CCITT4;
                                 if (!m.MergeImages(files, file))
                                     throw new Exception(m.ErrorMessage);
                             }
+                            else
+                                throw new Exception("Pages are not all PDF or all TIFF files.");
 
                             // Field -1 points at the merged file at confidence 100, and the page
                             // files are then deleted and the page list emptied.
@@ -307,7 +311,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                         // The output takes the input's base name with the extension chosen above.
                         // An empty OutputFile means the engine produced nothing, which is logged
                         // without changing the status.
-                        its.OCRDocument(file, outfile, Processor.Process.WorkflowName, Type, false);
+                        its.OCRDocument(file, outfile, Processor.Process.WorkflowName, ocrType, false);
 
                         if (!string.IsNullOrEmpty(its.OutputFile))
                         {
@@ -328,7 +332,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                         return "";
                     }
                     // Editable types, including RTF now mapped to 0, never set status 4 here.
-                    if (Type != 0 && Type != 3 && Type != 8 && Type != 9 && Type != 10 && Type != 12 && Type != 14)
+                    if (ocrType != 0 && Type != 3 && Type != 8 && Type != 9 && Type != 10 && Type != 12 && Type != 14)
                     {
                         Processor.Process.Status = 4;
                     }
@@ -524,6 +528,24 @@ namespace Ixretix.Workflows.Objects.Nodes
                 pdf = fpo.OutputFile;
             }
 
+            return pdf;
+        }
+
+        private string AppendEmailPages(string pdf)
+        {
+            if (EmailPages.Count == 0)
+                return pdf;
+            string merged = Path.Combine(Path.GetDirectoryName(pdf), Guid.NewGuid().ToString() + ".pdf");
+            Merge m = new Merge();
+            m.ImageEncoder = Encoders.LZW;
+            List<string> files = new List<string>() { pdf };
+            files.AddRange(EmailPages);
+            if (!m.MergeAsPdfs(files, merged))
+                throw new Exception(m.ErrorMessage);
+            File.Delete(pdf);
+            foreach (var item in EmailPages)
+                File.Delete(item);
+            File.Move(merged, pdf);
             return pdf;
         }
     }
