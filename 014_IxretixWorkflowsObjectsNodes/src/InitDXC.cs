@@ -153,9 +153,18 @@ namespace Ixretix.Workflows.Objects.Nodes
             // Removes the trailing " AND" (4 characters) left by the last condition.
             cmd.CommandText = cmd.CommandText.Remove(cmd.CommandText.Length - 4);
             cmd.Connection = connection;
-            connection.Open();
-            object result = cmd.ExecuteScalar();
-            connection.Close();
+            object result;
+            try
+            {
+                connection.Open();
+                result = cmd.ExecuteScalar();
+                connection.Close();
+            }
+            finally
+            {
+                cmd.Dispose();
+                connection.Dispose();
+            }
 
             if (result != null)
                 return result.ToString();
