@@ -265,8 +265,8 @@ namespace Ixretix.Workflows.Objects.Nodes
         }
         /// <summary>
         /// The TIFF is saved as a PDF named "{Index}_{name}.pdf" next to it. The blank check is
-        /// done once, on page 0 of that PDF, and the same result is applied to every page in the
-        /// loop below.
+        /// done once, on page 0 of that PDF, and the result applies to page 0 only in the loop
+        /// below.
         /// </summary>
         private List<string> BpTiff(Barcoding.ReadOpts options, ref ProcessContainer Processor)
         {
@@ -318,7 +318,8 @@ namespace Ixretix.Workflows.Objects.Nodes
                 blankPage = false;
             }
 
-            pagecount = renderer.PageCount();
+            // The page count is read from the TIFF itself, not from the rendered page.
+            pagecount = new Imaging.ATK.TiffDoc().GetTiffPageCount(DocFilePath.Path);
 
             renderer.ClosePdfRenderer();
 
@@ -331,7 +332,7 @@ namespace Ixretix.Workflows.Objects.Nodes
             {
                 for (int i = 0; i < pagecount; i++)
                 {
-                    if (blankPage)
+                    if (blankPage && i == 0)
                     {
                         this.OnLogHistory(new AuditArgs(Title, this.Category, "Blank page found on page " + this.DocFilePath.Index, Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));
                         Pages.Add(i);
@@ -369,6 +370,9 @@ namespace Ixretix.Workflows.Objects.Nodes
                 {
                     string nfilepath = WriteToTiff(Pages.ToArray());
 
+                    if (nfilepath == string.Empty)
+                        this.OnLogHistory(new AuditArgs(Title, this.Category, "Failure writing to tiff", Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));
+                    else
                     try
                     {
                         System.IO.File.Delete(DocFilePath.Path);
@@ -513,10 +517,12 @@ namespace Ixretix.Workflows.Objects.Nodes
                 Pages.Add(0);
             }
 
-            // PageCount is read before the renderer is closed.
-            if (Pages.Count == renderer.PageCount())
-                PageCount = true;
+            // The page count is read from the original PDF, not from the rendered page.
             renderer.ClosePdfRenderer();
+            O2S.Components.PDFRender4NET.PDFFile pdf = O2S.Components.PDFRender4NET.PDFFile.Open(DocFilePath.Path);
+            if (Pages.Count == pdf.PageCount)
+                PageCount = true;
+            pdf.Dispose();
 
             if (pngfile.Length > 0)
                 System.IO.File.Delete(testFilename);
