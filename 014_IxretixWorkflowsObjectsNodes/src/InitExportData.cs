@@ -185,7 +185,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                                     // non-zero Parent, so the table columns start empty. Position
                                     // j in a Doc's Fields must line up with position j in
                                     // exportResult.Fields.
-                                    for (int j = 0; j < dupDoc.Fields.Count(); j++)
+                                    for (int j = 0; dupDoc.Fields != null && j < dupDoc.Fields.Count(); j++)
                                     {
                                         if (exportResult.Fields[j].Parent != 0)
                                         {
@@ -215,7 +215,8 @@ namespace Ixretix.Workflows.Objects.Nodes
                                         PropertyItem.VAL = "";
                                     }
                                     List<FieldItem> fieldItems = new List<FieldItem>();
-                                    fieldItems = exportResult.Docs[j].Fields.ToList();
+                                    if (exportResult.Docs[j].Fields != null)
+                                        fieldItems = exportResult.Docs[j].Fields.ToList();
                                     fieldItems.Add(PropertyItem);
                                     exportResult.Docs[j].Fields = fieldItems.ToArray();
                                 }
