@@ -336,8 +336,8 @@ namespace Ixretix.Workflows.Objects.Nodes
             else
             {
                 OnLogHistory(new AuditArgs(Title, Category, "Page merge: " + filename, Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));
-                // Pages are merged only when all end in "pdf", all in "tif", or all in "tiff". A
-                // mixed set leaves property -1 unchanged and produces no file.
+                // Pages are merged only when all end in "pdf", or all end in "tif" or "tiff". Any
+                // other mix of types is rejected with an error.
                 if (FilePages.All(p => p.EndsWith("pdf", StringComparison.CurrentCultureIgnoreCase)))
                 {
                     filename = Path.GetDirectoryName(FilePages[0]) + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(filename) + ".pdf";
@@ -348,7 +348,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                     if (!merge.MergeAsPdfs(FilePages, filename))
                         throw new Exception(merge.ErrorMessage);
                 }
-                else if (FilePages.All(p => p.EndsWith("tif", StringComparison.CurrentCultureIgnoreCase)) || FilePages.All(p => p.EndsWith("tiff", StringComparison.CurrentCultureIgnoreCase)))
+                else if (FilePages.All(p => p.EndsWith("tif", StringComparison.CurrentCultureIgnoreCase) || p.EndsWith("tiff", StringComparison.CurrentCultureIgnoreCase)))
                 {
                     // The merged TIFF always gets the ".tif" extension, even when the pages used
                     // ".tiff".
@@ -360,6 +360,8 @@ namespace Ixretix.Workflows.Objects.Nodes
                     if (!merge.MergeImages(FilePages, filename))
                         throw new Exception(merge.ErrorMessage);
                 }
+                else
+                    throw new Exception("Pages of mixed file types cannot be merged");
             }
 
 
