@@ -39,8 +39,9 @@ namespace Ixretix.Workflows.Objects.Nodes
                 var CreatedImageMerge = true;
                 if (Processor.Process.FilePages.Count > 0)
                 {
+                    var sourceBeforeMerge = Processor.Process.Properties.Find(p => p.ID == -1).Value;
                     MergePages(ref Processor);
-                    CreatedImageMerge = false;
+                    CreatedImageMerge = Processor.Process.Properties.Find(p => p.ID == -1).Value == sourceBeforeMerge;
                 }
                 // Placeholders are expanded before the path check, so an invalid character
                 // produced by a field value is caught by GetFullPath below.
@@ -216,8 +217,8 @@ namespace Ixretix.Workflows.Objects.Nodes
                 }
                 
             }
-            else if (filePaths.All(p => p.EndsWith("tif", StringComparison.CurrentCultureIgnoreCase)) ||
-                filePaths.All(p => p.EndsWith("tiff", StringComparison.CurrentCultureIgnoreCase))
+            else if (filePaths.All(p => p.EndsWith("tif", StringComparison.CurrentCultureIgnoreCase) ||
+                p.EndsWith("tiff", StringComparison.CurrentCultureIgnoreCase))
             ) // Tif
             {
                 outputPath = Path.GetDirectoryName(filePaths[0]) + @"\" + Path.GetFileNameWithoutExtension(outputPath) + ".tif";
