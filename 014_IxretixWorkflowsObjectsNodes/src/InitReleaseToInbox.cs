@@ -188,7 +188,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                     Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));
                 
                 // The suffix test ignores case and has no dot, so "x.PDF" and "xpdf" both match. A
-                // mix of PDFs and TIFFs fits neither branch, so property -1 is left as it was.
+                // mix of PDFs and TIFFs fits neither branch and raises an error.
                 if (pageList.All(p => p.EndsWith("pdf", StringComparison.CurrentCultureIgnoreCase)))  // are all files pdfs? If they are, they can be merged into a pdf
                 {
                     target = Path.GetDirectoryName(pageList[0]) + "\\" + Path.GetFileNameWithoutExtension(target) + ".pdf";
@@ -201,7 +201,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                         throw new Exception(merge.ErrorMessage);
                 }
                 // if they are tifs, the can be merged into a tif.
-                else if (pageList.All(p => p.EndsWith("tif", StringComparison.CurrentCultureIgnoreCase)) || pageList.All(p => p.EndsWith("tiff", StringComparison.CurrentCultureIgnoreCase)))  
+                else if (pageList.All(p => p.EndsWith("tif", StringComparison.CurrentCultureIgnoreCase) || p.EndsWith("tiff", StringComparison.CurrentCultureIgnoreCase)))  
                 {
                     target = Path.GetDirectoryName(pageList[0]) + "\\" + Path.GetFileNameWithoutExtension(target) + ".tif"; ;
                     Processor.Process.Properties.Find(p => p.ID == -1).Value = target;
@@ -210,6 +210,8 @@ namespace Ixretix.Workflows.Objects.Nodes
                     if (!merge.MergeImages(pageList, target))
                         throw new Exception(merge.ErrorMessage);
                 }
+                else
+                    throw new Exception("Pages of mixed file types cannot be merged.");
             }
         }
     }
