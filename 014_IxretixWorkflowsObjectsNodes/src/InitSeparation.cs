@@ -261,6 +261,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                                 checker.ClosePdfRenderer();
                                 if (newPdf.Length > 0)
                                     File.Delete(newPdf);
+                                File.Delete(fullpath);
                                 try
                                 {
                                     if (status == 0 || status == -1)
