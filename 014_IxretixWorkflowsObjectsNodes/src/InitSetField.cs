@@ -101,7 +101,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                             var canCreate = true;
 
                             //Get IDs of child columns
-                            var colIds = archiveFields.Where(f => f.Parent > 0).Select(f => f.ID);
+                            var colIds = archiveFields.Where(f => f.Parent > 0).Select(f => f.ID).Concat(new[] { operation.FieldId });
 
 
 
@@ -115,8 +115,8 @@ namespace Ixretix.Workflows.Objects.Nodes
                                 {
                                     var setItem = colItems.FirstOrDefault(d => d.ID == operation.FieldId);
                                     // setItem is null if the last row has no item for this column;
-                                    // VAL would then throw NullReferenceException.
-                                    if (string.IsNullOrEmpty(setItem.VAL))
+                                    // a new row is then created below.
+                                    if (setItem != null && string.IsNullOrEmpty(setItem.VAL))
                                     {
                                         auditList.Add(
                                             $"Set \"{itemValueDesc}\" to tablefield {currentField.Name}");
@@ -206,9 +206,9 @@ namespace Ixretix.Workflows.Objects.Nodes
                                 var cleanRows = dataRow.Where(d => colIds.Contains(d.ID));
                                 var doc = cleanRows.FirstOrDefault(c => c.ID == operation.FieldId);
 
-                                // Empty cells are skipped silently; they are neither replaced nor
-                                // listed as misses.
-                                if (string.IsNullOrEmpty(doc.VAL)) 
+                                // Empty or missing cells are skipped silently; they are neither
+                                // replaced nor listed as misses.
+                                if (doc == null || string.IsNullOrEmpty(doc.VAL)) 
                                 {
                                     continue;
                                 }
