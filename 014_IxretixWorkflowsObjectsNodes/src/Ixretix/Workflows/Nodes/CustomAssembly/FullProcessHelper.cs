@@ -323,6 +323,7 @@ namespace Ixretix.Workflows.Nodes.CustomAssembly
             Process.FilePages.Remove(item);
 
             Process.FilePages.Insert(newIndex, item);
+            item.Index = newIndex + 1;
 
             // For example, moving index 5 to 2 gives isMoveDown true, pivot 3 and modifyCount 3.
             // Moving 2 to 5 gives isMoveDown false with the same pivot and count.
@@ -330,7 +331,7 @@ namespace Ixretix.Workflows.Nodes.CustomAssembly
             int pivot = Math.Min(newIndex, index) + 1;
             int modifyCount = Math.Abs(index - newIndex);
 
-            foreach (Page moveItem in Process.FilePages.Skip(pivot + 1).Take(modifyCount))
+            foreach (Page moveItem in Process.FilePages.Skip(isMoveDown ? pivot : pivot - 1).Take(modifyCount))
                 if (isMoveDown)
                     moveItem.Index++;
                 else
@@ -585,6 +586,7 @@ namespace Ixretix.Workflows.Nodes.CustomAssembly
             {
                 foreach (Page page in Process.FilePages)
                 {
+                    string ocrPath = Path.ChangeExtension(page.Path, ".ocr");
                     if (File.Exists(page.Path))
                     {
                         string newPath = Path.Combine(CacheDirectory, Path.GetFileName(page.Path));
@@ -592,7 +594,6 @@ namespace Ixretix.Workflows.Nodes.CustomAssembly
                         page.Path = newPath;
                     }
 
-                    string ocrPath = Path.ChangeExtension(page.Path, ".ocr");
                     if (File.Exists(ocrPath))
                     {
                         string newOcrPath = Path.Combine(CacheDirectory, Path.GetFileName(ocrPath));
