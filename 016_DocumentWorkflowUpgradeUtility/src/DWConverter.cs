@@ -273,9 +273,9 @@ namespace DocumentWorkflowUpgradeUtility
                 else
                 {
                     var aIndex = index + 1;
-                    // A detail number is appended only once. Because this is a text match, "1 or "
-                    // also matches inside "11 or ".
-                    if (!command.Contains(aIndex + " or "))
+                    // A detail number is appended only once. The match includes the space before
+                    // the number, so "1 or " does not match inside "11 or ".
+                    if (!(" " + command).Contains(" " + aIndex + " or "))
                     {
                         command += aIndex + " or ";
                     }
@@ -578,10 +578,11 @@ namespace DocumentWorkflowUpgradeUtility
                             {
                                 if (EqualConditionCriterias.Count > 0)
                                 {
+                                    rDwCriterias = new List<Ixretix.Objects.WorkflowCriteria>(rDwCriterias);
                                     foreach (var c in EqualConditionCriterias)
                                     {
                                         // Criteria already covered by this node are removed from
-                                        // the shared list, so nodes further down the true path do
+                                        // a copy of the list, so nodes further down the true path do
                                         // not repeat them.
                                         rDwCriterias.Remove(c);
                                     }
