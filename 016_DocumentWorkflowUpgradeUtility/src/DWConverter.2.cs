@@ -99,11 +99,10 @@ namespace DocumentWorkflowUpgradeUtility
             }
             string GetEmail(string notifyToEmail)
             {
-                var pattern = @"^@Field(\d*)$";
+                var pattern = @"^@Field(\d+)$";
                 var match = Regex.Match(notifyToEmail, pattern);
                 if (match.Success)
                 {
-                    // An empty digit group ("@Field") makes int.Parse throw.
                     var fieldId = int.Parse(match.Groups[1].Value);
                     //mustn't be zero!
                     if (fieldId > 0)

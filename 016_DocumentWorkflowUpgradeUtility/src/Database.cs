@@ -625,7 +625,7 @@ namespace DocumentWorkflowUpgradeUtility
                                 // A recipient that is not a plain address may be a field reference
                                 // such as "@Field7", meaning field 7. A field ID of 0 is not
                                 // looked up.
-                                string pattern = @"^@Field(\d*)$";
+                                string pattern = @"^@Field(\d+)$";
                                 Match m = Regex.Match(email, pattern);
                                 if (m.Success)
                                 {
