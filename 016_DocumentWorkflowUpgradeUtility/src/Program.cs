@@ -35,11 +35,9 @@ namespace DocumentWorkflowUpgradeUtility
             try
             {
                 string AppVersion = UpgradeUtilityForm.GetFileVersion(Path.Combine(UpgradeUtilityForm.GetRegistryValue("GlobalSearch", "ApLoc"), "SSInterface.exe"));
-                int ix = AppVersion.IndexOf('.') + 1;
-                AppVersion = AppVersion.Substring(0, ix) + AppVersion.Substring(ix).Replace(".", string.Empty);
-                // InvariantCulture makes "." the decimal separator whatever the machine's regional
-                // settings are.
-                if (Double.Parse(AppVersion, CultureInfo.InvariantCulture) < 4.52)
+                // Compare each version part as a number so that multi-digit parts order correctly.
+                Version installedVersion = new Version(AppVersion);
+                if (installedVersion < new Version(4, 5, 2))
                 {
                     MessageBox.Show("Utility requires GlobalSearch 4.5.2 or higher.", "Work XChange Upgrade Utility", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
