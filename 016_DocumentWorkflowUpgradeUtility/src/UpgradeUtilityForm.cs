@@ -144,10 +144,14 @@ namespace DocumentWorkflowUpgradeUtility
                 // The thread-pool state is the boxed firstLoad flag. Null is treated as not the
                 // first load.
                 bool firstLoad = state != null ? (bool)state : false;
+                string dataSource = null, userName = null, password = null;
                 this.Invoke((MethodInvoker)(() =>
                 {
                     labelSqlConnStatus.Text = "";
                     flowLayoutDWF.Enabled = false;
+                    dataSource = txtBoxDataSource.Text;
+                    userName = txtBoxUserName.Text;
+                    password = txtBoxPassword.Text;
 
                     if (String.IsNullOrEmpty(txtBoxDataSource.Text))
                     {
@@ -159,8 +163,8 @@ namespace DocumentWorkflowUpgradeUtility
                 // Test connection
                 try
                 {
-                    using (DAInstance daInstance = new DAInstance(txtBoxDataSource.Text, txtBoxUserName.Text,
-                        txtBoxPassword.Text))
+                    using (DAInstance daInstance = new DAInstance(dataSource, userName,
+                        password))
                     {
                         // Kept for the licence lookup and for every later import.
                         ssMasterConnectionString = daInstance.ssMasterConnectionString;
@@ -273,7 +277,7 @@ namespace DocumentWorkflowUpgradeUtility
                 {
                     Log("Loading databases...", Color.Black);
                     using (DAInstance daInstance =
-                        new DAInstance(txtBoxDataSource.Text, txtBoxUserName.Text, txtBoxPassword.Text))
+                        new DAInstance(dataSource, userName, password))
                     {
                         dbList = daInstance.GetDatabaseList();
                         this.Invoke((MethodInvoker) (() =>
@@ -585,7 +589,7 @@ namespace DocumentWorkflowUpgradeUtility
 
             // Reload from the server so panels, published counts and buttons reflect the import.
             // The reload re-enables Connect and the layout.
-            LoadDbControls();
+            this.Invoke((MethodInvoker)(() => LoadDbControls()));
         }
         private void BtnImportToGlobalAction(object sender, EventArgs e)
         {
