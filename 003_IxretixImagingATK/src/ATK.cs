@@ -584,6 +584,7 @@ namespace Ixretix.Imaging.ATK
                 MemoryStream fs = new MemoryStream(); 
                 JpegEncoder encoder = new JpegEncoder();
                 img.Save(fs, encoder, null); 
+                img.Dispose();
                 fs.Position = 0;
                 return fs; 
             }
@@ -622,10 +623,12 @@ namespace Ixretix.Imaging.ATK
             lock (String.Intern(outputPath.ToString()))
             {                               
                     var thumb = new Atalasoft.Imaging.ImageProcessing.Thumbnail(new Size(Width, Height));
-                    thumb
-                        .Create(atlImage)
-                        .Save(outputPath.ToString(), new PngEncoder(), null);
+                    using (AtalaImage created = thumb.Create(atlImage))
+                    {
+                        created.Save(outputPath.ToString(), new PngEncoder(), null);
+                    }
             }
+            atlImage.Dispose();
             return outputPath;             
         }
     }

@@ -45,6 +45,7 @@ namespace Ixretix.Imaging.ATK
                 MemoryStream ms = new MemoryStream();
                 Atalasoft.Imaging.Codec.JpegEncoder jpgEnc = new Atalasoft.Imaging.Codec.JpegEncoder();
                 nMyImage.Save(ms, jpgEnc, null);
+                nMyImage.Dispose();
                 ms.Position = 0;
                 return ms;
             }
