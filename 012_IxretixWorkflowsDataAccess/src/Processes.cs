@@ -1067,14 +1067,15 @@ namespace Ixretix.Workflows.DataAccess
         }
 
         /// <summary>
-        /// Throws if the constructor never set up the database; the client built afterwards is not
-        /// used further.
+        /// Throws if the constructor never set up the database or the server does not answer a
+        /// ping; the client built before the ping is not used further.
         /// </summary>
         public void TestConnection()
         {
             if (_database == null)
                 throw new Exception("Error: Unable to create mongo server instance.");
             MongoClient client = new MongoClient(_connection);
+            _database.RunCommand<MongoDB.Bson.BsonDocument>(new MongoDB.Bson.BsonDocument("ping", 1));
         }
     }
 }
