@@ -3806,6 +3806,7 @@ namespace Ixretix.DataAccess
                 {
                     docID = oReader.GetInt32(0);
                 }
+                oReader.Close();
             }
             catch (Exception ex)
             {

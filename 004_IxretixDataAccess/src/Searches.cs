@@ -166,6 +166,7 @@ namespace Ixretix.DataAccess
                     RenderFilter = rdr.GetInt32(0);
                 }
             }
+            rdr.Close();
 
             //This is the filterArrangement
             cmd = new SqlCommand();
