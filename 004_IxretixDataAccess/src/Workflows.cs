@@ -485,7 +485,7 @@ namespace Ixretix.DataAccess
                     case 7: //IsNotNull
                         if (AC.DataType == 1) // treat strings like empty strings
                         {
-                            s += "(DocID in (select docid from ssmvfields where (Field" + AC.FieldID + " is not null or Field" + AC.FieldID + " <> '''') and DocID=@DocID and ArchiveID=@ArchiveID)) ";
+                            s += "(DocID in (select docid from ssmvfields where (Field" + AC.FieldID + " is not null and Field" + AC.FieldID + " <> '') and DocID=@DocID and ArchiveID=@ArchiveID)) ";
                         }
                         else
                         {
@@ -761,7 +761,7 @@ namespace Ixretix.DataAccess
                         case 7: //Is Not Null
                             if (AC.DataType == 1) // treat strings like empty strings
                             {
-                                s += "(Field" + AC.FieldID + " " + this.getOperator(AC.Operator) + " or Field" + AC.FieldID + " <> '''')";
+                                s += "(Field" + AC.FieldID + " " + this.getOperator(AC.Operator) + " and Field" + AC.FieldID + " <> '')";
                             }
                             else
                             {
