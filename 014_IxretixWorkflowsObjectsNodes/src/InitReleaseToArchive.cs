@@ -236,7 +236,7 @@ namespace Ixretix.Workflows.Objects.Nodes
 
 
 
-            var Children = api.Requests.Archives.GetArchiveList(DbId, ArchiveId, token).Archives;
+            var Children = api.Requests.Archives.GetArchiveList(DbId, ArchiveId, token)?.Archives;
 
             Archive targetArchive = null;
             if (Children != null)
