@@ -325,6 +325,7 @@ namespace Ixretix.Workflows.Objects.Nodes
 
             if (pngfile.Length > 0)
                 System.IO.File.Delete(pngfile);
+            System.IO.File.Delete(pdffilename);
 
 
             // Perfrom the search of the image file for blank pages 
