@@ -59,6 +59,9 @@ namespace Ixretix.DataAccess.Tests
             InboxList inboxes = settings.GetInboxes(Db);
             Assert.That(inboxes.InboxOptions, Is.EqualTo(5));
             Assert.That(inboxes.Inboxes.Single().Path, Is.EqualTo(Store));
+            settings.UpdatessInfoFolderOptions(Db, (int)EInboxArchive.Inbox, 0);
+            settings.UpdatessInfoFolderOptions(Db, (int)EInboxArchive.Inbox, 0);
+            Assert.That(settings.GetArchiveInboxOptions(Db, (int)EInboxArchive.Inbox).Id, Is.EqualTo(4));
             settings.GetArchiveInboxOptions(Db, 0);
             Archives archives = new Archives { DbConnectionString = Db };
             archives.OpenConnection();

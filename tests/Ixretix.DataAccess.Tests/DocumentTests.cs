@@ -70,6 +70,8 @@ namespace Ixretix.DataAccess.Tests
             Assert.That(lists.GetLists().Select(l => l.ID), Does.Contain(id));
             StandIn.Exec(Db, "INSERT INTO ssListMapping (FieldID, Filter1Value, ListID) VALUES (@p0, 'UK', @p1)", InvoiceField, id);
             Assert.That(lists.GetDynamicList(InvoiceField, "UK", null).Items, Is.EqualTo(new[] { "Acme", "Globex" }));
+            lists.UpdateList(new List { ID = id, Name = "Suppliers", Items = new Values(new[] { "O'Brien" }) });
+            Assert.That(lists.GetList(id).Items, Is.EqualTo(new[] { "O'Brien" }));
             Assert.That(lists.DeleteList(id), Is.EqualTo(1));
             Assert.That(lists.GetList(id), Is.Null);
         }
@@ -136,6 +138,7 @@ namespace Ixretix.DataAccess.Tests
             Ixretix.Objects.Document doc = documents.DocumentListByContent("crates", ArchiveId, Store).Single();
             Assert.That(doc.Id, Is.EqualTo(id));
             Assert.That(doc.Fields.Select(f => f.Name), Is.EqualTo(new[] { "Invoice", "Amount" }));
+            Assert.That(documents.DocumentListByContent("crates", -1, Store).Single().Id, Is.EqualTo(id));
         }
 
         [Test]

@@ -107,6 +107,7 @@ namespace Ixretix.DirectConnectService.Tests
             string folder = StandIns.Folder();
             File.WriteAllText(Path.Combine(folder, "inv.pdf"), "%PDF-1.4");
             File.WriteAllText(Path.Combine(folder, "docs.csv"), "Number,Vendor,File\r\n\"3,003\",Umbrella," + Path.Combine(folder, "inv.pdf") + "\r\n");
+            File.WriteAllText(Path.Combine(folder, "blank.csv"), "Number,Vendor,File\r\n\r\n");
 
             Assert.That(Import(id, folder).Error, Is.False);
             JToken process = StandIns.Processes(id).Single();

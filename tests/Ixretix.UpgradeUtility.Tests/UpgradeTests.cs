@@ -81,6 +81,8 @@ namespace Ixretix.UpgradeUtility.Tests
             Assert.That(big.NotifyTo.Email, Is.EqualTo("jdoe@example.com"));
             db.CacheWorkflowList(new WorkflowStore());
             Assert.That(db.ValidateDocumentWorkflow(big).Select(e => e.Key), Has.No.Member(Constants.STATUS_INVALID));
+            big.NotifyTo.Email = "@Field";
+            Assert.That(db.ValidateDocumentWorkflow(big).Select(e => e.Value), Has.Member("[Send Email] Email @Field invalid"));
             Assert.That(db.DocWorkflowList.Values.First(w => w.Name == "Paid invoices").MoveToFolderName, Is.EqualTo("Paid"));
         }
 

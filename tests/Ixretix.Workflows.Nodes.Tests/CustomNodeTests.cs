@@ -29,6 +29,7 @@ public class Stamp : Ixretix.CustomNode.CaptureNode
     public override void Run()
     {
         Process.Properties.SetSingleProperty(""Vendor"", Settings.GetStringSetting(""Name"") + "" "" + Process.Properties.GetSingleValue(""Ref""));
+        Process.Document.MovePage(2, 0);
         LogHistory(""stamped"");
         SetNextNodeByLinkName(""done"");
     }
@@ -43,12 +44,14 @@ public class Stamp : Ixretix.CustomNode.CaptureNode
                 Settings = new Dictionary<string, Setting> { { "Name", new Setting { Type = SettingType.String, StringValue = "Acme" } } },
                 Links = new Dictionary<string, string> { { "done", "e" } } };
             ProcessContainer c = Fixtures.Capture(new Property { ID = 1, Name = "Ref", Value = "AB" }, new Property { ID = 2, Name = "Vendor" });
+            c.Process.FilePages = Pages(3);
             c.Workflow = new Workflow { Name = "Custom" };
             c.Workflow.Nodes["c"] = node;
 
             Assert.That(Run(node, c), Is.EqualTo("e"));
             Assert.That(c.Process.Properties[1].Value, Is.EqualTo("Acme AB"));
             Assert.That(c.Process.History.Single().Message, Is.EqualTo("stamped"));
+            Assert.That(c.Process.FilePages.Select(p => Path.GetFileName(p.Path) + p.Index), Is.EqualTo(new[] { "3.pdf1", "1.pdf2", "2.pdf3" }));
             Assert.That(System.AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "Stamp"), Is.False);
         }
 

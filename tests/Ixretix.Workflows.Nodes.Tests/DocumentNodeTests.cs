@@ -94,6 +94,11 @@ namespace Ixretix.Workflows.Nodes.Tests
 
             Assert.That(Run(new DeletePages { Key = "d", Type = 1, Edges = { To("n") } }, c), Is.EqualTo(""));
             Assert.That(c.Process.Status, Is.EqualTo(Node.Statuses.Failed));
+
+            ProcessContainer blank = Fixtures.Capture();
+            blank.Process.FilePages = new List<Page> { new Page(1, Pdf(Path.Combine(Folder(), "1.pdf"), false, true, true)) };
+            Assert.That(Run(new DeletePages { Key = "d", Type = 0, ColorDropout = true, BlankThreshold = "5", Edges = { To("n") } }, blank), Is.EqualTo("n"));
+            Assert.That(PdfSharp.Pdf.IO.PdfReader.Open(blank.Process.FilePages.Single().Path, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import).PageCount, Is.EqualTo(2));
         }
 
         [Test]

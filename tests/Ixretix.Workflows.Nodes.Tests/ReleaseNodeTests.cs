@@ -33,6 +33,13 @@ namespace Ixretix.Workflows.Nodes.Tests
             string released = c.Process.Properties.Single(p => p.ID == -6).Value;
             Assert.That(released, Is.EqualTo(Path.Combine(target, "invoice.pdf")));
             Assert.That(PdfReader.Open(released, PdfDocumentOpenMode.Import).PageCount, Is.EqualTo(2));
+
+            string outside = Pdf(Path.Combine(Folder(), "outside.pdf"), true);
+            c.Process.Properties.Single(p => p.ID == -1).Value = outside;
+            c.Process.FilePages = Pages(2);
+            File.Move(c.Process.FilePages[1].Path, c.Process.FilePages[1].Path = Path.ChangeExtension(c.Process.FilePages[1].Path, ".tif"));
+            Run(new ReleaseToFile { Key = "r", ExportPath = Folder(), fileName = "mixed", Edges = { To("n") } }, c);
+            Assert.That(File.Exists(outside), Is.True);
         }
 
         [Test]
