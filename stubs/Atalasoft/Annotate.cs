@@ -1,5 +1,5 @@
 // Stand-in replacement of the Atalasoft DotImage/DotPdf SDK, written from the callers in
-// 003_IxretixImagingATK (not the vendor's code). This file: annotation layers, a plain stand-in. An
+// Ixretix.Imaging.ATK (not the vendor's code). This file: annotation layers, a plain stand-in. An
 // annotation file holds one LayerData element per page (the layout MergeAnnotations.cs writes); inside a
 // LayerData the stand-in reads its own item form, <RectangleAnnotation Bounds="x,y,w,h" Fill="#AARRGGBB"
 // Translucent="true"/>, keeps any other element as an item it does not draw, and burns rectangles.

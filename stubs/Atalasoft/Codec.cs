@@ -1,5 +1,5 @@
 // Stand-in replacement of the Atalasoft DotImage/DotPdf SDK, written from the callers in
-// 003_IxretixImagingATK (not the vendor's code). This file: decoders and encoders. TIFF goes through
+// Ixretix.Imaging.ATK (not the vendor's code). This file: decoders and encoders. TIFF goes through
 // BitMiracle.LibTiff.NET (multi-page, Group 4, LZW), JPEG/PNG/BMP/GIF through System.Drawing, PDF pages
 // are rasterised by pdftoppm (poppler-utils) and image pages are written as PDF through PDFsharp.
 using System;

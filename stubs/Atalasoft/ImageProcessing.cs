@@ -1,5 +1,5 @@
 // Stand-in replacement of the Atalasoft DotImage/DotPdf SDK, written from the callers in
-// 003_IxretixImagingATK (not the vendor's code). This file: the image-processing commands, done plainly
+// Ixretix.Imaging.ATK (not the vendor's code). This file: the image-processing commands, done plainly
 // on 24-bit pixels (Otsu binarising, 3x3 median, small-blob removal, border and colour crop, projection
 // deskew, right-angle rotation, resampling and thumbnails).
 using System;

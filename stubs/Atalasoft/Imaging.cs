@@ -1,5 +1,5 @@
 // Stand-in replacement of the Atalasoft DotImage/DotPdf SDK, written from the callers in
-// 003_IxretixImagingATK (not the vendor's code). This file: the licence call, the image type and its
+// Ixretix.Imaging.ATK (not the vendor's code). This file: the licence call, the image type and its
 // pixel formats, image sources and the raster helpers (System.Drawing on libgdiplus).
 using System;
 using System.Collections.Generic;

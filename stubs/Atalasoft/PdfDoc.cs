@@ -1,5 +1,5 @@
 // Stand-in replacement of the Atalasoft DotImage/DotPdf SDK, written from the callers in
-// 003_IxretixImagingATK (not the vendor's code). This file: PDF documents as page lists on PDFsharp
+// Ixretix.Imaging.ATK (not the vendor's code). This file: PDF documents as page lists on PDFsharp
 // (open, page add/insert/remove, save, separate, PDF/A flag), importing pages with their form fields,
 // and repair of damaged files by rewriting them through pdftocairo (poppler-utils).
 using System;

@@ -1,5 +1,5 @@
 // Stand-in for SQL Server written for this project's tests: the stored procedures that
-// 004_IxretixDataAccess calls (archive, document, search, field and roles procedures) and the one
+// Ixretix.DataAccess calls (archive, document, search, field and roles procedures) and the one
 // SqlBulkCopy calls (sp_tablecollations_100), written from what their callers pass and read.
 using System;
 using System.Collections.Generic;

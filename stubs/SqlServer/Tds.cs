@@ -68,10 +68,10 @@ namespace SqlServerStandIn
         {
             for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
             {
-                string p = Path.Combine(d.FullName, "004_IxretixDataAccess", "sql");
+                string p = Path.Combine(d.FullName, "Ixretix.DataAccess", "sql");
                 if (Directory.Exists(p)) return p;
             }
-            return Path.Combine(Directory.GetCurrentDirectory(), "004_IxretixDataAccess", "sql");
+            return Path.Combine(Directory.GetCurrentDirectory(), "Ixretix.DataAccess", "sql");
         }
     }
 
