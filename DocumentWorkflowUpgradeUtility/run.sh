@@ -1,5 +1,5 @@
 #!/bin/bash
-# Starts the upgrade tool (016) on the stand-ins: builds it and the SSInterface.exe stand-in, makes the folder the
+# Starts the upgrade tool (DocumentWorkflowUpgradeUtility) on the stand-ins: builds it and the SSInterface.exe stand-in, makes the folder the
 # registry names (ApLoc and WebLoc: bin/Debug/net48/GlobalSearch, holding SSInterface.exe; SQLServer: the SQL
 # Server stand-in) in Mono's registry folder bin/Debug/net48/registry, and runs the tool (under Xvfb when there
 # is no display).

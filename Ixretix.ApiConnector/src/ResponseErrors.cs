@@ -5,7 +5,7 @@ using Ixretix.Objects;
 namespace Ixretix.ApiConnector
 {
     /// <summary>
-    /// The error mapping of the licence, search and user calls (and of 006's capture calls).
+    /// The error mapping of the licence, search and user calls (and of Ixretix.CaptureConnector's capture calls).
     /// </summary>
     public static class ResponseErrors
     {

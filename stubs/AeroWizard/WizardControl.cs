@@ -1,4 +1,4 @@
-// Stand-in for the AeroWizard library's WizardControl, written for this project from the calls of 007's frmSetup:
+// Stand-in for the AeroWizard library's WizardControl, written for this project from the calls of Wizard's frmSetup:
 // shows its pages one at a time under a title bar, with Back, Next/Finish and Cancel buttons.
 using System;
 using System.Collections.Generic;

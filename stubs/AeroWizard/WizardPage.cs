@@ -1,4 +1,4 @@
-// Stand-in for the AeroWizard library's WizardPage, written for this project from the calls of 007's frmSetup.
+// Stand-in for the AeroWizard library's WizardPage, written for this project from the calls of Wizard's frmSetup.
 using System.Windows.Forms;
 
 namespace AeroWizard

@@ -1,4 +1,4 @@
-// Stand-in for the GdPicture 12 imaging SDK, written for this project from the callers in 014 (not the
+// Stand-in for the GdPicture 12 imaging SDK, written for this project from the callers in Ixretix.Workflows.Objects.Nodes (not the
 // vendor's code). The licence registration is kept: the key is recorded and nothing is checked or unlocked.
 namespace GdPicture12
 {

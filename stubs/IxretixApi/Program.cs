@@ -1,6 +1,6 @@
 // Stand-in for the product's two web APIs, written for this project's tests: the document web API
-// (routes under /api/, used by 008 Ixretix.ApiConnector) and the capture API (routes under
-// /captureapi/, used by 006 Ixretix.CaptureConnector), served from one in-memory store.
+// (routes under /api/, used by Ixretix.ApiConnector) and the capture API (routes under
+// /captureapi/, used by Ixretix.CaptureConnector), served from one in-memory store.
 // Usage: IxretixApiStandIn [port=5080] [user:password ...] (default user admin:admin); binds 127.0.0.1.
 using IxretixApiStandIn;
 

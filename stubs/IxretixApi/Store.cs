@@ -1,5 +1,5 @@
 // Stand-in for the product's two web APIs, written for this project's tests: the in-memory store and
-// the routes of the document web API (008) and the capture API (006). JSON is handled generically:
+// the routes of the document web API (Ixretix.ApiConnector) and the capture API (Ixretix.CaptureConnector). JSON is handled generically:
 // what is POSTed or PUT is kept as sent and read back; a few routes compute their reply from it.
 // Licence features and registration always answer "not licensed"; GET api/licenses hands out tokens (the all-zero one passes with a valid Basic login).
 // The OCR words of a cached file's page are read by tesseract (PDF pages rendered by pdftoppm first).
@@ -171,7 +171,7 @@ public class Store
 
     Res Route(Req r)
     {
-        // the document web API is also served under /ixretixapi/, the path the setup wizard (007) writes
+        // the document web API is also served under /ixretixapi/, the path the setup wizard (Wizard) writes
         if (r.L.Length > 1 && r.L[0] == "ixretixapi") (r.S, r.L) = (r.S[1..], r.L[1..]);
         if (r.L.Length > 0 && (r.L[0] == "api" || r.L[0] == "captureapi"))
         {
@@ -183,7 +183,7 @@ public class Store
         return Err(r, 404, "Not found");
     }
 
-    // ================= document web API (008) =================
+    // ================= document web API (Ixretix.ApiConnector) =================
     Res Api(Req r)
     {
         string[] v;
@@ -646,7 +646,7 @@ public class Store
         }).ToArray());
     }
 
-    // ================= capture API (006) =================
+    // ================= capture API (Ixretix.CaptureConnector) =================
     Res Capture(Req r)
     {
         string[] v;

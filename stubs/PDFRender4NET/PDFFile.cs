@@ -1,4 +1,4 @@
-// Stand-in for the O2S PDFRender4NET renderer, written for this project from the callers in 014 (not the
+// Stand-in for the O2S PDFRender4NET renderer, written for this project from the callers in Ixretix.Workflows.Objects.Nodes (not the
 // vendor's code): the page count comes from pdfinfo and page images from pdftoppm (poppler-utils).
 using System;
 using System.Diagnostics;

@@ -1,5 +1,5 @@
 // Stand-in for the main application's SSInterface.exe, written for this project: only its presence and its file
-// version (the lowest version 016 accepts) are read.
+// version (the lowest version DocumentWorkflowUpgradeUtility accepts) are read.
 using System.Reflection;
 
 [assembly: AssemblyFileVersion("4.5.2.0")]

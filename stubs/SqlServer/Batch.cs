@@ -1,6 +1,6 @@
 // Stand-in for SQL Server written for this project's tests: runs one batch's statements and holds
 // the T-SQL to SQLite rewrites. Each rewrite below names the T-SQL form it handles; they cover the
-// SQL that Ixretix.DataAccess, 014 and 016 send, not T-SQL in general.
+// SQL that Ixretix.DataAccess, Ixretix.Workflows.Objects.Nodes and DocumentWorkflowUpgradeUtility send, not T-SQL in general.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

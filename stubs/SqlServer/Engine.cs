@@ -2,7 +2,7 @@
 // database is one in-memory SQLite database; a batch is split into T-SQL statements, control flow
 // (IF/BEGIN/END, DECLARE/SET, variable aggregation, EXEC) runs here, and each statement is
 // rewritten into SQLite by the plain token rewrites in Rewrite(), made for the SQL text that
-// Ixretix.DataAccess, 014 and 016 send.
+// Ixretix.DataAccess, Ixretix.Workflows.Objects.Nodes and DocumentWorkflowUpgradeUtility send.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

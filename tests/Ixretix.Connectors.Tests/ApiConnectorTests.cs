@@ -9,7 +9,7 @@ using NUnit.Framework;
 namespace Ixretix.Connectors.Tests
 {
     /// <summary>
-    /// The jobs of 008 Ixretix.ApiConnector against the stand-in: each test builds on a database with one
+    /// The jobs of Ixretix.ApiConnector against the stand-in: each test builds on a database with one
     /// archive of two fields, made through the connector's own admin calls.
     /// </summary>
     [TestFixture]

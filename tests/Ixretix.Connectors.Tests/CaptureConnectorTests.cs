@@ -11,8 +11,8 @@ using NUnit.Framework;
 namespace Ixretix.Connectors.Tests
 {
     /// <summary>
-    /// The jobs of 006 Ixretix.CaptureConnector against the stand-in. Data the connector only reads is put
-    /// into the stand-in first (StandIn.Put) or made through 008's admin calls.
+    /// The jobs of Ixretix.CaptureConnector against the stand-in. Data the connector only reads is put
+    /// into the stand-in first (StandIn.Put) or made through Ixretix.ApiConnector's admin calls.
     /// </summary>
     [TestFixture]
     public class CaptureConnectorTests

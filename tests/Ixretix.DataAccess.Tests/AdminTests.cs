@@ -17,7 +17,7 @@ namespace Ixretix.DataAccess.Tests
 {
     /// <summary>
     /// Registry, settings, security, users, audit, connections, packages, envelopes, lookups, workflows, XOML
-    /// files and server discovery of 004 against the stand-in.
+    /// files and server discovery of Ixretix.DataAccess against the stand-in.
     /// </summary>
     [TestFixture]
     public class AdminTests : ArchiveSetup

@@ -11,7 +11,7 @@ using List = Ixretix.Objects.List;
 namespace Ixretix.DataAccess.Tests
 {
     /// <summary>
-    /// Archives, fields, lists, documents and searches of 004 on an archive database of the stand-in.
+    /// Archives, fields, lists, documents and searches of Ixretix.DataAccess on an archive database of the stand-in.
     /// </summary>
     [TestFixture]
     public class DocumentTests : ArchiveSetup

@@ -85,7 +85,7 @@ namespace Ixretix.DataAccess.Tests
         }
 
         /// <summary>
-        /// Writes rows that 004 only reads (they come from the product's admin tools): workflows, inboxes, settings.
+        /// Writes rows that Ixretix.DataAccess only reads (they come from the product's admin tools): workflows, inboxes, settings.
         /// </summary>
         public static void Exec(string connection, string sql, params object[] values)
         {
@@ -112,7 +112,7 @@ namespace Ixretix.DataAccess.Tests
 
     /// <summary>
     /// A new archive database with one archive "Invoices" of two fields (Invoice: text, Amount: number), made
-    /// through 004; the archive's files and its full-text index are one folder.
+    /// through Ixretix.DataAccess; the archive's files and its full-text index are one folder.
     /// </summary>
     public abstract class ArchiveSetup
     {

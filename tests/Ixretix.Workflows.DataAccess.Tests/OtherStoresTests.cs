@@ -10,7 +10,7 @@ using NUnit.Framework;
 namespace Ixretix.Workflows.DataAccess.Tests
 {
     /// <summary>
-    /// Service engines, portal security, validation results and server scripts through 012 on the
+    /// Service engines, portal security, validation results and server scripts through Ixretix.Workflows.DataAccess on the
     /// MongoDB stand-in.
     /// </summary>
     [TestFixture]

@@ -18,7 +18,7 @@ using Process = Ixretix.Workflows.Objects.Process;
 namespace Ixretix.Workflows.DataAccess.Tests
 {
     /// <summary>
-    /// Processes (WorkflowEngine.processes) through 012's Processes on the MongoDB stand-in. Each test
+    /// Processes (WorkflowEngine.processes) through Ixretix.Workflows.DataAccess's Processes on the MongoDB stand-in. Each test
     /// gives its processes a workflow ID of its own and deletes them afterwards.
     /// </summary>
     [TestFixture]
@@ -202,7 +202,7 @@ namespace Ixretix.Workflows.DataAccess.Tests
             Store(9, "elsewhere");
             processes.InsertAuditEntry(ids[2], new AuditRecord("Check", "Validation", "shown", 9, ""));
 
-            // The validation filter as 013 builds it: node, status and the processes whose notation users allow the user.
+            // The validation filter as Ixretix.Workflows.Logic builds it: node, status and the processes whose notation users allow the user.
             List<NotationProcess> notations = processes.GetNotationProcessesByNode(flow, "start");
             Assert.AreEqual("ann", notations[0].SecuredUsers.Single().Name);
             FilterDefinition<Process> allowed = Builders<Process>.Filter.Or(Builders<Process>.Filter.And(Builders<Process>.Filter.Eq(p => p.WorkflowID, flow),

@@ -10,7 +10,7 @@ using NUnit.Framework;
 namespace Ixretix.Workflows.DataAccess.Tests
 {
     /// <summary>
-    /// Workflow definitions (WorkflowEngine.workflows) through 012's Workflows on the MongoDB stand-in.
+    /// Workflow definitions (WorkflowEngine.workflows) through Ixretix.Workflows.DataAccess's Workflows on the MongoDB stand-in.
     /// Each test works on its own DBID, portal or engine ID and deletes what it stored.
     /// </summary>
     [TestFixture]

@@ -16,7 +16,7 @@ using ValidationNode = Ixretix.Workflows.Objects.Nodes.Validation;
 namespace Ixretix.Workflows.Logic.Tests
 {
     /// <summary>
-    /// One test per job of 013 (J11-J21), through its own classes, on processes and workflows made
+    /// One test per job of Ixretix.Workflows.Logic (J11-J21), through its own classes, on processes and workflows made
     /// here, with the capture API on the API stand-in and MongoDB on its stand-in.
     /// </summary>
     [TestFixture]
