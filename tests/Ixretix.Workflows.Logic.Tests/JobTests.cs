@@ -16,7 +16,7 @@ using ValidationNode = Ixretix.Workflows.Objects.Nodes.Validation;
 namespace Ixretix.Workflows.Logic.Tests
 {
     /// <summary>
-    /// One test per job of Ixretix.Workflows.Logic (J11-J21), through its own classes, on processes and workflows made
+    /// One test per job of Ixretix.Workflows.Logic, through its own classes, on processes and workflows made
     /// here, with the capture API on the API stand-in and MongoDB on its stand-in.
     /// </summary>
     [TestFixture]
@@ -42,7 +42,7 @@ namespace Ixretix.Workflows.Logic.Tests
         }
 
         [Test]
-        public void J11_ValidatesAWorkflowGraphBeforePublishing()
+        public void ValidatesAWorkflowGraphBeforePublishing()
         {
             Assert.That(new WorkflowLogic().ValidateWorkflowData(Linear(), new List<FullCustomAssemblyConfig>(), new List<Workflow>()), Is.Empty);
 
@@ -53,7 +53,7 @@ namespace Ixretix.Workflows.Logic.Tests
         }
 
         [Test]
-        public void J12_ListsSecuredQueuesAndFiresQueueActions()
+        public void ListsSecuredQueuesAndFiresQueueActions()
         {
             int db = Fixtures.Base + 12;
             Workflow wf = new Workflow { Name = "Queues" + db, DBID = db, Published = true };
@@ -83,7 +83,7 @@ namespace Ixretix.Workflows.Logic.Tests
         }
 
         [Test]
-        public void J13_ResolvesPermissionsOfUsersGroupsAndNotations()
+        public void ResolvesPermissionsOfUsersGroupsAndNotations()
         {
             var entries = new List<SecuredUser>
             {
@@ -114,7 +114,7 @@ namespace Ixretix.Workflows.Logic.Tests
         }
 
         [Test]
-        public void J14_ReplacesLabelsAndDoesArithmetic()
+        public void ReplacesLabelsAndDoesArithmetic()
         {
             Process process = new Process { ID = 42, LastActionUser = "jdoe", SSDocument = new Document(3, 4, 5),
                 Properties = { new Property { ID = 1, Name = "A", Value = "2", Type = PropertyType.Number },
@@ -126,7 +126,7 @@ namespace Ixretix.Workflows.Logic.Tests
         }
 
         [Test]
-        public void J15_ValidatesAndNormalisesFieldValues()
+        public void ValidatesAndNormalisesFieldValues()
         {
             int f = Fixtures.Base + 150;
             Fixtures.Put("captureapi/field/" + (f + 1), "{'Name':'Due','Type':'Date','Format':'MM/dd/yyyy','Length':20,'List':{}}");
@@ -141,7 +141,7 @@ namespace Ixretix.Workflows.Logic.Tests
         }
 
         [Test]
-        public void J16_MovesCoordinatesAfterRotateWhitelistAndReorder()
+        public void MovesCoordinatesAfterRotateWhitelistAndReorder()
         {
             Property prop = new Property { Page = 1, Left = 100, Right = 300, Top = 50, Bottom = 150 };
             FieldLogic.CleanUpExtractedProperties(new List<Property> { prop }, ImageTransform.FIX_90, 1, 800, 1000);
@@ -159,7 +159,7 @@ namespace Ixretix.Workflows.Logic.Tests
         }
 
         [Test]
-        public void J17_FillsSystemFields()
+        public void FillsSystemFields()
         {
             int f = Fixtures.Base + 170;
             string[] kinds = { "pageCount", "fileType", "indexedBy", "dateEntered" };
@@ -181,7 +181,7 @@ namespace Ixretix.Workflows.Logic.Tests
         }
 
         [Test]
-        public void J18_WorksOutOcrPagesAndLoadsTemplates()
+        public void WorksOutOcrPagesAndLoadsTemplates()
         {
             Guid primary = Guid.NewGuid(), a = Guid.NewGuid(), b = Guid.NewGuid(), group = Guid.NewGuid();
             Fixtures.Put("captureapi/template/" + primary, "{'TemplateID':'" + primary + "','OcrTemplateZones':[{'Pages':'1'}]}");
@@ -201,7 +201,7 @@ namespace Ixretix.Workflows.Logic.Tests
         }
 
         [Test]
-        public void J19_SplitsDocumentsIntoPagesWithThumbnails()
+        public void SplitsDocumentsIntoPagesWithThumbnails()
         {
             string dir = Fixtures.Folder();
             string pdf = Fixtures.Pdf(Path.Combine(dir, "scan.pdf"), true, false);
@@ -218,7 +218,7 @@ namespace Ixretix.Workflows.Logic.Tests
         }
 
         [Test]
-        public void J20_KeepsCaptureBatchFolders()
+        public void KeepsCaptureBatchFolders()
         {
             string root = Fixtures.Folder();
             string source = Path.Combine(Fixtures.Folder(), "_scan.tif");
@@ -237,7 +237,7 @@ namespace Ixretix.Workflows.Logic.Tests
         }
 
         [Test]
-        public void J21_CopiesIndexValuesIntoProperties()
+        public void CopiesIndexValuesIntoProperties()
         {
             List<Property> props = new List<Property> { new Property { Name = "Invoice" }, new Property { Name = "Vendor", Value = "old" } };
             ProcessLogic.ExtractPropsFromIndexes(new Dictionary<string, string> { { "INVOICE", "42" }, { "vendor", "new" } }, props);

@@ -17,7 +17,7 @@ using CustomAssemblyNode = Ixretix.Workflows.Objects.Nodes.CustomAssembly;
 namespace Ixretix.Workflows.Nodes.Tests
 {
     /// <summary>
-    /// J15: a custom node package served by the capture API stand-in, run by InitCustomAssembly in its own
+    /// A custom node package served by the capture API stand-in, run by InitCustomAssembly in its own
     /// AppDomain through the Loader and the engine's helpers.
     /// </summary>
     [TestFixture]
@@ -36,7 +36,7 @@ public class Stamp : Ixretix.CustomNode.CaptureNode
 }";
 
         [Test]
-        public void J15_CustomNodeRunsInItsOwnDomainAndChoosesTheLink()
+        public void CustomNodeRunsInItsOwnDomainAndChoosesTheLink()
         {
             string id = "stamp" + Base;
             Upload(id, Package(id));

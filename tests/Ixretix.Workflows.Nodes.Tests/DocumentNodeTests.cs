@@ -12,14 +12,14 @@ using static Ixretix.Workflows.Nodes.Tests.Fixtures;
 namespace Ixretix.Workflows.Nodes.Tests
 {
     /// <summary>
-    /// Jobs of the nodes that work on a capture process's files (J4-J9), each node run through
+    /// Jobs of the nodes that work on a capture process's files, each node run through
     /// NodeExecute.OverrideExecute. The licence-gated kinds stop at their check: the stand-in licenses nothing.
     /// </summary>
     [TestFixture]
     public class DocumentNodeTests
     {
         [Test]
-        public void J4_InputInitiatorTurnsAMailIntoAPdf()
+        public void InputInitiatorTurnsAMailIntoAPdf()
         {
             string eml = Path.Combine(Folder(), "note.eml");
             File.WriteAllText(eml, "From: a@example.com\r\nTo: b@example.com\r\nSubject: Hello\r\n\r\nBody text\r\n");
@@ -38,7 +38,7 @@ namespace Ixretix.Workflows.Nodes.Tests
         }
 
         [Test]
-        public void J5_ConversionMakesATiffAndStopsAtThePdfLicence()
+        public void ConversionMakesATiffAndStopsAtThePdfLicence()
         {
             ProcessContainer c = Fixtures.Capture();
             c.Process.FilePages = Pages(1);
@@ -52,7 +52,7 @@ namespace Ixretix.Workflows.Nodes.Tests
         }
 
         [Test]
-        public void J6_ImageCleanUpReplacesThePage()
+        public void ImageCleanUpReplacesThePage()
         {
             ProcessContainer c = Fixtures.Capture();
             c.Process.FilePages = Pages(1);
@@ -65,7 +65,7 @@ namespace Ixretix.Workflows.Nodes.Tests
         }
 
         [Test]
-        public void J7_SeparationSplitsByCountAndStopsAtTheBarcodeLicence()
+        public void SeparationSplitsByCountAndStopsAtTheBarcodeLicence()
         {
             ProcessContainer c = Fixtures.Capture();
             c.Process.FilePages = Pages(4);
@@ -82,7 +82,7 @@ namespace Ixretix.Workflows.Nodes.Tests
         }
 
         [Test]
-        public void J8_DeletePagesRemovesAllPagesAndStopsAtTheBarcodeLicence()
+        public void DeletePagesRemovesAllPagesAndStopsAtTheBarcodeLicence()
         {
             ProcessContainer c = Fixtures.Capture();
             c.Process.FilePages = Pages(2);
@@ -102,7 +102,7 @@ namespace Ixretix.Workflows.Nodes.Tests
         }
 
         [Test]
-        public void J9_ExtractionReadsPagesAndLooksUpFields()
+        public void ExtractionReadsPagesAndLooksUpFields()
         {
             ProcessContainer c = Fixtures.Capture();
             c.Process.TargetFile = Pages(1)[0];

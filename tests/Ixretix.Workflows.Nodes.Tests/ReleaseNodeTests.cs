@@ -15,14 +15,14 @@ using static Ixretix.Workflows.Nodes.Tests.Fixtures;
 namespace Ixretix.Workflows.Nodes.Tests
 {
     /// <summary>
-    /// Jobs of the nodes that hand a process's result on (J12-J14): release, e-mail (to the SMTP sink, stubs/Smtp,
+    /// Jobs of the nodes that hand a process's result on: release, e-mail (to the SMTP sink, stubs/Smtp,
     /// which keeps each message in /tmp/ixretix-smtp) and export, each run through NodeExecute.OverrideExecute.
     /// </summary>
     [TestFixture]
     public class ReleaseNodeTests
     {
         [Test]
-        public void J12_ReleaseToFileMergesAndCopiesThePages()
+        public void ReleaseToFileMergesAndCopiesThePages()
         {
             ProcessContainer c = Fixtures.Capture(new Property { ID = 0, Name = "Batch ID", Value = "B1", SourceType = 2 },
                 new Property { ID = -4, Name = "File Name", SourceType = 2 }, new Property { ID = -6, Name = "Release Path", SourceType = 2 });
@@ -43,7 +43,7 @@ namespace Ixretix.Workflows.Nodes.Tests
         }
 
         [Test]
-        public void J12_ReleaseToArchiveIndexesTheMergedFile()
+        public void ReleaseToArchiveIndexesTheMergedFile()
         {
             Repository repo = new Repository("INV-12");
             int archive = repo.NewArchive("Released");
@@ -59,7 +59,7 @@ namespace Ixretix.Workflows.Nodes.Tests
         }
 
         [Test]
-        public void J12_ReleaseToInboxAddsTheMergedFile()
+        public void ReleaseToInboxAddsTheMergedFile()
         {
             Repository repo = new Repository("INV-12");
             int inbox = Base + 12;
@@ -76,7 +76,7 @@ namespace Ixretix.Workflows.Nodes.Tests
         }
 
         [Test]
-        public void J13_EmailSendsTheDocumentToTheUsersAddress()
+        public void EmailSendsTheDocumentToTheUsersAddress()
         {
             Repository repo = new Repository("INV-13");
             string user = "mail" + Base;
@@ -91,7 +91,7 @@ namespace Ixretix.Workflows.Nodes.Tests
         }
 
         [Test]
-        public void J14_ExportDataWritesTheRecordAsCsv()
+        public void ExportDataWritesTheRecordAsCsv()
         {
             Repository repo = new Repository("INV-14");
             string csv = Path.Combine(Folder(), "export.csv");

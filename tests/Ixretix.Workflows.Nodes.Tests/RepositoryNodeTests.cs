@@ -12,14 +12,14 @@ using ValidationNode = Ixretix.Workflows.Objects.Nodes.Validation;
 namespace Ixretix.Workflows.Nodes.Tests
 {
     /// <summary>
-    /// Jobs of the nodes that work on a repository document (J1-J3, J10, J11), each node run through
+    /// Jobs of the nodes that work on a repository document, each node run through
     /// NodeExecute.OverrideExecute against the document API stand-in.
     /// </summary>
     [TestFixture]
     public class RepositoryNodeTests
     {
         [Test]
-        public void J1_LifecycleNodesAuditQueueWaitAndEnd()
+        public void LifecycleNodesAuditQueueWaitAndEnd()
         {
             Repository repo = new Repository();
             ProcessContainer c = repo.Container();
@@ -46,7 +46,7 @@ namespace Ixretix.Workflows.Nodes.Tests
         }
 
         [Test]
-        public void J2_MoveSendsTheDocumentToAnotherArchive()
+        public void MoveSendsTheDocumentToAnotherArchive()
         {
             Repository repo = new Repository("INV-2");
             int target = repo.NewArchive("Paid");
@@ -57,7 +57,7 @@ namespace Ixretix.Workflows.Nodes.Tests
             Assert.That(repo.Fields(target)[repo.Invoice], Is.EqualTo("INV-2"));
         }
         [Test]
-        public void J3_ConditionalAndValidationChooseTheRoute()
+        public void ConditionalAndValidationChooseTheRoute()
         {
             Repository repo = new Repository("INV-3");
             ProcessContainer c = repo.Container();
@@ -114,7 +114,7 @@ namespace Ixretix.Workflows.Nodes.Tests
         }
 
         [Test]
-        public void J10_SetProcessFieldSetsAndReplacesProperties()
+        public void SetProcessFieldSetsAndReplacesProperties()
         {
             Repository repo = new Repository();
             ProcessContainer c = Fixtures.Capture(new Property { ID = 1, Name = "Vendor", SourceType = 1, PortalID = repo.Portal, DBID = repo.Db, FieldID = repo.Invoice, Value = "old" },
@@ -130,7 +130,7 @@ namespace Ixretix.Workflows.Nodes.Tests
         }
 
         [Test]
-        public void J11_SetFieldSavesTheArchiveFields()
+        public void SetFieldSavesTheArchiveFields()
         {
             Repository repo = new Repository("INV-11");
             ProcessContainer c = repo.Container();
