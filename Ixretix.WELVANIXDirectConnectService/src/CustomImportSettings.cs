@@ -44,7 +44,7 @@ namespace Ixretix.WELVANIXDirectConnectService
             DelimiterString = settings.TryGetValue("delimiterString", out Setting setting3) ? setting3.StringValue : "";
             DelimitedProperties = settings.TryGetValue("delimitedProperties", out Setting setting4) ? setting4.ListValue : new List<string>();
             SingleBatch = settings.TryGetValue("singleBatch", out Setting setting5) ? setting5.BooleanValue != null ? setting5.BooleanValue.Value : false : false;
-            IdleWait = settings.TryGetValue("idleWait", out Setting setting6) ? setting6.BooleanValue != null ? settings["idleWait"].BooleanValue.Value : false : false;
+            IdleWait = settings.TryGetValue("idleWait", out Setting setting6) ? setting6.BooleanValue != null ? setting6.BooleanValue.Value : false : false;
             FilterOpts = settings.TryGetValue("filterOpts", out Setting setting7) ? setting7.IntValue != null ? setting7.IntValue.Value : 0 : 0;
             FilterValues = settings.TryGetValue("filterValues", out Setting setting8) ? setting8.StringValue : "";
             Header = settings.TryGetValue("header", out Setting setting9) ? setting9.BooleanValue != null ? setting9.BooleanValue.Value : false : false;

@@ -157,11 +157,11 @@ namespace Ixretix.WELVANIXDirectConnectService
                                 fileCopyError = true;
                             }
 
-                            Import XML = null;
+                            Import xmlImport = null;
                             try
                             {
                                 historyLogger.VerboseLogging(DateTime.Now.ToString() + "\tParsing XML.");
-                                XML = (Import)xSerializer.Deserialize(sr);
+                                xmlImport = (Import)xSerializer.Deserialize(sr);
                             }
                             catch (Exception ex)
                             {
@@ -180,21 +180,21 @@ namespace Ixretix.WELVANIXDirectConnectService
 
                             if (!fileCopyError)
                             {
-                                if (XML != null)
+                                if (xmlImport != null)
                                 {
                                     // Import Archived Documents if they exists in the XML file
-                                    if (XML.Archive != null)
+                                    if (xmlImport.Archive != null)
                                     {
-                                        if (XML.Archive.Length > 0)
+                                        if (xmlImport.Archive.Length > 0)
                                         {
-                                            for (int x = 0; x < XML.Archive.Length; x++)
+                                            for (int x = 0; x < xmlImport.Archive.Length; x++)
                                             {
-                                                for (int y = 0; y < XML.Archive[x].Document.Length; y++)
+                                                for (int y = 0; y < xmlImport.Archive[x].Document.Length; y++)
                                                 {
                                                     // Document to Process
-                                                    string sourceDocFilePath = XML.Archive[x].Document[y].DocFile.FileLoc;
+                                                    string sourceDocFilePath = xmlImport.Archive[x].Document[y].DocFile.FileLoc;
                                                     string destDocFilePath = string.Empty;
-                                                    string catName = Path.GetFileNameWithoutExtension(sourceDocFilePath);
+                                                    string fileName = Path.GetFileNameWithoutExtension(sourceDocFilePath);
 
                                                     try
                                                     {
@@ -233,11 +233,11 @@ namespace Ixretix.WELVANIXDirectConnectService
                                                             if (batchId == null) batchId = Guid.NewGuid().ToString();
                                                             if (batchId == null) throw new Exception("Error creating batch");
 
-                                                            string axFilePath = null;
+                                                            string uploadedFilePath = null;
                                                             try
                                                             {
-                                                                axFilePath = captureApi.Requests.Uploads.UploadFile(destDocFilePath, true);
-                                                                filePaths.Add(axFilePath);
+                                                                uploadedFilePath = captureApi.Requests.Uploads.UploadFile(destDocFilePath, true);
+                                                                filePaths.Add(uploadedFilePath);
                                                             }
                                                             catch (Exception ex)
                                                             {
@@ -253,19 +253,19 @@ namespace Ixretix.WELVANIXDirectConnectService
                                                                 historyLogger.VerboseLogging(DateTime.Now.ToString() + " " + ex.Message);
                                                             }
 
-                                                            if (axFilePath != null)
+                                                            if (uploadedFilePath != null)
                                                             {
                                                                 // Add the document to the new batch
                                                                 try
                                                                 {
                                                                     List<Property> props = Property.CopyPropertyList(Workflow.Properties);
-                                                                    ExtractPropsFromXML(XML.Archive[x].Document[y].Fields, props);
+                                                                    ExtractPropsFromXML(xmlImport.Archive[x].Document[y].Fields, props);
                                                                     ProcessWrapper pw = new ProcessWrapper(
                                                                         Workflow,
                                                                         props,
                                                                         batchId,
-                                                                        catName,
-                                                                        axFilePath,
+                                                                        fileName,
+                                                                        uploadedFilePath,
                                                                         sourcePath,
                                                                         "Document Picked Up by WELVANIX DirectConnect Import Data and Documents: ");
 
@@ -306,18 +306,18 @@ namespace Ixretix.WELVANIXDirectConnectService
                                     }
 
                                     // Import Queue Documents if they exists in the XML file
-                                    if (XML.Inbox != null)
+                                    if (xmlImport.Inbox != null)
                                     {
-                                        if (XML.Inbox.Length > 0)
+                                        if (xmlImport.Inbox.Length > 0)
                                         {
-                                            for (int x = 0; x < XML.Inbox.Length; x++)
+                                            for (int x = 0; x < xmlImport.Inbox.Length; x++)
                                             {
-                                                for (int y = 0; y < XML.Inbox[x].Document.Length; y++)
+                                                for (int y = 0; y < xmlImport.Inbox[x].Document.Length; y++)
                                                 {
                                                     // Document to Process
-                                                    string sourceDocFilePath = XML.Inbox[x].Document[y].DocFile.FileLoc;
+                                                    string sourceDocFilePath = xmlImport.Inbox[x].Document[y].DocFile.FileLoc;
                                                     string destDocFilePath = string.Empty;
-                                                    string catName = Path.GetFileNameWithoutExtension(sourceDocFilePath);
+                                                    string fileName = Path.GetFileNameWithoutExtension(sourceDocFilePath);
 
                                                     try
                                                     {
@@ -356,11 +356,11 @@ namespace Ixretix.WELVANIXDirectConnectService
                                                             if (batchId == null) batchId = Guid.NewGuid().ToString();
                                                             if (batchId == null) throw new Exception("Error creating batch");
 
-                                                            string iFilePath = null;
+                                                            string uploadedFilePath = null;
                                                             try
                                                             {
-                                                                iFilePath = captureApi.Requests.Uploads.UploadFile(destDocFilePath, true);
-                                                                filePaths.Add(iFilePath);
+                                                                uploadedFilePath = captureApi.Requests.Uploads.UploadFile(destDocFilePath, true);
+                                                                filePaths.Add(uploadedFilePath);
                                                             }
                                                             catch (Exception ex)
                                                             {
@@ -376,19 +376,19 @@ namespace Ixretix.WELVANIXDirectConnectService
                                                                 historyLogger.VerboseLogging(DateTime.Now.ToString() + " " + ex.Message);
                                                             }
 
-                                                            if (iFilePath != null)
+                                                            if (uploadedFilePath != null)
                                                             {
                                                                 // Add the document to the new batch
                                                                 try
                                                                 {
                                                                     List<Property> props = Property.CopyPropertyList(Workflow.Properties);
-                                                                    ExtractPropsFromXML(XML.Inbox[x].Document[y].Fields, props);
+                                                                    ExtractPropsFromXML(xmlImport.Inbox[x].Document[y].Fields, props);
                                                                     ProcessWrapper pw = new ProcessWrapper(
                                                                         Workflow,
                                                                         props,
                                                                         batchId,
-                                                                        catName,
-                                                                        iFilePath,
+                                                                        fileName,
+                                                                        uploadedFilePath,
                                                                         sourcePath,
                                                                         "Document Picked Up by WELVANIX DirectConnect Import Data and Documents: ");
                                                                     int processId = captureApi.Requests.Portals.PostProcess(Workflow.PortalID, pw.Process);
@@ -428,18 +428,18 @@ namespace Ixretix.WELVANIXDirectConnectService
                                     }
 
                                     // Import Capture File Documents if they exists in the XML file
-                                    if (XML.CaptureFile != null)
+                                    if (xmlImport.CaptureFile != null)
                                     {
-                                        if (XML.CaptureFile.Length > 0)
+                                        if (xmlImport.CaptureFile.Length > 0)
                                         {
-                                            for (int x = 0; x < XML.CaptureFile.Length; x++)
+                                            for (int x = 0; x < xmlImport.CaptureFile.Length; x++)
                                             {
-                                                for (int y = 0; y < XML.CaptureFile[x].Document.Length; y++)
+                                                for (int y = 0; y < xmlImport.CaptureFile[x].Document.Length; y++)
                                                 {
                                                     // Document to Process
-                                                    string sourceDocFilePath = XML.CaptureFile[x].Document[y].DocFile.FileLoc;
+                                                    string sourceDocFilePath = xmlImport.CaptureFile[x].Document[y].DocFile.FileLoc;
                                                     string destDocFilePath = string.Empty;
-                                                    string catName = Path.GetFileNameWithoutExtension(sourceDocFilePath);
+                                                    string fileName = Path.GetFileNameWithoutExtension(sourceDocFilePath);
 
                                                     try
                                                     {
@@ -478,11 +478,11 @@ namespace Ixretix.WELVANIXDirectConnectService
                                                             if (batchId == null) batchId = Guid.NewGuid().ToString();
                                                             if (batchId == null) throw new Exception("Error creating batch");
 
-                                                            string cFilePath = null;
+                                                            string uploadedFilePath = null;
                                                             try
                                                             {
-                                                                cFilePath = captureApi.Requests.Uploads.UploadFile(destDocFilePath, true);
-                                                                filePaths.Add(cFilePath);
+                                                                uploadedFilePath = captureApi.Requests.Uploads.UploadFile(destDocFilePath, true);
+                                                                filePaths.Add(uploadedFilePath);
                                                             }
                                                             catch (Exception ex)
                                                             {
@@ -498,19 +498,19 @@ namespace Ixretix.WELVANIXDirectConnectService
                                                                 historyLogger.VerboseLogging(DateTime.Now.ToString() + " " + ex.Message);
                                                             }
 
-                                                            if (cFilePath != null)
+                                                            if (uploadedFilePath != null)
                                                             {
                                                                 // Add the document to the new batch
                                                                 try
                                                                 {
                                                                     List<Property> props = Property.CopyPropertyList(Workflow.Properties);
-                                                                    ExtractPropsFromXML(XML.CaptureFile[x].Document[y].Fields, props);
+                                                                    ExtractPropsFromXML(xmlImport.CaptureFile[x].Document[y].Fields, props);
                                                                     ProcessWrapper pw = new ProcessWrapper(
                                                                         Workflow,
                                                                         props,
                                                                         batchId,
-                                                                        catName,
-                                                                        cFilePath,
+                                                                        fileName,
+                                                                        uploadedFilePath,
                                                                         sourcePath,
                                                                         "Document Picked Up by WELVANIX DirectConnect Import Data and Documents: ");
                                                                         
@@ -676,19 +676,19 @@ namespace Ixretix.WELVANIXDirectConnectService
                             }
 
                             string ln;
-                            List<string> alCSV = null;
-                            List<string> alHeader = null;
-                            LineParser csvattempt = new LineParser();
+                            List<string> rowFields = null;
+                            List<string> headerFields = null;
+                            LineParser lineParser = new LineParser();
 
-                            csvattempt.StringDelimeter = CustomImportSettings.StringDelimiter;
-                            csvattempt.FieldDelimeter = CustomImportSettings.FieldDelimiter;
+                            lineParser.StringDelimeter = CustomImportSettings.StringDelimiter;
+                            lineParser.FieldDelimeter = CustomImportSettings.FieldDelimiter;
                             bool header = CustomImportSettings.Header;
 
                             if (header == true && sr != null)
                             {
                                 if ((ln = sr.ReadLine()) != null)
                                 {
-                                    alHeader = csvattempt.ParseLine(ln);
+                                    headerFields = lineParser.ParseLine(ln);
                                 }
                                 else
                                 {
@@ -708,9 +708,9 @@ namespace Ixretix.WELVANIXDirectConnectService
                                 }
 
                                 lineCounter++;
-                                alCSV = csvattempt.ParseLine(ln);
+                                rowFields = lineParser.ParseLine(ln);
 
-                                if ((header == true) && (alHeader.Count != alCSV.Count))
+                                if ((header == true) && (headerFields.Count != rowFields.Count))
                                 {
                                     historyLogger.VerboseLogging(DateTime.Now.ToString() + "\tColumn header error. Header column count must match data column count for all data rows.");
                                     fileCopyError = true;
@@ -718,7 +718,7 @@ namespace Ixretix.WELVANIXDirectConnectService
                                 else
                                 {
                                     // Document to Process
-                                    string sourceDocFilePath = alCSV[(alCSV.Count - 1)].ToString();
+                                    string sourceDocFilePath = rowFields[rowFields.Count - 1];
                                     string destDocFilePath = string.Empty;
 
                                     try
@@ -758,12 +758,12 @@ namespace Ixretix.WELVANIXDirectConnectService
                                             if (batchId == null) throw new Exception("Error creating batch");
 
                                             // Upload Document
-                                            string catName = Path.GetFileNameWithoutExtension(destDocFilePath);
-                                            string lxFilePath = null;
+                                            string fileName = Path.GetFileNameWithoutExtension(destDocFilePath);
+                                            string uploadedFilePath = null;
                                             try
                                             {
-                                                lxFilePath = captureApi.Requests.Uploads.UploadFile(destDocFilePath, true);
-                                                filePaths.Add(lxFilePath);
+                                                uploadedFilePath = captureApi.Requests.Uploads.UploadFile(destDocFilePath, true);
+                                                filePaths.Add(uploadedFilePath);
                                             }
                                             catch (Exception ex)
                                             {
@@ -779,20 +779,20 @@ namespace Ixretix.WELVANIXDirectConnectService
                                                 historyLogger.VerboseLogging(DateTime.Now.ToString() + " " + ex.Message);
                                             }
 
-                                            if (lxFilePath != null)
+                                            if (uploadedFilePath != null)
                                             {
                                                 // Add the document to the new batch
                                                 try
                                                 {
                                                     historyLogger.VerboseLogging(DateTime.Now.ToString() + " WELVANIX DirectConnect: Creating new Process for WF " + Workflow.Name + " for Document " + sourceDocFilePath + ".");
                                                     List<Property> props = Property.CopyPropertyList(Workflow.Properties);
-                                                    ExtractPropsFromCSVs(alHeader, alCSV, props, CustomImportSettings.Headers);
+                                                    ExtractPropsFromCSVs(headerFields, rowFields, props, CustomImportSettings.Headers);
                                                     ProcessWrapper pw = new ProcessWrapper(
                                                         Workflow,
                                                         props,
                                                         batchId,
-                                                        catName,
-                                                        lxFilePath,
+                                                        fileName,
+                                                        uploadedFilePath,
                                                         sourcePath,
                                                         "Document Picked Up by WELVANIX DirectConnect Import Data and Documents: ");
                                                     int processId = captureApi.Requests.Portals.PostProcess(Workflow.PortalID, pw.Process);
@@ -907,21 +907,21 @@ namespace Ixretix.WELVANIXDirectConnectService
 
         private void ExtractPropsFromXML(FeedField[] xmlFields, List<Property> properties)
         {
-            Dictionary<string, List<string>> axFieldsList = new Dictionary<string, List<string>>();
+            Dictionary<string, List<string>> valuesByFieldName = new Dictionary<string, List<string>>();
             for (int y = 0; y < xmlFields.Length; y++)
             {
-                if (!axFieldsList.ContainsKey(xmlFields[y].Name))
+                if (!valuesByFieldName.ContainsKey(xmlFields[y].Name))
                 {
-                    axFieldsList.Add(xmlFields[y].Name, new List<string> { xmlFields[y].value });
+                    valuesByFieldName.Add(xmlFields[y].Name, new List<string> { xmlFields[y].value });
                 }
                 else
                 {
-                    var axFieldsValue = axFieldsList[xmlFields[y].Name];
-                    axFieldsValue.Add(xmlFields[y].value);
+                    var fieldValues = valuesByFieldName[xmlFields[y].Name];
+                    fieldValues.Add(xmlFields[y].value);
                 }
             }
 
-            foreach (KeyValuePair<string, List<string>> kvp in axFieldsList)
+            foreach (KeyValuePair<string, List<string>> kvp in valuesByFieldName)
             {
                 var p = properties.Find(prop => prop.Name == kvp.Key);
                 if (p != null)
@@ -950,38 +950,38 @@ namespace Ixretix.WELVANIXDirectConnectService
             }
         }
 
-        private void ExtractPropsFromCSVs(List<string> alHeader, List<string> alResult, List<Property> properties, List<string> headerProps = null)
+        private void ExtractPropsFromCSVs(List<string> headerFields, List<string> rowFields, List<Property> properties, List<string> headerProps = null)
         {
-            if (alResult == null) return;
-            if (alHeader == null)
+            if (rowFields == null) return;
+            if (headerFields == null)
             {
                 int counter = 0;
-                string[] aCSV = alResult.ToArray();
+                string[] rowArray = rowFields.ToArray();
                 List<Property> nonImageProps = null;
                 if(headerProps != null) {
                     foreach(var headerProp in headerProps){
-                        if (!(counter >= aCSV.Length))
+                        if (!(counter >= rowArray.Length))
                         {
                             var p = properties.Find(x => x.Name == (headerProp));
-                            p.Value = aCSV[counter];
+                            p.Value = rowArray[counter];
                             counter++;
                             p.Confidence = 100;
                         }
                     }
 
-                    nonImageProps = properties.Where(prop => prop.SourceType != 2 && !headerProps.Contains(prop.Name)).ToList();
+                    nonImageProps = properties.Where(prop => prop.SourceType != Property.PropertySourceType.Created && !headerProps.Contains(prop.Name)).ToList();
                 }
                 else {
-                    nonImageProps = properties.Where(prop => !(prop.SourceType == 2)).ToList();
+                    nonImageProps = properties.Where(prop => !(prop.SourceType == Property.PropertySourceType.Created)).ToList();
                 }
 
                 foreach (var prop in nonImageProps) 
                 {
-                    if (!(counter >= aCSV.Length))
+                    if (!(counter >= rowArray.Length))
                     {
-                        if (!(prop.SourceType == 2))
+                        if (!(prop.SourceType == Property.PropertySourceType.Created))
                         {
-                            prop.Value = aCSV[counter];
+                            prop.Value = rowArray[counter];
                             counter++;
                             prop.Confidence = 100;
                         }
@@ -990,14 +990,14 @@ namespace Ixretix.WELVANIXDirectConnectService
             }
             else
             {
-                string[] headers = alHeader.ToArray();
-                string[] aCSV = alResult.ToArray();
+                string[] headers = headerFields.ToArray();
+                string[] rowArray = rowFields.ToArray();
                 for (int i = 0; i < headers.Length; i++)
                 {
-                    var p = properties.Find(prop => prop.Name == headers[i] && prop.SourceType != 2);
+                    var p = properties.Find(prop => prop.Name == headers[i] && prop.SourceType != Property.PropertySourceType.Created);
                     if (p != null)
                     {
-                        p.Value = aCSV[i];
+                        p.Value = rowArray[i];
                         p.Confidence = 100;
                     }
                 }

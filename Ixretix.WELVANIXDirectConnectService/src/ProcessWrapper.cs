@@ -9,8 +9,8 @@ namespace Ixretix.WELVANIXDirectConnectService
     internal class ProcessWrapper
     {
         private const int BatchIdPropertyId = 0;
-        private const int FileNamePropertyId = -4;
-        private const int FilePathPropertyId = -1;
+        private const int FileNamePropertyId = (int)PropertyEditType.Filename;
+        private const int FilePathPropertyId = (int)PropertyKeys.File;
 
         public Process Process { get; }
         internal ProcessWrapper(UtilityWorkflow workflow, List<Property> properties, string batchID, string fileName, string filePath, string sourcePath, string auditMessage = "")

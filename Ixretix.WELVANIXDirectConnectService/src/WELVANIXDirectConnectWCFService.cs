@@ -26,7 +26,6 @@ namespace Ixretix.WELVANIXDirectConnectService
         private CaptureApi captureApi = null;
         private string captureAPIEndpoint = ConfigurationManager.AppSettings["CaptureApi"];
         private string customAssemblyId = ConfigurationManager.AppSettings["CustomImportAssemblyID"];
-        private string customImportAssemblyID = ConfigurationManager.AppSettings["CustomImportAssemblyID"];
         private DataAccess dataAccess = new DataAccess();
         private HistoryLogger historyLogger = new HistoryLogger();
         private readonly Version incompatibleVersion = new Version("2.3.0");
@@ -236,7 +235,7 @@ namespace Ixretix.WELVANIXDirectConnectService
 
                 // More than one node of the custom import category is treated as a configuration
                 // error.
-                if (captureWorkflow.Nodes.Values.Where(n => n.Category == customImportAssemblyID).Count() > 1)
+                if (captureWorkflow.Nodes.Values.Where(n => n.Category == customAssemblyId).Count() > 1)
                 {
                     throw new Exception("Workflow has more than one custom import node");
                 }
@@ -375,22 +374,22 @@ namespace Ixretix.WELVANIXDirectConnectService
                     else
                     {
                         //if the timers have been initialized then calculate when the workflow needs to first be run
-                        TimeSpan timeSinceLastPoll = DateTime.Now - (DateTime)workflow.LastPoll;
-                        TimeSpan lastPollFrequency = workflow.Frequency;
+                        TimeSpan timeSinceLastPoll = DateTime.Now - workflow.LastPoll;
+                        TimeSpan pollFrequency = workflow.Frequency;
 
                         // Example: frequency 60 min, last poll 20 min ago gives a first run in 40
                         // min; last poll 90 min ago runs at once.
-                        if (lastPollFrequency < timeSinceLastPoll)
+                        if (pollFrequency < timeSinceLastPoll)
                         {
                             //if the current time minus the last poll is greater than the frequency then immediately import
-                            Timer timer = new Timer(RunWorkflowImport, workflow, TimeSpan.Zero, lastPollFrequency);
-                            Timers.Add(new WorkflowTimer(timer, workflow.ID, lastPollFrequency));
+                            Timer timer = new Timer(RunWorkflowImport, workflow, TimeSpan.Zero, pollFrequency);
+                            Timers.Add(new WorkflowTimer(timer, workflow.ID, pollFrequency));
                         }
                         else
                         {
-                            TimeSpan timeUntilImport = lastPollFrequency - timeSinceLastPoll;
-                            Timer timer = new Timer(RunWorkflowImport, workflow, timeUntilImport, lastPollFrequency);
-                            Timers.Add(new WorkflowTimer(timer, workflow.ID, lastPollFrequency));
+                            TimeSpan timeUntilImport = pollFrequency - timeSinceLastPoll;
+                            Timer timer = new Timer(RunWorkflowImport, workflow, timeUntilImport, pollFrequency);
+                            Timers.Add(new WorkflowTimer(timer, workflow.ID, pollFrequency));
                         }
                     }
                 }
@@ -567,7 +566,7 @@ namespace Ixretix.WELVANIXDirectConnectService
                 //remove the current timer if it exists
                 if (timerInfo != null)
                 {
-                    timerInfo.Timer.Change(-1, -1);
+                    timerInfo.Timer.Change(Timeout.Infinite, Timeout.Infinite);
                     timerInfo.Timer.Dispose();
                     Timers.Remove(timerInfo);
                 }
@@ -620,7 +619,7 @@ namespace Ixretix.WELVANIXDirectConnectService
             {
                 if (!Timers[i].IsExecuting)
                 {
-                    Timers[i].Timer.Change(-1, -1);
+                    Timers[i].Timer.Change(Timeout.Infinite, Timeout.Infinite);
                     Timers[i].Timer.Dispose();
                     Timers.RemoveAt(i);
                 }
@@ -674,7 +673,7 @@ namespace Ixretix.WELVANIXDirectConnectService
                     }
                     else if (timerInfo != null)
                     {
-                        timerInfo.Timer.Change(-1, -1);
+                        timerInfo.Timer.Change(Timeout.Infinite, Timeout.Infinite);
                         timerInfo.Timer.Dispose();
                         Timers.Remove(timerInfo);
                     }
@@ -747,9 +746,9 @@ namespace Ixretix.WELVANIXDirectConnectService
                 {
                     throw new Exception("Invalid WELVANIX DirectConnect GlobalCapture API URL");
                 }
-                if (!string.IsNullOrEmpty(serviceSettings.CaptureApiEndpoint) && int.TryParse(serviceSettings.UpdateFrequency, out int intResult))
+                if (!string.IsNullOrEmpty(serviceSettings.CaptureApiEndpoint) && int.TryParse(serviceSettings.UpdateFrequency, out int updateFrequencyHours))
                 {
-                    if (intResult > 0)
+                    if (updateFrequencyHours > 0)
                     {
                         config.AppSettings.Settings["CaptureApi"].Value = serviceSettings.CaptureApiEndpoint;
                         config.AppSettings.Settings["Username"].Value = serviceSettings.Username;
@@ -762,11 +761,11 @@ namespace Ixretix.WELVANIXDirectConnectService
                             true
                         );
                         dataAccess.CaptureApi = captureApi;
-                        config.AppSettings.Settings["UpdateFrequency"].Value = intResult.ToString();
+                        config.AppSettings.Settings["UpdateFrequency"].Value = updateFrequencyHours.ToString();
                         // Hours to milliseconds, e.g. 24 gives 86,400,000. Above 596 hours it
                         // overflows int.
-                        var timeValue = intResult * 60 * 60 * 1000;
-                        updateTimer.Change(timeValue, timeValue);
+                        var updateFrequencyMs = updateFrequencyHours * 60 * 60 * 1000;
+                        updateTimer.Change(updateFrequencyMs, updateFrequencyMs);
                         // The config file is saved last, so an earlier failure leaves it unchanged
                         // while the in-memory client or timer may already be changed.
                         config.Save();
