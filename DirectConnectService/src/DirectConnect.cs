@@ -292,12 +292,12 @@ namespace DirectConnectService
         private static void IterateTree (int BaseID, int DatabaseId, Ixretix.Objects.ArchiveList AllArchives, string BasePath, ExecType Type, string License)
         {
             // Find archives whose parent is the current archive.
-            List<Archive> parentArchives;
+            List<Archive> childArchives;
             // The recursion ends when no archive lists BaseID as its parent. A cycle in the Parent
             // values would recurse without end.
-            parentArchives = AllArchives.Archives.FindAll(a => a.Parent == BaseID);
+            childArchives = AllArchives.Archives.FindAll(a => a.Parent == BaseID);
 
-            foreach (Archive arch in parentArchives)
+            foreach (Archive arch in childArchives)
             {
                 string archName = arch.Name;
                 foreach (char c in Path.GetInvalidPathChars())
@@ -366,12 +366,12 @@ namespace DirectConnectService
                         // example, with IdleWait set to 5000, a file last written at 10:00:00 is
                         // skipped until 10:00:05. If the setting is missing or empty, every file
                         // passes the check.
-                        string checkFile = ConfigurationManager.AppSettings["IdleWait"];
+                        string idleWait = ConfigurationManager.AppSettings["IdleWait"];
                         Boolean IdleCheckPassed = true;
-                        if (!String.IsNullOrEmpty(checkFile))
+                        if (!String.IsNullOrEmpty(idleWait))
                         {
                             DateTime lastMod = File.GetLastWriteTime(files[x]);
-                            lastMod = lastMod.AddMilliseconds(Convert.ToDouble(checkFile));
+                            lastMod = lastMod.AddMilliseconds(Convert.ToDouble(idleWait));
                             if (DateTime.Now < lastMod)
                             {
                                 IdleCheckPassed = false;
@@ -391,21 +391,21 @@ namespace DirectConnectService
                             string dir = Path.GetDirectoryName(files[x]);
 
                             //rename the file avoid collision during import - FRAGILE, will break if file name already exists.
-                            string hndFile = "";
+                            string renamedFile = "";
 
                             // The underscore prefix is toggled, so "a.pdf" becomes "_a.pdf" and
                             // "_a.pdf" becomes "a.pdf". File.Move throws if the target name
                             // already exists. The exception then abandons the whole batch,
                             // including files already renamed earlier in the loop.
-                            if(fileName.Substring(0,1) == "_") hndFile = Path.Combine(dir, fileName.Substring(1));
-                            else hndFile = Path.Combine(dir, "_" + fileName);
+                            if(fileName.Substring(0,1) == "_") renamedFile = Path.Combine(dir, fileName.Substring(1));
+                            else renamedFile = Path.Combine(dir, "_" + fileName);
 
                             // The move happens before the import runs, so the name recorded in
                             // FileLoc is the renamed one. The original path no longer exists after
                             // this line.
-                            File.Move(files[x], hndFile);
+                            File.Move(files[x], renamedFile);
 
-                            docData.DocFile.FileLoc = hndFile;
+                            docData.DocFile.FileLoc = renamedFile;
 
                             docData.pass = "TRUE";
 
@@ -418,11 +418,11 @@ namespace DirectConnectService
                     xmlImport.Archive = new Ixretix.Objects.XMLImport.Archive[] { archiveData };
 
                     // Create Processor Object 
-                    Processor obj = new Processor(License);
+                    Processor processor = new Processor(License);
                     // Any exception from processing, or from the renames above, is handled below.
                     // It is logged and e-mailed, and it is never rethrown to IterateECM, so the
                     // sweep continues with the next archive.
-                    obj.ProcessXml(xmlImport);
+                    processor.ProcessXml(xmlImport);
                 }
                 catch (Exception ex)
                 {

@@ -128,7 +128,7 @@ namespace DirectConnectService
                             }
 
                             //Requirement Check
-                            List<Field> requiredFields = archiveFields.Cast<Field>().Where(requiredFieldItem => ((requiredFieldItem.Prop & (int)FileProps.FIELDPROPS.FIELD_REQUIRED) == (int)FileProps.FIELDPROPS.FIELD_REQUIRED)).ToList();
+                            List<Field> requiredFields = archiveFields.Where(requiredFieldItem => ((requiredFieldItem.Prop & (int)FileProps.FIELDPROPS.FIELD_REQUIRED) == (int)FileProps.FIELDPROPS.FIELD_REQUIRED)).ToList();
                             bool ensureRequiredFields = false;
                             List<string> missingRequiredFields = new List<string>();
                             foreach (Field requiredItem in requiredFields)
@@ -146,7 +146,7 @@ namespace DirectConnectService
                             // System fields are those carrying any of the timestamp, userstamp,
                             // extension, page-count or retention bits; each one the document omits
                             // is added with an empty value so it is filled below.
-                            List<Field> systemFields = archiveFields.Cast<Field>().Where(systemFieldItem => ((systemFieldItem.Prop & (int)(FileProps.FIELDPROPS.FIELD_TIMESTAMP)) == (int)(FileProps.FIELDPROPS.FIELD_TIMESTAMP)) | ((systemFieldItem.Prop & (int)(FileProps.FIELDPROPS.FIELD_USERSTAMP)) == (int)(FileProps.FIELDPROPS.FIELD_USERSTAMP)) | ((systemFieldItem.Prop & (int)(FileProps.FIELDPROPS.FIELD_SS_TIMESTAMP)) == (int)(FileProps.FIELDPROPS.FIELD_SS_TIMESTAMP)) | ((systemFieldItem.Prop & (int)(FileProps.FIELDPROPS.FIELD_SS_USERSTAMP)) == (int)(FileProps.FIELDPROPS.FIELD_SS_USERSTAMP)) | ((systemFieldItem.Prop & (int)(FileProps.FIELDPROPS.FIELD_FILEEXTENTION)) == (int)(FileProps.FIELDPROPS.FIELD_FILEEXTENTION)) | ((systemFieldItem.Prop & (int)(FileProps.FIELDPROPS.FIELD_STASHPAGECOUNT)) == (int)(FileProps.FIELDPROPS.FIELD_STASHPAGECOUNT)) | ((systemFieldItem.Prop & (int)(FileProps.FIELDPROPS.FIELD_RETENTIONDATE)) == (int)(FileProps.FIELDPROPS.FIELD_RETENTIONDATE))).ToList();
+                            List<Field> systemFields = archiveFields.Where(systemFieldItem => ((systemFieldItem.Prop & (int)(FileProps.FIELDPROPS.FIELD_TIMESTAMP)) == (int)(FileProps.FIELDPROPS.FIELD_TIMESTAMP)) | ((systemFieldItem.Prop & (int)(FileProps.FIELDPROPS.FIELD_USERSTAMP)) == (int)(FileProps.FIELDPROPS.FIELD_USERSTAMP)) | ((systemFieldItem.Prop & (int)(FileProps.FIELDPROPS.FIELD_SS_TIMESTAMP)) == (int)(FileProps.FIELDPROPS.FIELD_SS_TIMESTAMP)) | ((systemFieldItem.Prop & (int)(FileProps.FIELDPROPS.FIELD_SS_USERSTAMP)) == (int)(FileProps.FIELDPROPS.FIELD_SS_USERSTAMP)) | ((systemFieldItem.Prop & (int)(FileProps.FIELDPROPS.FIELD_FILEEXTENTION)) == (int)(FileProps.FIELDPROPS.FIELD_FILEEXTENTION)) | ((systemFieldItem.Prop & (int)(FileProps.FIELDPROPS.FIELD_STASHPAGECOUNT)) == (int)(FileProps.FIELDPROPS.FIELD_STASHPAGECOUNT)) | ((systemFieldItem.Prop & (int)(FileProps.FIELDPROPS.FIELD_RETENTIONDATE)) == (int)(FileProps.FIELDPROPS.FIELD_RETENTIONDATE))).ToList();
                             foreach (Field systemItem in systemFields.ToList())
                             {
                                 bool foundSystemItem = false;
@@ -189,7 +189,7 @@ namespace DirectConnectService
                            
 
 
-                            List<Field> arfields = new List<Field>();
+                            List<Field> addedFields = new List<Field>();
                             List<Field> bottomupmapped = new List<Field>();
 
                             ignoreField = ensureRequiredFields;
@@ -199,28 +199,28 @@ namespace DirectConnectService
                                 // Names are matched case-insensitively against the root field
                                 // list; a field the database does not know throws rather than
                                 // being skipped.
-                                IEnumerable<Field> fin = archiveRootFields.Cast<Field>().Where(allFieldItem => allFieldItem.Name.ToLower() == fieldItem.Name.ToLower());
-                                Field dFin = fin.FirstOrDefault();
-                                if (dFin == null) { Console.WriteLine(DateTime.Now.ToString() + "\t" +"Field not found in the database. " + fieldItem.Name); throw new InvalidOperationException("Field not found in the database. " + fieldItem.Name); }
-                                fieldItem.FieldId = dFin.ID.ToString();
-                                IEnumerable<Field> ins = arfields.Cast<Field>().Where(docFieldItem => docFieldItem.Name == fieldItem.Name);
-                                Field fi = null;
+                                IEnumerable<Field> dbFieldMatches = archiveRootFields.Where(allFieldItem => allFieldItem.Name.ToLower() == fieldItem.Name.ToLower());
+                                Field dbField = dbFieldMatches.FirstOrDefault();
+                                if (dbField == null) { Console.WriteLine(DateTime.Now.ToString() + "\t" +"Field not found in the database. " + fieldItem.Name); throw new InvalidOperationException("Field not found in the database. " + fieldItem.Name); }
+                                fieldItem.FieldId = dbField.ID.ToString();
+                                IEnumerable<Field> sameNameAdded = addedFields.Where(docFieldItem => docFieldItem.Name == fieldItem.Name);
+                                Field multiRowField = null;
 
                                 //Fix for items being passed being added twice.
-                                if (ins.Count() > 0)
+                                if (sameNameAdded.Count() > 0)
                                 {
-                                    if ((ins.First().Prop & (int)FileProps.FIELDPROPS.FIELD_MULTIROW) == (int)FileProps.FIELDPROPS.FIELD_MULTIROW) { fi = ins.FirstOrDefault(); }
+                                    if ((sameNameAdded.First().Prop & (int)FileProps.FIELDPROPS.FIELD_MULTIROW) == (int)FileProps.FIELDPROPS.FIELD_MULTIROW) { multiRowField = sameNameAdded.FirstOrDefault(); }
                                     else
                                     {
-                                        int tindex = fields.FindIndex(l => l.ID.ToString().Equals(fieldItem.FieldId));
-                                        fields[tindex].VAL = fieldItem.value;
+                                        int existingIndex = fields.FindIndex(l => l.ID.ToString().Equals(fieldItem.FieldId));
+                                        fields[existingIndex].VAL = fieldItem.value;
                                         continue;
                                     }
                                 }
 
 
                                 //next look for system fields
-                                if ((dFin.Prop & (int)FileProps.FIELDPROPS.FIELD_TIMESTAMP) == (int)FileProps.FIELDPROPS.FIELD_TIMESTAMP)
+                                if ((dbField.Prop & (int)FileProps.FIELDPROPS.FIELD_TIMESTAMP) == (int)FileProps.FIELDPROPS.FIELD_TIMESTAMP)
                                 {
                                     // Timestamp and userstamp fields are only filled when empty,
                                     // so a value supplied in the XML is kept.
@@ -229,16 +229,16 @@ namespace DirectConnectService
                                         fieldItem.value = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
                                     }
                                 }
-                                else if ((dFin.Prop & (int)FileProps.FIELDPROPS.FIELD_USERSTAMP) == (int)FileProps.FIELDPROPS.FIELD_USERSTAMP)
+                                else if ((dbField.Prop & (int)FileProps.FIELDPROPS.FIELD_USERSTAMP) == (int)FileProps.FIELDPROPS.FIELD_USERSTAMP)
                                 {
                                     if (fieldItem.value.Trim() == "")
                                     {
                                         fieldItem.value = "DirectConnect Import";
                                     }
                                 }
-                                else if ((dFin.Prop & (int)FileProps.FIELDPROPS.FIELD_SS_USERSTAMP) == (int)FileProps.FIELDPROPS.FIELD_SS_USERSTAMP)
+                                else if ((dbField.Prop & (int)FileProps.FIELDPROPS.FIELD_SS_USERSTAMP) == (int)FileProps.FIELDPROPS.FIELD_SS_USERSTAMP)
                                 {
-                                    switch (dFin.Type)
+                                    switch (dbField.Type)
                                     {
                                         case 1:
                                             if (fieldItem.value.Trim() == "")
@@ -255,101 +255,101 @@ namespace DirectConnectService
                                         default: break;
                                     }
                                 }
-                                else if ((dFin.Prop & (int)FileProps.FIELDPROPS.FIELD_FILEEXTENTION) == (int)FileProps.FIELDPROPS.FIELD_FILEEXTENTION)
+                                else if ((dbField.Prop & (int)FileProps.FIELDPROPS.FIELD_FILEEXTENTION) == (int)FileProps.FIELDPROPS.FIELD_FILEEXTENTION)
                                 {
                                     if (fieldItem.value.Trim() == "")
                                     {
                                         fieldItem.value = Path.GetExtension(doc.DocFile.FileLoc);
                                     }
                                 }
-                                else if ((dFin.Prop & (int)FileProps.FIELDPROPS.FIELD_STASHPAGECOUNT) == (int)FileProps.FIELDPROPS.FIELD_STASHPAGECOUNT)
+                                else if ((dbField.Prop & (int)FileProps.FIELDPROPS.FIELD_STASHPAGECOUNT) == (int)FileProps.FIELDPROPS.FIELD_STASHPAGECOUNT)
                                 {
                                     // The page count is always forced to "1", replacing any
                                     // supplied value.
                                     fieldItem.value = "1";
                                 }
-                                else if ((dFin.Prop & (int)FileProps.FIELDPROPS.FIELD_RETENTIONDATE) == (int)FileProps.FIELDPROPS.FIELD_RETENTIONDATE)
+                                else if ((dbField.Prop & (int)FileProps.FIELDPROPS.FIELD_RETENTIONDATE) == (int)FileProps.FIELDPROPS.FIELD_RETENTIONDATE)
                                 {
                                     Field bottomup = new Field();
-                                    bottomup.ID = dFin.ID;
-                                    bottomup.Prop = dFin.Prop;
-                                    bottomup.Name = dFin.Name;
+                                    bottomup.ID = dbField.ID;
+                                    bottomup.Prop = dbField.Prop;
+                                    bottomup.Name = dbField.Name;
                                     bottomupmapped.Add(bottomup);
                                 }
 
                                 //fill missing fields
-                                if (string.IsNullOrEmpty(fieldItem.value.Trim()) && fi == null)
+                                if (string.IsNullOrEmpty(fieldItem.value.Trim()) && multiRowField == null)
                                 {
-                                    if ((dFin.Prop & (int)FileProps.FIELDPROPS.FIELD_REQUIRED) == (int)FileProps.FIELDPROPS.FIELD_REQUIRED)
+                                    if ((dbField.Prop & (int)FileProps.FIELDPROPS.FIELD_REQUIRED) == (int)FileProps.FIELDPROPS.FIELD_REQUIRED)
                                     {
                                         Console.WriteLine(DateTime.Now.ToString() + "\t" +"Required field is missing. Field " + fieldItem.Name);
                                         throw new InvalidDataException("Required field is missing. Field " + fieldItem.Name);
                                     }
-                                    else if ((dFin.Prop & (int)FileProps.FIELDPROPS.FIELD_RETENTIONDATE) == (int)FileProps.FIELDPROPS.FIELD_RETENTIONDATE)
+                                    else if ((dbField.Prop & (int)FileProps.FIELDPROPS.FIELD_RETENTIONDATE) == (int)FileProps.FIELDPROPS.FIELD_RETENTIONDATE)
                                     {
                                         //this field is omitted
                                     }
                                     else
                                     {
-                                        string status = "Field was empty and will be ignored.  Field name \"" + dFin.Name + "\"";
+                                        string status = "Field was empty and will be ignored.  Field name \"" + dbField.Name + "\"";
                                     }
                                 }
                                 else
                                 {
-                                    FieldItem fii = new FieldItem();
-                                    Field fiii = new Field();
-                                    fii.ID = dFin.ID;
-                                    fiii.ID = dFin.ID;
-                                    fiii.Prop = dFin.Prop;
-                                    fiii.Name = dFin.Name;
-                                    fiii.Type = dFin.Type;
+                                    FieldItem indexValue = new FieldItem();
+                                    Field addedField = new Field();
+                                    indexValue.ID = dbField.ID;
+                                    addedField.ID = dbField.ID;
+                                    addedField.Prop = dbField.Prop;
+                                    addedField.Name = dbField.Name;
+                                    addedField.Type = dbField.Type;
 
-                                    if (dFin.Type == (int)FileProps.TYPENAMES.DB_DOUBLE)
+                                    if (dbField.Type == (int)FileProps.TYPENAMES.DB_DOUBLE)
                                     {
                                         if (!string.IsNullOrEmpty(fieldItem.value))
                                         {
-                                            decimal igg;
+                                            decimal amount;
                                             // Currency style accepts symbols and grouping, e.g.
                                             // "$1,234.50" becomes "1234.50"; unparseable text is
                                             // passed on unchanged.
-                                            if (decimal.TryParse(fieldItem.value, System.Globalization.NumberStyles.Currency, null, out igg))
+                                            if (decimal.TryParse(fieldItem.value, System.Globalization.NumberStyles.Currency, null, out amount))
                                             {
-                                                fieldItem.value = igg.ToString();
+                                                fieldItem.value = amount.ToString();
                                             }
                                         }
                                     }
-                                    if (dFin.Type == (int)FileProps.TYPENAMES.DB_DATETIME)
+                                    if (dbField.Type == (int)FileProps.TYPENAMES.DB_DATETIME)
                                     {
-                                        DateTime hmm;
+                                        DateTime parsedDate;
                                         try
                                         {
                                             // Non-ASCII characters are stripped first, then only
                                             // the fixed ISO-style formats are tried, since they
                                             // read the same in every culture; the result is sent
                                             // as UTC.
-                                            hmm = DateTime.ParseExact(System.Text.RegularExpressions.Regex.Replace(fieldItem.value, @"[^\u0000-\u007F]", string.Empty), nonAmbiguousDateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None);
-                                            fieldItem.value = hmm.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
+                                            parsedDate = DateTime.ParseExact(System.Text.RegularExpressions.Regex.Replace(fieldItem.value, @"[^\u0000-\u007F]", string.Empty), nonAmbiguousDateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None);
+                                            fieldItem.value = parsedDate.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ");
                                         }
                                         catch (FormatException ex)
                                         {
                                             // A mask starting with a day or month token is used
                                             // for an exact parse in the current culture; otherwise
                                             // a general parse is tried.
-                                            if (!string.IsNullOrEmpty(dFin.Mask) && ExactMask(dFin.Mask))
+                                            if (!string.IsNullOrEmpty(dbField.Mask) && ExactMask(dbField.Mask))
                                             {
                                                 // A value that parses here is only validated:
                                                 // fieldItem.value keeps its original text rather
                                                 // than the normalised form.
-                                                if (!DateTime.TryParseExact(Regex.Replace(fieldItem.value, @"[^\u0000-\u007F]", string.Empty), dFin.Mask, CultureInfo.CurrentCulture, DateTimeStyles.None, out hmm))
+                                                if (!DateTime.TryParseExact(Regex.Replace(fieldItem.value, @"[^\u0000-\u007F]", string.Empty), dbField.Mask, CultureInfo.CurrentCulture, DateTimeStyles.None, out parsedDate))
                                                 {
-                                                    fieldItem.Error = "Date failed mask validation: " + fieldItem.value + ", mask: " + dFin.Mask;
+                                                    fieldItem.Error = "Date failed mask validation: " + fieldItem.value + ", mask: " + dbField.Mask;
                                                     Console.WriteLine(DateTime.Now.ToString() + "\t" +fieldItem.Error);
                                                     throw new InvalidCastException(fieldItem.Error, ex);
                                                 }
                                             }
                                             else
                                             {
-                                                if (!DateTime.TryParse(Regex.Replace(fieldItem.value, @"[^\u0000-\u007F]", string.Empty), out hmm))
+                                                if (!DateTime.TryParse(Regex.Replace(fieldItem.value, @"[^\u0000-\u007F]", string.Empty), out parsedDate))
                                                 {
                                                     fieldItem.Error = "Invalild date: " + fieldItem.value;
                                                     Console.WriteLine(DateTime.Now.ToString() + "\t" +fieldItem.Error);
@@ -361,10 +361,10 @@ namespace DirectConnectService
 
 
                                     //finaly assign fields before parent/child
-                                    fii.VAL = fieldItem.value;
+                                    indexValue.VAL = fieldItem.value;
 
-                                    arfields.Add(fiii);
-                                    fields.Add(fii);
+                                    addedFields.Add(addedField);
+                                    fields.Add(indexValue);
                                 }
                             }
                             //finally assign fields for indexing
