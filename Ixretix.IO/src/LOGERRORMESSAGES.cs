@@ -76,9 +76,9 @@ namespace Ixretix.IO
                     intRetVal = -1;
                 }
             }
-            catch (Exception eSOFIO)
+            catch (Exception exc)
             {
-                sbErrorLogMsg.AppendLine(eSOFIO.Message);
+                sbErrorLogMsg.AppendLine(exc.Message);
                 CreatedFileSuccessfully = false;
                 intRetVal = -2;
             }
@@ -94,9 +94,9 @@ namespace Ixretix.IO
                     _streamWriter.Close();
                     CreatedFileSuccessfully = true;
                 }
-                catch(Exception eSWIO)
+                catch(Exception exc)
                 {
-                    sbErrorLogMsg.AppendLine(eSWIO.Message);
+                    sbErrorLogMsg.AppendLine(exc.Message);
                     CreatedFileSuccessfully = false;
                     intRetVal = -3;
                 }
@@ -137,7 +137,7 @@ namespace Ixretix.IO
             {
                 // On failure, ERRORMESSAGE keeps the original text together with the reason, so a
                 // caller can still see what was meant to be logged.
-                ErrorMSG = "Unable To Write To EventLog: " + ErrorMessage + Environment.NewLine + exc.Message.ToString();
+                ErrorMSG = "Unable To Write To EventLog: " + ErrorMessage + Environment.NewLine + exc.Message;
                 intRetVal = -4;
             }
             return intRetVal;

@@ -90,7 +90,7 @@ namespace Ixretix.IO
                 }
                 catch (Exception exc)
                 {
-                    ErrorMSG = "Unable to create directory: " + fullNetSettingsLocation + Environment.NewLine + exc.Message.ToString();
+                    ErrorMSG = "Unable to create directory: " + fullNetSettingsLocation + Environment.NewLine + exc.Message;
                     // An empty path means the folder is unavailable. Every public writer checks
                     // for this, and ERRORMESSAGE holds the reason.
                     fullNetSettingsLocation = "";
@@ -158,7 +158,7 @@ namespace Ixretix.IO
                 }
                 catch (Exception exc)
                 {
-                    ErrorMSG = "Unable to create Application Settings file: " + exc.Message.ToString();
+                    ErrorMSG = "Unable to create Application Settings file: " + exc.Message;
                     retVal = "ERROR creating file.";
                 }
             }
@@ -197,7 +197,7 @@ namespace Ixretix.IO
                 }
                 catch (Exception exc)
                 {
-                    ErrorMSG = "Unable to create xml file: " + exc.Message.ToString();
+                    ErrorMSG = "Unable to create xml file: " + exc.Message;
                     intRetVal = -1;
                 }
             }
@@ -267,7 +267,7 @@ namespace Ixretix.IO
                 }
                 catch (Exception exc)
                 {
-                    ErrorMSG = "Unable to add Setting: " + exc.Message.ToString();
+                    ErrorMSG = "Unable to add Setting: " + exc.Message;
                     intRetVal = -1;
                 }
             }
@@ -352,7 +352,7 @@ namespace Ixretix.IO
                 }
                 catch (Exception exc)
                 {
-                    ErrorMSG = "Unable to add Attribute: " + exc.Message.ToString();
+                    ErrorMSG = "Unable to add Attribute: " + exc.Message;
                     intRetVal = -1;
                 }
             }
@@ -395,7 +395,7 @@ namespace Ixretix.IO
                 }
                 catch (Exception exc)
                 {
-                    ErrorMSG = "Unable to Get Setting: " + Setting + ". " + exc.Message.ToString();
+                    ErrorMSG = "Unable to Get Setting: " + Setting + ". " + exc.Message;
                 }
             }
             else
@@ -453,7 +453,7 @@ namespace Ixretix.IO
                 }
                 catch (Exception exc)
                 {
-                    ErrorMSG = "Unable to Get Attribute: " + Attribute + ". " + exc.Message.ToString();
+                    ErrorMSG = "Unable to Get Attribute: " + Attribute + ". " + exc.Message;
                 }
             }
             else

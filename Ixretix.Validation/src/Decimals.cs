@@ -75,13 +75,13 @@ namespace Ixretix.Validation
                 string symbolDecimal = match.Groups[4].Success ? match.Groups[4].Value : "";
                 // Only a '0' run marks a fixed number of decimals; a '#' run sets the count
                 // without this flag.
-                bool whole = match.Groups[6].Success;
+                bool fixedDecimals = match.Groups[6].Success;
                 int? decimals = match.Groups[6].Success ? match.Groups[6].Length : (match.Groups[5].Success ? match.Groups[5].Length : (int?)null);
                 CurrencySymbol = symbol;
                 GroupSeparator = group;
                 GroupSize = size;
                 DecimalSeparator = symbolDecimal;
-                WholeNumber = whole;
+                FixedDecimals = fixedDecimals;
                 DecimalDigits = decimals;
             }
             public string CurrencySymbol { get; set; }
@@ -89,7 +89,7 @@ namespace Ixretix.Validation
             public int GroupSize { get; set; }
             public string DecimalSeparator { get; set; }
             public int? DecimalDigits { get; set; }
-            public bool WholeNumber { get; set; }
+            public bool FixedDecimals { get; set; }
             public CultureInfo FormatCulture
             {
                 get { return GetCultureInfo(); }

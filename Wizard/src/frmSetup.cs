@@ -125,12 +125,12 @@ namespace Wizard {
                     }
                 }
             }
-            SmtpSection section2 = (SmtpSection) this.config.GetSection("system.net/mailSettings/smtp");
-            this.chkSsl.Checked = section2.Network.EnableSsl;
-            this.txtSmtpServer.Text = section2.Network.Host;
-            this.txtSmtpPort.Text = section2.Network.Port.ToString();
-            this.txtSmtpUser.Text = section2.Network.UserName;
-            this.txtSmtpPassword.Text = section2.Network.Password;
+            SmtpSection smtpSection = (SmtpSection) this.config.GetSection("system.net/mailSettings/smtp");
+            this.chkSsl.Checked = smtpSection.Network.EnableSsl;
+            this.txtSmtpServer.Text = smtpSection.Network.Host;
+            this.txtSmtpPort.Text = smtpSection.Network.Port.ToString();
+            this.txtSmtpUser.Text = smtpSection.Network.UserName;
+            this.txtSmtpPassword.Text = smtpSection.Network.Password;
             // The admin account is read only when its settings file exists. Otherwise the user
             // boxes stay empty.
             if (File.Exists(Path.Combine(this.currentPath, "AdminAuthenticationSettings.xml"))) {
@@ -256,12 +256,12 @@ namespace Wizard {
                         break;
                 }
             }
-            SmtpSection section2 = (SmtpSection) this.config.GetSection("system.net/mailSettings/smtp");
-            section2.Network.EnableSsl = this.chkSsl.Checked;
-            section2.Network.Host = this.txtSmtpServer.Text;
-            section2.Network.Port = Convert.ToInt32(this.txtSmtpPort.Text);
-            section2.Network.UserName = this.txtSmtpUser.Text;
-            section2.Network.Password = this.txtSmtpPassword.Text;
+            SmtpSection smtpSection = (SmtpSection) this.config.GetSection("system.net/mailSettings/smtp");
+            smtpSection.Network.EnableSsl = this.chkSsl.Checked;
+            smtpSection.Network.Host = this.txtSmtpServer.Text;
+            smtpSection.Network.Port = Convert.ToInt32(this.txtSmtpPort.Text);
+            smtpSection.Network.UserName = this.txtSmtpUser.Text;
+            smtpSection.Network.Password = this.txtSmtpPassword.Text;
             // The config is saved before the service is installed or started, so the engine starts
             // with the new settings.
             this.config.Save();
