@@ -465,34 +465,32 @@ namespace Ixretix.Imaging.ATK
         {
             List<string> pageFiles = new List<string>();
             int iRet = -1;
-            string TargetFile = Target;
-            ImageInfo info = null;
 
-            info = RegisteredDecoders.GetImageInfo(Source);
+            ImageInfo info = RegisteredDecoders.GetImageInfo(Source);
             // GetImageInfo is outside the try, so a missing or unreadable source throws to the
             // caller instead of returning -1.
-            int page = info.FrameCount;
+            int pageCount = info.FrameCount;
             try
             {                                                
                 TEMPFILES tmpFile = new TEMPFILES("TifftoPDF");
 
                 // Each page goes to its own temporary TIFF so that the PDF encoder can stream the
                 // pages from disk through FileSystemImageSource.
-                for (int x = 0; x < page; x++)
+                for (int x = 0; x < pageCount; x++)
                 {                                                            
                     AtalaImage result = GetAtalaImageTiff(Source, x);
  
                     // If Scale Down is specified, then set the resulting image to the scaled down version. If not, do nothing. 
                     if (scaleDown)
                     {
-                        var settings = new ImageProcessor();
+                        var processor = new ImageProcessor();
 
                         // Settings stays null when IPSettings.xml is missing or fails to
                         // deserialize, and scaling is then skipped, so the PDF is built from
                         // full-size pages.
-                        if (settings.Settings != null)
+                        if (processor.Settings != null)
                         {
-                            AtalaImage resultScaleDown = settings.ScaleImage(result);
+                            AtalaImage resultScaleDown = processor.ScaleImage(result);
 
                             // A failed scale yields null, and the page then falls back to the
                             // unscaled image rather than aborting the conversion.
@@ -512,7 +510,7 @@ namespace Ixretix.Imaging.ATK
                 // Once complete, take set of TifF/PDF and turn it into a single PDF
                 FileSystemImageSource source = new FileSystemImageSource(pageFiles.ToArray(), true);
 
-                System.IO.FileStream fs = new System.IO.FileStream(TargetFile, FileMode.Create);
+                System.IO.FileStream fs = new System.IO.FileStream(Target, FileMode.Create);
                 var encoder = new PdfEncoder();                
 
                 encoder.Save(fs, source, null);
@@ -527,8 +525,6 @@ namespace Ixretix.Imaging.ATK
                 // still removed by the loop below.
                 iRet = -1;
             }
-
-            info = null; 
 
             foreach(string s in pageFiles)
             {
@@ -620,12 +616,12 @@ namespace Ixretix.Imaging.ATK
             string outputPath = Path.Combine(OutPutDirectory, Path.GetFileNameWithoutExtension(FilePath) + ".png"); 
 
             // Using this to proivide the kind of concurrency control we need.
-            lock (String.Intern(outputPath.ToString()))
+            lock (String.Intern(outputPath))
             {                               
                     var thumb = new Atalasoft.Imaging.ImageProcessing.Thumbnail(new Size(Width, Height));
                     using (AtalaImage created = thumb.Create(atlImage))
                     {
-                        created.Save(outputPath.ToString(), new PngEncoder(), null);
+                        created.Save(outputPath, new PngEncoder(), null);
                     }
             }
             atlImage.Dispose();
@@ -652,15 +648,15 @@ namespace Ixretix.Imaging.ATK
             {
                 try
                 {
-                    var sSettings = System.IO.Path.Combine(sPath, "IPSettings.xml");
+                    var settingsPath = System.IO.Path.Combine(sPath, "IPSettings.xml");
 
-                    if (System.IO.File.Exists(sSettings))
+                    if (System.IO.File.Exists(settingsPath))
                     {
-                        var settingsFile = new System.Xml.Serialization.XmlSerializer(typeof(ImageProcessorSettings));
+                        var serializer = new System.Xml.Serialization.XmlSerializer(typeof(ImageProcessorSettings));
 
-                        var fileStream = new System.IO.FileStream(sSettings, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+                        var fileStream = new System.IO.FileStream(settingsPath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
 
-                        this.Settings = (ImageProcessorSettings)settingsFile.Deserialize(fileStream);
+                        this.Settings = (ImageProcessorSettings)serializer.Deserialize(fileStream);
                     }
                 }
                 catch (Exception Ex)

@@ -81,7 +81,7 @@ namespace Ixretix.Imaging.ATK
 				ImageInfo info = RegisteredDecoders.GetImageInfo(DocPath);
 				// This is the last frame index, not a count, so the loops below use <=. For a
 				// 3-page file it is 2.
-				int FrameCount = info.FrameCount - 1;
+				int lastFrame = info.FrameCount - 1;
 
 				AnnotateViewer viewer = new AnnotateViewer();
 
@@ -147,7 +147,7 @@ namespace Ixretix.Imaging.ATK
 					// its page is inserted into doc. They are closed only after the save.
 					List<PdfDocument> pdfRef = new List<PdfDocument>();
 					MemoryStream ms = new MemoryStream();
-					for (int frame = 0; frame <= FrameCount; frame++)
+					for (int frame = 0; frame <= lastFrame; frame++)
 					{
 						if (controller.Layers.Count > frame)
 						{
@@ -162,7 +162,7 @@ namespace Ixretix.Imaging.ATK
 								{
 									// Burns on a wider format than 1-bit so the annotation colours
 									// survive. The 1-bit format is restored after burning.
-									viewer.Image = viewer.Image.GetChangedPixelFormat((PixelFormat)1052676);
+									viewer.Image = viewer.Image.GetChangedPixelFormat(PixelFormat.Pixel16bppGrayscale);
 									hasIndex = true;
 								}
 								else
@@ -173,7 +173,7 @@ namespace Ixretix.Imaging.ATK
 								// These formats count as low colour. On such pages translucent
 								// rectangles become fixed semi-transparent yellow fills, so they
 								// stay visible.
-								isBitonal = (int)img.PixelFormat == 1052676 || (int)img.PixelFormat == 397442 || (int)img.PixelFormat == 133248 || (int)img.PixelFormat == 198659 || (int)img.PixelFormat == (int)PixelFormat.Pixel1bppIndexed;
+								isBitonal = img.PixelFormat == PixelFormat.Pixel16bppGrayscale || img.PixelFormat == PixelFormat.Pixel16bppGrayscaleAlpha || img.PixelFormat == PixelFormat.Pixel8bppGrayscale || img.PixelFormat == PixelFormat.Pixel8bppIndexed || img.PixelFormat == PixelFormat.Pixel1bppIndexed;
 
 								if (isBitonal) // need to make sure that the various coloring of annotations can be easily viewed, so partial alpha on the rectangle annotations
 								{
@@ -309,7 +309,7 @@ namespace Ixretix.Imaging.ATK
 					bool isBitonal = false;
 					// Reset for each burned page, so only indexed pages go back to their indexed format.
 					PixelFormat? indexPF = null;
-					for (int frame = 0; frame <= FrameCount; frame++)
+					for (int frame = 0; frame <= lastFrame; frame++)
 					{
 						if (controller.Layers.Count > frame && controller.Layers[frame].Items.Count > 0)
 						{
@@ -331,7 +331,7 @@ namespace Ixretix.Imaging.ATK
 								// Unlike the PDF path, 24bpp BGR also counts here. That includes
 								// indexed pages that were just widened, so their rectangles also
 								// get the yellow fill.
-								isBitonal = (int)img.PixelFormat == 1052676 || (int)img.PixelFormat == 397442 || (int)img.PixelFormat == 133248 || (int)img.PixelFormat == 198659 || (int)img.PixelFormat == (int)PixelFormat.Pixel1bppIndexed || (int)img.PixelFormat == (int)PixelFormat.Pixel24bppBgr;
+								isBitonal = img.PixelFormat == PixelFormat.Pixel16bppGrayscale || img.PixelFormat == PixelFormat.Pixel16bppGrayscaleAlpha || img.PixelFormat == PixelFormat.Pixel8bppGrayscale || img.PixelFormat == PixelFormat.Pixel8bppIndexed || img.PixelFormat == PixelFormat.Pixel1bppIndexed || img.PixelFormat == PixelFormat.Pixel24bppBgr;
 
 								if (isBitonal) // need to make sure that the various coloring of annotations can be easily viewed, so partial alpha on the rectangle annotations
 								{

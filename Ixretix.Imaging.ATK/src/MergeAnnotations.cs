@@ -78,27 +78,27 @@ namespace Ixretix.Imaging.ATK
                     layerDataCollectionList = annoXml.GetElementsByTagName("LayerDataCollection");
 
                     ///If null or now element found
-                    bool bTestRun = false;
+                    bool bRecreatedEmpty = false;
                     // A file without a LayerDataCollection is rewritten as an empty file with the
                     // counted pages, dropping whatever it held.
                     if (layerDataCollectionList == null || layerDataCollectionList.Count < 1)
                     {
                         ///Create file
-                        string emptyFile = CreateEmptyAnnotationFile(strStartingFile, iPageCount);
-                        if (!string.IsNullOrEmpty(emptyFile))
-                            return emptyFile;
+                        string createError = CreateEmptyAnnotationFile(strStartingFile, iPageCount);
+                        if (!string.IsNullOrEmpty(createError))
+                            return createError;
                         annoXml.Load(strStartingFile);
 
                         layerDataCollectionList = annoXml.GetElementsByTagName("LayerDataCollection");
                         parentLayerDataCollectionNode = layerDataCollectionList[0];
-                        bTestRun = true;
+                        bRecreatedEmpty = true;
                     }
                     else //get it from the file
                     {
                         parentLayerDataCollectionNode = layerDataCollectionList[0];
                     }
 
-                    if (!bTestRun)
+                    if (!bRecreatedEmpty)
                     {
                         ///See how many pages are in this file
                         int layerDataPageCount = 0;
@@ -163,8 +163,8 @@ namespace Ixretix.Imaging.ATK
                         {
                             for (int x = 0; x < tmpPageCount; x++)
                             {
-                                XmlElement blankLayerData = CreateLayerDataElement(ref annoXml, actualLayerData[x].InnerXml);
-                                parentLayerDataCollectionNode.AppendChild(blankLayerData);
+                                XmlElement copiedLayerData = CreateLayerDataElement(ref annoXml, actualLayerData[x].InnerXml);
+                                parentLayerDataCollectionNode.AppendChild(copiedLayerData);
                             }
                         }
 
@@ -256,11 +256,11 @@ namespace Ixretix.Imaging.ATK
             TEMPFILES tmp = new TEMPFILES();
             ret = tmp.TempFileName(".ssa", false);
 
-            string sb = CreateEmptyAnnotationFile(ret, layers.Length);
+            string createError = CreateEmptyAnnotationFile(ret, layers.Length);
 
             if(System.IO.File.Exists(FromAnnoFile))
             {
-                if (string.IsNullOrEmpty(sb))
+                if (string.IsNullOrEmpty(createError))
                 {
                     XmlDocument annoFile = new XmlDocument();
                     annoFile.Load(FromAnnoFile);
@@ -298,14 +298,14 @@ namespace Ixretix.Imaging.ATK
                 }
                 else
                 {
-                    ret = "ERROR: " + sb;
+                    ret = "ERROR: " + createError;
                 }
             }
             else
             {
-                if (!string.IsNullOrEmpty(sb))
+                if (!string.IsNullOrEmpty(createError))
                 {
-                    ret = "ERROR: " + sb;
+                    ret = "ERROR: " + createError;
                 }
             }
 
