@@ -33,7 +33,6 @@ namespace Ixretix.DataAccess
             {
                 try
                 {
-                    List<Archive> _Archives = new List<Archive>();
                     SqlCommand oCmd = new System.Data.SqlClient.SqlCommand();
                     oCmd.CommandText = "Select [Value] from ssDefaults where IID=1";
                     oCmd.Connection = oConn;
@@ -63,7 +62,6 @@ namespace Ixretix.DataAccess
             {
                 try
                 {
-                    List<Archive> _Archives = new List<Archive>();
                     SqlCommand oCmd = new System.Data.SqlClient.SqlCommand();
                     // ArchiveId is an int, so concatenating it cannot inject text. It always
                     // produces a numeric literal, for example "where IID=7".
@@ -94,7 +92,6 @@ namespace Ixretix.DataAccess
             {
                 try
                 {
-                    List<Archive> _Archives = new List<Archive>();
                     SqlCommand oCmd = new System.Data.SqlClient.SqlCommand();
                     // Bit 16 of Properties marks the version archive. Properties 18 (16|2)
                     // matches, and 2 does not.
@@ -390,7 +387,6 @@ namespace Ixretix.DataAccess
 
                 SqlCommand oCmd = new System.Data.SqlClient.SqlCommand ();
                 oCmd.CommandText = "ssArchives_AddArchive";
-                SqlParameter oParameter = new System.Data.SqlClient.SqlParameter ();
                 oCmd.CommandType = System.Data.CommandType.StoredProcedure;
                 oCmd.Connection = oConn;
 
@@ -405,7 +401,7 @@ namespace Ixretix.DataAccess
                 oCmd.Parameters.Add("@ParentID", System.Data.SqlDbType.VarChar).Value = newArchive.Parent;
                 oCmd.Parameters.Add("@FullTextPath", System.Data.SqlDbType.VarChar).Value = newArchive.FullTextPath;
                 oCmd.Parameters.AddWithValue("@Options", newArchive.Properties);
-                oParameter = oCmd.Parameters.Add("@FolderID", System.Data.SqlDbType.Int, 8);
+                SqlParameter oParameter = oCmd.Parameters.Add("@FolderID", System.Data.SqlDbType.Int, 8);
                 oParameter.Value = 0;
                 oParameter.Direction = System.Data.ParameterDirection.Output;
 

@@ -15,11 +15,11 @@ namespace Ixretix.DataAccess
     {
         public string DbConnectionString { get; set; }
 
-        public List<string> GetXOMLPaths(bool ImortScansOnly)
+        public List<string> GetXOMLPaths(bool ImportScansOnly)
         {
             List<string> xomlPathList = new List<string>();
-            DataConnections dataConnetions = new DataConnections();
-            List<string> capturePaths = dataConnetions.CaptureWorkflowPaths(DbConnectionString);
+            DataConnections dataConnections = new DataConnections();
+            List<string> capturePaths = dataConnections.CaptureWorkflowPaths(DbConnectionString);
             List<string> importScanPaths = new List<string>();
 
             foreach (string path in capturePaths)
@@ -29,7 +29,7 @@ namespace Ixretix.DataAccess
                     // Every file in the folder is taken regardless of extension, and each folder
                     // adds to the list from the previous ones.
                     xomlPathList.AddRange(Directory.GetFiles(path));
-                    if (ImortScansOnly)
+                    if (ImportScansOnly)
                     {
                         string data = string.Empty;
                         foreach (string xomlPath in xomlPathList)
@@ -46,9 +46,9 @@ namespace Ixretix.DataAccess
                 }
             }
 
-            // When ImortScansOnly is true only matching import-scan files are returned. When it
+            // When ImportScansOnly is true only matching import-scan files are returned. When it
             // is false all files found in the capture folders are returned.
-            if (ImortScansOnly) { xomlPathList = importScanPaths; }
+            if (ImportScansOnly) { xomlPathList = importScanPaths; }
 
             return xomlPathList;
         }

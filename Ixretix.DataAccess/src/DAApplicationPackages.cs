@@ -95,8 +95,6 @@ namespace Ixretix.DataAccess
 
         public void InsertPackage(int DatabaseID, string PackageName)
         {
-            List<ApplicationPackage> packages = new List<ApplicationPackage>();
-
             using (SqlConnection con = new SqlConnection(DbConnectionString))
             {
                 try
@@ -121,8 +119,6 @@ namespace Ixretix.DataAccess
 
         public void DeletePackage(int ID)
         {
-            List<ApplicationPackage> packages = new List<ApplicationPackage>();
-
             using (SqlConnection con = new SqlConnection(DbConnectionString))
             {
                 try

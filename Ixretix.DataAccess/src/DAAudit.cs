@@ -60,7 +60,6 @@ namespace Ixretix.DataAccess
             SqlConnection myConnection = new SqlConnection(connectionString);
             myConnection.Open();
             SqlCommand cmd = new SqlCommand();
-            List<LogEntry> logEntries = new List<LogEntry>();
             cmd.Connection = myConnection;
             cmd.CommandText = "Update ssAudit SET DocID = @NewDoc, ArchiveID = @NewArchive WHERE DocID = @OldDoc and ArchiveID = @OldArchive";
 
@@ -68,7 +67,6 @@ namespace Ixretix.DataAccess
             cmd.Parameters.AddWithValue("@OldArchive", OldArchive);
             cmd.Parameters.AddWithValue("@NewDoc", NewDocument);
             cmd.Parameters.AddWithValue("@NewArchive", NewArchive);
-            cmd.Connection = myConnection;
             // ExecuteReader still runs the UPDATE, but the reader is never closed before the
             // connection is.
             cmd.ExecuteReader();
@@ -91,7 +89,6 @@ namespace Ixretix.DataAccess
 
             cmd.Parameters.AddWithValue("@DocumentID", Document);
             cmd.Parameters.AddWithValue("@ArchiveID", Archive);
-            cmd.Connection = myConnection;
             SqlDataReader rdr = cmd.ExecuteReader();
             while (rdr.Read())
             {

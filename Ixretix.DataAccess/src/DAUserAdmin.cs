@@ -37,14 +37,14 @@ WHERE sec.[Type] >= 2 AND sec.[User]=@Username AND sea.[Name] IS NOT NULL";
 
                         // The reader is not wrapped in a using block. It is closed when the
                         // connection is disposed at the end of the outer using.
-                        SqlDataReader foo = oCmd.ExecuteReader();
+                        SqlDataReader reader = oCmd.ExecuteReader();
 
-                        while ( foo.Read() )
+                        while ( reader.Read() )
                         {
                             SearchSecurity oSec = new SearchSecurity();
-                            int iSecType = foo.GetInt32( 1 );
-                            int iSecLev = foo.GetInt32( 2 );
-                            oSec.Id = foo.GetInt32( 0 );
+                            int iSecType = reader.GetInt32( 1 );
+                            int iSecLev = reader.GetInt32( 2 );
+                            oSec.Id = reader.GetInt32( 0 );
 
                             // This maps the stored Type and SecurityLevel to the Properties value
                             // of SearchSecurity. With level 1, Type 3 gives 14 and any other type
@@ -179,7 +179,7 @@ WHERE sec.[Type] >= 2 AND sec.[User]=@Username AND sea.[Name] IS NOT NULL";
         /// </summary>
         public static int GetSecurityType( string DbConnectionString, int Id, string User )
         {
-            int securityLevel;
+            int securityType;
             try
             {
                 using ( SqlConnection oConnection = new SqlConnection( DbConnectionString ) )
@@ -191,12 +191,12 @@ WHERE sec.[Type] >= 2 AND sec.[User]=@Username AND sea.[Name] IS NOT NULL";
                         oCmd.CommandText = "SELECT [Type] FROM [ssSecurity] WHERE [FolderID] = @FolderID AND [User] = @User AND [Type] < 2";
                         oCmd.Parameters.AddWithValue( "@FolderID", Id );
                         oCmd.Parameters.AddWithValue( "@User", User );
-                        securityLevel = ( int )oCmd.ExecuteScalar();
+                        securityType = ( int )oCmd.ExecuteScalar();
                     }
                 }
             }
-            catch ( Exception ) { securityLevel = -1; }
-            return securityLevel;
+            catch ( Exception ) { securityType = -1; }
+            return securityType;
         }
 
         /// <summary>
@@ -205,7 +205,7 @@ WHERE sec.[Type] >= 2 AND sec.[User]=@Username AND sea.[Name] IS NOT NULL";
         /// </summary>
         public static int GetSearchType( string DbConnectionString, int Id, string User )
         {
-            int securityLevel;
+            int securityType;
             try
             {
                 using ( SqlConnection oConnection = new SqlConnection( DbConnectionString ) )
@@ -217,12 +217,12 @@ WHERE sec.[Type] >= 2 AND sec.[User]=@Username AND sea.[Name] IS NOT NULL";
                         oCmd.CommandText = "SELECT [Type] FROM [ssSecurity] WHERE [FolderID] = @FolderID AND [User] = @User AND [Type] > 1";
                         oCmd.Parameters.AddWithValue( "@FolderID", Id );
                         oCmd.Parameters.AddWithValue( "@User", User );
-                        securityLevel = ( int )oCmd.ExecuteScalar();
+                        securityType = ( int )oCmd.ExecuteScalar();
                     }
                 }
             }
-            catch ( Exception ) { securityLevel = -1; }
-            return securityLevel;
+            catch ( Exception ) { securityType = -1; }
+            return securityType;
         }
 
         /// <summary>
@@ -523,7 +523,6 @@ WHERE sec.[Type] >= 2 AND sec.[User]=@Username AND sea.[Name] IS NOT NULL";
         public static int UnsecureUserOrGroup( string masterConnectionString, string targetConnectionString, string user, string databaseName )
         {
             int status;
-            SecuredGroupsList lists = new SecuredGroupsList();
 
             try
             {

@@ -74,8 +74,6 @@ namespace Ixretix.DataAccess
             SqlConnection iConn = new SqlConnection();
             iConn.ConnectionString = ConnectionString;
             iConn.Open();
-            DatabaseList Databases = new DatabaseList();
-            Databases.Databases = new List<Database>();
             string strSQL = "Select [GroupName] from ssConnections where ConnectionName=@CN";
 
             SqlCommand sqlDBReadCmd = new SqlCommand(strSQL, iConn);
@@ -170,7 +168,7 @@ namespace Ixretix.DataAccess
                 // for the insert.
                 sqlDBReadCmd.CommandText = "Insert into ssConnectionStrings ([Name], [ConnectionString]) values (@Name, @Value)";
                 sqlDBReadCmd.Parameters.AddWithValue("@Value", DbConnectionString);
-                int nResult = sqlDBReadCmd.ExecuteNonQuery();
+                sqlDBReadCmd.ExecuteNonQuery();
             }
 
             sqlDBReadCmd.Dispose();
@@ -250,9 +248,8 @@ namespace Ixretix.DataAccess
                     nInboxArchiveOption = 1;
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string sMessage = e.Message;
             }
             finally
             {
@@ -341,8 +338,6 @@ namespace Ixretix.DataAccess
         /// </summary>
         public void UpdatessInfoFolderOptions(string ConnectionString, int FolderType, int Value)
         {
-            string Message = string.Empty;
-
             string Info = "archiveoptions";
             if (FolderType == (int)EInboxArchive.Inbox)
                 Info = "inboxoptions";
@@ -399,9 +394,8 @@ namespace Ixretix.DataAccess
                     cmd.ExecuteNonQuery();
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                Message = e.Message;
             }
             finally
             {
@@ -452,9 +446,8 @@ namespace Ixretix.DataAccess
                     rdr.Close();
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string sMessage = e.Message;
             }
             finally
             {

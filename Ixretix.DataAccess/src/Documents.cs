@@ -543,8 +543,8 @@ namespace Ixretix.DataAccess
 					foreach (SearchDetail oData in SearchData)
 					{
 						tableFieldStatement = string.Empty;
-						Field oDataValue = lstArchiveFields.Find(e => e.ID == oData.FID);
-						if (oDataValue == null)
+						Field searchField = lstArchiveFields.Find(e => e.ID == oData.FID);
+						if (searchField == null)
 						{
 							if (bUsingMv)
 							{
@@ -555,29 +555,29 @@ namespace Ixretix.DataAccess
 							else
 							{
 								List<Field> additionalFields = GetArchiveFields(ref oConn, fnOSearch.Parent);
-								oDataValue = additionalFields.Find(e => e.ID == oData.FID);
+								searchField = additionalFields.Find(e => e.ID == oData.FID);
 							}
 						}
 
 						paramCounter++;
 						// verify the field is available to this archive
-						if (oDataValue == null)
+						if (searchField == null)
 						{
 							string promptLabel = oData.Prompt.EndsWith(":") ? oData.Prompt.Substring(0, oData.Prompt.Length - 1) : oData.Prompt;
 							throw new NotFoundException($"The field associated with the {promptLabel} search prompt is no longer a field on the archive and cannot be searched.");
 						}
 
 						string fieldAlias = "f.";
-						if (oDataValue.Parent > 0)
+						if (searchField.Parent > 0)
 						{
 							fieldAlias = "tf.";
 						}
-						if ((oDataValue.Prop & (int)FolderFieldProperty.Multivalue) == (int)FolderFieldProperty.Multivalue)
+						if ((searchField.Prop & (int)FolderFieldProperty.Multivalue) == (int)FolderFieldProperty.Multivalue)
 						{
 							fieldAlias = "mv.";
 						}
 
-						int oDataType = oDataValue.Type;
+						int oDataType = searchField.Type;
 						string _where = oData.VAL;
 						bool isBetween = _where.StartsWith("[") & _where.EndsWith("]");
 
@@ -803,7 +803,7 @@ namespace Ixretix.DataAccess
 							case (int)SearchOperator.Like:
 								if (isBetween)
 								{
-									tableFieldStatement = BuildMVSearchOr(filterArchive.ToString(), fieldAlias, oData.FID, 2, _where, oDataType);
+									tableFieldStatement = BuildMVSearchOr(filterArchive.ToString(), fieldAlias, oData.FID, (int)SearchOperator.Like, _where, oDataType);
 									if (fieldAlias == "mv.")
 									{
 										tableFieldStatement = "( f.DocID in (select distinct DocID from ssMVFields as " + fieldAlias.Substring(0, fieldAlias.LastIndexOf(".")) + " where ArchiveID=" + filterArchive.ToString() + " and " + tableFieldStatement + ")";
@@ -875,7 +875,7 @@ namespace Ixretix.DataAccess
 							case (int)SearchOperator.BeginsWith:
 								if (isBetween)
 								{
-									tableFieldStatement = BuildMVSearchOr(filterArchive.ToString(), fieldAlias, oData.FID, 3, _where, oDataType);
+									tableFieldStatement = BuildMVSearchOr(filterArchive.ToString(), fieldAlias, oData.FID, (int)SearchOperator.BeginsWith, _where, oDataType);
 									if (fieldAlias == "mv.")
 									{
 										tableFieldStatement = "( f.DocID in (select distinct DocID from ssMVFields as " + fieldAlias.Substring(0, fieldAlias.LastIndexOf(".")) + " where ArchiveID=" + filterArchive.ToString() + " and " + tableFieldStatement + ")";
@@ -949,7 +949,7 @@ namespace Ixretix.DataAccess
 							case (int)SearchOperator.EndsWith:
 								if (isBetween)
 								{
-									tableFieldStatement = BuildMVSearchOr(filterArchive.ToString(), fieldAlias, oData.FID, 4, _where, oDataType);
+									tableFieldStatement = BuildMVSearchOr(filterArchive.ToString(), fieldAlias, oData.FID, (int)SearchOperator.EndsWith, _where, oDataType);
 									if (fieldAlias == "mv.")
 									{
 										tableFieldStatement = "( f.DocID in (select distinct DocID from ssMVFields as " + fieldAlias.Substring(0, fieldAlias.LastIndexOf(".")) + " where ArchiveID=" + filterArchive.ToString() + " and " + tableFieldStatement + ")";
@@ -1269,11 +1269,9 @@ namespace Ixretix.DataAccess
 							
 							if (customDoc != null)
 							{
-								Result newResult = new Result();
-								newResult = selectedDocuments;
-								newResult.Docs.Clear();
-								newResult.Docs.Add(customDoc);
-								return newResult;
+								selectedDocuments.Docs.Clear();
+								selectedDocuments.Docs.Add(customDoc);
+								return selectedDocuments;
 							}
 						}
 
@@ -1423,8 +1421,7 @@ namespace Ixretix.DataAccess
 						{
 							Ixretix.Objects.SearchTerms terms = new Ixretix.Objects.SearchTerms();
 							terms.Terms = new List<Term>();
-							ContentSearchResults contentSearchResult = new ContentSearchResults();
-							contentSearchResult.Terms = new List<SSDTS.SearchTerms>();
+							ContentSearchResults contentSearchResult;
 							if ((doc.RevisionOptions & (int)Ixretix.Objects.Enumerations.RevisionOptions.IsLocked) == (int)Ixretix.Objects.Enumerations.RevisionOptions.IsLocked) {
 								contentSearchResult = csResult.Where(f => f.DocID == GetMaxIdForCS(filterArchive, doc.Id)).First();
 							} else {
@@ -1487,11 +1484,9 @@ namespace Ixretix.DataAccess
 
 					if (customDoc != null)
 					{
-						Result newResult = new Result();
-						newResult = selectedDocuments;
-						newResult.Docs.Clear();
-						newResult.Docs.Add(customDoc);
-						return newResult;
+						selectedDocuments.Docs.Clear();
+						selectedDocuments.Docs.Add(customDoc);
+						return selectedDocuments;
 					}
 				}
 
@@ -1506,8 +1501,6 @@ namespace Ixretix.DataAccess
 		}
 		private SSDTS.ContentSearchResults[] GetContentSearchResult(string ContentSearchString, string ContentSearchPath, Ixretix.Objects.Search CurrentSearch)
 		{
-			List<int> docIds = new List<int>();
-
 			DocManager dmSearch = new DocManager(ContentSearchPath);
 
 			ContentSearchResults[] csResult = dmSearch.ExecuteSearch(ContentSearchString, (CurrentSearch.Props & (int)Ixretix.Objects.Enumerations.SearchProperty.ExactPhrase) == (int)Ixretix.Objects.Enumerations.SearchProperty.ExactPhrase,
@@ -1702,15 +1695,15 @@ namespace Ixretix.DataAccess
 					strOperator = "=";
 					break;
 				// like
-				case 2:
+				case (int)SearchOperator.Like:
 					strOperator = " Like ";
 					break;
 				// >=
-				case 3:
+				case (int)SearchOperator.BeginsWith:
 					strOperator = " >=";
 					break;
 				// <=
-				case 4:
+				case (int)SearchOperator.EndsWith:
 					strOperator = " <=";
 					break;
 				// <>
@@ -2495,9 +2488,6 @@ namespace Ixretix.DataAccess
 		public List<Ixretix.Objects.Revision> GetRevisions(int VersionArchiveID, int ParentRootID, int ParentFieldID, int VersionFieldID)
 		{
 
-			Result selectedDocuments = new Result();
-			selectedDocuments.Docs = new List<Doc>();
-
 			// pass in the archive
 			SqlCommand oCmd = new SqlCommand();
 			oCmd.Connection = oConn;
@@ -2511,7 +2501,7 @@ namespace Ixretix.DataAccess
 			while (oReader.Read())
 			{
 				Ixretix.Objects.Revision myVersion = new Ixretix.Objects.Revision();
-				myVersion.DocId = (int)oReader.GetInt32(0);
+				myVersion.DocId = oReader.GetInt32(0);
 				myVersion.Version = Convert.ToInt32(oReader.GetValue(1));
 				revisions.Add(myVersion);
 			}
@@ -3131,9 +3121,8 @@ namespace Ixretix.DataAccess
 					}
 				}
 			}
-			catch (Exception Ex)
+			catch (Exception)
 			{
-				string x = Ex.Message;
 			}
 			finally
 			{
@@ -3162,9 +3151,8 @@ namespace Ixretix.DataAccess
 		/// <returns>List(of Field)</returns>
 		private List<Field> GetArchiveFields(ref SqlConnection connection, int archiveId)
 		{
-			List<Field> archiveFields = new List<Field>();
 			Fields fieldController = new Fields();
-			archiveFields = fieldController.GetFields(archiveId, connection);
+			List<Field> archiveFields = fieldController.GetFields(archiveId, connection);
 			return archiveFields;
 		}
 
@@ -3195,9 +3183,7 @@ namespace Ixretix.DataAccess
 			}
 
 			// Get a list of the new archive fields, we need to check if the previous document
-			List<Field> lstArchiveFieldsOld = new List<Field>();
-
-			lstArchiveFieldsOld = GetArchiveFields(ref oConn, PreviousArchiveID);
+			List<Field> lstArchiveFieldsOld = GetArchiveFields(ref oConn, PreviousArchiveID);
 
 			// delete previous data as we have been instructed to do so
 			SqlCommand sqlCmd = new SqlCommand();
@@ -3345,8 +3331,7 @@ namespace Ixretix.DataAccess
 			sqlCmd.CommandText = "update ssfields set ";
 			List<FieldItem> mvColl = new List<FieldItem>();
 			List<string> mvLine = new List<string>();
-			SqlTransaction sqlTransaction = null;
-			sqlTransaction = oConn.BeginTransaction();
+			SqlTransaction sqlTransaction = oConn.BeginTransaction();
 			sqlCmd.Transaction = sqlTransaction;
 
 			Fields oFields = new Fields();
@@ -3367,7 +3352,7 @@ namespace Ixretix.DataAccess
 					}
 					else
 					{
-						sqlCmd.Parameters.AddWithValue("@" + oData.ID, (object)oData.VAL);
+						sqlCmd.Parameters.AddWithValue("@" + oData.ID, oData.VAL);
 					}
 
 					sqlCmd.CommandText += ",";
@@ -3384,7 +3369,7 @@ namespace Ixretix.DataAccess
 						sqlCmd.CommandText = sqlCmd.CommandText + " where ArchiveID=@ArchiveId and DocId=@DocId";
 						sqlCmd.Parameters.AddWithValue("@ArchiveId", ArchiveId);
 						sqlCmd.Parameters.AddWithValue("@DocId", DocId);
-						int rowAffected = sqlCmd.ExecuteNonQuery();
+						sqlCmd.ExecuteNonQuery();
 					}
 				}
 			}
@@ -3505,16 +3490,16 @@ namespace Ixretix.DataAccess
 				{
 					switch (oItem.Type)
 					{
-						case 1: // string
+						case (int)FolderFieldType.Text: // string
 							dt.Columns.Add("Field" + oItem.ID, typeof(string));
 							break;
-						case 2: // number
+						case (int)FolderFieldType.Numeric: // number
 							dt.Columns.Add("Field" + oItem.ID, typeof(long));
 							break;
-						case 3: // date
+						case (int)FolderFieldType.DateTime: // date
 							dt.Columns.Add("Field" + oItem.ID, typeof(DateTime));
 							break;
-						case 4: // double
+						case (int)FolderFieldType.Floating: // double
 							dt.Columns.Add("Field" + oItem.ID, typeof(double));
 							break;
 					}

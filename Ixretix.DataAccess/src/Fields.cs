@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using Ixretix.Objects;
+using Ixretix.Objects.Enumerations;
 using System.Data;
 
 namespace Ixretix.DataAccess
@@ -16,7 +17,7 @@ namespace Ixretix.DataAccess
         /// <summary>
         /// Bit flags within the Properties value; isFieldMV tests the 32 bit.
         /// </summary>
-        private enum FieldTypes {Required=2,MultiValue=32};
+        private enum FieldProperties {Required=2,MultiValue=32};
         private enum ContentType { EnteredBy = 8, ModifiedBy = 256, DateEntered = 4, DateModified = 256, Pages = 16 }
         public string ErrorInfo { get; set; }
 
@@ -243,7 +244,7 @@ namespace Ixretix.DataAccess
 
             // These defaults are written back into the caller's Field object.
             if (field.Name == null) field.Name = "";
-            if (field.Type == 0) field.Type = 1;
+            if (field.Type == 0) field.Type = (int)FolderFieldType.Text;
             if (field.Size == 0) field.Size = 50;
             if (field.Mask == null) field.Mask = "";
             if (field.RegEx == null) field.RegEx = "";
@@ -269,16 +270,16 @@ namespace Ixretix.DataAccess
             string dType = "-1";
             switch (field.Type)
             {
-                case 1:
+                case (int)FolderFieldType.Text:
                     dType = "VarChar(" + field.Size.ToString() + ")";
                     break;
-                case 2:
+                case (int)FolderFieldType.Numeric:
                     dType = "Int";
                     break;
-                case 3:
+                case (int)FolderFieldType.DateTime:
                     dType = "DateTime";
                     break;
-                case 4:
+                case (int)FolderFieldType.Floating:
                     dType = "Float(" + field.Size.ToString() + ")";
                     break;                    
             }
@@ -297,7 +298,7 @@ namespace Ixretix.DataAccess
         public int UpdateField(Field field)
         {            
             if (field.Name == null) field.Name = "";
-            if (field.Type == 0) field.Type = 1;
+            if (field.Type == 0) field.Type = (int)FolderFieldType.Text;
             if (field.Size == 0) field.Size = 50;
             if (field.Mask == null) field.Mask = "";
             if (field.RegEx == null) field.RegEx = "";
@@ -433,7 +434,7 @@ namespace Ixretix.DataAccess
             {
                 oConn.Close();
             }
-            if ((result & (int)(FieldTypes.MultiValue)) == (int)FieldTypes.MultiValue)
+            if ((result & (int)FieldProperties.MultiValue) == (int)FieldProperties.MultiValue)
             {
                 retVal = true;
             }
@@ -457,16 +458,16 @@ namespace Ixretix.DataAccess
                 string fN = "Field" + fieldId.ToString();
                 switch (dataType)
                 {
-                    case 1:
+                    case (int)FolderFieldType.Text:
                         dType = "VarChar(" + size.ToString() + ")";
                         break;
-                    case 2:
+                    case (int)FolderFieldType.Numeric:
                         dType = "Int";
                         break;
-                    case 3:
+                    case (int)FolderFieldType.DateTime:
                         dType = "DateTime";
                         break;
-                    case 4:
+                    case (int)FolderFieldType.Floating:
                         dType = "Float(" + size.ToString() + ")";
                         break;
                 }

@@ -156,14 +156,14 @@ namespace Ixretix.DataAccess
             SqlCommand cmd = new SqlCommand();
             cmd.Connection = oConn;
 
-            int RenderFilter = 0;
+            int tableFieldId = 0;
             string sqlx = "select cat.iid, cat.ListID from ssCatalog cat, ssarchivefields af where cat.iid = af.fieldid and af.archiveid=@ArchiveID and cat.properties & 512=512";
             cmd.Parameters.AddWithValue("@ArchiveID", ArchiveID);
             cmd.CommandText = sqlx;
             SqlDataReader rdr = cmd.ExecuteReader();
             if (rdr.HasRows) {
                 while (rdr.Read()) {
-                    RenderFilter = rdr.GetInt32(0);
+                    tableFieldId = rdr.GetInt32(0);
                 }
             }
             rdr.Close();
@@ -214,7 +214,7 @@ namespace Ixretix.DataAccess
                     {
                         des.Mask = string.Empty;
                     }
-                    des.Parent = RenderFilter;
+                    des.Parent = tableFieldId;
 
                     desList.Add(des);
                 }
@@ -235,7 +235,6 @@ namespace Ixretix.DataAccess
                 string table = "ssSearches";
                 string column = "Name";
                 string sql = "if (select character_maximum_length FROM   information_schema.columns WHERE  table_name = '" + table + "' and column_name = '" + column + "') !> 100 begin alter table [ssSearches] alter column [Name] varchar(MAX) not null end";
-                SqlCommand _command;
                 try{
                     cmd.CommandText = sql;
                     cmd.ExecuteNonQuery();
@@ -259,15 +258,13 @@ namespace Ixretix.DataAccess
                     cmd.CommandText = "insert ssSearchDetail ([QueryID],[FieldID],[RowId],[Operator]";
                     if (searchDetail.VAL != "")
                     {
-                        _command = cmd;
-                        _command.CommandText = _command.CommandText + ",[Value]) values (" + searchId + "," + searchDetail.FID + "," + rowid + "," + searchDetail.Operator + ",@Value)";
-                        _command.Parameters.AddWithValue("@Value", searchDetail.VAL);
+                        cmd.CommandText = cmd.CommandText + ",[Value]) values (" + searchId + "," + searchDetail.FID + "," + rowid + "," + searchDetail.Operator + ",@Value)";
+                        cmd.Parameters.AddWithValue("@Value", searchDetail.VAL);
                     }
                     else
                     {
-                        _command = cmd;
-                        _command.CommandText = _command.CommandText + ",[Prompt]) values (" + searchId + "," + searchDetail.FID + "," + rowid + "," + searchDetail.Operator + ",@Prompt)";
-                        _command.Parameters.AddWithValue("@Prompt", searchDetail.Prompt ?? string.Empty);
+                        cmd.CommandText = cmd.CommandText + ",[Prompt]) values (" + searchId + "," + searchDetail.FID + "," + rowid + "," + searchDetail.Operator + ",@Prompt)";
+                        cmd.Parameters.AddWithValue("@Prompt", searchDetail.Prompt ?? string.Empty);
                     }
                     cmd.ExecuteNonQuery();
                     rowid++;

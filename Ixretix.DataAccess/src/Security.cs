@@ -102,12 +102,10 @@ namespace Ixretix.DataAccess
                     }
 
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     // Query errors are swallowed, so a failed read looks the same as having no
                     // rows, which is null.
-                    string Error = e.Message;
-
                 }
                 finally
                 {
@@ -147,7 +145,7 @@ namespace Ixretix.DataAccess
 
             // The setting is upper-cased and given a trailing backslash to form the "DOMAIN\"
             // prefix put in front of stored group names. A missing setting throws here.
-            string authServer = ConfigurationManager.AppSettings["AuthServer"].ToString().ToUpper() + @"\";
+            string authServer = ConfigurationManager.AppSettings["AuthServer"].ToUpper() + @"\";
             if (ss != null)
             {
                 foreach (var permission in ss)
@@ -176,7 +174,7 @@ namespace Ixretix.DataAccess
                 // its group entry holds, but only after it has passed the archive group check.
                 if (storedAdmin == UserName.Identity.Name)
                 {
-                    return (SsPermissions.AllAccessBelowRestricted);
+                    return SsPermissions.AllAccessBelowRestricted;
 
                 }
                 else
@@ -191,8 +189,8 @@ namespace Ixretix.DataAccess
                             int documentStatus = ProcessLogic.CheckSSDocumentInWorkflow(wfDatabaseId, archiveId, DocId);
                             switch (documentStatus)
                             {
-                                case 1:
-                                case 8:
+                                case Wf.Objects.Graph.Node.Statuses.Queued:
+                                case Wf.Objects.Graph.Node.Statuses.QueueEvent:
                                     Wf.Objects.Queued documentQueue = ProcessLogic.GetQueueForDocument(wfDatabaseId, archiveId, DocId);
 
                                     foreach (var permission in documentQueue.UsersAndGroups)
@@ -207,10 +205,10 @@ namespace Ixretix.DataAccess
                                     // nor a user entry on the queue gets no access while the
                                     // document sits in that queue.
                                     return 0;
-                                case 2:
-                                case 3:
-                                case 5:
-                                case 7:
+                                case Wf.Objects.Graph.Node.Statuses.InProgress:
+                                case Wf.Objects.Graph.Node.Statuses.Failed:
+                                case Wf.Objects.Graph.Node.Statuses.Ready:
+                                case Wf.Objects.Graph.Node.Statuses.WaitingForEvent:
                                     if (hasPermission)
                                         return 1;
                                     break;
@@ -317,10 +315,8 @@ namespace Ixretix.DataAccess
                     }
 
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    string Error = e.Message;
-
                 }
                 finally
                 {
@@ -367,10 +363,8 @@ namespace Ixretix.DataAccess
                     }
 
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    string Error = e.Message;
-
                 }
                 finally
                 {
@@ -399,14 +393,14 @@ namespace Ixretix.DataAccess
                 StringBuilder message = null;
                 foreach (var item in BatchSecurity.Groups)
                 {
-                    string test = UpdateBatchGroup(item.UserGroup, item.SecurityLevel);
-                    if (!string.IsNullOrEmpty(test))
+                    string error = UpdateBatchGroup(item.UserGroup, item.SecurityLevel);
+                    if (!string.IsNullOrEmpty(error))
                     {
                         if (message == null)
                         {
                             message = new StringBuilder();
                         }
-                        message.AppendLine(test);
+                        message.AppendLine(error);
                     }
                 }
                 if (message != null && !string.IsNullOrEmpty(message.ToString().Trim()))
@@ -459,14 +453,14 @@ namespace Ixretix.DataAccess
                             }
                             if (UpdateRecord)
                             {
-                                string test = UpdateBatchGroup(item);
-                                if (!string.IsNullOrEmpty(test))
+                                string error = UpdateBatchGroup(item);
+                                if (!string.IsNullOrEmpty(error))
                                 {
                                     if (message == null)
                                     {
                                         message = new StringBuilder();
                                     }
-                                    message.AppendLine(test);
+                                    message.AppendLine(error);
                                 }
                             }
                         }
@@ -528,7 +522,7 @@ namespace Ixretix.DataAccess
             if (oConn.State == System.Data.ConnectionState.Open)
             {
                 SqlCommand cmd = new SqlCommand();
-                if (FolderType == 1)
+                if (FolderType == (int)Ixretix.Objects.EInboxArchive.Inbox)
                 {
                     cmd.CommandText = "Select [User],[SecurityLevel],[Type] from ssInboxSecurity where InboxID=@Folder";
                 }
@@ -607,7 +601,7 @@ namespace Ixretix.DataAccess
 
                         try
                         {
-                            if (FolderSecurityItems.FolderType == 1)
+                            if (FolderSecurityItems.FolderType == (int)Ixretix.Objects.EInboxArchive.Inbox)
                             {
                                 cmd.CommandText = "Delete from ssInboxSecurity where InboxID=@Folder";
                                 cmd.ExecuteNonQuery();
@@ -708,20 +702,20 @@ namespace Ixretix.DataAccess
                 }
             }
 
-            string SQL009 = string.Empty;
-            string SQL010 = string.Empty;
+            string countSql = string.Empty;
+            string pageSql = string.Empty;
 
             if (!string.IsNullOrEmpty(SearchDocIds))
             {
-                SQL009 = "select count(DocID) from ssAudit where (" + SearchDocIds + ") and ArchiveID=@Folder";
+                countSql = "select count(DocID) from ssAudit where (" + SearchDocIds + ") and ArchiveID=@Folder";
 
-                SQL010 = "select Row_Number() over (order by [Date] DESC) ssRow_Num, [Date],[Action],[UserName], [DocID] as 'Document ID', ArchiveID as 'Archive ID'  from ssAudit where (" + SearchDocIds + ") and ArchiveID=@Folder";
+                pageSql = "select Row_Number() over (order by [Date] DESC) ssRow_Num, [Date],[Action],[UserName], [DocID] as 'Document ID', ArchiveID as 'Archive ID'  from ssAudit where (" + SearchDocIds + ") and ArchiveID=@Folder";
             }
             else
             {
-                SQL009 = "select count(DocID) from ssAudit where ArchiveID=@Folder";
+                countSql = "select count(DocID) from ssAudit where ArchiveID=@Folder";
 
-                SQL010 = "select Row_Number() over (order by [Date] DESC) ssRow_Num, [Date],[Action],[UserName], [DocID] as 'Document ID', ArchiveID as 'Archive ID'  from ssAudit where ArchiveID=@Folder";
+                pageSql = "select Row_Number() over (order by [Date] DESC) ssRow_Num, [Date],[Action],[UserName], [DocID] as 'Document ID', ArchiveID as 'Archive ID'  from ssAudit where ArchiveID=@Folder";
 
             }
             SqlCommand cmd = new SqlCommand();
@@ -737,7 +731,7 @@ namespace Ixretix.DataAccess
                         cmd.Parameters.AddWithValue("@DocId" + i, (object)docIds[i] ?? DBNull.Value);
                     }
                 }
-                cmd.CommandText = SQL009;
+                cmd.CommandText = countSql;
                 dh.Total = (int)cmd.ExecuteScalar();
                 // Pages start at 1. Page 3 of length 10 selects row numbers 21 to 30. A PageLength
                 // below 1 returns every row.
@@ -745,12 +739,12 @@ namespace Ixretix.DataAccess
                 {
                     // ROW_NUMBER cannot be filtered in its own WHERE clause, so the query is
                     // wrapped as a derived table.
-                    SQL010 = "select * from (" + SQL010 + ") as docRecords where docRecords.ssRow_Num between @PageStart and @PageEnd";
+                    pageSql = "select * from (" + pageSql + ") as docRecords where docRecords.ssRow_Num between @PageStart and @PageEnd";
                     cmd.Parameters.AddWithValue("@PageStart", (Page * PageLength) - (PageLength - 1));
                     cmd.Parameters.AddWithValue("@PageEnd", PageLength * Page);
                 }
 
-                cmd.CommandText = SQL010;
+                cmd.CommandText = pageSql;
                 SqlDataReader sqlReader = cmd.ExecuteReader();
 
                 while (sqlReader.Read())

@@ -4,6 +4,7 @@ using System.Data.SqlClient;
 using System.Collections.Generic;
 using System.Linq;
 using Ixretix.Objects;
+using Ixretix.Objects.Enumerations;
 
 namespace Ixretix.DataAccess
 {
@@ -92,7 +93,7 @@ namespace Ixretix.DataAccess
                                 }
                                 catch
                                 {
-                                    iCount = Convert.ToInt32(0);
+                                    iCount = 0;
                                 }
                                 if (iCount > 0)
                                 {
@@ -108,7 +109,7 @@ namespace Ixretix.DataAccess
                                         }
                                         catch
                                         {
-                                            iCountMV = Convert.ToInt32(0);
+                                            iCountMV = 0;
                                         }
 
                                         if (iCountMV > 0)
@@ -142,7 +143,7 @@ namespace Ixretix.DataAccess
                                 }
                                 catch
                                 {
-                                    iCountMV = Convert.ToInt32(0);
+                                    iCountMV = 0;
                                 }
 
                             }
@@ -260,9 +261,8 @@ namespace Ixretix.DataAccess
                                             DocIDsMv.Add(sqlDataReader.GetInt32(0));
                                         }
                                     }
-                                    catch (Exception EX)
+                                    catch (Exception)
                                     {
-                                        string ERROR = EX.ToString();
                                     }
                                     finally
                                     {
@@ -369,17 +369,17 @@ namespace Ixretix.DataAccess
                     s += "and ";
                 }
 
-                if (AC.DataType == 3) //3 is a Date Data Type
+                if (AC.DataType == (int)FolderFieldType.DateTime) //3 is a Date Data Type
                     AC.Value = ISDates.FormatTODAY(AC.Value);
 
-                if (AC.Operator == 6 || AC.Operator == 7) // Is Null || IsNot Null - less common variant, no parameter
+                if (AC.Operator == (int)SearchOperator.IsBlank || AC.Operator == (int)SearchOperator.IsNotBlank) // Is Null || IsNot Null - less common variant, no parameter
                 {
                     s += "Field" + AC.FieldID + " " + this.getOperator(AC.Operator) + " ";
                     i++;
                     continue;
                 }
 
-                if (AC.Operator == 2)
+                if (AC.Operator == (int)SearchOperator.Like)
                 {
                     s += "Field" + AC.FieldID + " " + this.getOperator(AC.Operator) + " ";
                     s += "@field" + AC.FieldID + i + " ";
@@ -387,7 +387,7 @@ namespace Ixretix.DataAccess
                 }
                 else
                 {
-                    if (AC.Operator == 1 && AC.DataType == 3)//Between
+                    if (AC.Operator == 1 && AC.DataType == (int)FolderFieldType.DateTime)//Between
                     {
                         AC.Value = ISDates.CreateBetweenStatement(AC.Value);//Check Value from Criteria
                         s += "(Field" + AC.FieldID + " " + AC.Value + ")";
@@ -395,7 +395,7 @@ namespace Ixretix.DataAccess
                     else if (AC.Operator == 5) // doesn't equals
                     {
 
-                        if (AC.DataType == 3) // date need different treatment for between
+                        if (AC.DataType == (int)FolderFieldType.DateTime) // date need different treatment for between
                         {
                             AC.Value = ISDates.CreateBetweenStatement(AC.Value);
                             s += "(Field" + AC.FieldID + " not " + AC.Value + ")";
@@ -411,13 +411,13 @@ namespace Ixretix.DataAccess
                     else
                     {
                         string ACValue = AC.Value;
-                        if (AC.DataType == 3)
+                        if (AC.DataType == (int)FolderFieldType.DateTime)
                         {
-                            if (AC.Operator == 3) //greater than equal
+                            if (AC.Operator == (int)SearchOperator.BeginsWith) //greater than equal
                             {
                                 ACValue = ISDates.MinifyDate(AC.Value);
                             }
-                            else if (AC.Operator == 4) // lessthan eaqual
+                            else if (AC.Operator == (int)SearchOperator.EndsWith) // lessthan eaqual
                             {
                                 ACValue = ISDates.MaxifyDate(AC.Value);
                             }
@@ -453,13 +453,13 @@ namespace Ixretix.DataAccess
                     s += "and ";
                 }
 
-                if (AC.DataType == 3) //3 is a Date Data Type
+                if (AC.DataType == (int)FolderFieldType.DateTime) //3 is a Date Data Type
                     AC.Value = ISDates.FormatTODAY(AC.Value);
 
                 switch (AC.Operator)
                 {
                     case 5: // doesn't equals
-                        if (AC.DataType == 3) // date need different treatment for between
+                        if (AC.DataType == (int)FolderFieldType.DateTime) // date need different treatment for between
                         {
                             AC.Value = ISDates.CreateBetweenStatement(AC.Value);
                             s += "(DocID not in (select docid from ssmvfields where Field" + AC.FieldID + " " + AC.Value + " and DocID=@DocID and ArchiveID=@ArchiveID)) ";
@@ -471,8 +471,8 @@ namespace Ixretix.DataAccess
                         oCmd.Parameters.Add(new SqlParameter("@field" + AC.FieldID + i, AC.Value));
                         i++;
                         break;
-                    case 6: //IsNull,
-                        if (AC.DataType == 1) // treat strings like empty strings
+                    case (int)SearchOperator.IsBlank: //IsNull,
+                        if (AC.DataType == (int)FolderFieldType.Text) // treat strings like empty strings
                         {
                             s += "(DocID not in (select docid from ssmvfields where (Field" + AC.FieldID + " is not null and Field" + AC.FieldID + " <> '') and DocID=@DocID and ArchiveID=@ArchiveID)) ";
                         }
@@ -482,8 +482,8 @@ namespace Ixretix.DataAccess
                         }
                         i++;
                         break;
-                    case 7: //IsNotNull
-                        if (AC.DataType == 1) // treat strings like empty strings
+                    case (int)SearchOperator.IsNotBlank: //IsNotNull
+                        if (AC.DataType == (int)FolderFieldType.Text) // treat strings like empty strings
                         {
                             s += "(DocID in (select docid from ssmvfields where (Field" + AC.FieldID + " is not null and Field" + AC.FieldID + " <> '') and DocID=@DocID and ArchiveID=@ArchiveID)) ";
                         }
@@ -495,7 +495,7 @@ namespace Ixretix.DataAccess
                         break;
                     default:
 
-                        if (AC.Operator == 2)
+                        if (AC.Operator == (int)SearchOperator.Like)
                         {
                             s += "DocID in (select DocID from ssMVFields where Field" + AC.FieldID + " " + this.getOperator(AC.Operator) + " ";
                             s += "@field" + AC.FieldID + i + " and DocID=@DocID and ArchiveID=@ArchiveID)";
@@ -504,7 +504,7 @@ namespace Ixretix.DataAccess
                         }
                         else
                         {
-                            if (AC.Operator == 1 && AC.DataType == 3)//Between
+                            if (AC.Operator == 1 && AC.DataType == (int)FolderFieldType.DateTime)//Between
                             {
                                 AC.Value = ISDates.CreateBetweenStatement(AC.Value);//Check Value from Criteria
                                 s += "(Field" + AC.FieldID + " " + AC.Value + ")";
@@ -513,13 +513,13 @@ namespace Ixretix.DataAccess
                             {
                                 string ACValue = AC.Value;
 
-                                if (AC.DataType == 3)
+                                if (AC.DataType == (int)FolderFieldType.DateTime)
                                 {
-                                    if (AC.Operator == 3) //greater than equal
+                                    if (AC.Operator == (int)SearchOperator.BeginsWith) //greater than equal
                                     {
                                         ACValue = ISDates.MinifyDate(AC.Value);
                                     }
-                                    else if (AC.Operator == 4) // lessthan eaqual
+                                    else if (AC.Operator == (int)SearchOperator.EndsWith) // lessthan eaqual
                                     {
                                         ACValue = ISDates.MaxifyDate(AC.Value);
                                     }
@@ -600,7 +600,7 @@ namespace Ixretix.DataAccess
                     s += "and ";
                 }
 
-                if (AC.DataType == 3) //3 is a Date Data Type
+                if (AC.DataType == (int)FolderFieldType.DateTime) //3 is a Date Data Type
                     AC.Value = ISDates.FormatTODAY(AC.Value);
 
                 // this needs to be handled differently
@@ -625,14 +625,14 @@ namespace Ixretix.DataAccess
                 }
                 else
                 {
-                    if (AC.Operator == 6 || AC.Operator == 7) // Is Null || Is Not Null
+                    if (AC.Operator == (int)SearchOperator.IsBlank || AC.Operator == (int)SearchOperator.IsNotBlank) // Is Null || Is Not Null
                     {
                         s += "(Field" + AC.FieldID + " " + this.getOperator(AC.Operator) + ") ";
                         i++;
                         continue;
                     }
 
-                    if (AC.Operator == 2)
+                    if (AC.Operator == (int)SearchOperator.Like)
                     {
                         s += "(Field" + AC.FieldID + " " + this.getOperator(AC.Operator) + " ";
                         s += "@field" + AC.FieldID + i + ") ";
@@ -640,7 +640,7 @@ namespace Ixretix.DataAccess
                     }
                     else
                     {
-                        if (AC.Operator == 1 && AC.DataType == 3)
+                        if (AC.Operator == 1 && AC.DataType == (int)FolderFieldType.DateTime)
                         {
                             AC.Value = ISDates.CreateBetweenStatement(AC.Value); //Checkpoints
                             s += "(Field" + AC.FieldID + " " + AC.Value + ")";
@@ -648,7 +648,7 @@ namespace Ixretix.DataAccess
                         else if (AC.Operator == 5) // doesn't equals
                         {
 
-                            if (AC.DataType == 3) // date need different treatment for between
+                            if (AC.DataType == (int)FolderFieldType.DateTime) // date need different treatment for between
                             {
                                 AC.Value = ISDates.CreateBetweenStatement(AC.Value);
                                 s += "(Field" + AC.FieldID + " not " + AC.Value + ")";
@@ -664,13 +664,13 @@ namespace Ixretix.DataAccess
                         else
                         {
                             string ACValue = AC.Value;
-                            if (AC.DataType == 3)
+                            if (AC.DataType == (int)FolderFieldType.DateTime)
                             {
-                                if (AC.Operator == 3) //greater than equal
+                                if (AC.Operator == (int)SearchOperator.BeginsWith) //greater than equal
                                 {
                                     ACValue = ISDates.MinifyDate(AC.Value); //WorkflowCheckpoint
                                 }
-                                else if (AC.Operator == 4) // lessthan eaqual
+                                else if (AC.Operator == (int)SearchOperator.EndsWith) // lessthan eaqual
                                 {
                                     ACValue = ISDates.MaxifyDate(AC.Value);
                                 }
@@ -705,7 +705,7 @@ namespace Ixretix.DataAccess
                     s += "and ";
                 }
 
-                if (AC.DataType == 3) //3 is a Date Data Type
+                if (AC.DataType == (int)FolderFieldType.DateTime) //3 is a Date Data Type
                     AC.Value = ISDates.FormatTODAY(AC.Value);
 
                 // this needs to be handled differently
@@ -733,7 +733,7 @@ namespace Ixretix.DataAccess
                     switch (AC.Operator)
                     {
                         case 5: // not equal to
-                            if (AC.DataType == 3) // date need different treatment for between
+                            if (AC.DataType == (int)FolderFieldType.DateTime) // date need different treatment for between
                             {
                                 AC.Value = ISDates.CreateBetweenStatement(AC.Value); //Checkpoint
                                 s += "(Field" + AC.FieldID + " not " + AC.Value + ")";
@@ -747,8 +747,8 @@ namespace Ixretix.DataAccess
                             }
                             i++;
                             break;
-                        case 6: //Is Null, 
-                            if (AC.DataType == 1) // treat strings like empty strings
+                        case (int)SearchOperator.IsBlank: //Is Null, 
+                            if (AC.DataType == (int)FolderFieldType.Text) // treat strings like empty strings
                             {
                                 s += "(Field" + AC.FieldID + " " + this.getOperator(AC.Operator) + " or Field" + AC.FieldID + " = '')";
                             }
@@ -758,8 +758,8 @@ namespace Ixretix.DataAccess
                             }
                             i++;
                             break;
-                        case 7: //Is Not Null
-                            if (AC.DataType == 1) // treat strings like empty strings
+                        case (int)SearchOperator.IsNotBlank: //Is Not Null
+                            if (AC.DataType == (int)FolderFieldType.Text) // treat strings like empty strings
                             {
                                 s += "(Field" + AC.FieldID + " " + this.getOperator(AC.Operator) + " and Field" + AC.FieldID + " <> '')";
                             }
@@ -771,7 +771,7 @@ namespace Ixretix.DataAccess
                             break;
                         default:
 
-                            if (AC.Operator == 2)
+                            if (AC.Operator == (int)SearchOperator.Like)
                             {
                                 s += "DocID in (select DocID from ssMVFields where Field" + AC.FieldID + " " + this.getOperator(AC.Operator) + " ";
                                 s += "@field" + AC.FieldID + i + " and ArchiveID=@CheckArchiveID)";
@@ -780,7 +780,7 @@ namespace Ixretix.DataAccess
                             }
                             else
                             {
-                                if (AC.Operator == 1 && AC.DataType == 3)
+                                if (AC.Operator == 1 && AC.DataType == (int)FolderFieldType.DateTime)
                                 {
                                     AC.Value = ISDates.CreateBetweenStatement(AC.Value);//Checkpoints
                                     s += "(Field" + AC.FieldID + " " + AC.Value + ")";
@@ -789,13 +789,13 @@ namespace Ixretix.DataAccess
                                 {
                                     string ACValue = AC.Value;
 
-                                    if (AC.DataType == 3)
+                                    if (AC.DataType == (int)FolderFieldType.DateTime)
                                     {
-                                        if (AC.Operator == 3) //greater than equal
+                                        if (AC.Operator == (int)SearchOperator.BeginsWith) //greater than equal
                                         {
                                             ACValue = ISDates.MinifyDate(AC.Value);
                                         }
-                                        else if (AC.Operator == 4) // lessthan eaqual
+                                        else if (AC.Operator == (int)SearchOperator.EndsWith) // lessthan eaqual
                                         {
                                             ACValue = ISDates.MaxifyDate(AC.Value);
                                         }
@@ -824,22 +824,22 @@ namespace Ixretix.DataAccess
                 case 1: // equals
                     return "=";
 
-                case 2: // contains
+                case (int)SearchOperator.Like: // contains
                     return "Like";
 
-                case 3: // greater than equal
+                case (int)SearchOperator.BeginsWith: // greater than equal
                     return ">=";
 
-                case 4: // less than equal
+                case (int)SearchOperator.EndsWith: // less than equal
                     return "<=";
 
                 case 5: // does not equal
                     return "<>";
 
-                case 6: // is empty
+                case (int)SearchOperator.IsBlank: // is empty
                     return "Is Null";
 
-                case 7: // is not empty
+                case (int)SearchOperator.IsNotBlank: // is not empty
                     return "Is Not Null";
 
                 case 8: // find value
