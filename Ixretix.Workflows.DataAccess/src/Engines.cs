@@ -107,9 +107,8 @@ namespace Ixretix.Workflows.DataAccess
                 // Reads the same collection through the API model type and filters by Type in
                 // memory after loading every document.
                 var request = _database.GetCollection<Ixretix.Workflows.Objects.APIModels.ServiceEngine>("serviceengines").Find(_ => true);
-                var queues =  request.ToList();
-                var retVal = queues.Where(e => e.Type == type);
-                return retVal.ToList();
+                var engines = request.ToList();
+                return engines.Where(e => e.Type == type).ToList();
             }
             catch (Exception ex)
             {

@@ -10,7 +10,7 @@ namespace Ixretix.Workflows.DataAccess
         /// Creates one single-field index per name, all ascending or all descending. A null
         /// collection or list is ignored.
         /// </summary>
-        public static void CreateIndex(List<string> values, bool Accending, ref IMongoCollection<Process> collection)
+        public static void CreateIndex(List<string> values, bool ascending, ref IMongoCollection<Process> collection)
         {
             // The single & evaluates both sides, which is harmless here since neither side has
             // side effects.
@@ -18,7 +18,7 @@ namespace Ixretix.Workflows.DataAccess
             {
                 for(int i = 0;i <values.Count; i++)
                 {
-                    if (Accending)
+                    if (ascending)
                     {
                         IndexKeysDefinition<Process> index = MongoDB.Driver.Builders<Process>.IndexKeys.Ascending(values[i]);
                         collection.Indexes.CreateOne(index);

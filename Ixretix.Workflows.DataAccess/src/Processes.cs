@@ -196,8 +196,8 @@ namespace Ixretix.Workflows.DataAccess
             {
                 // Returns the ID from the first process found with that workflow name, or null
                 // when none matches.
-                var project = _collection.Find(p => p.WorkflowName == name).FirstOrDefault();
-                return project?.WorkflowID;
+                var process = _collection.Find(p => p.WorkflowName == name).FirstOrDefault();
+                return process?.WorkflowID;
             }
             catch (Exception ex)
             {
@@ -350,8 +350,8 @@ namespace Ixretix.Workflows.DataAccess
                         DateTime expires = now.AddMinutes(-node.Item1.Duration);
                         UpdateDefinition<Process> update = Builders<Process>.Update
                             .Push(p => p.History,
-                                new AuditRecord(node.Item1.Title, node.Item1.Category, "Wait expired, continuing", 5, node.Item2))
-                            .Set(p => p.Status, 5)
+                                new AuditRecord(node.Item1.Title, node.Item1.Category, "Wait expired, continuing", Process.ProcStatus.Ready, node.Item2))
+                            .Set(p => p.Status, Process.ProcStatus.Ready)
                             .Set(p => p.LastAccessed, DateTime.Now)
                             .Set(p => p.CurrentNode, (node.Item1.Edges != null && node.Item1.Edges.Any()) ? node.Item1.Edges[0].TargetNode : node.Item1.Key)
                             .Set(p => p.Wait, 0)
@@ -359,7 +359,7 @@ namespace Ixretix.Workflows.DataAccess
 
                         // By default FindOneAndUpdate returns the document as it was before the
                         // update, so the returned processes still show their waiting state.
-                        Process process = _collection.FindOneAndUpdate(p => (p.Status == 8 || p.Status==7) && p.WorkflowID == timerNode.Key && p.CurrentNode == node.Item1.Key && p.WaitStart < expires,update);
+                        Process process = _collection.FindOneAndUpdate(p => (p.Status == Process.ProcStatus.QueueEvent || p.Status==Process.ProcStatus.WaitingForEvent) && p.WorkflowID == timerNode.Key && p.CurrentNode == node.Item1.Key && p.WaitStart < expires,update);
                             
                         if (process == null) break;
                         ret.Add(process);
@@ -410,7 +410,7 @@ namespace Ixretix.Workflows.DataAccess
                 // A negative ID marks a subprocess; only those in the given workflows with status
                 // 3 or 4 are returned.
                 var processes = _collection.Find(p => p.ID < 0 && workflowIds.Contains(p.WorkflowID)
-                                    && (p.Status == 4 || p.Status == 3));
+                                    && (p.Status == Process.ProcStatus.Completed || p.Status == Process.ProcStatus.Failed));
                 return processes.ToList();
             }
             catch (Exception ex)
@@ -509,8 +509,8 @@ namespace Ixretix.Workflows.DataAccess
                 filterList.Add(Builders<Process>.Filter.Eq(p => p.SSDocument.SSDocumentID, document.SSDocumentID));
                 // Processes with status 4 or 6 are skipped, so only the document's other processes
                 // are found.
-                filterList.Add(Builders<Process>.Filter.Ne(p => p.Status, 4));
-                filterList.Add(Builders<Process>.Filter.Ne(p => p.Status, 6));
+                filterList.Add(Builders<Process>.Filter.Ne(p => p.Status, Process.ProcStatus.Completed));
+                filterList.Add(Builders<Process>.Filter.Ne(p => p.Status, Process.ProcStatus.Paused));
                 // A null workflows list applies no workflow restriction. An empty list matches
                 // nothing.
                 if (workflows != null) filterList.Add(Builders<Process>.Filter.In(p=> p.WorkflowID,workflows));
@@ -537,7 +537,7 @@ namespace Ixretix.Workflows.DataAccess
             List<Process> values;
             try
             {
-                processes = string.IsNullOrEmpty(workflowId) ? _collection.Find(p => p.Status == (int) status) :_collection.Find(p => p.Status == (int) status && p.WorkflowID == workflowId) ;
+                processes = string.IsNullOrEmpty(workflowId) ? _collection.Find(p => p.Status == status) :_collection.Find(p => p.Status == status && p.WorkflowID == workflowId) ;
                 values = processes.ToList();
             }
             catch (Exception e)
@@ -555,7 +555,7 @@ namespace Ixretix.Workflows.DataAccess
             try
             {
                 // gaOnly limits the names to processes with ProcessType 1.
-                resultList = gaOnly ? _collection.Distinct(p => p.WorkflowName, p => p.ProcessType == 1) : _collection.Distinct(p => p.WorkflowName, p=> true);
+                resultList = gaOnly ? _collection.Distinct(p => p.WorkflowName, p => p.ProcessType == Process.ProcessTypes.GlobalAction) : _collection.Distinct(p => p.WorkflowName, p=> true);
                 values = resultList.ToList();
             }
             catch (Exception e)
@@ -665,10 +665,7 @@ namespace Ixretix.Workflows.DataAccess
                     processFilter.Eq(p => p.TargetFile, null), //only get main processes, no sub processes
                     processFilter.ElemMatch(p => p.Properties, filter.And(propFilters)));
                 if (validationFilter != null) combinedFilter &= validationFilter;
-                var result = _collection.Count(combinedFilter);
-                // The long count is cast to int.
-                int longResult = (int)result;
-                return longResult;
+                return (int)_collection.Count(combinedFilter);
             }
             catch (Exception e)
             {
@@ -771,8 +768,8 @@ namespace Ixretix.Workflows.DataAccess
 
                 // batchTypes is a bit mask: bit 2 selects ProcessType 1 and bit 4 selects
                 // ProcessType 2; both bits together select either type.
-                if ((batchTypes & 2) == 2) filters.Add(builder.Eq(p => p.ProcessType, 1));
-                if ((batchTypes & 4) == 4) filters.Add(builder.Eq(p => p.ProcessType, 2));
+                if ((batchTypes & 2) == 2) filters.Add(builder.Eq(p => p.ProcessType, Process.ProcessTypes.GlobalAction));
+                if ((batchTypes & 4) == 4) filters.Add(builder.Eq(p => p.ProcessType, Process.ProcessTypes.InFlight));
 
                 allFilters.Add(builder.Or(filters));
                 filters.Clear();
@@ -815,12 +812,12 @@ namespace Ixretix.Workflows.DataAccess
         /// Reservation is optimistic. It succeeds only if LastAccessed is unchanged and no engine
         /// holds the process, so only one of two competing engines can win.
         /// </summary>
-        public bool ReserveProcess(int ProcessId, string EngineID, DateTime LastAccessed, int status = 5)
+        public bool ReserveProcess(int ProcessId, string EngineID, DateTime LastAccessed, int status = Process.ProcStatus.Ready)
         {
             try
             {
                 var collection = _collection.WithWriteConcern(WriteConcern.Acknowledged);
-                var update = Builders<Process>.Update.Set(p => p.Status, 2).Set(p => p.LastAccessed, DateTime.Now).Set(p => p.EngineID, EngineID);
+                var update = Builders<Process>.Update.Set(p => p.Status, Process.ProcStatus.Locked).Set(p => p.LastAccessed, DateTime.Now).Set(p => p.EngineID, EngineID);
                 var result = collection.UpdateOne(p => p.ID == ProcessId && p.LastAccessed==LastAccessed && p.Status == status && string.IsNullOrEmpty(p.EngineID), update);
                 // True is returned only when a document was actually changed. A lost race, or any
                 // exception, gives false.
@@ -841,12 +838,12 @@ namespace Ixretix.Workflows.DataAccess
         public bool TryReadyProcess(List<Flow> workflows, string engineId, out Process process)
         {
             var workflowIds = workflows?.Select(w => w.ID);
-            var update = Builders<Process>.Update.Set(p => p.Status, 2).Set(p => p.LastAccessed, DateTime.Now).Set(p => p.EngineID, engineId);
+            var update = Builders<Process>.Update.Set(p => p.Status, Process.ProcStatus.Locked).Set(p => p.LastAccessed, DateTime.Now).Set(p => p.EngineID, engineId);
             FindOneAndUpdateOptions<Process> options = new FindOneAndUpdateOptions<Process>
             {
                 Sort = Builders<Process>.Sort.Ascending(p => p.FirstAccessed),
             };
-            process = _collection.FindOneAndUpdate(Builders<Process>.Filter.Where(p => string.IsNullOrEmpty(p.EngineID) && workflowIds.Contains(p.WorkflowID) && p.Status == 5), update, options);
+            process = _collection.FindOneAndUpdate(Builders<Process>.Filter.Where(p => string.IsNullOrEmpty(p.EngineID) && workflowIds.Contains(p.WorkflowID) && p.Status == Process.ProcStatus.Ready), update, options);
             return process != null;
         }
 
@@ -859,10 +856,10 @@ namespace Ixretix.Workflows.DataAccess
             var collection = _collection.WithWriteConcern(WriteConcern.Acknowledged);
             try
             {
-                var update = Builders<Process>.Update.Set(p => p.Status, 5).Set(p => p.EngineID, "");
+                var update = Builders<Process>.Update.Set(p => p.Status, Process.ProcStatus.Ready).Set(p => p.EngineID, "");
                 // Releases this engine's in-progress processes that are not active locally and
                 // were last touched over a minute ago.
-                collection.UpdateMany(p => p.Status == 2 &&
+                collection.UpdateMany(p => p.Status == Process.ProcStatus.Locked &&
                                             p.EngineID == EngineID &&
                                             !ActiveProcesses.Keys.Contains(p.ID) &&
                                             p.LastAccessed < DateTime.Now.AddMinutes(-1), update);
@@ -877,7 +874,7 @@ namespace Ixretix.Workflows.DataAccess
                 var update = Builders<Process>.Update.Set(p=>p.EngineID, "");
                 // Clears any engine claim left on processes that are back at status 5, so
                 // TryReadyProcess can pick them up.
-                collection.UpdateMany(p => p.Status == 5 && !string.IsNullOrEmpty(p.EngineID), update);
+                collection.UpdateMany(p => p.Status == Process.ProcStatus.Ready && !string.IsNullOrEmpty(p.EngineID), update);
             }
             catch
             {
@@ -886,10 +883,10 @@ namespace Ixretix.Workflows.DataAccess
 
             try
             {
-                var update = Builders<Process>.Update.Set(p => p.Status, 5);
+                var update = Builders<Process>.Update.Set(p => p.Status, Process.ProcStatus.Ready);
                 // Returns unowned status 2 processes of ProcessType 2 to status 5.
-                collection.UpdateMany(p => p.Status == 2 && string.IsNullOrEmpty(p.EngineID) &&
-                                            p.ProcessType == 2, update);
+                collection.UpdateMany(p => p.Status == Process.ProcStatus.Locked && string.IsNullOrEmpty(p.EngineID) &&
+                                            p.ProcessType == Process.ProcessTypes.InFlight, update);
             }
             catch
             {
@@ -933,8 +930,8 @@ namespace Ixretix.Workflows.DataAccess
                 allFilters.Add(builder.And(filters));
                 filters.Clear();
 
-                if ((batchTypes & 2) == 2) filters.Add(builder.Eq(p => p.ProcessType, 1));
-                if ((batchTypes & 4) == 4) filters.Add(builder.Eq(p => p.ProcessType, 2));
+                if ((batchTypes & 2) == 2) filters.Add(builder.Eq(p => p.ProcessType, Process.ProcessTypes.GlobalAction));
+                if ((batchTypes & 4) == 4) filters.Add(builder.Eq(p => p.ProcessType, Process.ProcessTypes.InFlight));
                 allFilters.Add(builder.Or(filters));
                 filters.Clear();
 
@@ -956,9 +953,7 @@ namespace Ixretix.Workflows.DataAccess
                 FilterDefinition<Process> finalFilter = builder.And(allFilters);
                 if (validationFilter != null) finalFilter &= validationFilter;
 
-                var processes = _collection.Count(finalFilter);
-                int longResult = (int)processes;
-                return longResult;
+                return (int)_collection.Count(finalFilter);
             }
             catch (Exception ex)
             {
@@ -990,7 +985,7 @@ namespace Ixretix.Workflows.DataAccess
         {
             try
             {
-                UpdateDefinition<Process> update = Builders<Process>.Update.Set(p => p.Status, (int) status);
+                UpdateDefinition<Process> update = Builders<Process>.Update.Set(p => p.Status, status);
                 _collection.UpdateOne(p => p.ID == id, update);
             }
             catch(Exception e)
@@ -1046,13 +1041,13 @@ namespace Ixretix.Workflows.DataAccess
                         // caught here.
                         DateTime expires = now.AddMinutes(-action.First(x => x.Timer).Duration);
                         UpdateDefinition<Process> update = Builders<Process>.Update
-                            .Push(p => p.History, new AuditRecord(node.Title, node.Category, "System Action: Document validation timer surpassed", 5, "")) 
-                            .Set(p=>p.Status, 5)
+                            .Push(p => p.History, new AuditRecord(node.Title, node.Category, "System Action: Document validation timer surpassed", Process.ProcStatus.Ready, "")) 
+                            .Set(p=>p.Status, Process.ProcStatus.Ready)
                             .Set(p => p.LastAccessed, DateTime.Now)
                             .Set(p=> p.CurrentNode, node.Actions.First(x=>x.Timer).Edge);
                         // Each claimed process leaves status 9, so the loop ends once no expired
                         // process remains.
-                        Process process = _collection.FindOneAndUpdate(p => p.Status == 9 &&
+                        Process process = _collection.FindOneAndUpdate(p => p.Status == Process.ProcStatus.Validating &&
                                                                 p.WorkflowID == timerNode.Key &&
                                                                 p.CurrentNode == node.Key &&
                                                                 p.WaitStart < expires, update);

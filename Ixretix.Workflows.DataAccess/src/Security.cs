@@ -126,9 +126,7 @@ namespace Ixretix.Workflows.DataAccess
             try
             {
                 var permission = _collection.Find(p => p.PortalID == portalId).FirstOrDefault();
-                // The ?? null part does not change the value; the result is true exactly when a
-                // record was found.
-                return (permission ?? null) != null; //if not null, we found a record for this portal
+                return permission != null; //if not null, we found a record for this portal
             }
             catch (Exception ex)
             {

@@ -85,13 +85,13 @@ namespace Ixretix.Workflows.DataAccess
                             // Only host and port are taken from the connection string on this
                             // path. Any options in its query string are not applied to these
                             // settings.
-                            var googleUri = new Uri(_connection);
+                            var mongoUri = new Uri(_connection);
 
                             var settings = new MongoClientSettings();
                             {
                                 settings.Credentials = new[] { mongoCred };
-                                settings.Server = new MongoServerAddress(googleUri.Host,
-                                    googleUri.Port == -1 ? 27017 : googleUri.Port);
+                                settings.Server = new MongoServerAddress(mongoUri.Host,
+                                    mongoUri.Port == -1 ? 27017 : mongoUri.Port);
                             }
 
                             _client = new MongoClient(settings);
@@ -198,7 +198,7 @@ namespace Ixretix.Workflows.DataAccess
         /// </summary>
         /// <returns></returns>
         /// <exception cref="System.Exception">Error finding GC Workflows: + e.Message</exception>
-        public List<Workflow> GetFullWorkflows(int type = 1)
+        public List<Workflow> GetFullWorkflows(int type = (int)TaskType.Capture)
         {
             try
             {
@@ -220,7 +220,7 @@ namespace Ixretix.Workflows.DataAccess
         {
             try
             {
-                var filter = _collection.Find(wf => wf.Type == 0 && wf.DBID == dbId);
+                var filter = _collection.Find(wf => wf.Type == (int)TaskType.Action && wf.DBID == dbId);
                 return filter.ToList();
             }
             catch (Exception e)
@@ -238,7 +238,7 @@ namespace Ixretix.Workflows.DataAccess
             try
             {
                 //Find all GAs that are in the publshed state
-                var publishedWorkflows = _collection.Find(wf => wf.Type == 0 && wf.Published).ToList();
+                var publishedWorkflows = _collection.Find(wf => wf.Type == (int)TaskType.Action && wf.Published).ToList();
 
                 //Folder Capture nodes are counted as initiators too.
                 var initiatorsCountInPublishedWorkflows = publishedWorkflows.Sum(wf => wf.Nodes.Values.Where(
@@ -258,7 +258,7 @@ namespace Ixretix.Workflows.DataAccess
         {
             try
             {
-                var filter = _collection.Find(wf => wf.Type == 1 && wf.Published);
+                var filter = _collection.Find(wf => wf.Type == (int)TaskType.Capture && wf.Published);
                 List<Workflow> GF_Workflows = filter.ToList();
 
                 int fileInputInitiatorCount = 0;
@@ -360,7 +360,7 @@ namespace Ixretix.Workflows.DataAccess
         /// </summary>
         /// <returns></returns>
         /// <exception cref="System.Exception">Error finding GC workflows: + e.Message</exception>
-        public List<APIModels.Workflow> GetAllWorkflowsByType(int type = 1, int dbid = 0, int gsportal = 0)
+        public List<APIModels.Workflow> GetAllWorkflowsByType(int type = (int)TaskType.Capture, int dbid = 0, int gsportal = 0)
         {
             try
             {
@@ -370,7 +370,6 @@ namespace Ixretix.Workflows.DataAccess
                 var filter = type == 0
                     ? collectionX.Find(wf => wf.Type == type && wf.DBID == dbid && wf.GSPortalID == gsportal)
                     : collectionX.Find(wf => wf.Type == type);
-                var queryDoc = filter.ToList();
                 return filter.ToList();
             }
             catch (Exception e)
@@ -391,7 +390,7 @@ namespace Ixretix.Workflows.DataAccess
                 // Only type 1 workflows that list this engine anywhere in Engines are searched,
                 // published or not.
                 var workflows = _collection
-                                .Find(wf => wf.Type == 1
+                                .Find(wf => wf.Type == (int)TaskType.Capture
                                             && wf.Engines.Any(e => e == engineId)).ToList();
                 foreach (var workflow in workflows)
                 {
@@ -463,7 +462,7 @@ namespace Ixretix.Workflows.DataAccess
                 // With no engine, every type 0 workflow is read whether published or not. With an
                 // engine, only published workflows whose first engine entry is that engine are
                 // read (importing = true), and type is not filtered.
-                List<Workflow> workflows = string.IsNullOrEmpty(EngineID) ? _collection.Find(wf => wf.Type == 0).ToList() :
+                List<Workflow> workflows = string.IsNullOrEmpty(EngineID) ? _collection.Find(wf => wf.Type == (int)TaskType.Action).ToList() :
                                                                             GetPublishedWorkflows(EngineID, true);
 
                 foreach (var workflow in workflows)
@@ -557,7 +556,7 @@ namespace Ixretix.Workflows.DataAccess
             {
                 var collectionX = _database.GetCollection<APIModels.Workflow>("workflows", null);
 
-                var filter = collectionX.Find(wf => wf.Type == 0 && wf.Published);
+                var filter = collectionX.Find(wf => wf.Type == (int)TaskType.Action && wf.Published);
 
                 return filter.ToList();
             }
@@ -693,11 +692,11 @@ namespace Ixretix.Workflows.DataAccess
                 var workflows = string.IsNullOrEmpty(workflowId) ?
 
                     _collection.Find(wf =>
-                                            wf.Type != 1 &&
+                                            wf.Type != (int)TaskType.Capture &&
                                             wf.DBID == dbId).ToList() :
 
                     _collection.Find(wf =>
-                                            wf.Type != 1 &&
+                                            wf.Type != (int)TaskType.Capture &&
                                             wf.DBID == dbId &&
                                             wf.Id == workflowId).ToList();
 
