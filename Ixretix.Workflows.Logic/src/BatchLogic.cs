@@ -93,17 +93,17 @@ namespace Ixretix.Workflows.Logic
         /// in the specified folder. If it does, it appends an underscore plus an 
         /// incrementing number until the file name is unique.
         /// </summary>
-        /// <param name="sTemp">The path that includes file name that will be checked
+        /// <param name="path">The path that includes file name that will be checked
         /// against and modifed, if necessary</param>
         /// <returns>The path with unique file name for saving a file</returns>
-        public string RenameFileName(string sTemp)
+        public string RenameFileName(string path)
         {
-            string sNew = sTemp;
+            string uniquePath = path;
 
-            if (File.Exists(sTemp))
+            if (File.Exists(path))
             {
-                string filename = Path.GetFileNameWithoutExtension(sTemp);
-                string extension = Path.GetExtension(sTemp);
+                string filename = Path.GetFileNameWithoutExtension(path);
+                string extension = Path.GetExtension(path);
 
                 //does filename already have a number at the end
                 //separated with an underscore?
@@ -112,11 +112,11 @@ namespace Ixretix.Workflows.Logic
                 // and gets "_5_1" rather than "_6".
                 if (pos > 0)
                 {
-                    string fileWithoutNumber = filename.Substring(pos + 1);
+                    string trailingText = filename.Substring(pos + 1);
                     int outNumber = 0;
                     // A trailing number is incremented in place, so "scan_3.tif" becomes
                     // "scan_4.tif"; "scan_.tif" fails to parse and becomes "scan__1.tif".
-                    if (Int32.TryParse(fileWithoutNumber, out outNumber))
+                    if (Int32.TryParse(trailingText, out outNumber))
                     {
                         //we do have number at the end, increment it
                         outNumber++;
@@ -136,21 +136,21 @@ namespace Ixretix.Workflows.Logic
                 //append file extension
                 filename = filename + extension;
 
-                sNew = Path.Combine(Path.GetDirectoryName(sTemp), filename);
+                uniquePath = Path.Combine(Path.GetDirectoryName(path), filename);
 
                 //if there are some errors, this could be recursive condition
                 //for invalid cast exceptions so garbage collect periodically
                 //to avoid out-of-memory conditions
-                if (File.Exists(sNew))
+                if (File.Exists(uniquePath))
                 {
                     // Each taken name recurses once more, so the depth grows with the number of
                     // existing copies.
                     System.GC.Collect();
-                    sNew = RenameFileName(sNew);
+                    uniquePath = RenameFileName(uniquePath);
                 }
             }
 
-            return sNew;
+            return uniquePath;
 
         }
 

@@ -92,8 +92,6 @@ namespace Ixretix.Workflows.Logic
             string sExtension = Path.GetExtension(filePath);
             int i = 1;
             string sSuffix = "_" + i.ToString().PadLeft(4, '0');
-            // This result is discarded; the loop below rebuilds the path.
-            Path.Combine(dir, sFilename + sSuffix + sExtension);
 
             //check to see if file exists
             while (File.Exists(Path.Combine(dir, sFilename + sSuffix + sExtension)))
@@ -178,28 +176,28 @@ namespace Ixretix.Workflows.Logic
         /// in the specified folder. If it does, it appends an underscore plus an 
         /// incrementing number until the file name is unique.
         /// </summary>
-        /// <param name="sTemp">The path that includes file name that will be checked
+        /// <param name="path">The path that includes file name that will be checked
         /// against and modifed, if necessary</param>
         /// <returns>The path with unique file name for saving a file</returns>
-        public static string RenameFileName(string sTemp)
+        public static string RenameFileName(string path)
         {
             // Same rule as BatchLogic.RenameFileName: "x_2.pdf" becomes "x_3.pdf", and a name with
             // no trailing number gets "_1".
-            string sNew = sTemp;
+            string uniquePath = path;
 
-            if (File.Exists(sTemp))
+            if (File.Exists(path))
             {
-                string filename = Path.GetFileNameWithoutExtension(sTemp);
-                string extension = Path.GetExtension(sTemp);
+                string filename = Path.GetFileNameWithoutExtension(path);
+                string extension = Path.GetExtension(path);
 
                 //does filename already have a number at the end
                 //separated with an underscore?
                 int pos = filename.LastIndexOf("_");
                 if (pos > 0)
                 {
-                    string fileWithoutNumber = filename.Substring(pos + 1);
+                    string trailingText = filename.Substring(pos + 1);
                     int outNumber = 0;
-                    if (Int32.TryParse(fileWithoutNumber, out outNumber))
+                    if (Int32.TryParse(trailingText, out outNumber))
                     {
                         //we do have number at the end, increment it
                         outNumber++;
@@ -219,19 +217,19 @@ namespace Ixretix.Workflows.Logic
                 //append file extension
                 filename = filename + extension;
 
-                sNew = Path.Combine(Path.GetDirectoryName(sTemp), filename);
+                uniquePath = Path.Combine(Path.GetDirectoryName(path), filename);
 
                 //if there are some errors, this could be recursive condition
                 //for invalid cast exceptions so garbage collect periodically
                 //to avoid out-of-memory conditions
-                if (File.Exists(sNew))
+                if (File.Exists(uniquePath))
                 {
                     System.GC.Collect();
-                    sNew = RenameFileName(sNew);
+                    uniquePath = RenameFileName(uniquePath);
                 }
             }
 
-            return sNew;
+            return uniquePath;
 
         }
 

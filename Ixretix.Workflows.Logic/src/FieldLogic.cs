@@ -127,7 +127,7 @@ namespace Ixretix.Workflows.Logic
             string wfapiurl = ConfigurationManager.AppSettings["CaptureApi"];
             // ProcessType 1 authenticates with the process's username and password. Any other type
             // uses the service name, thread token and UID.
-            var cApi = process.ProcessType == 1 ? new CaptureApi(wfapiurl, process.Username, process.Password, false) : new CaptureApi(wfapiurl, serviceName, process.ThreadToken, UID, false);
+            var cApi = process.ProcessType == Process.ProcessTypes.GlobalAction ? new CaptureApi(wfapiurl, process.Username, process.Password, false) : new CaptureApi(wfapiurl, serviceName, process.ThreadToken, UID, false);
             return InvalidFields(cApi, process, allowDefault);
         }
 
@@ -147,7 +147,7 @@ namespace Ixretix.Workflows.Logic
             {
                 // SourceType 2 properties are never validated. Only 0 (Field requests) and 1
                 // (SSAPI requests) can be resolved to a field definition.
-                if (process.Properties[iProp].SourceType == 2) continue;
+                if (process.Properties[iProp].SourceType == Property.PropertySourceType.Created) continue;
                 if (process.Properties[iProp].Type == PropertyType.DynamicList)
                 {
                     /*************************************
@@ -157,10 +157,10 @@ namespace Ixretix.Workflows.Logic
                     var tableField = new TableField();
                     switch(process.Properties[iProp].SourceType)
                     {
-                        // Any SourceType other than 0 or 1 leaves the empty TableField from line
-                        // 144, so its Fields drive the column loops below.
-                        case 0: tableField = captureApi.Requests.Field.GetTableField(process.Properties[iProp].FieldID, 1); break;
-                        case 1: tableField = captureApi.Requests.SSAPI.GetTableField(process.Properties[iProp].PortalID, process.Properties[iProp].DBID, process.Properties[iProp].FieldID, process.ThreadToken); break;
+                        // Any SourceType other than 0 or 1 leaves the empty TableField made
+                        // above, so its Fields drive the column loops below.
+                        case Property.PropertySourceType.Field: tableField = captureApi.Requests.Field.GetTableField(process.Properties[iProp].FieldID, 1); break;
+                        case Property.PropertySourceType.Remote: tableField = captureApi.Requests.SSAPI.GetTableField(process.Properties[iProp].PortalID, process.Properties[iProp].DBID, process.Properties[iProp].FieldID, process.ThreadToken); break;
                     }
                     var currentProperty = process.Properties[iProp];
                     var tableFieldsBuffer = new Dictionary<int, AdminField>();
@@ -170,8 +170,8 @@ namespace Ixretix.Workflows.Logic
                         {
                             switch(process.Properties[iProp].SourceType)
                             {
-                                case 0: tableFieldsBuffer[fid] = captureApi.Requests.Field.GetField(fid, 1); break;
-                                case 1: tableFieldsBuffer[fid] = captureApi.Requests.SSAPI.GetField(process.Properties[iProp].PortalID, process.Properties[iProp].DBID, fid, process.ThreadToken); break;
+                                case Property.PropertySourceType.Field: tableFieldsBuffer[fid] = captureApi.Requests.Field.GetField(fid, 1); break;
+                                case Property.PropertySourceType.Remote: tableFieldsBuffer[fid] = captureApi.Requests.SSAPI.GetField(process.Properties[iProp].PortalID, process.Properties[iProp].DBID, fid, process.ThreadToken); break;
                             }
                         }
                     }
@@ -416,8 +416,8 @@ namespace Ixretix.Workflows.Logic
                                         // Each mapping's values are normalised with the same field
                                         // as the property values just before, so a mapping stored
                                         // as "1/2/2020" still matches a property typed in another
-                                        // accepted form. This works only because lines 368-369
-                                        // already rewrote both property values to masked form.
+                                        // accepted form. This works only because the two lines
+                                        // above already rewrote both property values to masked form.
                                         var map = propertyField.List.Mapping.FirstOrDefault(m => BasicValidateValue(primaryField, m.PrimaryValue, true) == primaryProperty.Value &&
                                             BasicValidateValue(secondaryField, m.SecondaryValue, true) == secondaryProperty.Value);
                                         if (map == null)
@@ -553,8 +553,8 @@ namespace Ixretix.Workflows.Logic
                 if (property == null) return null;
                 switch (property.SourceType)
                 {
-                    case 0: return captureApi.Requests.Field.GetField(property.FieldID, 1);
-                    case 1: return captureApi.Requests.SSAPI.GetField(property.PortalID, property.DBID, property.FieldID, process.ThreadToken);
+                    case Property.PropertySourceType.Field: return captureApi.Requests.Field.GetField(property.FieldID, 1);
+                    case Property.PropertySourceType.Remote: return captureApi.Requests.SSAPI.GetField(property.PortalID, property.DBID, property.FieldID, process.ThreadToken);
                 }
                 return null;
             }
@@ -563,8 +563,8 @@ namespace Ixretix.Workflows.Logic
             {
                 switch (property.SourceType)
                 {
-                    case 0: return captureApi.Requests.Field.GetList(listId, 1);
-                    case 1: return captureApi.Requests.SSAPI.GetList(property.PortalID, property.DBID, listId, process.ThreadToken);
+                    case Property.PropertySourceType.Field: return captureApi.Requests.Field.GetList(listId, 1);
+                    case Property.PropertySourceType.Remote: return captureApi.Requests.SSAPI.GetList(property.PortalID, property.DBID, listId, process.ThreadToken);
                 }
                 return null;
             }
@@ -581,10 +581,10 @@ namespace Ixretix.Workflows.Logic
             // or 1 returns an empty AdminField rather than null.
             if (prop.ID < 1 || prop.Type == PropertyType.DynamicList) return null;
             var RV = new AdminField();
-            if(prop.SourceType == 0) {
+            if(prop.SourceType == Property.PropertySourceType.Field) {
                 RV = CaptureApi.Requests.Field.GetField(prop.FieldID, 1);
             }
-            else if(prop.SourceType == 1) {
+            else if(prop.SourceType == Property.PropertySourceType.Remote) {
                 RV = CaptureApi.Requests.SSAPI.GetField(prop.PortalID, prop.DBID, prop.FieldID, CaptureApi.ThreadToken);
             }
 
@@ -594,8 +594,8 @@ namespace Ixretix.Workflows.Logic
         public static TableField GetTableField(Property prop, CaptureApi cApi)
         {
             if (prop.ID < 1 || prop.Type != PropertyType.DynamicList) return null;
-            else if(prop.SourceType == 0) return cApi.Requests.Field.GetTableField(prop.FieldID, 1);
-            else if(prop.SourceType == 1) return cApi.Requests.SSAPI.GetTableField(prop.PortalID, prop.DBID, prop.FieldID, cApi.ThreadToken);
+            else if(prop.SourceType == Property.PropertySourceType.Field) return cApi.Requests.Field.GetTableField(prop.FieldID, 1);
+            else if(prop.SourceType == Property.PropertySourceType.Remote) return cApi.Requests.SSAPI.GetTableField(prop.PortalID, prop.DBID, prop.FieldID, cApi.ThreadToken);
             else return null;
         }
 

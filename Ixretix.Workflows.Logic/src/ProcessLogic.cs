@@ -43,7 +43,7 @@ namespace Ixretix.Workflows.Logic
         /// </summary>
         private Queued GetActionsWithPermissions(Process process, IPrincipal UserName)
         {
-            if (process.Queue != null && process.Status != (int)ProcessStatus.Locked)
+            if (process.Queue != null && process.Status != ProcessStatus.Locked)
             {
                 if (QueueSecurityCheck(process.Queue.UsersAndGroups, UserName))
                 {
@@ -73,7 +73,7 @@ namespace Ixretix.Workflows.Logic
 					// Moves the process to the chosen action node, sets it to Processing, and
 					// clears any wait; new DateTime() is DateTime.MinValue.
 					process.CurrentNode = ActionID;
-					process.Status = (int)ProcessStatus.Processing;
+					process.Status = ProcessStatus.Processing;
 					process.LastActionUser = UserName.Identity.Name;
                     process.Wait = 0;
                     process.WaitStart = new DateTime();
@@ -97,7 +97,7 @@ namespace Ixretix.Workflows.Logic
 			DataAccess.Processes dataprocess = new DataAccess.Processes();
 			Process process = dataprocess.GetProcessById(ProcessID, false, false);
 			process.CurrentNode = Action;
-			process.Status = (int)ProcessStatus.Processing;
+			process.Status = ProcessStatus.Processing;
 			process.Wait = 0;
 			process.WaitStart = new DateTime();
 			process.LastActionUser = System.Threading.Thread.CurrentPrincipal.Identity.Name;
@@ -117,7 +117,7 @@ namespace Ixretix.Workflows.Logic
 
 		public List<Process> GetSecuredQueuedProcesses(IPrincipal userName, string workflowId = "", string queueKey ="")
 		{
-			var processIds = new List<Process>();
+			var securedProcesses = new List<Process>();
 			var dataprocess = new DataAccess.Processes();
 			var queueProcesses = dataprocess.GetProcessByStatus(ProcessStatus.Queued, workflowId);
 			if (!string.IsNullOrEmpty(queueKey))
@@ -130,11 +130,11 @@ namespace Ixretix.Workflows.Logic
 				{
 					if (QueueSecurityCheck(process.Queue.UsersAndGroups, userName))
 					{
-						processIds.Add(process);
+						securedProcesses.Add(process);
 					}
 				}
 			}
-			return processIds;
+			return securedProcesses;
 
 		}
 
@@ -300,7 +300,7 @@ namespace Ixretix.Workflows.Logic
 			// Property -4 supplies the first value and the multi-values of property -10 the list.
 			// Only positive-ID properties are stored as fields.
 			if (success)
-				dvr.InsertResult(new ValidResult(updatedProcess.Properties.First(p => p.ID == -4).Value,
+				dvr.InsertResult(new ValidResult(updatedProcess.Properties.First(p => p.ID == (int)PropertyEditType.Filename).Value,
 					updatedProcess.Properties.FirstOrDefault(p => p.ID == -10)?.MValue?.Select(f => f.Value).ToList(), process.FilePages,
 					updatedProcess.Properties.Where(p=> p.ID > 
 						0).ToList()));

@@ -1,4 +1,5 @@
 using Ixretix.Objects;
+using Ixretix.Objects.Enumerations;
 using Ixretix.Workflows.DataAccess;
 using Ixretix.Workflows.Objects;
 using Ixretix.Workflows.Objects.Properties;
@@ -346,13 +347,13 @@ namespace Ixretix.Workflows.Logic
                                         // Process type 1 connects with the process's own user
                                         // credentials, any other type with the service identity
                                         // and thread token.
-                                        var api = Processor.Process.ProcessType == 1 ? new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.Process.Username, Processor.Process.Password) : new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.ServiceName, Processor.Process.ThreadToken, Processor.UID);
+                                        var api = Processor.Process.ProcessType == Process.ProcessTypes.GlobalAction ? new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.Process.Username, Processor.Process.Password) : new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.ServiceName, Processor.Process.ThreadToken, Processor.UID);
                                         AdminField field = new AdminField();
-                                        if (processProperty.SourceType == 0)
+                                        if (processProperty.SourceType == Property.PropertySourceType.Field)
                                         {
                                             field = api.Requests.Field.GetField(Convert.ToInt32(row), 1);
                                         }
-                                        else if (processProperty.SourceType == 1)
+                                        else if (processProperty.SourceType == Property.PropertySourceType.Remote)
                                         {
                                             field = api.Requests.SSAPI.GetField(processProperty.PortalID, processProperty.DBID, Convert.ToInt32(row), Processor.ServiceName + Processor.Process.ThreadToken);
                                         }
@@ -409,7 +410,7 @@ namespace Ixretix.Workflows.Logic
                                     finalValue = processProperty.MValue[int.Parse(row)].Value;
                                     if (!String.IsNullOrEmpty(Processor.ServiceName))
                                     {
-                                        var api = Processor.Process.ProcessType == 1 ? new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.Process.Username, Processor.Process.Password) : new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.ServiceName, Processor.Process.ThreadToken, Processor.UID);
+                                        var api = Processor.Process.ProcessType == Process.ProcessTypes.GlobalAction ? new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.Process.Username, Processor.Process.Password) : new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.ServiceName, Processor.Process.ThreadToken, Processor.UID);
                                         AdminField field = FieldLogic.GetField(processProperty, api);
                                         if (field.Type == "Date" && !String.IsNullOrEmpty(field.Format) && !String.IsNullOrEmpty(finalValue))
                                         {
@@ -463,7 +464,7 @@ namespace Ixretix.Workflows.Logic
                                     finalValue = processProperty.MValue != null && processProperty.MValue.Count > 0 ? processProperty.MValue[0].Value : processProperty.Value;
                                     if (!String.IsNullOrEmpty(Processor.ServiceName))
                                     {
-                                        var api = Processor.Process.ProcessType == 1 ? new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.Process.Username, Processor.Process.Password) : new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.ServiceName, Processor.Process.ThreadToken, Processor.UID);
+                                        var api = Processor.Process.ProcessType == Process.ProcessTypes.GlobalAction ? new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.Process.Username, Processor.Process.Password) : new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.ServiceName, Processor.Process.ThreadToken, Processor.UID);
                                         AdminField field = FieldLogic.GetField(processProperty, api);
                                         if (field.Type == "Date" && !String.IsNullOrEmpty(field.Format) && !String.IsNullOrEmpty(finalValue))
                                         {
@@ -510,7 +511,7 @@ namespace Ixretix.Workflows.Logic
                     if (prefixIndex != -1)
                         fieldName = fieldName.Remove(prefixIndex, SMARTSEARCHFIELD.Length);
                     var wm = new DataAccess.Workflows();
-                    var capture = Processor.Process.ProcessType == 1 ? new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.Process.Username, Processor.Process.Password) : new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.ServiceName, Processor.Process.ThreadToken, Processor.UID);
+                    var capture = Processor.Process.ProcessType == Process.ProcessTypes.GlobalAction ? new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.Process.Username, Processor.Process.Password) : new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.ServiceName, Processor.Process.ThreadToken, Processor.UID);
                     var portal = capture.Requests.Portals.GetPortalConnectionInformation(wm.GetWorkflowById(Processor.Process.WorkflowID).GSPortalID);
                     var ssapi = new IxretixApi(portal, true);
                     var license = string.Empty;
@@ -520,7 +521,7 @@ namespace Ixretix.Workflows.Logic
                         license = Processor.Process.LicenseToken;
                         // The secure id picks the multi-value row in use, since dependent fields
                         // may sit in other rows.
-                        var mvId = ssapi.Requests.Documents.GetDocumentSecureID(Processor.Process.SSDocument.SSDBID, Processor.Process.SSDocument.SSArchiveID, Processor.Process.SSDocument.SSDocumentID, license);
+                        var secureId = ssapi.Requests.Documents.GetDocumentSecureID(Processor.Process.SSDocument.SSDBID, Processor.Process.SSDocument.SSArchiveID, Processor.Process.SSDocument.SSDocumentID, license);
                         var compatibleFields = ssapi.Requests.Databases.GetAllFields(Processor.Process.SSDocument.SSDBID, license);
                         var field = compatibleFields.Where(f => f.Name.ToUpper().Equals(fieldName.ToUpper())).FirstOrDefault();
                         // A field name with no match throws NullReferenceException here, which the
@@ -531,7 +532,7 @@ namespace Ixretix.Workflows.Logic
                         mathType = CheckMathTypeHierarchy(mathType, fieldMathType);
                         // Field data is fetched once and then reused through the parameter for
                         // later labels in the same call.
-                        if (fieldData == null) fieldData = ssapi.Requests.Documents.GetFieldIndexData(Processor.Process.SSDocument.SSDBID, Processor.Process.SSDocument.SSArchiveID, Processor.Process.SSDocument.SSDocumentID, license, mvId);
+                        if (fieldData == null) fieldData = ssapi.Requests.Documents.GetFieldIndexData(Processor.Process.SSDocument.SSDBID, Processor.Process.SSDocument.SSArchiveID, Processor.Process.SSDocument.SSDocumentID, license, secureId);
                         var fDatum = fieldData.FirstOrDefault(f => f.ID.Equals(fieldID));
                         if (fDatum != null)
                         {
@@ -545,21 +546,21 @@ namespace Ixretix.Workflows.Logic
                                 finalValue = fDatum.VAL;
                             }
                             // Strip null zero vals
-                            if (String.IsNullOrEmpty(finalValue) && (field.Type == 2 || field.Type == 4))
+                            if (String.IsNullOrEmpty(finalValue) && (field.Type == (int)FolderFieldType.Numeric || field.Type == (int)FolderFieldType.Floating))
                             {
                                 finalValue = "0";
                             }
-                            if (field.Type == 3 && !String.IsNullOrEmpty(field.Mask) && !String.IsNullOrEmpty(finalValue))
+                            if (field.Type == (int)FolderFieldType.DateTime && !String.IsNullOrEmpty(field.Mask) && !String.IsNullOrEmpty(finalValue))
                             {
                                 var date = Validation.Dates.Validate(finalValue, field.Mask, true);
                                 if (date.Valid)
                                     finalValue = "<@" + finalValue + "@@" + field.Mask + "@>";
                             }
-                            else if (field.Type == 3 && !String.IsNullOrEmpty(finalValue))
+                            else if (field.Type == (int)FolderFieldType.DateTime && !String.IsNullOrEmpty(finalValue))
                             {
                                 finalValue = "<@" + finalValue + "@>";
                             }
-                            else if (field.Type == 4 && !String.IsNullOrEmpty(field.Mask) && Validation.Decimals.TryParseDecimal(finalValue, field.Mask, out Validation.Decimals.DecimalValidation d) && !String.IsNullOrEmpty(finalValue))
+                            else if (field.Type == (int)FolderFieldType.Floating && !String.IsNullOrEmpty(field.Mask) && Validation.Decimals.TryParseDecimal(finalValue, field.Mask, out Validation.Decimals.DecimalValidation d) && !String.IsNullOrEmpty(finalValue))
                                 finalValue = "<#" + finalValue + "##" + field.Mask.TrimStart('{').TrimEnd('}') + "#>";
                         }
                         else
@@ -568,21 +569,21 @@ namespace Ixretix.Workflows.Logic
                             // becomes "0" for numeric types.
                             finalValue = string.Empty;
                             // Strip null zero vals
-                            if (String.IsNullOrEmpty(finalValue) && (field.Type == 2 || field.Type == 4))
+                            if (String.IsNullOrEmpty(finalValue) && (field.Type == (int)FolderFieldType.Numeric || field.Type == (int)FolderFieldType.Floating))
                             {
                                 finalValue = "0";
                             }
-                            if (field.Type == 3 && !String.IsNullOrEmpty(field.Mask) && !String.IsNullOrEmpty(finalValue))
+                            if (field.Type == (int)FolderFieldType.DateTime && !String.IsNullOrEmpty(field.Mask) && !String.IsNullOrEmpty(finalValue))
                             {
                                 var date = Validation.Dates.Validate(finalValue, field.Mask, true);
                                 if (date.Valid)
                                     finalValue = "<@" + finalValue + "@@" + field.Mask + "@>";
                             }
-                            else if (field.Type == 3 && !String.IsNullOrEmpty(finalValue))
+                            else if (field.Type == (int)FolderFieldType.DateTime && !String.IsNullOrEmpty(finalValue))
                             {
                                 finalValue = "<@" + finalValue + "@>";
                             }
-                            else if (field.Type == 4 && !String.IsNullOrEmpty(field.Mask) && Validation.Decimals.TryParseDecimal(finalValue, field.Mask, out Validation.Decimals.DecimalValidation d) && !String.IsNullOrEmpty(finalValue))
+                            else if (field.Type == (int)FolderFieldType.Floating && !String.IsNullOrEmpty(field.Mask) && Validation.Decimals.TryParseDecimal(finalValue, field.Mask, out Validation.Decimals.DecimalValidation d) && !String.IsNullOrEmpty(finalValue))
                                 finalValue = "<#" + finalValue + "##" + field.Mask.TrimStart('{').TrimEnd('}') + "#>";
                         }
                     }
@@ -618,7 +619,7 @@ namespace Ixretix.Workflows.Logic
                     try
                     {
                         // Should use this connection as its a link to the currently logged in Step user context which is an accurate permission follower
-                        var api = Processor.Process.ProcessType == 1 ? new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.Process.Username, Processor.Process.Password) : new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.ServiceName, Processor.Process.ThreadToken, Processor.UID);
+                        var api = Processor.Process.ProcessType == Process.ProcessTypes.GlobalAction ? new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.Process.Username, Processor.Process.Password) : new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.ServiceName, Processor.Process.ThreadToken, Processor.UID);
 
                         var user_ = api.Requests.Users.GetUser(user);
                         // Only "email" or "mobile" with a non-null value is returned, directly and
@@ -709,95 +710,94 @@ namespace Ixretix.Workflows.Logic
         // Process something [dec/date] with math
         private static string Math(string[] Expression, MathType Type)
         {
-            string input;
+            string folded;
             string output = "";
-            var type = Type;
-            switch (type)
+            switch (Type)
             {
                 case MathType.Decimal:
                 case MathType.Date:
-                    input = "";
-                    var conZ = Expression.ToList();
+                    folded = "";
+                    var pieces = Expression.ToList();
 
 
 
-                    for (var z = 0; z < conZ.Count; z++)
+                    for (var z = 0; z < pieces.Count; z++)
                     {
-                        if (conZ[z].StartsWith("<@") && conZ[z].EndsWith("@>"))
+                        if (pieces[z].StartsWith("<@") && pieces[z].EndsWith("@>"))
                         {
                             // A date token is "<@value@>" or "<@value@@format@>"; trimming the
                             // angle brackets and outer @ then splitting on "@@" gives the value
                             // and, when present, the format used to render it back.
-                            var tokens = conZ[z].TrimEnd('>').TrimStart('<').Trim('@').Split(new string[] { "@@" }, StringSplitOptions.None);
+                            var tokens = pieces[z].TrimEnd('>').TrimStart('<').Trim('@').Split(new string[] { "@@" }, StringSplitOptions.None);
                             // With a format, the value is re-rendered through that mask for
                             // output; without one, the raw value text is emitted unchanged.
                             var resultToken = tokens.Length > 1 ? Validation.Dates.Validate(tokens[0], tokens[1], true).Masked : tokens[0];
-                            if (z + 2 < conZ.Count)
+                            if (z + 2 < pieces.Count)
                             {
                                 // [<@2019-08-28T00:00:00.000Z@> - 3]
-                                if (z + 3 < conZ.Count && !conZ[z + 3].StartsWith("<#") && !conZ[z + 3].StartsWith("<@") && conZ[z + 2].Trim(' ') == "-" && (conZ[z + 1].Trim(' ') == "-" || conZ[z + 1].Trim(' ') == "+"))
+                                if (z + 3 < pieces.Count && !pieces[z + 3].StartsWith("<#") && !pieces[z + 3].StartsWith("<@") && pieces[z + 2].Trim(' ') == "-" && (pieces[z + 1].Trim(' ') == "-" || pieces[z + 1].Trim(' ') == "+"))
                                 {
-                                    conZ[z + 2] = conZ[z + 2] + conZ[z + 3];
-                                    conZ.RemoveAt(z + 3);
+                                    pieces[z + 2] = pieces[z + 2] + pieces[z + 3];
+                                    pieces.RemoveAt(z + 3);
                                 }
                                 // The date arithmetic always works from the raw value, not the
                                 // masked form, so the mask only affects how the result is printed.
                                 var dDate = DateTime.Parse(tokens[0]);
                                 // A plain number after an operator is taken as a count of days;
                                 // fractions are allowed, so 1.5 adds a day and twelve hours.
-                                if (double.TryParse(conZ[z + 2].Trim(' '), out double doubleOut))
+                                if (double.TryParse(pieces[z + 2].Trim(' '), out double doubleOut))
                                 {
 
-                                    if (conZ[z + 1].Trim(' ') == "-")
+                                    if (pieces[z + 1].Trim(' ') == "-")
                                         dDate = dDate.AddDays(doubleOut * -1);
-                                    else if (conZ[z + 1].Trim(' ') == "+")
+                                    else if (pieces[z + 1].Trim(' ') == "+")
                                         dDate = dDate.AddDays(doubleOut);
                                     else
                                     {
-                                        input += resultToken;
+                                        folded += resultToken;
                                         continue;
                                     }
                                     // Removing z + 2 before z + 1 keeps the second index valid;
                                     // the reverse order would remove the wrong element.
-                                    conZ.RemoveAt(z + 2); conZ.RemoveAt(z + 1);
+                                    pieces.RemoveAt(z + 2); pieces.RemoveAt(z + 1);
                                     // The original format suffix is carried onto the new token so
                                     // the final output keeps the field's mask.
                                     var dateString = tokens.Length > 1 ? "@@" + tokens[1] + "@>" : "@>";
                                     // The result is written back as a date token and z is stepped
                                     // back so the same slot is examined again, which lets chains
                                     // like date + 1 - 2 fold left to right.
-                                    conZ[z] = "<@" + dDate.ToUniversalTime().ToString("yyyy/MM/ddTHH:mm:ss.fffZ") + dateString;
+                                    pieces[z] = "<@" + dDate.ToUniversalTime().ToString("yyyy/MM/ddTHH:mm:ss.fffZ") + dateString;
                                     z--;
                                     continue;
                                 }
-                                else if (conZ[z + 2].StartsWith("<#") && conZ[z + 2].EndsWith("#>") && (conZ[z + 1].Trim(' ') == "-" || conZ[z + 1].Trim(' ') == "+"))
+                                else if (pieces[z + 2].StartsWith("<#") && pieces[z + 2].EndsWith("#>") && (pieces[z + 1].Trim(' ') == "-" || pieces[z + 1].Trim(' ') == "+"))
                                 {
                                     // Handle <@ Date @> + <# Number #>
-                                    var tokens2 = conZ[z + 2].TrimEnd('>').TrimStart('<').Trim('#').Split(new string[] { "##" }, StringSplitOptions.None);
+                                    var tokens2 = pieces[z + 2].TrimEnd('>').TrimStart('<').Trim('#').Split(new string[] { "##" }, StringSplitOptions.None);
                                     Validation.Decimals.TryParseDecimal(tokens2[0], tokens2[1], out Validation.Decimals.DecimalValidation vOut);
                                     // A decimal token added to a date is also counted in days.
                                     var dOut = Convert.ToDouble(tokens2[0]);
-                                    if (conZ[z + 1].Trim(' ') == "-")
+                                    if (pieces[z + 1].Trim(' ') == "-")
                                         dDate = dDate.AddDays(dOut * -1);
-                                    else if (conZ[z + 1].Trim(' ') == "+")
+                                    else if (pieces[z + 1].Trim(' ') == "+")
                                         dDate = dDate.AddDays(dOut);
 
-                                    conZ.RemoveAt(z + 2); conZ.RemoveAt(z + 1);
+                                    pieces.RemoveAt(z + 2); pieces.RemoveAt(z + 1);
                                     var dateString = tokens.Length > 1 ? "@@" + tokens[1] + "@>" : "@>";
-                                    conZ[z] = "<@" + dDate.ToUniversalTime().ToString("yyyy/MM/ddTHH:mm:ss.fffZ") + dateString;
+                                    pieces[z] = "<@" + dDate.ToUniversalTime().ToString("yyyy/MM/ddTHH:mm:ss.fffZ") + dateString;
                                     z--;
                                     continue;
                                 }
-                                else if (conZ[z + 2].StartsWith("<@") && conZ[z + 2].EndsWith("@>") && conZ[z + 1].Trim(' ') == "-")
+                                else if (pieces[z + 2].StartsWith("<@") && pieces[z + 2].EndsWith("@>") && pieces[z + 1].Trim(' ') == "-")
                                 {
                                     // Handle date difference
-                                    var tokens2 = conZ[z + 2].TrimEnd('>').TrimStart('<').Trim('@').Split(new string[] { "@@" }, StringSplitOptions.None);
+                                    var tokens2 = pieces[z + 2].TrimEnd('>').TrimStart('<').Trim('@').Split(new string[] { "@@" }, StringSplitOptions.None);
                                     // Date minus date yields the difference in days as text, e.g.
                                     // 2019-09-10 minus 2019-09-01 gives "9"; the result is no
                                     // longer a token, so later operators do not apply to it.
                                     var dDate2 = DateTime.Parse(tokens2[0]);
-                                    input += (dDate - dDate2).TotalDays.ToString();
-                                    conZ.RemoveAt(z + 2); conZ.RemoveAt(z + 1);
+                                    folded += (dDate - dDate2).TotalDays.ToString();
+                                    pieces.RemoveAt(z + 2); pieces.RemoveAt(z + 1);
                                     // No z-- here: the difference is already appended to the
                                     // output, so the loop moves on to the next item.
                                     continue;
@@ -805,122 +805,122 @@ namespace Ixretix.Workflows.Logic
                             }
                             // A date with no usable operator after it is emitted in its masked
                             // form.
-                            input += resultToken;
+                            folded += resultToken;
                             continue;
                         }
-                        else if (conZ[z].StartsWith("<#") && conZ[z].EndsWith("#>"))
+                        else if (pieces[z].StartsWith("<#") && pieces[z].EndsWith("#>"))
                         {
                             // Handle <# Number #> followed by math
-                            var tokens = conZ[z].TrimEnd('>').TrimStart('<').Trim('#').Split(new string[] { "##" }, StringSplitOptions.None);
+                            var tokens = pieces[z].TrimEnd('>').TrimStart('<').Trim('#').Split(new string[] { "##" }, StringSplitOptions.None);
                             // Decimal tokens have the shape "<#value##format#>" where the format
                             // has had its outer braces stripped when the token was built.
                             Validation.Decimals.TryParseDecimal(tokens[0], tokens[1], out Validation.Decimals.DecimalValidation vOut);
                             var dOut = Convert.ToDouble(tokens[0]);
-                            if (z + 2 < conZ.Count)
+                            if (z + 2 < pieces.Count)
                             {
                                 // Same operator merging as for dates, folding "-" and a bare
                                 // number into one negative operand.
-                                if (z + 3 < conZ.Count && !conZ[z + 3].StartsWith("<#") && conZ[z + 2].Trim(' ') == "-" && (conZ[z + 1].Trim(' ') == "-" || conZ[z + 1].Trim(' ') == "+"))
+                                if (z + 3 < pieces.Count && !pieces[z + 3].StartsWith("<#") && pieces[z + 2].Trim(' ') == "-" && (pieces[z + 1].Trim(' ') == "-" || pieces[z + 1].Trim(' ') == "+"))
                                 {
-                                    conZ[z + 2] = conZ[z + 2] + conZ[z + 3];
-                                    conZ.RemoveAt(z + 3);
+                                    pieces[z + 2] = pieces[z + 2] + pieces[z + 3];
+                                    pieces.RemoveAt(z + 3);
                                 }
                                 // Number plus plain number stays a decimal token with the left
                                 // operand's format, so e.g. <#10##f#> + 5 becomes <#15##f#>.
-                                if (double.TryParse(conZ[z + 2].Trim(' '), out double doubleOut))
+                                if (double.TryParse(pieces[z + 2].Trim(' '), out double doubleOut))
                                 {
-                                    if (conZ[z + 1].Trim(' ') == "-")
-                                        dOut -= Convert.ToDouble(doubleOut);
-                                    else if (conZ[z + 1].Trim(' ') == "+")
-                                        dOut += Convert.ToDouble(doubleOut);
+                                    if (pieces[z + 1].Trim(' ') == "-")
+                                        dOut -= doubleOut;
+                                    else if (pieces[z + 1].Trim(' ') == "+")
+                                        dOut += doubleOut;
                                     else
                                     {
-                                        input += vOut.Masked;
+                                        folded += vOut.Masked;
                                         continue;
                                     }
-                                    conZ.RemoveAt(z + 2); conZ.RemoveAt(z + 1);
+                                    pieces.RemoveAt(z + 2); pieces.RemoveAt(z + 1);
                                     // Rewriting the slot and stepping z back allows a run of
                                     // additions to fold into one token.
-                                    conZ[z] = "<#" + dOut + "##" + tokens[1] + "#>";
+                                    pieces[z] = "<#" + dOut + "##" + tokens[1] + "#>";
                                     z--;
                                     continue;
                                 }
-                                else if (conZ[z + 2].StartsWith("<#") && conZ[z + 2].EndsWith("#>") && (conZ[z + 1].Trim(' ') == "-" || conZ[z + 1].Trim(' ') == "+"))
+                                else if (pieces[z + 2].StartsWith("<#") && pieces[z + 2].EndsWith("#>") && (pieces[z + 1].Trim(' ') == "-" || pieces[z + 1].Trim(' ') == "+"))
                                 {
                                     // Handle <# Number #> + <# Number #>
-                                    var tokens2 = conZ[z + 2].TrimEnd('>').TrimStart('<').Trim('#').Split(new string[] { "##" }, StringSplitOptions.None);
+                                    var tokens2 = pieces[z + 2].TrimEnd('>').TrimStart('<').Trim('#').Split(new string[] { "##" }, StringSplitOptions.None);
                                     // Number plus number keeps the left token's format for the
                                     // combined result.
                                     Validation.Decimals.TryParseDecimal(tokens2[0], tokens2[1], out Validation.Decimals.DecimalValidation v2Out);
                                     var d2Out = Convert.ToDouble(tokens2[0]);
 
-                                    if (conZ[z + 1].Trim(' ') == "-")
+                                    if (pieces[z + 1].Trim(' ') == "-")
                                         dOut -= d2Out;
-                                    else if (conZ[z + 1].Trim(' ') == "+")
+                                    else if (pieces[z + 1].Trim(' ') == "+")
                                         dOut += d2Out;
-                                    conZ.RemoveAt(z + 2); conZ.RemoveAt(z + 1);
-                                    conZ[z] = "<#" + dOut + "##" + tokens[1] + "#>";
+                                    pieces.RemoveAt(z + 2); pieces.RemoveAt(z + 1);
+                                    pieces[z] = "<#" + dOut + "##" + tokens[1] + "#>";
                                     z--;
                                     continue;
                                 }
                             }
                             // Output uses the masked text from the decimal parse rather than the
                             // raw value.
-                            input += vOut.Masked;
+                            folded += vOut.Masked;
                             continue;
                         }
                         // Nothing else to do. If a number, spit it NEXT TO something thats token parsed and farther ahead in the expression
-                        else if (Type == MathType.Decimal && double.TryParse(conZ[z], out double intOut))
+                        else if (Type == MathType.Decimal && double.TryParse(pieces[z], out double number))
                         {
                             try
                             {
-                                if (z + 2 < conZ.Count && (conZ[z + 1].Trim(' ') == "-" || conZ[z + 1].Trim(' ') == "+"))
+                                if (z + 2 < pieces.Count && (pieces[z + 1].Trim(' ') == "-" || pieces[z + 1].Trim(' ') == "+"))
                                 {
                                     // Apparently tokenization will poop on negative values for decimal. Here we double check previous value
-                                    if (input.EndsWith("-"))
+                                    if (folded.EndsWith("-"))
                                     {
                                         // Make the next number negative instead.
-                                        intOut *= -1;
-                                        input = input.TrimEnd().Remove(input.TrimEnd().Length - 1);
+                                        number *= -1;
+                                        folded = folded.TrimEnd().Remove(folded.TrimEnd().Length - 1);
                                     }
 
-                                    if (z + 3 < conZ.Count && !conZ[z + 3].StartsWith("<#") && conZ[z + 2].Trim(' ') == "-" && (conZ[z + 1].Trim(' ') == "-" || conZ[z + 1].Trim(' ') == "+"))
+                                    if (z + 3 < pieces.Count && !pieces[z + 3].StartsWith("<#") && pieces[z + 2].Trim(' ') == "-" && (pieces[z + 1].Trim(' ') == "-" || pieces[z + 1].Trim(' ') == "+"))
                                     {
-                                        conZ[z + 2] = conZ[z + 2] + conZ[z + 3];
-                                        conZ.RemoveAt(z + 3);
+                                        pieces[z + 2] = pieces[z + 2] + pieces[z + 3];
+                                        pieces.RemoveAt(z + 3);
                                     }
 
-                                    if (double.TryParse(conZ[z + 2].Trim(' '), out double doubleOut))
+                                    if (double.TryParse(pieces[z + 2].Trim(' '), out double doubleOut))
                                     {
-                                        if (conZ[z + 1].Trim(' ') == "-")
-                                            intOut -= Convert.ToDouble(doubleOut);
-                                        else if (conZ[z + 1].Trim(' ') == "+")
-                                            intOut += Convert.ToDouble(doubleOut);
+                                        if (pieces[z + 1].Trim(' ') == "-")
+                                            number -= doubleOut;
+                                        else if (pieces[z + 1].Trim(' ') == "+")
+                                            number += doubleOut;
                                         else
                                         {
-                                            input += intOut.ToString();
+                                            folded += number.ToString();
                                             continue;
                                         }
-                                        conZ.RemoveAt(z + 2); conZ.RemoveAt(z + 1);
-                                        conZ[z] = intOut.ToString();
+                                        pieces.RemoveAt(z + 2); pieces.RemoveAt(z + 1);
+                                        pieces[z] = number.ToString();
                                         z--;
                                         continue;
                                     }
-                                    else if (conZ[z + 2].StartsWith("<#") && conZ[z + 2].EndsWith("#>"))
+                                    else if (pieces[z + 2].StartsWith("<#") && pieces[z + 2].EndsWith("#>"))
                                     {
                                         // Handle <# Number #> + <# Number #>
-                                        var tokens2 = conZ[z + 2].TrimEnd('>').TrimStart('<').Trim('#').Split(new string[] { "##" }, StringSplitOptions.None);
+                                        var tokens2 = pieces[z + 2].TrimEnd('>').TrimStart('<').Trim('#').Split(new string[] { "##" }, StringSplitOptions.None);
                                         Validation.Decimals.TryParseDecimal(tokens2[0], tokens2[1], out Validation.Decimals.DecimalValidation v2Out);
                                         var d2Out = Convert.ToDouble(tokens2[0]);
 
-                                        if (conZ[z + 1].Trim(' ') == "-")
-                                            intOut -= d2Out;
-                                        else if (conZ[z + 1].Trim(' ') == "+")
-                                            intOut += d2Out;
-                                        conZ.RemoveAt(z + 2); conZ.RemoveAt(z + 1);
+                                        if (pieces[z + 1].Trim(' ') == "-")
+                                            number -= d2Out;
+                                        else if (pieces[z + 1].Trim(' ') == "+")
+                                            number += d2Out;
+                                        pieces.RemoveAt(z + 2); pieces.RemoveAt(z + 1);
                                         // A plain number plus a decimal token returns a plain
                                         // number, so the token's format is dropped.
-                                        conZ[z] = intOut.ToString();
+                                        pieces[z] = number.ToString();
                                         z--;
                                         continue;
                                     }
@@ -930,7 +930,7 @@ namespace Ixretix.Workflows.Logic
                                 {
                                     // A number without a following operator and operand is copied
                                     // through as it stands.
-                                    input += conZ[z].ToString();
+                                    folded += pieces[z].ToString();
                                     continue;
                                 }
 
@@ -939,18 +939,18 @@ namespace Ixretix.Workflows.Logic
                             {
                                 // Any failure during folding falls back to copying the piece as
                                 // text so the expression is never lost.
-                                input += conZ[z];
+                                folded += pieces[z];
                                 continue;
                             }
                         }
                         else
                         {
-                            input += conZ[z];
+                            folded += pieces[z];
                             continue;
                         }
 
                     }
-                    output = input;
+                    output = folded;
                     break;
                 case MathType.Number:
                     try
@@ -1019,13 +1019,13 @@ namespace Ixretix.Workflows.Logic
         {
             switch (SSField.Type)
             {
-                case 1:
+                case (int)FolderFieldType.Text:
                     return MathType.Character;
-                case 2:
+                case (int)FolderFieldType.Numeric:
                     return MathType.Number;
-                case 3:
+                case (int)FolderFieldType.DateTime:
                     return MathType.Date;
-                case 4:
+                case (int)FolderFieldType.Floating:
                     return MathType.Decimal;
                 default:
                     return MathType.Character;

@@ -51,7 +51,7 @@ namespace Ixretix.Workflows.Logic
         {
             // Process type 1 connects with the process's own username and password. Any other type
             // connects as the service, using the thread token and UID.
-            CaptureApi connector = container.Process.ProcessType == 1 ? new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], container.Process.Username, container.Process.Password, false) : new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], container.ServiceName, container.Process.ThreadToken, container.UID, false);
+            CaptureApi connector = container.Process.ProcessType == Process.ProcessTypes.GlobalAction ? new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], container.Process.Username, container.Process.Password, false) : new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], container.ServiceName, container.Process.ThreadToken, container.UID, false);
             foreach (var property in container.Process.Properties.Where(p => p.ID > 0 && p.Type != PropertyType.Table))
             {
                 var field = property.SourceType == FieldSource.AdminField ? connector.Requests.Field.GetField(property.FieldID, 1) : connector.Requests.SSAPI.GetField(property.PortalID, property.DBID, property.FieldID, container.Process.ThreadToken);
@@ -59,7 +59,7 @@ namespace Ixretix.Workflows.Logic
                 // Enum.TryParse also accepts numeric text, and HasFlag then requires all of its
                 // bits to be in types. The switch below matches only the member names, so such a
                 // value passes this check but changes nothing.
-                if (string.IsNullOrEmpty(field.SystemField) || !Enum.TryParse(field.SystemField, out systemType) || !((Enum)types).HasFlag(systemType))
+                if (string.IsNullOrEmpty(field.SystemField) || !Enum.TryParse(field.SystemField, out systemType) || !types.HasFlag(systemType))
                     continue;
 
                 UpdateSystemField(property, field, container);
@@ -75,9 +75,9 @@ namespace Ixretix.Workflows.Logic
                 // Property ID -1 holds the path of the original image file.
                 case nameof(SystemFieldTypes.pageCount):
                     //If we're fired off before pages are split out, use the value in the original image file
-                    if (!string.IsNullOrEmpty(process.Properties.FirstOrDefault(p => p.ID == -1)?.Value))
+                    if (!string.IsNullOrEmpty(process.Properties.FirstOrDefault(p => p.ID == (int)PropertyKeys.File)?.Value))
                     {
-                        var filePath = process.Properties.FirstOrDefault(p => p.ID == -1).Value;
+                        var filePath = process.Properties.FirstOrDefault(p => p.ID == (int)PropertyKeys.File).Value;
                         if (Path.GetExtension(filePath).ToUpper() == ".PDF")
                             property.Value = new Imaging.ATK.PdfDoc().GetPageCount(filePath).ToString();
                         else if (Path.GetExtension(filePath.ToUpper()) == ".TIFF" || Path.GetExtension(filePath.ToUpper()) == ".TIF")
@@ -128,7 +128,7 @@ namespace Ixretix.Workflows.Logic
                     // The lookup order is: the first split page, then the original file (ID -1),
                     // then the target file. The stored value keeps the dot, e.g. ".tif".
                     var file = process.FilePages?.FirstOrDefault()?.Path ??
-                               process.Properties.FirstOrDefault(p => p.ID == -1)?.Value ??
+                               process.Properties.FirstOrDefault(p => p.ID == (int)PropertyKeys.File)?.Value ??
                                process.TargetFile?.Path;
                     // With no file source, both the value and the confidence are left untouched.
                     if (file == null)

@@ -31,7 +31,7 @@ namespace Ixretix.Workflows.Logic
             Groups = userGroups;
 
             // Only workflows containing a node of category "19" are considered.
-            List<Workflow> workflows = new DataAccess.Workflows().GetFullWorkflows(1);
+            List<Workflow> workflows = new DataAccess.Workflows().GetFullWorkflows((int)TaskType.Capture);
             var usedWorkflows = workflows.Where(wf => wf.Nodes.Values.Any(v => v.Category == "19"));
 
           
@@ -126,7 +126,7 @@ namespace Ixretix.Workflows.Logic
 
                 workflowFilters.Add(builder.Eq(p => p.WorkflowID, permissionCheck.WorkflowId));
                 workflowFilters.Add(builder.Eq(p => p.CurrentNode, permissionCheck.CurrentNode));
-                workflowFilters.Add(builder.Eq(p => p.Status, (int)Logic.Status.Validating));
+                workflowFilters.Add(builder.Eq(p => p.Status, Logic.Status.Validating));
 
                 if (permissionCheck.Notations == Notations.Solved)
                 {
@@ -201,7 +201,7 @@ namespace Ixretix.Workflows.Logic
 
                 // Type values below 4 are the non-notation kinds; user notations are resolved
                 // later per process.
-                var nodeUsers = validationNode.SecuredUsers.Where(u => (int)u.Type < 4).ToList();
+                var nodeUsers = validationNode.SecuredUsers.Where(u => u.Type < UserOrGroupTypes.UserNotation).ToList();
 
                 if (nodeUsers.Count > 0)
                     Permissions = SecurityLogic.GetPermissions(User, Groups, nodeUsers);

@@ -65,7 +65,7 @@ namespace Ixretix.Workflows.Logic
             // Import-location clashes with other workflows are only checked when workflow.Type is
             // 1. For any other type this list stays empty and those checks find nothing. The
             // workflow being validated is left out by Id, and only published workflows count.
-            List<Workflow> PublishedWorkflows = workflow.Type == 1 ? workflows.Where(x => x.Id != workflow.Id && x.Published).ToList() : new List<Workflow>();
+            List<Workflow> PublishedWorkflows = workflow.Type == (int)TaskType.Capture ? workflows.Where(x => x.Id != workflow.Id && x.Published).ToList() : new List<Workflow>();
             // Holds the titles seen so far. The first node with a given title is accepted and
             // every later node with the same title gets the error. Null and empty titles are
             // compared like any other value, so two untitled nodes also clash.
@@ -444,14 +444,14 @@ namespace Ixretix.Workflows.Logic
                             AddError(CA.Key, "Call Assembly Requires Title");
                         }
 
-                        // A path that the FileInfo constructor rejects leaves Path null, and the
+                        // A path that the FileInfo constructor rejects leaves serverPathInfo null, and the
                         // check below reports that. A null ServerPath throws
                         // ArgumentNullException, which is caught as an ArgumentException.
-                        FileInfo Path = null;
+                        FileInfo serverPathInfo = null;
 
                         try
                         {
-                            Path = new FileInfo(CA.ServerPath);
+                            serverPathInfo = new FileInfo(CA.ServerPath);
                         }
                         catch (ArgumentException)
                         {
@@ -468,7 +468,7 @@ namespace Ixretix.Workflows.Logic
 
                         // A path that can be parsed is accepted here even if the file does not
                         // exist. FileInfo does not require the file to exist.
-                        if (string.IsNullOrEmpty(CA.ServerPath) || Path == null)
+                        if (string.IsNullOrEmpty(CA.ServerPath) || serverPathInfo == null)
                         {
                             AddError(CA.Key, "Server Path Requires Title");
                         }
@@ -661,11 +661,11 @@ namespace Ixretix.Workflows.Logic
                             else { Queues.Add(ED.Group, true); }
                         }
 
-                        FileInfo Path2 = null;
+                        FileInfo exportPathInfo = null;
 
                         try
                         {
-                            Path2 = new FileInfo(ED.ExportPath);
+                            exportPathInfo = new FileInfo(ED.ExportPath);
                         }
                         catch (ArgumentException)
                         {
@@ -685,7 +685,7 @@ namespace Ixretix.Workflows.Logic
                             AddError(ED.Key, "Export Requires Title");
                         }
 
-                        if (string.IsNullOrEmpty(ED.ExportPath) || Path2 == null)
+                        if (string.IsNullOrEmpty(ED.ExportPath) || exportPathInfo == null)
                         {
                             AddError(ED.Key, "Export Path Invalid");
                         }
@@ -772,11 +772,11 @@ namespace Ixretix.Workflows.Logic
                     // is not required for them. They must have exactly one outgoing edge.
                     case ReleaseToFile RF:
 
-                        FileInfo Path3 = null;
+                        FileInfo releasePathInfo = null;
 
                         try
                         {
-                            Path3 = new FileInfo(RF.ExportPath);
+                            releasePathInfo = new FileInfo(RF.ExportPath);
                         }
                         catch (ArgumentException)
                         {
@@ -1171,11 +1171,11 @@ namespace Ixretix.Workflows.Logic
                         // Only the construction attempt is made here. An unparseable source path
                         // raises no error of its own, and only an empty path is caught by the
                         // duplicate comparisons.
-                        FileInfo Path4 = null;
+                        FileInfo sourcePathInfo = null;
 
                         try
                         {
-                            Path4 = new FileInfo(FE.SourcePath);
+                            sourcePathInfo = new FileInfo(FE.SourcePath);
                         }
                         catch (ArgumentException)
                         {
@@ -1657,7 +1657,7 @@ namespace Ixretix.Workflows.Logic
         {
             // Node categories are compared as strings. Reaching a node with one of these
             // categories ends the walk with false.
-            List<string> CertianRejectNodeCategories = new List<string>()
+            List<string> RejectedNodeCategories = new List<string>()
             {
                 "6",
                 "10",
@@ -1675,7 +1675,7 @@ namespace Ixretix.Workflows.Logic
                     return false;
                 WorkflowNode CurrentNode = Workflow.Nodes[CurrentNodeKey];
 
-                if (CertianRejectNodeCategories.IndexOf(CurrentNode.Category) != -1)
+                if (RejectedNodeCategories.IndexOf(CurrentNode.Category) != -1)
                     return false;
                 else
                 {
