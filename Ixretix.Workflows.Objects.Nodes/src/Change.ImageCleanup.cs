@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using static Ixretix.Workflows.Objects.Nodes.InitImageCleanUp;
 
 namespace Ixretix.Workflows.Objects.Nodes
 {
@@ -33,9 +32,9 @@ namespace Ixretix.Workflows.Objects.Nodes
             }
             // A single page is cleaned in place as TargetFile and copied back into FilePages[0] at
             // the end. Several pages with no TargetFile are forked into one child job per page.
-            bool targetFileOriginallyPresent = Processor.Process.FilePages.Count == 1;
+            bool singlePage = Processor.Process.FilePages.Count == 1;
 
-            if (Processor.Process.TargetFile == null && !targetFileOriginallyPresent)
+            if (Processor.Process.TargetFile == null && !singlePage)
             {
                 //Fork the execution
                 int doneProcessID = Processor.Process.ID;
@@ -63,7 +62,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                 Processor.Process.Status = Ixretix.Workflows.Logic.ProcessStatus.PostImaging;
                 return base.Execute(ref Processor);
             }
-            if (targetFileOriginallyPresent) Processor.Process.TargetFile = Processor.Process.FilePages[0];
+            if (singlePage) Processor.Process.TargetFile = Processor.Process.FilePages[0];
             string path = Processor.Process.TargetFile.Path;
 
             if (ColorDrop)
@@ -105,7 +104,6 @@ namespace Ixretix.Workflows.Objects.Nodes
             }
 
             string newFile = string.Empty;
-            newFile = string.Empty;
 
             string ext = Path.GetExtension(path);
 
@@ -200,7 +198,7 @@ namespace Ixretix.Workflows.Objects.Nodes
             if (File.Exists(Path.ChangeExtension(path, ".ocr")))
                 File.Move(Path.ChangeExtension(path, ".ocr"), Path.ChangeExtension(Processor.Process.TargetFile.Path, ".tvocr"));
 
-            if (targetFileOriginallyPresent)
+            if (singlePage)
             {
                 Processor.Process.FilePages[0] = Processor.Process.TargetFile;
                 Processor.Process.TargetFile = null;
@@ -239,19 +237,17 @@ namespace Ixretix.Workflows.Objects.Nodes
         {
             int width = 0;
             int height = 0;
-            int[] outliers = new int[0];
             int numPages;
             TiffDoc tiffDoc = new TiffDoc();
             PdfDoc pdfDoc = new PdfDoc();
-            string tempTifFileToDelete = "";
+            string resultPath = "";
 
             if (Path.GetExtension(TargetFile.Path).ToUpper() == ".PDF" )
             {
                 numPages = pdfDoc.GetPageCount(TargetFile.Path);
                 // This is the starting candidate. If the PDF has no pages, the final check tests
                 // this name instead of a written page.
-                tempTifFileToDelete = Path.GetDirectoryName(TargetFile.Path) + "\\_" + Path.GetFileNameWithoutExtension(TargetFile.Path) + ".pdf";
-                List<string> processedPages = new List<string>();
+                resultPath = Path.GetDirectoryName(TargetFile.Path) + "\\_" + Path.GetFileNameWithoutExtension(TargetFile.Path) + ".pdf";
                 for (int i = 0; i < numPages; i++)
                 {
                     // Page files are named "<index>_<name>" in the source file's folder.
@@ -271,10 +267,10 @@ namespace Ixretix.Workflows.Objects.Nodes
                     width = targetBitmap.Width;
                     height = targetBitmap.Height;
 
-                    string foo = pdfDoc.WritePage(targetBitmap, destination, currentTransform, null);
-                    if (System.IO.File.Exists(foo))
+                    string writtenPage = pdfDoc.WritePage(targetBitmap, destination, currentTransform, null);
+                    if (System.IO.File.Exists(writtenPage))
                     {
-                        tempTifFileToDelete = foo;
+                        resultPath = writtenPage;
                     }
                     else
                     {
@@ -285,8 +281,7 @@ namespace Ixretix.Workflows.Objects.Nodes
             } else if (Path.GetExtension(TargetFile.Path).ToUpper() == ".TIF" || Path.GetExtension(TargetFile.Path).ToUpper() == ".TIFF")
             {
                 numPages = tiffDoc.GetTiffPageCount(TargetFile.Path);
-                tempTifFileToDelete = Path.GetDirectoryName(TargetFile.Path) + "\\_" + Path.GetFileNameWithoutExtension(TargetFile.Path) + ".tif";
-                List<string> processedPages = new List<string>();
+                resultPath = Path.GetDirectoryName(TargetFile.Path) + "\\_" + Path.GetFileNameWithoutExtension(TargetFile.Path) + ".tif";
                 for (int i = 0; i < numPages; i++)
                 {
                     string destination = Path.GetDirectoryName(TargetFile.Path) + "\\" + i + "_" + Path.GetFileNameWithoutExtension(TargetFile.Path) + ".tif";
@@ -303,10 +298,10 @@ namespace Ixretix.Workflows.Objects.Nodes
                     width = targetBitmap.Width;
                     height = targetBitmap.Height;
 
-                    string foo = tiffDoc.WritePage(targetBitmap, destination, currentTransform, null);
-                    if (System.IO.File.Exists(foo))
+                    string writtenPage = tiffDoc.WritePage(targetBitmap, destination, currentTransform, null);
+                    if (System.IO.File.Exists(writtenPage))
                     {
-                        tempTifFileToDelete = foo;
+                        resultPath = writtenPage;
                     }
                     else
                     {
@@ -318,12 +313,12 @@ namespace Ixretix.Workflows.Objects.Nodes
 
             
 
-            if (System.IO.File.Exists(tempTifFileToDelete))
+            if (System.IO.File.Exists(resultPath))
             {
                 //Fix barcode fields to match new image space
                 Ixretix.Workflows.Logic.FieldLogic.CleanUpExtractedProperties(Processor.Process.Properties, currentTransform, TargetFile.Index, height, width);
 
-                return tempTifFileToDelete;
+                return resultPath;
             }
             else
             {

@@ -31,7 +31,7 @@ namespace Ixretix.Workflows.Objects.Nodes
 
         public override string Execute(ref ProcessContainer Processor)
         {
-            Processor.Process.Status = (int)ProcessStatus.InProgress;
+            Processor.Process.Status = ProcessStatus.InProgress;
 
 
             // A process either holds file pages or a single File property; the first page wins
@@ -70,7 +70,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                 // Conversion or counting failures are logged and end the step with Error and an
                 // empty result rather than throwing.
                 this.OnLogHistory(new AuditArgs(Title, Category, ex.Message, Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : "", false));
-                Processor.Process.Status = (int)ProcessStatus.Error;
+                Processor.Process.Status = ProcessStatus.Error;
                 return "";
             }
 
@@ -132,13 +132,13 @@ namespace Ixretix.Workflows.Objects.Nodes
                 // through both checks without conversion, yet the source is still deleted.
                 if (fileType.ToUpper() == ".PPT")
                 {
-                    if (!(conversionObj.SaveAllAsPdf(itemPath, newFilePath, PowerPointDoc.SlideType.normal)))
+                    if (!(conversionObj.SaveAllAsPdf(itemPath, newFilePath, PowerPointDoc.SlideType.PowerPoint)))
                         throw new Exception("PPT Conversion Error: " + conversionObj.ErrorInfo);
                 }
 
                 if (fileType.ToUpper() == ".PPTX")
                 {
-                    if (!(conversionObj.SaveAllAsPdf(itemPath, newFilePath, PowerPointDoc.SlideType.normalXML)))
+                    if (!(conversionObj.SaveAllAsPdf(itemPath, newFilePath, PowerPointDoc.SlideType.PowerPointOpenXml)))
                         throw new Exception("PPTX Conversion Error: " + conversionObj.ErrorInfo);
                 }
 
@@ -155,13 +155,13 @@ namespace Ixretix.Workflows.Objects.Nodes
 
                 if (fileType.ToUpper() == ".MSG")
                 {
-                    if (!(conversionObj.SaveAllAsPdf(itemPath, newFilePath, MailDoc.MessageType.outlook, true)))
+                    if (!(conversionObj.SaveAllAsPdf(itemPath, newFilePath, MailDoc.MessageType.Outlook, true)))
                         throw new Exception("MSG Conversion Error: " + conversionObj.ErrorInfo);
                 }
 
                 if (fileType.ToUpper() == ".EML")
                 {
-                    if (!(conversionObj.SaveAllAsPdf(itemPath, newFilePath, MailDoc.MessageType.smttp, true)))
+                    if (!(conversionObj.SaveAllAsPdf(itemPath, newFilePath, MailDoc.MessageType.Internet, true)))
                         throw new Exception("EML Conversion Error: " + conversionObj.ErrorInfo);
                 }
 

@@ -35,9 +35,9 @@ namespace Ixretix.Workflows.Objects.Nodes
             {
                 // Post-capture processes skip the license check; all others need the "CAN" feature
                 // or the step ends with Error.
-                if (Processor.Process.ProcessType != (int)ProcessType.PostCapture && !new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.ServiceName, Processor.Process.ThreadToken, Processor.UID, false).Requests.Licenses.CheckFeaturesLicense("CAN"))
+                if (Processor.Process.ProcessType != ProcessType.PostCapture && !new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.ServiceName, Processor.Process.ThreadToken, Processor.UID, false).Requests.Licenses.CheckFeaturesLicense("CAN"))
                 {
-                    Processor.Process.Status = (int)ProcessStatus.Error;
+                    Processor.Process.Status = ProcessStatus.Error;
                     this.OnLogHistory(new AuditArgs(Title, Category, "Engine is not Licensed for Call Assembly", Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : "", false));
                     return "";
                 }
@@ -61,7 +61,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                             // Post-capture runs pass document identifiers; other runs may instead
                             // merge the pages into one file, which changes the File property
                             // before values are collected.
-                            if (Processor.Process.ProcessType == (int)ProcessType.PostCapture)
+                            if (Processor.Process.ProcessType == ProcessType.PostCapture)
                             {
                                 propertyCollection.Add("DATABASEID", Processor.Process.SSDocument.SSDBID.ToString());
                                 propertyCollection.Add("ARCHIVEID", Processor.Process.SSDocument.SSArchiveID.ToString());
@@ -131,7 +131,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                                 key.Confidence = 100;
                             }
 
-                            if (Processor.Process.ProcessType != (int)ProcessType.PostCapture)
+                            if (Processor.Process.ProcessType != ProcessType.PostCapture)
                             {
                                 // The MIME type is refreshed because the file may have changed to
                                 // a merged PDF or TIFF.
@@ -149,7 +149,7 @@ namespace Ixretix.Workflows.Objects.Nodes
             {
                 // Any failure marks the process as Error and is rethrown, unlike the initiator
                 // step which swallows conversion errors.
-                Processor.Process.Status = (int)ProcessStatus.Error;
+                Processor.Process.Status = ProcessStatus.Error;
                 throw;
             }
             string detail = FieldLogic.InvalidFields(Processor.ServiceName, Processor.Process, Processor.UID, this, true);

@@ -33,7 +33,7 @@ namespace Ixretix.Workflows.Objects.Nodes
             // Replacement parsing below overwrites Value and criteria values, and this copy keeps
             // those changes off the node's stored conditions, so the next run still sees the
             // original placeholders.
-            List<Condition> TimedConditions = JsonConvert.DeserializeObject<List<Condition>>(JsonConvert.SerializeObject(Conditions));
+            List<Condition> conditions = JsonConvert.DeserializeObject<List<Condition>>(JsonConvert.SerializeObject(Conditions));
             try
             {
                 // The client built here is discarded. Its only effect is that a failure to build
@@ -52,7 +52,7 @@ namespace Ixretix.Workflows.Objects.Nodes
             var batchApi = Processor.Process.ProcessType == EngineConstants.TYPE_GLOBAL_SCAN ? new CaptureConnector.CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.Process.Username, Processor.Process.Password) : new CaptureConnector.CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.ServiceName, Processor.Process.ThreadToken, Processor.UID);
             bool HasReplacements = false;
             bool Result = true;
-            foreach (var condition in TimedConditions)
+            foreach (var condition in conditions)
             {
                 // HasReplacements stays true for every later condition once one has matched. For
                 // date fields it makes comparisons ignore the time of day.

@@ -5,6 +5,7 @@ using Ixretix.Imaging;
 using Ixretix.Workflows.Logic;
 using Ixretix.Workflows.Objects;
 using Ixretix.Workflows.Objects.Graph;
+using Ixretix.Workflows.Objects.Properties;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -57,7 +58,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                 // and an empty result when the feature check fails.
                 if (Type != 0 && !new CaptureConnector.CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.ServiceName, Processor.Process.ThreadToken, Processor.UID, false).Requests.Licenses.CheckFeaturesLicense("PDF"))
                 {
-                    Processor.Process.Status = 3;
+                    Processor.Process.Status = ProcessStatus.Error;
                     OnLogHistory(new AuditArgs(Title, Category, "Engine is not Licensed for PDF or EDoc Conversion", Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue == null ? "" : Processor.Process.Queue.Key));
                     return "";
                 }
@@ -85,7 +86,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                         subprocess.TargetFile = target;
                         subprocess.ParentID = pId;
                         subprocess.FilePages = new List<Page>();
-                        subprocess.Status = 5;
+                        subprocess.Status = ProcessStatus.InitImaging;
                         OnSubprocess(subprocess);
                     }
                     // The parent is emptied, TargetFile null, FilePages empty and status 10, and
@@ -94,7 +95,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                     Processor.Process.TargetFile = null;
                     Processor.Process.ParentID = 0;
                     Processor.Process.FilePages = new List<Page>();
-                    Processor.Process.Status = 10;
+                    Processor.Process.Status = ProcessStatus.PostImaging;
                     return base.Execute(ref Processor);
                 }
 
@@ -108,7 +109,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                 }
                 else
                 {
-                    file = Processor.Process.Properties.Find(p => p.ID == -1).Value;
+                    file = Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value;
                     if (string.IsNullOrEmpty(file))
                         file = Path.Combine(Path.GetDirectoryName(Processor.Process.FilePages.First().Path), Guid.NewGuid().ToString() + Path.GetExtension(Processor.Process.FilePages.First().Path));
 
@@ -142,7 +143,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                             {
                                 // Only a sub-job is marked failed (status 3) when the file is
                                 // skipped; a parent-level document continues.
-                                Processor.Process.Status = 3;
+                                Processor.Process.Status = ProcessStatus.Error;
                             }
                             return base.Execute(ref Processor);
                         }
@@ -177,8 +178,8 @@ namespace Ixretix.Workflows.Objects.Nodes
                             Processor.Process.FilePages = pages;
                             Processor.Process.PageCount = pages.Count();
                             Processor.Process.TargetFile = null;
-                            Processor.Process.Properties.Find(p => p.ID == -1).Value = "";
-                            Processor.Process.Properties.Find(p => p.ID == -1).Confidence = 0;
+                            Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value = "";
+                            Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Confidence = 0;
 
                         }
                         else if (Processor.Process.TargetFile != null)
@@ -194,7 +195,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                     }
                     catch (Exception exc)
                     {
-                        Processor.Process.Status = 3;
+                        Processor.Process.Status = ProcessStatus.Error;
                         OnLogHistory(new AuditArgs(Title, Category, "PDF conversion failed: " + exc.Message, Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue == null ? "" : Processor.Process.Queue.Name));
                         return "";
                     }
@@ -204,7 +205,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                     if (Processor.Process.TargetFile != null)
                     {
                         // Status 4 is set only for a sub-job working on a single TargetFile.
-                        Processor.Process.Status = 4;
+                        Processor.Process.Status = ProcessStatus.Completed;
                     }
 
                     return base.Execute(ref Processor);
@@ -242,7 +243,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                             ext = ".odt";
                             break;
                         default:
-                            Processor.Process.Status = 3;
+                            Processor.Process.Status = ProcessStatus.Error;
                             OnLogHistory(new AuditArgs(Title, Category, "Conversion failed: Invalid OCR type", Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue == null ? "" : Processor.Process.Queue.Name));
                             return "";
                     }
@@ -256,13 +257,10 @@ namespace Ixretix.Workflows.Objects.Nodes
                         {
                             Merge m = new Merge();
                             List<string> files = Processor.Process.FilePages.OrderBy(o => o.Index).Select(o => o.Path).ToList();
-                            foreach (var exc in Processor.Process.FilePages)
+                            foreach (var page in Processor.Process.FilePages)
                             {
-                                if (File.Exists(Path.ChangeExtension(exc.Path, ".ocr")))
-                                    File.Delete(Path.ChangeExtension(exc.Path, ".ocr"));
-
-                                // A deserialised copy is made per page and not used afterwards.
-                                Process subprocess = JsonConvert.DeserializeObject<Process>(JsonConvert.SerializeObject(Processor.Process));
+                                if (File.Exists(Path.ChangeExtension(page.Path, ".ocr")))
+                                    File.Delete(Path.ChangeExtension(page.Path, ".ocr"));
                             }
                             if (files.All(p => p.EndsWith("pdf", StringComparison.CurrentCultureIgnoreCase)))
                             {
@@ -286,8 +284,8 @@ namespace Ixretix.Workflows.Objects.Nodes
 
                             // Field -1 points at the merged file at confidence 100, and the page
                             // files are then deleted and the page list emptied.
-                            Processor.Process.Properties.Find(p => p.ID == -1).Value = file;
-                            Processor.Process.Properties.Find(p => p.ID == -1).Confidence = 100;
+                            Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value = file;
+                            Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Confidence = 100;
 
                             foreach (var page in Processor.Process.FilePages)
                             {
@@ -297,7 +295,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                         }
                         catch (Exception exc)
                         {
-                            Processor.Process.Status = 3;
+                            Processor.Process.Status = ProcessStatus.Error;
                             OnLogHistory(new AuditArgs(Title, Category, "Page merging failed: " + exc.Message, Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue == null ? "" : Processor.Process.Queue.Name));
                             return "";
                         }
@@ -316,8 +314,8 @@ namespace Ixretix.Workflows.Objects.Nodes
                         if (!string.IsNullOrEmpty(its.OutputFile))
                         {
                             File.Delete(file);
-                            Processor.Process.Properties.Find(p => p.ID == -1).Value = its.OutputFile;
-                            Processor.Process.Properties.Find(p => p.ID == -1).Confidence = 100;
+                            Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value = its.OutputFile;
+                            Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Confidence = 100;
                             SystemFields.UpdateSystemFields(Processor, SystemFields.SystemFieldTypes.FilePath);
                         }
                         else
@@ -327,14 +325,14 @@ namespace Ixretix.Workflows.Objects.Nodes
                     }
                     catch (Exception exc)
                     {
-                        Processor.Process.Status = 3;
+                        Processor.Process.Status = ProcessStatus.Error;
                         OnLogHistory(new AuditArgs(Title, Category, "Conversion failed: " + exc.Message, Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue == null ? "" : Processor.Process.Queue.Name));
                         return "";
                     }
                     // Editable types, including RTF now mapped to 0, never set status 4 here.
                     if (ocrType != 0 && Type != 3 && Type != 8 && Type != 9 && Type != 10 && Type != 12 && Type != 14)
                     {
-                        Processor.Process.Status = 4;
+                        Processor.Process.Status = ProcessStatus.Completed;
                     }
                     return base.Execute(ref Processor);
                 }
@@ -357,7 +355,6 @@ namespace Ixretix.Workflows.Objects.Nodes
                             {
                                 PdfDoc pd = new PdfDoc();
                                 bmp = pd.GetBitmapPage(file, 0);
-                                pd = null;
                             }
                             else
                             {
@@ -386,7 +383,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                                 if (pages == null)
                                 {
                                     OnLogHistory(new AuditArgs(Title, Category, "Unable to obtain a page count for this file: " + file, Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue == null ? "" : Processor.Process.Queue.Name));
-                                    Processor.Process.Status = 3;
+                                    Processor.Process.Status = ProcessStatus.Error;
                                     return "";
                                 }
                                 File.Delete(file);
@@ -400,7 +397,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                         }
                         catch (Exception exc)
                         {
-                            Processor.Process.Status = 3;
+                            Processor.Process.Status = ProcessStatus.Error;
                             OnLogHistory(new AuditArgs(Title, Category, "TIFF conversion failed: " + exc.Message, Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue == null ? "" : Processor.Process.Queue.Name));
                             return "";
                         }
@@ -411,7 +408,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                     }
                     if (Processor.Process.TargetFile != null)
                     {
-                        Processor.Process.Status = 4;
+                        Processor.Process.Status = ProcessStatus.Completed;
                     }
                     return base.Execute(ref Processor);
                 }

@@ -52,7 +52,7 @@ namespace Ixretix.Workflows.Objects.Nodes
 
             // ProcessType 1 authenticates with the process's own username and password; every
             // other type uses the service name, thread token and UID.
-            CaptureApi captureApi = Processor.Process.ProcessType == 1 ?
+            CaptureApi captureApi = Processor.Process.ProcessType == Process.ProcessTypes.GlobalAction ?
                 new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.Process.Username, Processor.Process.Password) :
                 new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.ServiceName, Processor.Process.ThreadToken, Processor.UID);
 
@@ -135,7 +135,7 @@ namespace Ixretix.Workflows.Objects.Nodes
 
                     // Status 3 set by the node skips field validation and the multi-out check and
                     // follows the default route.
-                    if (Processor.Process.Status == 3) return base.Execute(ref Processor);
+                    if (Processor.Process.Status == Statuses.Error) return base.Execute(ref Processor);
 
                     if(DataTypeValidation)
                         if (FieldLogic.TryValidateFields(captureApi, Processor.Process, out invalidOutput))
@@ -236,8 +236,6 @@ namespace Ixretix.Workflows.Objects.Nodes
 
                 try
                 {
-                    string processCache = Path.Combine(domainDirectory.FullName, "processes");
-
                     using (FullBaseHelper baseHelper = new FullBaseHelper(new Processes(), new DataAccess.Workflows(), captureApi, workflow, customAssembly, serviceName, uid, domainDirectory.FullName))
                     {
                         using (Loader loader = (Loader)domain.CreateInstanceAndUnwrap(typeof(Loader).Assembly.FullName, typeof(Loader).FullName))

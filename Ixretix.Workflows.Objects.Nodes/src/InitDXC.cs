@@ -125,7 +125,7 @@ namespace Ixretix.Workflows.Objects.Nodes
             }
             else
             {
-                OnLogHistory(new AuditArgs(Title, Category, "Required information missing", 3, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));
+                OnLogHistory(new AuditArgs(Title, Category, "Required information missing", ProcessStatus.Error, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));
             }
 
             OnLogHistory(new AuditArgs(Title, Category, "Ending Data Lookup", Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));

@@ -94,7 +94,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                     {
                         // On failure the process is set to status 3 and an empty route is
                         // returned, so no next node is taken.
-                        Processor.Process.Status = 3;
+                        Processor.Process.Status = ProcessStatus.Error;
                         OnLogHistory(new AuditArgs(Title, Category, "OCR Data Extraction failed: " + ex.Message, Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));
                         return "";
                     }

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using Ixretix.Workflows.Objects.Graph;
 using Ixretix.Workflows.Objects.Nodes;
+using Ixretix.Workflows.Objects.Properties;
 
 namespace Ixretix.Workflows.Objects.Nodes
 {
@@ -33,13 +34,13 @@ namespace Ixretix.Workflows.Objects.Nodes
             // Type 1 is handled by the barcode branch, so it needs the BCO feature licence.
             // Without the licence the process is marked Failed and the node returns an empty
             // result before any file is touched.
-            if (Type == 1) //Empty Page
+            if (Type == 1) //Barcode pages
             {
                 Ixretix.CaptureConnector.CaptureApi appApi = new CaptureConnector.CaptureApi(System.Configuration.ConfigurationManager.AppSettings["CaptureApi"], Processor.ServiceName, Processor.Process.ThreadToken, Processor.UID, false);
 
                 if (!appApi.Requests.Licenses.CheckFeaturesLicense("BCO"))
                 {
-                    Processor.Process.Status = (int)Process.ProcStatus.Failed;
+                    Processor.Process.Status = Process.ProcStatus.Failed;
                     OnLogHistory(new AuditArgs(Title, this.Category, "Engine is not Licensed for Barcode Operations", Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));
                     Result = "";
                     return Result;
@@ -77,17 +78,17 @@ namespace Ixretix.Workflows.Objects.Nodes
                         
                     Processor.Process.FilePages.Clear();
                 }
-                else if (!string.IsNullOrEmpty(Processor.Process.Properties.Find(p => p.ID == -1).Value))
+                else if (!string.IsNullOrEmpty(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value))
                 {
                     // This is the same folder rule as above, but for a process with no pages,
                     // whose single file path is kept in the property with ID -1.
-                    if (System.Configuration.ConfigurationManager.AppSettings["basePath"].TrimEnd(System.IO.Path.DirectorySeparatorChar).ToLower() != System.IO.Path.GetDirectoryName(Processor.Process.Properties.Find(p => p.ID == -1).Value).ToLower())
-                        System.IO.Directory.Delete(System.IO.Path.GetDirectoryName(Processor.Process.Properties.Find(p => p.ID == -1).Value), true);
+                    if (System.Configuration.ConfigurationManager.AppSettings["basePath"].TrimEnd(System.IO.Path.DirectorySeparatorChar).ToLower() != System.IO.Path.GetDirectoryName(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value).ToLower())
+                        System.IO.Directory.Delete(System.IO.Path.GetDirectoryName(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value), true);
                     else
-                        System.IO.File.Delete(Processor.Process.Properties.Find(p => p.ID == -1).Value);
+                        System.IO.File.Delete(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value);
 
-                    Processor.Process.Properties.Find(p => p.ID == -1).Value = "";
-                    Processor.Process.Properties.Find(p => p.ID == -1).Confidence = 0;
+                    Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value = "";
+                    Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Confidence = 0;
                 }
 
                 // The files are gone, so coordinates stored on every field no longer point at
@@ -101,10 +102,9 @@ namespace Ixretix.Workflows.Objects.Nodes
             else
             {
                 Barcoding.ReadOpts readOpts = new Barcoding.ReadOpts();
-                readOpts.Direction = (Barcoding.Options)Convert.ToInt32(Direction);
-                readOpts.ScanInterval = Convert.ToInt32(ScanInterval);
-                int tClass = Convert.ToInt32(Symbology);
-                readOpts.Symbology = (Barcoding.Symbologies)tClass;
+                readOpts.Direction = (Barcoding.Options)Direction;
+                readOpts.ScanInterval = ScanInterval;
+                readOpts.Symbology = (Barcoding.Symbologies)Symbology;
                 readOpts.TextOfInterest = Prefix;
                 readOpts.TextOfInterestPosition = Barcoding.PageLevelBarcodeMatch.Prefix;
 
@@ -139,16 +139,16 @@ namespace Ixretix.Workflows.Objects.Nodes
                             {
                                 //its pdf
                                 if (Type == 0)
-                                    Deleted = BpPdf(readOpts, ref Processor);
+                                    Deleted = RemoveBlankPagesPdf(readOpts, ref Processor);
                                 else
-                                    Deleted = BcPdf(readOpts, ref Processor);
+                                    Deleted = RemoveBarcodePagesPdf(readOpts, ref Processor);
                             }
                             else if (System.IO.Path.GetExtension(DocFilePath.Path).ToUpper() == ".TIF" | System.IO.Path.GetExtension(DocFilePath.Path).ToUpper() == ".TIFF")
                             {
                                 if (Type == 0)
-                                    Deleted = BpTiff(readOpts, ref Processor);
+                                    Deleted = RemoveBlankPagesTiff(readOpts, ref Processor);
                                 else
-                                    Deleted = BcTiff(readOpts, ref Processor);
+                                    Deleted = RemoveBarcodePagesTiff(readOpts, ref Processor);
                             }
                         }
                     }
@@ -159,7 +159,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                 {
                     // The process holds no page list, only a whole file, so nothing is removed and
                     // the skip is logged instead.
-                    this.OnLogHistory(new AuditArgs(Title, this.Category, "Skipping non image based file: " + Processor.Process.Properties.Find(p => p.ID == -1).Value, Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));
+                    this.OnLogHistory(new AuditArgs(Title, this.Category, "Skipping non image based file: " + Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value, Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));
                 }
             }
             // Recount the pages and renumber them after any removals, then update the PageCount
@@ -176,16 +176,16 @@ namespace Ixretix.Workflows.Objects.Nodes
         }
 
         /// <summary>
-        /// Delete Blank Pages Core Functions
+        /// Deletes the barcode pages of a TIFF page file
         /// </summary>
-        private List<string> BcTiff(Barcoding.ReadOpts options, ref ProcessContainer Processor)
+        private List<string> RemoveBarcodePagesTiff(Barcoding.ReadOpts options, ref ProcessContainer Processor)
         {
             Imaging.ATK.TiffDoc doc = new Imaging.ATK.TiffDoc();
             int pc = doc.GetTiffPageCount(this.DocFilePath.Path);
             List<string> Result = new List<string>();
             List<int> Pages = new List<int>();
 
-            bool HasBarcodes = false;
+            bool allPagesMatched = false;
 
             for (int i = 0; i < pc; i++)
             {
@@ -203,9 +203,9 @@ namespace Ixretix.Workflows.Objects.Nodes
                 // The file is removed only when all pages matched. For example, with 3 pages and 3
                 // barcode hits the file goes; with 2 hits, pages 0 and 1 are cut out instead.
                 if (Pages.Count == pc)
-                    HasBarcodes = true;
+                    allPagesMatched = true;
 
-                if (HasBarcodes) //Barcode Found, Remove
+                if (allPagesMatched) //Barcode Found, Remove
                 {
                     try
                     {
@@ -268,7 +268,7 @@ namespace Ixretix.Workflows.Objects.Nodes
         /// done once, on page 0 of that PDF, and the result applies to page 0 only in the loop
         /// below.
         /// </summary>
-        private List<string> BpTiff(Barcoding.ReadOpts options, ref ProcessContainer Processor)
+        private List<string> RemoveBlankPagesTiff(Barcoding.ReadOpts options, ref ProcessContainer Processor)
         {
             Imaging.PdfDoc renderer = new Imaging.PdfDoc();
             string pngfile = "";
@@ -283,7 +283,7 @@ namespace Ixretix.Workflows.Objects.Nodes
             List<string> Result = new List<string>();
             List<int> Pages = new List<int>();
 
-            bool PageCount = false;
+            bool allPagesMatched = false;
 
             if (this.ColorDropout)
             {
@@ -342,9 +342,9 @@ namespace Ixretix.Workflows.Objects.Nodes
 
                 // When every page is counted as blank, the whole file and its entry are removed.
                 if (Pages.Count == pagecount)
-                    PageCount = true;
+                    allPagesMatched = true;
 
-                if (PageCount) //blank found, remove
+                if (allPagesMatched) //blank found, remove
                 {
                     try
                     {
@@ -400,11 +400,11 @@ namespace Ixretix.Workflows.Objects.Nodes
         /// file. Some matching writes the remaining pages to a new file that replaces the original.
         /// None matching leaves the file alone and returns an empty list.
         /// </summary>
-        private List<string> BcPdf(Barcoding.ReadOpts options, ref ProcessContainer Processor)
+        private List<string> RemoveBarcodePagesPdf(Barcoding.ReadOpts options, ref ProcessContainer Processor)
         {
             List<string> Result = new List<string>();
             List<int> Pages = new List<int>();
-            bool PageCount = false;
+            bool allPagesMatched = false;
             O2S.Components.PDFRender4NET.PDFFile file = O2S.Components.PDFRender4NET.PDFFile.Open(DocFilePath.Path);
 
             for (int i = 0; i < file.PageCount; i++)
@@ -420,11 +420,11 @@ namespace Ixretix.Workflows.Objects.Nodes
             }
 
             if (Pages.Count == file.PageCount)
-                PageCount = true;
+                allPagesMatched = true;
             // The PDF is released before the file is deleted or replaced.
             file.Dispose();
 
-            if (PageCount) //barcode found, remove file
+            if (allPagesMatched) //barcode found, remove file
             {
                 try
                 {
@@ -468,7 +468,7 @@ namespace Ixretix.Workflows.Objects.Nodes
         /// Only page 0 is tested for blankness. The file is removed only if it has exactly one page
         /// and that page is blank. If page 0 is not blank, the file is kept and its path returned.
         /// </summary>
-        private List<string> BpPdf(Barcoding.ReadOpts options, ref ProcessContainer Processor)
+        private List<string> RemoveBlankPagesPdf(Barcoding.ReadOpts options, ref ProcessContainer Processor)
         {
             Ixretix.Imaging.PdfDoc renderer = new Ixretix.Imaging.PdfDoc();
             string pngfile = "";
@@ -510,7 +510,7 @@ namespace Ixretix.Workflows.Objects.Nodes
             List<string> Result = new List<string>();
             List<int> Pages = new List<int>();
 
-            bool PageCount = false;
+            bool allPagesMatched = false;
 
             if (blankPage)
             {
@@ -522,13 +522,13 @@ namespace Ixretix.Workflows.Objects.Nodes
             renderer.ClosePdfRenderer();
             O2S.Components.PDFRender4NET.PDFFile pdf = O2S.Components.PDFRender4NET.PDFFile.Open(DocFilePath.Path);
             if (Pages.Count == pdf.PageCount)
-                PageCount = true;
+                allPagesMatched = true;
             pdf.Dispose();
 
             if (pngfile.Length > 0)
                 System.IO.File.Delete(testFilename);
 
-            if (PageCount) //blank found, remove file
+            if (allPagesMatched) //blank found, remove file
             {
                 try
                 {

@@ -58,7 +58,6 @@ namespace Ixretix.Workflows.Objects.Nodes
 			}
 
 			//Parse the body for curly braces like above
-			m = null;
 			m = Regex.Matches(body, @"(\{.*?\})");
 			foreach (Match M in m)
 			{
@@ -101,7 +100,7 @@ namespace Ixretix.Workflows.Objects.Nodes
 					// the body. Only an expired license stops the send.
 					if (attachDocLink)
 					{
-						tempFile = Convert.ToString(Convert.ToString(Processor.GSPortalID)) + "_" + Convert.ToString(Processor.Process.SSDocument.SSDBID) + "_" + Convert.ToString(Processor.Process.SSDocument.SSArchiveID) + "_" +
+						tempFile = Convert.ToString(Processor.GSPortalID) + "_" + Convert.ToString(Processor.Process.SSDocument.SSDBID) + "_" + Convert.ToString(Processor.Process.SSDocument.SSArchiveID) + "_" +
 							Convert.ToString(Processor.Process.SSDocument.SSDocumentID) + ".pdf";
 						// TempFileName refuses a name that already exists, and that counts as a
 						// failure. Two runs for the same document at once would collide on this

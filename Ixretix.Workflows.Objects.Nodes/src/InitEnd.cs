@@ -36,11 +36,11 @@ namespace Ixretix.Workflows.Objects.Nodes
         /// <returns>The response to the execution</returns>
         public override string Execute(ref ProcessContainer Processor)
         {
-            Processor.Process.Status = (int)Process.ProcStatus.Completed;
+            Processor.Process.Status = Process.ProcStatus.Completed;
             // The queue is cleared before logging, so the history entry below records an empty
             // queue name.
             Processor.Process.Queue = null;
-            if (Processor.Process.ProcessType == (int)Process.ProcessTypes.GlobalAction)
+            if (Processor.Process.ProcessType == Process.ProcessTypes.GlobalAction)
             {
                 Ixretix.Objects.LogEntry log = new Ixretix.Objects.LogEntry()
                 {
@@ -74,12 +74,12 @@ namespace Ixretix.Workflows.Objects.Nodes
                     // skipped.
                     if (ex is Ixretix.Objects.LicenseExpiredException)
                     {
-                        Processor.Process.Status = (int)Process.ProcStatus.Paused;
+                        Processor.Process.Status = Process.ProcStatus.Paused;
                         throw;
                     }
                     else
                     {
-                        Processor.Process.Status = (int)Process.ProcStatus.Failed;
+                        Processor.Process.Status = Process.ProcStatus.Failed;
                         throw ex;
                     }
                 }

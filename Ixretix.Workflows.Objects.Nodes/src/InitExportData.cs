@@ -205,7 +205,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                                 for (int j = 0; j < exportResult.Docs.Count; j++)
                                 {
                                     FieldItem PropertyItem = new FieldItem();
-                                    PropertyItem.ID = Convert.ToInt32(keyValuePair.Key);
+                                    PropertyItem.ID = keyValuePair.Key;
                                     if (keyValuePair.Value.Count > j)
                                     {
                                         PropertyItem.VAL = keyValuePair.Value[j].Value;
@@ -494,16 +494,16 @@ namespace Ixretix.Workflows.Objects.Nodes
             switch (PropertyAdminField.Type)
             {
                 case "Character":
-                    field.Type = 1;
+                    field.Type = (int)FieldType.Text;
                     break;
                 case "Numeric":
-                    field.Type = 2;
+                    field.Type = (int)FieldType.Number;
                     break;
                 case "Date":
-                    field.Type = 3;
+                    field.Type = (int)FieldType.Date;
                     break;
                 case "Decimal":
-                    field.Type = 4;
+                    field.Type = (int)FieldType.Decimal;
                     break;
             }
             return field;
@@ -527,22 +527,22 @@ namespace Ixretix.Workflows.Objects.Nodes
                             {
                                 switch (DocumentData.Fields[i].Type)  //1=Text, 2=Integer, 3=Date, 4=Decimal, 0/default=Unknown
                                 {
-                                    case 1:
+                                    case (int)FieldType.Text:
                                         doc.Fields[i].MVAL[j] = string.Format("{0:" + DocumentData.Fields[i].Mask + "}", doc.Fields[i].MVAL[j]);
                                         break;
-                                    case 2:
+                                    case (int)FieldType.Number:
                                         // long.Parse throws on non-integer text. The exception
                                         // reaches Execute's catch and sets Error_Processing.
                                         doc.Fields[i].MVAL[j] = string.Format("{0:" + DocumentData.Fields[i].Mask + "}", long.Parse(doc.Fields[i].MVAL[j]));
                                         break;
-                                    case 3:
+                                    case (int)FieldType.Date:
                                         Dates.DateValidation dateValidation;
                                         // If a date or decimal does not parse, the raw value is
                                         // kept and no error is raised.
                                         if (Dates.TryParseDate(doc.Fields[i].MVAL[j], DocumentData.Fields[i].Mask, out dateValidation, true))
                                             doc.Fields[i].MVAL[j] = dateValidation.Masked;
                                         break;
-                                    case 4:
+                                    case (int)FieldType.Decimal:
                                         Decimals.DecimalValidation decimalValidation;
                                         if (Decimals.TryParseDecimal(doc.Fields[i].MVAL[j], DocumentData.Fields[i].Mask, out decimalValidation, false))
                                             doc.Fields[i].MVAL[j] = decimalValidation.Masked;
@@ -558,18 +558,18 @@ namespace Ixretix.Workflows.Objects.Nodes
                             {
                                 switch (DocumentData.Fields[i].Type)     //1=Text, 2=Integer, 3=Date, 4=Decimal, 0/default=Unknown
                                 {
-                                    case 1:
+                                    case (int)FieldType.Text:
                                         doc.Fields[i].VAL = string.Format("{0:" + DocumentData.Fields[i].Mask + "}", doc.Fields[i].VAL);
                                         break;
-                                    case 2:
+                                    case (int)FieldType.Number:
                                         doc.Fields[i].VAL = string.Format("{0:" + DocumentData.Fields[i].Mask + "}", long.Parse(doc.Fields[i].VAL));
                                         break;
-                                    case 3:
+                                    case (int)FieldType.Date:
                                         Dates.DateValidation dateValidation;
                                         if (Dates.TryParseDate(doc.Fields[i].VAL, DocumentData.Fields[i].Mask, out dateValidation, true))
                                             doc.Fields[i].VAL = dateValidation.Masked;
                                         break;
-                                    case 4:
+                                    case (int)FieldType.Decimal:
                                         Decimals.DecimalValidation decimalValidation;
                                         if (Decimals.TryParseDecimal(doc.Fields[i].VAL, DocumentData.Fields[i].Mask, out decimalValidation,false))
                                             doc.Fields[i].VAL = decimalValidation.Masked;
@@ -604,14 +604,13 @@ namespace Ixretix.Workflows.Objects.Nodes
 
         #region SQL
         /// <summary>
-        /// The first parameter is the DAExport connection, not a table name. Every table starts
-        /// with WorkflowID and ProcessID columns, followed by the columns chosen by
-        /// DefaultTableName.
+        /// Every table starts with WorkflowID and ProcessID columns, followed by the columns
+        /// chosen by tableName.
         /// </summary>
-        private void CreateTable(DAExport tableName, string DefaultTableName, Result DocumentData)
+        private void CreateTable(DAExport export, string tableName, Result DocumentData)
         {
             SQLTable sqlTable = new SQLTable();
-            sqlTable.Name = DefaultTableName;
+            sqlTable.Name = tableName;
             SQLColumn column = new SQLColumn();
             column.ColumnName = "WorkflowID";
             column.DataType = "varchar(max)";
@@ -627,7 +626,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                 // Whether a column belongs to a table is decided from the first document's item at
                 // the same index. The same rule is used in Execute and GetDataRow, so the column
                 // names match.
-                switch (DefaultTableName)
+                switch (tableName)
                 {
                     case "s9GlobalExports":
                         int index = DocumentData.Fields.IndexOf(field);
@@ -669,7 +668,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                     sqlTable.Columns.Add(column4);
                 }
             }
-            tableName.CreateTable(sqlTable);
+            export.CreateTable(sqlTable);
         }
 
         /// <summary>

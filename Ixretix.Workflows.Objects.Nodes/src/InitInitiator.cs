@@ -28,7 +28,7 @@ namespace Ixretix.Workflows.Objects.Nodes
         {
             // Set before any API call, so a failure below always overwrites Running with Paused or
             // Error.
-            Processor.Process.Status = (int)Enums.Status.Running;
+            Processor.Process.Status = Enums.Status.Running;
             // Built before the token and secure ID are fetched, so Time records when the step
             // began rather than when the entry was written.
             LogEntry E = new LogEntry()
@@ -62,7 +62,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                 // keeps the original stack trace.
                 if (Ex is LicenseExpiredException)
                 {
-                    Processor.Process.Status = (int)Enums.Status.Paused;
+                    Processor.Process.Status = Enums.Status.Paused;
                     //Throw back the Exception to the caller
                     throw;
                 }
@@ -70,7 +70,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                 {
                     // Any other failure, including a failed secure ID lookup, marks the process as
                     // errored.
-                    Processor.Process.Status = (int)Enums.Status.Error;
+                    Processor.Process.Status = Enums.Status.Error;
                     throw Ex;
                 }
             }

@@ -48,12 +48,12 @@ namespace Ixretix.Workflows.Objects.Nodes
                 // rethrown to the caller.
                 if (Ex is LicenseExpiredException)
                 {
-                    Processor.Process.Status = (int)Enums.Status.Paused;
+                    Processor.Process.Status = Enums.Status.Paused;
                     throw;
                 }
                 else
                 {
-                    Processor.Process.Status = (int)Enums.Status.Error;
+                    Processor.Process.Status = Enums.Status.Error;
                     throw Ex;
                 }
             }

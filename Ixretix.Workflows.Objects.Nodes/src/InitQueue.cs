@@ -69,7 +69,7 @@ namespace Ixretix.Workflows.Objects.Nodes
             {
                 // Edges whose target type is "12" become user actions. Any other edge is the
                 // automatic next step, and if there are several, the last one wins.
-                if (connection.TargetNodeType.Equals("12"))
+                if (connection.TargetNodeType.Equals(((int)NodeCategory.QueueAction).ToString()))
                 {
                     Processor.Process.Queue.Actions.Add(new Workflows.Objects.APIModels.Action { Key = connection.TargetNode });
                 }

@@ -27,7 +27,7 @@ namespace Ixretix.Workflows.Objects.Nodes
             {
                 // Property ID -1 holds the path of the single output file. The step returns early
                 // only when that file does not exist and there are no pages to merge.
-                if (System.IO.File.Exists(Processor.Process.Properties.Find(p => p.ID == -1).Value) == false && Processor.Process.FilePages.Count < 1)
+                if (System.IO.File.Exists(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value) == false && Processor.Process.FilePages.Count < 1)
                 {
                     Processor.Process.Status = ProcessStatus.Return;
                     OnLogHistory(new AuditArgs(Title, Category, "Process Contains no files to release", Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));
@@ -42,7 +42,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                 // This stays true unless MergePages runs. When it is false, the file at property
                 // -1 was created in this run, so it is deleted after indexing (see the check below
                 // the DeleteFiles block).
-                bool mergedPage = true;
+                bool usedExistingFile = true;
                 //validations
 
                 ValidateConnectionId();
@@ -52,7 +52,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                     // This must run before the outFileName read below, because MergePages writes
                     // the new merged or copied path into property -1.
                     MergePages(ref Processor);
-                    mergedPage = false;
+                    usedExistingFile = false;
                 }
 
                 // The archive may be switched to a child archive here. That has to happen before
@@ -64,26 +64,25 @@ namespace Ixretix.Workflows.Objects.Nodes
                 ValidateRequiredFields(ref Processor);
 
 
-                string tempPath = string.Empty;
+                string releaseDirectory = string.Empty;
                 string fileName;
                 // This is read after merging, so it is the merged file when pages existed.
                 // Otherwise it is the file already referenced by property -1.
-                string outFileName = Processor.Process.Properties.Find(p => p.ID == -1).Value;
+                string outFileName = Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value;
                 //validations end
 
                 if (ConfigurationManager.AppSettings["GSReleaseDirectory"] != null)
-                    tempPath = ConfigurationManager.AppSettings["GSReleaseDirectory"];
+                    releaseDirectory = ConfigurationManager.AppSettings["GSReleaseDirectory"];
 
                 // With no release directory configured, the file is uploaded through the API and
                 // the returned name is indexed. Otherwise it is copied into that directory under a
                 // new GUID name with the same extension, and that name is indexed.
-                if (string.IsNullOrEmpty(tempPath))
+                if (string.IsNullOrEmpty(releaseDirectory))
                     fileName = api.Requests.Uploads.UploadFile(DbId, ArchiveId, outFileName, token);
                 else
                 {
-                    var temp1 = Guid.NewGuid().ToString();
-                    fileName = $"{temp1}{Path.GetExtension(outFileName)}";
-                    File.Copy(outFileName, Path.Combine(tempPath, fileName));
+                    fileName = $"{Guid.NewGuid()}{Path.GetExtension(outFileName)}";
+                    File.Copy(outFileName, Path.Combine(releaseDirectory, fileName));
                 }
 
                 // The end-of-production system fields are updated before the properties are copied
@@ -122,15 +121,15 @@ namespace Ixretix.Workflows.Objects.Nodes
                         }
                         else
                         {
-                            if (!string.IsNullOrEmpty(Processor.Process.Properties.Find(p => p.ID == -1).Value))
+                            if (!string.IsNullOrEmpty(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value))
                             {
                                 // This uses the same rule as for pages: a non-base directory is
                                 // deleted whole, while a file directly in basePath is deleted on
                                 // its own.
-                                if (ConfigurationManager.AppSettings["basePath"].TrimEnd(System.IO.Path.DirectorySeparatorChar).ToLower() != System.IO.Path.GetDirectoryName(Processor.Process.Properties.Find(p => p.ID == -1).Value).ToLower())
-                                    System.IO.Directory.Delete(System.IO.Path.GetDirectoryName(Processor.Process.Properties.Find(p => p.ID == -1).Value),true);
+                                if (ConfigurationManager.AppSettings["basePath"].TrimEnd(System.IO.Path.DirectorySeparatorChar).ToLower() != System.IO.Path.GetDirectoryName(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value).ToLower())
+                                    System.IO.Directory.Delete(System.IO.Path.GetDirectoryName(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value),true);
                                 else
-                                    System.IO.File.Delete(Processor.Process.Properties.Find(p => p.ID == -1).Value);
+                                    System.IO.File.Delete(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value);
                             }
 
                         }
@@ -139,12 +138,12 @@ namespace Ixretix.Workflows.Objects.Nodes
                             FieldLogic.ClearCoordinates(kv, false);
 
                         Processor.Process.FilePages.Clear();
-                        if (File.Exists(Processor.Process.Properties.Find(p => p.ID == -1).Value))
-                            File.Delete(Processor.Process.Properties.Find(p => p.ID == -1).Value);
+                        if (File.Exists(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value))
+                            File.Delete(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value);
 
                         // Property -1 is cleared so later steps see no file left to release.
-                        Processor.Process.Properties.Find(p => p.ID == -1).Value = "";
-                        Processor.Process.Properties.Find(p => p.ID == -1).Confidence = 0;
+                        Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value = "";
+                        Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Confidence = 0;
 
                         if (File.Exists(outFileName))
                             File.Delete(outFileName);
@@ -154,11 +153,11 @@ namespace Ixretix.Workflows.Objects.Nodes
 
                     // This runs even when DeleteFiles is off. A file produced by merging is always
                     // removed, and property -1 is reset.
-                    if (System.IO.File.Exists(outFileName) && !mergedPage)
+                    if (System.IO.File.Exists(outFileName) && !usedExistingFile)
                     {
                         System.IO.File.Delete(outFileName);
-                        Processor.Process.Properties.Find(p => p.ID == -1).Value = "";
-                        Processor.Process.Properties.Find(p => p.ID == -1).Confidence = 0;
+                        Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value = "";
+                        Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Confidence = 0;
                     }
                 }
                 catch (Exception exd)
@@ -217,7 +216,7 @@ namespace Ixretix.Workflows.Objects.Nodes
 
             // A null or empty target value becomes "". This selects the parent archive in the
             // final branching, and no child archive is created.
-            if (property.Value == null || string.IsNullOrEmpty(validateArchiveName(property.Value)))
+            if (property.Value == null || string.IsNullOrEmpty(SanitizeArchiveName(property.Value)))
                 property.Value = "";
 
             var Archives = api.Requests.Archives.GetArchiveList(DbId, token).Archives;
@@ -231,7 +230,7 @@ namespace Ixretix.Workflows.Objects.Nodes
 
             // The comparison is case-insensitive and uses the sanitised name. For example, the
             // value "Box/1" is compared as "box_1".
-            if (parent.Name.ToLower() == validateArchiveName(property.Value).ToLower())
+            if (parent.Name.ToLower() == SanitizeArchiveName(property.Value).ToLower())
                 throw new Exception("Child archive cannot have the same name as its parent");
 
 
@@ -240,12 +239,12 @@ namespace Ixretix.Workflows.Objects.Nodes
 
             Archive targetArchive = null;
             if (Children != null)
-                targetArchive = Children.Where(a => a.Name.ToLower() == validateArchiveName(property.Value).ToLower()).FirstOrDefault();
+                targetArchive = Children.Where(a => a.Name.ToLower() == SanitizeArchiveName(property.Value).ToLower()).FirstOrDefault();
 
 
             // A child archive is created only when none with the sanitised name exists under the
             // parent and the name is not empty.
-            if (targetArchive == null && !string.IsNullOrEmpty(validateArchiveName(property.Value)))
+            if (targetArchive == null && !string.IsNullOrEmpty(SanitizeArchiveName(property.Value)))
             {
 
                 var Fields = api.Requests.Archives.GetArchiveFields(DbId, ArchiveId, token);
@@ -272,7 +271,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                 }
 
                 Archive newArchive = new Archive();
-                newArchive.Name = validateArchiveName(property.Value);
+                newArchive.Name = SanitizeArchiveName(property.Value);
                 newArchive.Parent = ArchiveId;
                 // The new child archive takes its permissions and properties from the parent.
                 newArchive.Permissions = parent.Permissions;
@@ -290,7 +289,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                 OnLogHistory(new AuditArgs(Title, Category, "Child Archive:'" + newArchive.Name + "' created for indexing", Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));
 
             }
-            else if (targetArchive == null && string.IsNullOrEmpty(validateArchiveName(property.Value)))
+            else if (targetArchive == null && string.IsNullOrEmpty(SanitizeArchiveName(property.Value)))
             {
                 ArchiveId = parent.Id;
                 OnLogHistory(new AuditArgs(Title, Category, "Parent Archive:'" + parent.Name + "' used for indexing", Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));
@@ -312,7 +311,7 @@ namespace Ixretix.Workflows.Objects.Nodes
 
             // Bit 2 of Prop marks a required field. A field counts as present when a property with
             // exactly the same name exists, case-sensitive; its value is not checked.
-            var missingFields = Fields.Where(f => (f.Prop & 2) == 2 && !props.Any(p => (p.Name) == f.Name)).Select(f => f.Name);
+            var missingFields = Fields.Where(f => (f.Prop & (int)FileProps.FIELDPROPS.FIELD_REQUIRED) == (int)FileProps.FIELDPROPS.FIELD_REQUIRED && !props.Any(p => (p.Name) == f.Name)).Select(f => f.Name);
             if (missingFields.Count() > 0)
                 throw new Exception("Required fields are missing: {" + string.Join(",", missingFields.ToArray()) + "}");
 
@@ -330,8 +329,8 @@ namespace Ixretix.Workflows.Objects.Nodes
             {
                 filename = Path.GetDirectoryName(FilePages[0]) + Path.DirectorySeparatorChar + filename + Path.GetExtension(FilePages[0]);
                 File.Copy(FilePages[0], filename);
-                Processor.Process.Properties.Find(p => p.ID == -1).Value = filename;
-                Processor.Process.Properties.Find(p => p.ID == -1).Confidence = 100;
+                Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value = filename;
+                Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Confidence = 100;
             }
             else
             {
@@ -341,8 +340,8 @@ namespace Ixretix.Workflows.Objects.Nodes
                 if (FilePages.All(p => p.EndsWith("pdf", StringComparison.CurrentCultureIgnoreCase)))
                 {
                     filename = Path.GetDirectoryName(FilePages[0]) + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(filename) + ".pdf";
-                    Processor.Process.Properties.Find(p => p.ID == -1).Value = filename;
-                    Processor.Process.Properties.Find(p => p.ID == -1).Confidence = 100;
+                    Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value = filename;
+                    Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Confidence = 100;
                     merge.ImageEncoder = Imaging.ATK.Encoders.PDF;
 
                     if (!merge.MergeAsPdfs(FilePages, filename))
@@ -353,8 +352,8 @@ namespace Ixretix.Workflows.Objects.Nodes
                     // The merged TIFF always gets the ".tif" extension, even when the pages used
                     // ".tiff".
                     filename = Path.GetDirectoryName(FilePages[0]) + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(filename) + ".tif";
-                    Processor.Process.Properties.Find(p => p.ID == -1).Value = filename;
-                    Processor.Process.Properties.Find(p => p.ID == -1).Confidence = 100;
+                    Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value = filename;
+                    Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Confidence = 100;
                     merge.ImageEncoder = Imaging.ATK.Encoders.Tiff;
 
                     if (!merge.MergeImages(FilePages, filename))
@@ -421,19 +420,18 @@ namespace Ixretix.Workflows.Objects.Nodes
                 {
                     var captureApi = new Ixretix.CaptureConnector.CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.ServiceName, Processor.Process.ThreadToken, Processor.UID);
                     AdminField PropertyAdminField = new AdminField();
-                    List<AdminField> newfield = new List<AdminField>();
 
                     foreach (var tableField in props2.TableFields)
                     {
                         // SourceType 0 reads the field definition from the capture API, and 1
                         // reads it through SSAPI. Any other value reuses the previous definition.
-                        if (props2.SourceType == 0)
+                        if (props2.SourceType == Property.PropertySourceType.Field)
                         {
-                            PropertyAdminField = captureApi.Requests.Field.GetField(Convert.ToInt32(tableField.Key), 1);
+                            PropertyAdminField = captureApi.Requests.Field.GetField(tableField.Key, 1);
                         }
-                        else if (props2.SourceType == 1)
+                        else if (props2.SourceType == Property.PropertySourceType.Remote)
                         {
-                            PropertyAdminField = captureApi.Requests.SSAPI.GetField(props2.PortalID, props2.DBID, Convert.ToInt32(tableField.Key), Processor.Process.ThreadToken);
+                            PropertyAdminField = captureApi.Requests.SSAPI.GetField(props2.PortalID, props2.DBID, tableField.Key, Processor.Process.ThreadToken);
                         }
                         var tablecheck = tablefieldsCheck.Where(x => x.Name == PropertyAdminField.Name).FirstOrDefault();
                         foreach (var item in tableField.Value)
@@ -449,16 +447,16 @@ namespace Ixretix.Workflows.Objects.Nodes
             return props;
         }
 
-        private string validateArchiveName(string FilePath)
+        private string SanitizeArchiveName(string archiveName)
         {
             // Each of these characters is replaced by "_". For example, "A/B:C?" becomes "A_B_C_".
             string[] reserved = { ">", "<", ":", "\"", "/", "\\", "\"", "|", "?", "*", "&" };
             foreach (var character in reserved)
             {
-                FilePath = FilePath.Replace(character, "_");
+                archiveName = archiveName.Replace(character, "_");
             }
 
-            return FilePath;
+            return archiveName;
         }
 
     }

@@ -25,7 +25,7 @@ namespace Ixretix.Workflows.Objects.Nodes
             OnLogHistory(new AuditArgs(Title, Category, "Starting Release To File", Status: Processor.Process.Status, ID: Processor.Process.ID, Queue: Processor.Process.Queue != null ? Processor.Process.Queue.Name : "", errorOccurred: false));
             // The step fails only when there are no pages and property -1 does not name an
             // existing file. Either source is enough to continue.
-            if (!File.Exists(Processor.Process.Properties.Find(p => p.ID == -1).Value) && Processor.Process.FilePages.Count < 1)
+            if (!File.Exists(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value) && Processor.Process.FilePages.Count < 1)
             {
                 Processor.Process.Status = Ixretix.Workflows.Objects.Graph.Node.Statuses.EndFailure;
                 OnLogHistory(new AuditArgs(Title, Category, "Process Contains no files to release", Status: Processor.Process.Status, ID: Processor.Process.ID, Queue: Processor.Process.Queue != null ? Processor.Process.Queue.Name : "", errorOccurred: false));
@@ -36,12 +36,12 @@ namespace Ixretix.Workflows.Objects.Nodes
                 // This stays true only when no pages were merged. In that case the file in
                 // property -1 came in from outside this step, and the later cleanup keeps it
                 // unless DeleteFiles is set.
-                var CreatedImageMerge = true;
+                var usedExistingFile = true;
                 if (Processor.Process.FilePages.Count > 0)
                 {
-                    var sourceBeforeMerge = Processor.Process.Properties.Find(p => p.ID == -1).Value;
+                    var sourceBeforeMerge = Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value;
                     MergePages(ref Processor);
-                    CreatedImageMerge = Processor.Process.Properties.Find(p => p.ID == -1).Value == sourceBeforeMerge;
+                    usedExistingFile = Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value == sourceBeforeMerge;
                 }
                 // Placeholders are expanded before the path check, so an invalid character
                 // produced by a field value is caught by GetFullPath below.
@@ -60,34 +60,34 @@ namespace Ixretix.Workflows.Objects.Nodes
                 }
                 Directory.CreateDirectory(ExportPath);
                 SystemFields.UpdateSystemFields(Processor, SystemFields.SystemFieldTypes.All);
-                var OldFileName = Processor.Process.Properties.Find(p => p.ID == -1).Value;
+                var OldFileName = Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value;
                 var newFilePath = "";
                 // Property -4 gets a default of "SCAN_" plus property 0 plus the process ID. It is
                 // used whenever the template is empty or sanitises to an empty string.
-                if (Processor.Process.Properties.Find(p => p.ID == -4).Value == null)
+                if (Processor.Process.Properties.Find(p => p.ID == (int)PropertyEditType.Filename).Value == null)
                 {
-                    Processor.Process.Properties.Find(p => p.ID == -4).Value =
+                    Processor.Process.Properties.Find(p => p.ID == (int)PropertyEditType.Filename).Value =
                         "SCAN_" + Processor.Process.Properties.Find(p => p.ID == 0).Value + "_" + Processor.Process.ID;
-                    Processor.Process.Properties.Find(p => p.ID == -4).Confidence = 100;
+                    Processor.Process.Properties.Find(p => p.ID == (int)PropertyEditType.Filename).Confidence = 100;
                 }
                 // The file name always takes the extension of the source in property -1, so a
                 // template that ends in an extension of its own gets it twice.
                 if (!string.IsNullOrEmpty(fileName))
                 {
                     fileName = ReplacementLogic.Parse(fileName, Processor);
-                    if (ReplacementLogic.HasReplacements(fileName) && !string.IsNullOrEmpty(validateFileName(ReplacementLogic.Parse(fileName, Processor)))) //Strip out bad stringssss
-                        newFilePath = Path.Combine(ExportPath, validateFileName(ReplacementLogic.Parse(fileName, Processor)) + Path.GetExtension(OldFileName));
-                    else if (!string.IsNullOrEmpty(validateFileName(fileName)))
-                        newFilePath = Path.Combine(ExportPath, validateFileName(fileName) + Path.GetExtension(OldFileName));
+                    if (ReplacementLogic.HasReplacements(fileName) && !string.IsNullOrEmpty(SanitizeFileName(ReplacementLogic.Parse(fileName, Processor)))) //Strip out bad stringssss
+                        newFilePath = Path.Combine(ExportPath, SanitizeFileName(ReplacementLogic.Parse(fileName, Processor)) + Path.GetExtension(OldFileName));
+                    else if (!string.IsNullOrEmpty(SanitizeFileName(fileName)))
+                        newFilePath = Path.Combine(ExportPath, SanitizeFileName(fileName) + Path.GetExtension(OldFileName));
                     else
-                        newFilePath = Path.Combine(ExportPath, validateFileName(Processor.Process.Properties.Find(p => p.ID == -4).Value) +
+                        newFilePath = Path.Combine(ExportPath, SanitizeFileName(Processor.Process.Properties.Find(p => p.ID == (int)PropertyEditType.Filename).Value) +
                         Path.GetExtension(OldFileName));
 
 
                 }
                 else
                 {
-                    newFilePath = Path.Combine(ExportPath, validateFileName(Processor.Process.Properties.Find(p => p.ID == -4).Value) +
+                    newFilePath = Path.Combine(ExportPath, SanitizeFileName(Processor.Process.Properties.Find(p => p.ID == (int)PropertyEditType.Filename).Value) +
                         Path.GetExtension(OldFileName));
                 }
                 try
@@ -131,23 +131,23 @@ namespace Ixretix.Workflows.Objects.Nodes
                                     if (File.Exists(P.Thumbnail)) File.Delete(P.Thumbnail);
                                 }
                         }
-                        else if (!string.IsNullOrEmpty(Processor.Process.Properties.Find(p => p.ID == -1).Value))
+                        else if (!string.IsNullOrEmpty(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value))
                         {
                             if (ConfigurationManager.AppSettings["basePath"].TrimEnd(new[] { Path.DirectorySeparatorChar })
-                                .ToLower() != Path.GetDirectoryName(Processor.Process.Properties.Find(p => p.ID == -1).Value).ToLower())
-                                Directory.Delete(Path.GetDirectoryName(Processor.Process.Properties.Find(p => p.ID == -1).Value), true);
+                                .ToLower() != Path.GetDirectoryName(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value).ToLower())
+                                Directory.Delete(Path.GetDirectoryName(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value), true);
                             else
-                                File.Delete(Processor.Process.Properties.Find(p => p.ID == -1).Value);
+                                File.Delete(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value);
                         }
                         // After cleanup, field coordinates no longer point to any image, so they
                         // are cleared along with the pages and property -1.
                         foreach (var prop in Processor.Process.Properties)
                             FieldLogic.ClearCoordinates(prop);
                         Processor.Process.FilePages.Clear();
-                        if (File.Exists(Processor.Process.Properties.Find(p => p.ID == -1).Value))
-                            File.Delete(Processor.Process.Properties.Find(p => p.ID == -1).Value);
-                        Processor.Process.Properties.Find(p => p.ID == -1).Value = "";
-                        Processor.Process.Properties.Find(p => p.ID == -1).Confidence = 0;
+                        if (File.Exists(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value))
+                            File.Delete(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value);
+                        Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value = "";
+                        Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Confidence = 0;
                         if (File.Exists(OldFileName)) File.Delete(OldFileName);
                         // Only the DocumentID system field is refreshed here, because the source
                         // file behind it is now gone.
@@ -156,11 +156,11 @@ namespace Ixretix.Workflows.Objects.Nodes
                     // A merged or copied file made by MergePages is a temporary file, so it is
                     // removed after the export copy, and property -1 is reset so no later step
                     // points at it.
-                    if (File.Exists(OldFileName) && !CreatedImageMerge)
+                    if (File.Exists(OldFileName) && !usedExistingFile)
                     {
                         File.Delete(OldFileName);
-                        Processor.Process.Properties.Find(p => p.ID == -1).Value = "";
-                        Processor.Process.Properties.Find(p => p.ID == -1).Confidence = 0;
+                        Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value = "";
+                        Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Confidence = 0;
                     }
                 }
                 catch (Exception e)
@@ -175,7 +175,7 @@ namespace Ixretix.Workflows.Objects.Nodes
         }
         private void MergePages(ref ProcessContainer Processor)
         {
-            var image = new Merge();
+            var merge = new Merge();
             var filePaths = Processor.Process.FilePages.OrderBy(o => o.Index).Select(o => o.Path).ToList();
             var outputPath = Guid.NewGuid().ToString();
             if (filePaths.Count == 1)
@@ -185,8 +185,8 @@ namespace Ixretix.Workflows.Objects.Nodes
                 // original page.
                 outputPath = Path.GetDirectoryName(filePaths[0]) + @"\" + outputPath + Path.GetExtension(filePaths[0]);
                 File.Copy(filePaths[0], outputPath);
-                Processor.Process.Properties.Find(p => p.ID == -1).Value = outputPath;
-                Processor.Process.Properties.Find(p => p.ID == -1).Confidence = 100;
+                Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value = outputPath;
+                Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Confidence = 100;
                 
                 return;
             }
@@ -199,9 +199,9 @@ namespace Ixretix.Workflows.Objects.Nodes
             if (filePaths.All(p => p.EndsWith("pdf", StringComparison.CurrentCultureIgnoreCase))) //PDF
             {
                 outputPath = Path.GetDirectoryName(filePaths[0]) + @"\" + Path.GetFileNameWithoutExtension(outputPath) + ".pdf";
-                Processor.Process.Properties.Find(p => p.ID == -1).Value = outputPath;
-                Processor.Process.Properties.Find(p => p.ID == -1).Confidence = 100;
-                image.ImageEncoder = Ixretix.Imaging.ATK.Encoders.ghtPDF;
+                Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value = outputPath;
+                Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Confidence = 100;
+                merge.ImageEncoder = Ixretix.Imaging.ATK.Encoders.PDF;
                 // When the PDFAMerge setting has any non-empty value, merging goes through PdfDoc
                 // instead of Merge.MergeAsPdfs. A non-zero result from PdfDoc counts as failure.
                 if (!string.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["PDFAMerge"]))
@@ -212,8 +212,8 @@ namespace Ixretix.Workflows.Objects.Nodes
                 }
                 else
                 {
-                    if (!image.MergeAsPdfs(filePaths, outputPath))
-                        throw new Exception(image.ErrorMessage);
+                    if (!merge.MergeAsPdfs(filePaths, outputPath))
+                        throw new Exception(merge.ErrorMessage);
                 }
                 
             }
@@ -222,11 +222,11 @@ namespace Ixretix.Workflows.Objects.Nodes
             ) // Tif
             {
                 outputPath = Path.GetDirectoryName(filePaths[0]) + @"\" + Path.GetFileNameWithoutExtension(outputPath) + ".tif";
-                Processor.Process.Properties.Find(p => p.ID == -1).Value = outputPath;
-                Processor.Process.Properties.Find(p => p.ID == -1).Confidence = 100;
-                image.ImageEncoder = Ixretix.Imaging.ATK.Encoders.ghtTIF;
-                if (!image.MergeImages(filePaths, outputPath))
-                    throw new Exception(image.ErrorMessage);
+                Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value = outputPath;
+                Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Confidence = 100;
+                merge.ImageEncoder = Ixretix.Imaging.ATK.Encoders.TIFF;
+                if (!merge.MergeImages(filePaths, outputPath))
+                    throw new Exception(merge.ErrorMessage);
             }
             OnLogHistory(new AuditArgs(Title, Category, "Page Merge Complete", Status: Processor.Process.Status, ID: Processor.Process.ID, Queue: Processor.Process.Queue != null ? Processor.Process.Queue.Name : "", errorOccurred: false));
             return;
@@ -235,14 +235,14 @@ namespace Ixretix.Workflows.Objects.Nodes
         /// Each reserved Windows file-name character is replaced with "_", so a template can
         /// produce names but not subfolders. Control characters are left as they are.
         /// </summary>
-        string validateFileName(string FilePath)
+        string SanitizeFileName(string name)
         {
             var InvalidChars = new[] { ">", "<", ":", "\"", "/", "\\", "|", "?", "*" };
             foreach (string InvalidChar in InvalidChars)
             {
-                FilePath = FilePath.Replace(InvalidChar, "_");
+                name = name.Replace(InvalidChar, "_");
             }
-            return FilePath;
+            return name;
         }
     }
 }

@@ -27,13 +27,13 @@ namespace Ixretix.Workflows.Objects.Nodes
             // The property with ID -1 holds the document's file path. The step goes ahead when
             // that file exists or when there are separate pages to merge; with neither, it marks
             // the process failed.
-            if (File.Exists(Processor.Process.Properties.Find(p => p.ID == -1).Value) || Processor.Process.FilePages.Count > 0)
+            if (File.Exists(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value) || Processor.Process.FilePages.Count > 0)
             {
                 var capture = new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.ServiceName, Processor.Process.ThreadToken, Processor.UID);
 
                 var portal = capture.Requests.Portals.GetPortalConnectionInformation(InstanceId);
 
-                var mergedEdited = true;
+                var usedExistingFile = true;
                 var api = new IxretixApi(portal);
                 var license = string.Empty;
 
@@ -44,14 +44,14 @@ namespace Ixretix.Workflows.Objects.Nodes
                     MergePages(ref Processor);
                     // This flag is false only when this step built the file from pages, so only
                     // that file is deleted once the upload is done.
-                    mergedEdited = false;
+                    usedExistingFile = false;
                 }
 
                 SystemFields.UpdateSystemFields(Processor, SystemFields.SystemFieldTypes.FilePath);
 
                 // This is read after the merge and after the system fields are updated, so it
                 // names the file that gets uploaded.
-                var filePath = Processor.Process.Properties.Find(p => p.ID == -1).Value;
+                var filePath = Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value;
 
                 try
                 {
@@ -85,12 +85,12 @@ namespace Ixretix.Workflows.Objects.Nodes
                                 }
                             }
 
-                            else if (!String.IsNullOrEmpty(Processor.Process.Properties.Find(p => p.ID == -1).Value))
+                            else if (!String.IsNullOrEmpty(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value))
                             {
-                                if (ConfigurationManager.AppSettings["basePath"].TrimEnd(Path.DirectorySeparatorChar).ToLower() != Path.GetDirectoryName(Processor.Process.Properties.Find(p => p.ID == -1).Value).ToLower())
-                                    Directory.Delete(Path.GetDirectoryName(Processor.Process.Properties.Find(p => p.ID == -1).Value), true);
+                                if (ConfigurationManager.AppSettings["basePath"].TrimEnd(Path.DirectorySeparatorChar).ToLower() != Path.GetDirectoryName(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value).ToLower())
+                                    Directory.Delete(Path.GetDirectoryName(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value), true);
                                 else
-                                    File.Delete(Processor.Process.Properties.Find(p => p.ID == -1).Value);
+                                    File.Delete(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value);
                             }
 
                             // Field coordinates point to pages that are about to be deleted, so
@@ -101,11 +101,11 @@ namespace Ixretix.Workflows.Objects.Nodes
                             // Pages are cleared before the path check below, so on a later run
                             // this step only sees the single-file branch.
                             Processor.Process.FilePages.Clear();
-                            if (File.Exists(Processor.Process.Properties.Find(p => p.ID == -1).Value))
-                                File.Delete(Processor.Process.Properties.Find(p => p.ID == -1).Value);
+                            if (File.Exists(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value))
+                                File.Delete(Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value);
 
-                            Processor.Process.Properties.Find(p => p.ID == -1).Value = "";
-                            Processor.Process.Properties.Find(p => p.ID == -1).Confidence = 0;
+                            Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value = "";
+                            Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Confidence = 0;
 
                             // there is a possibility that the merged file does not have pages in the process, and it is found in the temp directory,
                             // should handle that as well.
@@ -114,11 +114,11 @@ namespace Ixretix.Workflows.Objects.Nodes
                             SystemFields.UpdateSystemFields(Processor, SystemFields.SystemFieldTypes.ClearPage);
                         }
 
-                        if (File.Exists(filePath) && !mergedEdited)
+                        if (File.Exists(filePath) && !usedExistingFile)
                         {
                             File.Delete(filePath);
-                            Processor.Process.Properties.Find(p => p.ID == -1).Value = "";
-                            Processor.Process.Properties.Find(p => p.ID == -1).Confidence = 0;
+                            Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value = "";
+                            Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Confidence = 0;
                         }
 
                     }
@@ -126,7 +126,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                     {
                         // A failure here comes after a successful upload, yet it still marks the
                         // process failed, so the base step does not run.
-                        Processor.Process.Status = 3;
+                        Processor.Process.Status = ProcessStatus.Return;
                         OnLogHistory(new AuditArgs(Title, Category, "Error deleting merged file, " + exception.Message, Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));
                     }
                 }
@@ -148,20 +148,20 @@ namespace Ixretix.Workflows.Objects.Nodes
                 {
                     // Other API errors mark the process failed, and the final check returns an
                     // empty key.
-                    Processor.Process.Status = 3;
+                    Processor.Process.Status = ProcessStatus.Return;
                     OnLogHistory(new AuditArgs(Title, Category, "Error, " + ex.Message, Processor.Process.Status, Processor.Process.ID,Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));
                     license = string.Empty;
                 }
             }
             else
             {
-                Processor.Process.Status = 3;
+                Processor.Process.Status = ProcessStatus.Return;
                 OnLogHistory(new AuditArgs(Title, Category, "Process Contains no files to release", Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));
                 return "";
             }
             // A status of 3 marks the process as failed, and then an empty key is returned so the
             // workflow does not go on; otherwise the base release step runs after the upload.
-            return Processor.Process.Status == 3 ? "" : base.Execute(ref Processor);
+            return Processor.Process.Status == ProcessStatus.Return ? "" : base.Execute(ref Processor);
         }
 
         private void MergePages(ref ProcessContainer Processor)
@@ -179,8 +179,8 @@ namespace Ixretix.Workflows.Objects.Nodes
                 // we didn't split, so a copy of the single page becomes the document.
                 target = Path.GetDirectoryName(pageList[0]) + "\\" + target + Path.GetExtension(pageList[0]);
                 File.Copy(pageList[0], target); // just copy it.
-                Processor.Process.Properties.Find(p => p.ID == -1).Value = target;
-                Processor.Process.Properties.Find(p => p.ID == -1).Confidence = 100;
+                Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value = target;
+                Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Confidence = 100;
             }
             else
             {
@@ -192,8 +192,8 @@ namespace Ixretix.Workflows.Objects.Nodes
                 if (pageList.All(p => p.EndsWith("pdf", StringComparison.CurrentCultureIgnoreCase)))  // are all files pdfs? If they are, they can be merged into a pdf
                 {
                     target = Path.GetDirectoryName(pageList[0]) + "\\" + Path.GetFileNameWithoutExtension(target) + ".pdf";
-                    Processor.Process.Properties.Find(p => p.ID == -1).Value = target;
-                    Processor.Process.Properties.Find(p => p.ID == -1).Confidence = 100;
+                    Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value = target;
+                    Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Confidence = 100;
                     merge.ImageEncoder = Encoders.CCITT4; 
                     // Property -1 is set before the merge, so on failure it points to a file that
                     // may not exist when the exception is thrown.
@@ -204,8 +204,8 @@ namespace Ixretix.Workflows.Objects.Nodes
                 else if (pageList.All(p => p.EndsWith("tif", StringComparison.CurrentCultureIgnoreCase) || p.EndsWith("tiff", StringComparison.CurrentCultureIgnoreCase)))  
                 {
                     target = Path.GetDirectoryName(pageList[0]) + "\\" + Path.GetFileNameWithoutExtension(target) + ".tif"; ;
-                    Processor.Process.Properties.Find(p => p.ID == -1).Value = target;
-                    Processor.Process.Properties.Find(p => p.ID == -1).Confidence = 100;
+                    Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Value = target;
+                    Processor.Process.Properties.Find(p => p.ID == (int)PropertyKeys.File).Confidence = 100;
                     merge.ImageEncoder = Encoders.LZW;
                     if (!merge.MergeImages(pageList, target))
                         throw new Exception(merge.ErrorMessage);

@@ -38,7 +38,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                 CaptureApi api = new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.ServiceName, Processor.Process.ThreadToken, Processor.UID);
                 if (!api.Requests.Licenses.CheckFeaturesLicense("BCO"))
                 {
-                    Processor.Process.Status = (int)StatusTypes.NodeError;
+                    Processor.Process.Status = StatusTypes.NodeError;
                     OnLogHistory(new AuditArgs(Title, Category, "Engine is not Licensed for Barcode Operations", Processor.Process.Status,Processor.Process.ID,Processor.Process.Queue!=null ? Processor.Process.Queue.Name : ""));
                     return "";
                 }
@@ -76,7 +76,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                                     subProcess.PageCount = subPages.Count();
                                     subProcess.ParentID = Processor.Process.ID;
                                     subProcess.ThreadToken = Processor.Process.ThreadToken;
-                                    subProcess.Status = (int)StatusTypes.SubProcess;
+                                    subProcess.Status = StatusTypes.SubProcess;
                                     // The child's PageCount system field is refreshed so its
                                     // fields show its own page count, not the batch total.
                                     SystemFields.UpdateSystemFields(new ProcessContainer(subProcess, new KeyValuePair<int, AbbyyLoader>(), Processor.ServiceName, Processor.UID), SystemFields.SystemFieldTypes.PageCount);
@@ -101,7 +101,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                             // NodeError.
                             Processor.Process.FilePages.RemoveAll(x => !File.Exists(x.Path));
                             Processor.Process.PageCount = Processor.Process.FilePages.Count();
-                            Processor.Process.Status = (int)StatusTypes.NodeError;
+                            Processor.Process.Status = StatusTypes.NodeError;
                             OnLogHistory(new AuditArgs(Title, Category, e.Message, Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));
                             return "";
                         }
@@ -130,7 +130,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                         {
                             if (!File.Exists(p.Path))
                             {
-                                OnLogHistory(new AuditArgs(Title, Category, "Error Finding Document: " + p.Path + " " + p.Index, (int)StatusTypes.NodeError, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));
+                                OnLogHistory(new AuditArgs(Title, Category, "Error Finding Document: " + p.Path + " " + p.Index, StatusTypes.NodeError, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));
                                 // A missing page file stops the whole separation with an exception
                                 // instead of producing a document with a gap.
                                 throw new Exception("Error Finding Document: " + p);
@@ -216,7 +216,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                                     subProcess.PageCount = subPages.Count();
                                     subProcess.ParentID = Processor.Process.ID;
                                     subProcess.ThreadToken = Processor.Process.ThreadToken;
-                                    subProcess.Status = (int)StatusTypes.SubProcess;
+                                    subProcess.Status = StatusTypes.SubProcess;
                                     SystemFields.UpdateSystemFields(new ProcessContainer(subProcess, new KeyValuePair<int, AbbyyLoader>(), Processor.ServiceName, Processor.UID), SystemFields.SystemFieldTypes.PageCount);
                                     ProcessLogic.ReorderPages(subProcess);
                                     OnLogHistory(new AuditArgs(Title, Category, "Document Separated on page " + p.Path, Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue!=null ? Processor.Process.Queue.Name :""));
@@ -291,7 +291,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                                     subProcess.PageCount = subPages.Count();
                                     subProcess.ParentID = Processor.Process.ID;
                                     subProcess.ThreadToken = Processor.Process.ThreadToken;
-                                    subProcess.Status = (int)StatusTypes.SubProcess;
+                                    subProcess.Status = StatusTypes.SubProcess;
                                     SystemFields.UpdateSystemFields(new ProcessContainer(subProcess, new KeyValuePair<int, AbbyyLoader>(), Processor.ServiceName,Processor.UID), SystemFields.SystemFieldTypes.PageCount);
                                     ProcessLogic.ReorderPages(subProcess);
                                     OnLogHistory(new AuditArgs(Title, Category, "Document Separated on page " + p.Path, Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));
@@ -389,7 +389,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                                 subProcess.CurrentNode = Edges[0].TargetNode;
                                 subProcess.ParentID = Processor.Process.ID;
                                 subProcess.ThreadToken = Processor.Process.ThreadToken;
-                                subProcess.Status = (int)StatusTypes.SubProcess;
+                                subProcess.Status = StatusTypes.SubProcess;
                                 ProcessLogic.ReorderPages(subProcess);
                                 SystemFields.UpdateSystemFields(new ProcessContainer(subProcess, new KeyValuePair<int, AbbyyLoader>(), Processor.ServiceName, Processor.UID), SystemFields.SystemFieldTypes.PageCount);
                                 OnLogHistory(new AuditArgs(Title, Category, "Document Separated on page " + p.Path, Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));
@@ -417,7 +417,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                 SystemFields.UpdateSystemFields(Processor, SystemFields.SystemFieldTypes.PageCount);
                 Processor.Process.CurrentNode = Edges[0].TargetNode;
                 Processor.Process.ParentID = Processor.Process.ID;
-                Processor.Process.Status = (int)StatusTypes.SubProcess;
+                Processor.Process.Status = StatusTypes.SubProcess;
                 // Keep the original thread token so the process that continues here still carries
                 // it after Processor.Process is swapped for NestedProcess.
                 string tokenStorage = Processor.Process.ThreadToken;
@@ -429,7 +429,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                 Processor.Process = NestedProcess;
                 Processor.Process.ParentID = 0;
                 Processor.Process.ThreadToken = tokenStorage;
-                Processor.Process.Status = (int)StatusTypes.Ready;
+                Processor.Process.Status = StatusTypes.Ready;
             }
             // The PageCount system field is refreshed for whichever process now continues, before
             // the base Separation logic runs.

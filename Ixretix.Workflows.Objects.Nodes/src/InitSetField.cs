@@ -159,7 +159,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                                     $"Created new row. Set \"{itemValueDesc}\" to tablefield {currentField.Name}");
                             }
                         }
-                        else if ((currentField.Prop & 32) == 32)
+                        else if ((currentField.Prop & (int)FolderFieldProperty.Multivalue) == (int)FolderFieldProperty.Multivalue)
                         {
                             //Multi Value
                             var item = fieldData.First().FirstOrDefault(f => f.ID == operation.FieldId);
@@ -250,7 +250,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                             }
 
                         }
-                        else if ((currentField.Prop & 32) == 32)
+                        else if ((currentField.Prop & (int)FolderFieldProperty.Multivalue) == (int)FolderFieldProperty.Multivalue)
                         {
                             //Multi Value
                             var item = fieldData.First().FirstOrDefault(f => f.ID == operation.FieldId);
@@ -357,7 +357,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                         if (itemField == null) 
                             throw new Exception($"The Field with ID \"{item.ID}\" no longer exists. Please modify your archive to remove this field or reference a new one.");
                     }
-                    if ((itemField.Prop & 32) == 32)
+                    if ((itemField.Prop & (int)FolderFieldProperty.Multivalue) == (int)FolderFieldProperty.Multivalue)
                     {
                         for (int i = 0; i < item.MVAL.Count(); i++)
                         {
@@ -522,7 +522,7 @@ namespace Ixretix.Workflows.Objects.Nodes
             if (string.IsNullOrEmpty(value))
                 return value;
 
-            if (field.Type == 3)
+            if (field.Type == (int)FieldType.Date)
             {
                 // The default parameter is true, so this only applies when a caller passes null: a
                 // default date is then allowed only for unmasked fields.
@@ -543,7 +543,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                 // back input that is not in stored form.
                 return throwEx ? throw new Exception($"\"{value}\" is not a valid date for field of field Id \"{field.ID}\"") : value;
             }
-            if (field.Type == 4)
+            if (field.Type == (int)FieldType.Decimal)
             {
                 // A field with a bad decimal mask returns its input unchanged unless throwEx is
                 // set.

@@ -62,7 +62,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                 {
                     // SourceType 0 reads the field definition through the Field requests; any
                     // other source type reads it through SSAPI with portal, DBID and thread token.
-                    field = processField.SourceType == 0 ? capiConnector.Requests.Field.GetField(processField.FieldID, 1) : capiConnector.Requests.SSAPI.GetField(processField.PortalID, processField.DBID, processField.FieldID,ThreadToken);
+                    field = processField.SourceType == Property.PropertySourceType.Field ? capiConnector.Requests.Field.GetField(processField.FieldID, 1) : capiConnector.Requests.SSAPI.GetField(processField.PortalID, processField.DBID, processField.FieldID,ThreadToken);
                     if (field == null)
                         throw new Exception();
                 }

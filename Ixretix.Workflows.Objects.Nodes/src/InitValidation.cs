@@ -57,7 +57,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                             {
 
                                 this.OnLogHistory(new AuditArgs(this.Title, this.Category, $"Pending Action Detected, {Processor.Process.PendingAction.User} has taken the {Processor.Process.PendingAction.ActionName} action", AuditType.WorkflowStatus, Processor.Process.ID, Processor.Process.Queue != null ? Processor.Process.Queue.Name : ""));
-                                return action.Edge; //Comm 23 - Moves to next step based on user action response.
+                                return action.Edge; //Moves to next step based on user action response.
                             }
                         }
                     }
@@ -78,8 +78,8 @@ namespace Ixretix.Workflows.Objects.Nodes
                         TableField SS = new TableField();
                         if (Prop.Type == PropertyType.Table)
                         {
-                            if (Prop.SourceType == 0) SS = api.Requests.Field.GetTableField(Prop.FieldID, 1);
-                            else if (Prop.SourceType == 1) SS = api.Requests.SSAPI.GetTableField(Prop.PortalID, Prop.DBID, Prop.FieldID, Processor.Process.ThreadToken);
+                            if (Prop.SourceType == Property.PropertySourceType.Field) SS = api.Requests.Field.GetTableField(Prop.FieldID, 1);
+                            else if (Prop.SourceType == Property.PropertySourceType.Remote) SS = api.Requests.SSAPI.GetTableField(Prop.PortalID, Prop.DBID, Prop.FieldID, Processor.Process.ThreadToken);
                             // A table with no captured cells cannot be judged, so it always goes
                             // to human validation.
                             if (Prop.TableFields == null || Prop.TableFields.Count < 1)
@@ -105,7 +105,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                             }
                             foreach (var column in Prop.TableFields)
                             {
-                                Field = (Prop.SourceType == 0) ? api.Requests.Field.GetField(Convert.ToInt32(column.Key), 1) : api.Requests.SSAPI.GetField(Prop.PortalID, Prop.DBID, Convert.ToInt32(column.Key), Processor.Process.ThreadToken);
+                                Field = (Prop.SourceType == Property.PropertySourceType.Field) ? api.Requests.Field.GetField(column.Key, 1) : api.Requests.SSAPI.GetField(Prop.PortalID, Prop.DBID, column.Key, Processor.Process.ThreadToken);
                                 foreach (FieldValue value in column.Value)
                                 {
                                     if (Action.Confidence) //Table Confidence
@@ -144,8 +144,8 @@ namespace Ixretix.Workflows.Objects.Nodes
                         }
                         else
                         {
-                            if (Prop.SourceType == 0) Field = api.Requests.Field.GetField(Prop.FieldID, 1);
-                            else if (Prop.SourceType == 1) Field = api.Requests.SSAPI.GetField(Prop.PortalID, Prop.DBID, Prop.FieldID, Processor.Process.ThreadToken);
+                            if (Prop.SourceType == Property.PropertySourceType.Field) Field = api.Requests.Field.GetField(Prop.FieldID, 1);
+                            else if (Prop.SourceType == Property.PropertySourceType.Remote) Field = api.Requests.SSAPI.GetField(Prop.PortalID, Prop.DBID, Prop.FieldID, Processor.Process.ThreadToken);
                             else Field.MultiValue = false;
                             // When the source type is neither 0 nor 1, the field is treated as
                             // single-value and keeps the defaults of a new AdminField.

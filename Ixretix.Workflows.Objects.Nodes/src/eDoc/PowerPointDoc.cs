@@ -22,7 +22,7 @@ namespace Ixretix.Imaging.eDoc
         /// </summary>
         public bool SaveAllAsPdf(string Source, string Target, SlideType Type)
         {
-            return Save(Source, Target, Type == SlideType.normal ? "MS PowerPoint 97" : "Impress MS PowerPoint 2007 XML");
+            return Save(Source, Target, Type == SlideType.PowerPoint ? "MS PowerPoint 97" : "Impress MS PowerPoint 2007 XML");
         }
     }
 }

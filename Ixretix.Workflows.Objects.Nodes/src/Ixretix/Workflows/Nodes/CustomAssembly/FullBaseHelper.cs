@@ -120,9 +120,9 @@ namespace Ixretix.Workflows.Nodes.CustomAssembly
         {
             WorkflowNode start = workflow.Nodes.Values.FirstOrDefault(n => n.Key == startNode || n.Title == startNode) ?? throw new Exception($"No node was found on the workflow by the name \"{startNode}\"");
             List<Property> properties = Property.CopyPropertyList(workflow.Properties);
-            Property file = properties.FirstOrDefault(p => p.ID == -1);
+            Property file = properties.FirstOrDefault(p => p.ID == (int)PropertyKeys.File);
             if (file == null)
-                properties.Add(file = new Property { ID = -1, Name = "FilePath" });
+                properties.Add(file = new Property { ID = (int)PropertyKeys.File, Name = "FilePath" });
             file.Value = path;
             Process process = new Process(workflow.Name, workflow.Id, new Document(0, 0, 0), start.Key, properties, Process.ProcessTypes.InFlight) { PageCount = 1 };
             return new FullProcessHelper(process, workflow, CaptureApi, Node.Title, Node.Category, Path.Combine(directory, "processes"));
@@ -148,7 +148,7 @@ namespace Ixretix.Workflows.Nodes.CustomAssembly
                 File.Move(p, moved);
                 return moved;
             };
-            foreach (Property property in process.Properties.Where(p => p.ID == -1))
+            foreach (Property property in process.Properties.Where(p => p.ID == (int)PropertyKeys.File))
                 property.Value = move(property.Value);
             foreach (Page page in process.FilePages)
             {

@@ -38,7 +38,7 @@ namespace Ixretix.Workflows.Nodes.CustomAssembly
             // directory. Once resolved, the value never changes for this helper.
             CurrentDirectory = new Lazy<string>(() => 
             {
-                Property targetFile = Process.Properties.FirstOrDefault(p => p.ID == -1);
+                Property targetFile = Process.Properties.FirstOrDefault(p => p.ID == (int)PropertyKeys.File);
                 if (!string.IsNullOrEmpty(targetFile?.Value))
                     return Path.GetDirectoryName(targetFile.Value);
                 else if (Process.FilePages.Count > 0)
@@ -75,7 +75,7 @@ namespace Ixretix.Workflows.Nodes.CustomAssembly
         /// A ProcessType value of 1 is treated as GlobalAction. Every other value, including 2
         /// (capture), counts as Standard here.
         /// </summary>
-        public override ProcessType ProcessType { get => Process.ProcessType == 1 ? ProcessType.GlobalAction : ProcessType.Standard; }
+        public override ProcessType ProcessType { get => Process.ProcessType == Process.ProcessTypes.GlobalAction ? ProcessType.GlobalAction : ProcessType.Standard; }
 
         public override void AddPage(string path)
         {
@@ -136,7 +136,7 @@ namespace Ixretix.Workflows.Nodes.CustomAssembly
             if (ProcessType == ProcessType.GlobalAction)
                 throw new InvalidOperationException("You cannot perform document operations on a GlobalAction process.");
 
-            Property targetFile = Process.Properties.FirstOrDefault(p => p.ID == -1);
+            Property targetFile = Process.Properties.FirstOrDefault(p => p.ID == (int)PropertyKeys.File);
 
             // The single-file form and the separated pages are both removed, so the process ends
             // up with no file in either form.
@@ -165,7 +165,7 @@ namespace Ixretix.Workflows.Nodes.CustomAssembly
         public override int GetDocumentArchiveId()
         {
             // ProcessType 2 is a capture process, which carries no SSDocument data.
-            if (Process.ProcessType == 2)
+            if (Process.ProcessType == Process.ProcessTypes.InFlight)
                 throw new InvalidOperationException("Capture processes do not have GlobalSearch document information.");
 
             return Process.SSDocument.SSArchiveID;
@@ -173,7 +173,7 @@ namespace Ixretix.Workflows.Nodes.CustomAssembly
 
         public override int GetDocumentDatabaseId()
         {
-            if (Process.ProcessType == 2)
+            if (Process.ProcessType == Process.ProcessTypes.InFlight)
                 throw new InvalidOperationException("Capture processes do not have GlobalSearch document information.");
 
             return Process.SSDocument.SSDBID;
@@ -181,7 +181,7 @@ namespace Ixretix.Workflows.Nodes.CustomAssembly
 
         public override int GetDocumentId()
         {
-            if (Process.ProcessType == 2)
+            if (Process.ProcessType == Process.ProcessTypes.InFlight)
                 throw new InvalidOperationException("Capture processes do not have GlobalSearch document information.");
 
             return Process.SSDocument.SSDocumentID;
@@ -233,7 +233,7 @@ namespace Ixretix.Workflows.Nodes.CustomAssembly
             {
                 // A SourceType of 0 looks the column up by ID through the capture Field API. Any
                 // other value asks SSAPI using the table's portal and database.
-                if (table.SourceType == 0)
+                if (table.SourceType == Property.PropertySourceType.Field)
                     field = CaptureApi.Requests.Field.GetField(value.Key, 1);
                 else
                     field = CaptureApi.Requests.SSAPI.GetField(table.PortalID, table.DBID, value.Key, Process.ThreadToken);
@@ -268,21 +268,21 @@ namespace Ixretix.Workflows.Nodes.CustomAssembly
 
             if (extension == ".pdf")
             {
-                merger.ImageEncoder = Encoders.ePDF;
+                merger.ImageEncoder = Encoders.PDF;
 
                 if (!merger.MergeAsPdfs(pages, newPath))
                     throw new Exception(merger.ErrorMessage);
             }
             else if (extension.StartsWith(".tif"))
             {
-                merger.ImageEncoder = Encoders.eTIFF;
+                merger.ImageEncoder = Encoders.TIFF;
                 if (!merger.MergeImages(pages, newPath))
                     throw new Exception(merger.ErrorMessage);
             }
 
             // First throws if the process has no ID -1 property. In that case the merged file has
             // already been written, but the pages are still intact.
-            Property targetFile = Process.Properties.First(p => p.ID == -1);
+            Property targetFile = Process.Properties.First(p => p.ID == (int)PropertyKeys.File);
             targetFile.Value = newPath;
             targetFile.Confidence = 100;
             // Page files are deleted only after the merge has succeeded, so a failed merge leaves
@@ -486,16 +486,16 @@ namespace Ixretix.Workflows.Nodes.CustomAssembly
             switch (status)
             {
                 case ProcessStatus.Kicked:
-                    Process.Status = 4;
+                    Process.Status = Process.ProcStatus.Completed;
                     break;
                 case ProcessStatus.Error:
-                    Process.Status = 3;
+                    Process.Status = Process.ProcStatus.Error;
                     break;
                 case ProcessStatus.Complete:
-                    Process.Status = 5;
+                    Process.Status = Process.ProcStatus.Ready;
                     break;
                 case ProcessStatus.Waiting:
-                    Process.Status = 9;
+                    Process.Status = Process.ProcStatus.Validating;
                     break;
                 default:
                     throw new InvalidOperationException();
@@ -525,7 +525,7 @@ namespace Ixretix.Workflows.Nodes.CustomAssembly
             {
                 AdminField adminField;
 
-                if (property.SourceType == 0)
+                if (property.SourceType == Property.PropertySourceType.Field)
                     adminField = CaptureApi.Requests.Field.GetField(k, 1);
                 else
                     adminField = CaptureApi.Requests.SSAPI.GetField(property.PortalID, property.DBID, k, Process.ThreadToken);
@@ -570,7 +570,7 @@ namespace Ixretix.Workflows.Nodes.CustomAssembly
             if (!Directory.Exists(CacheDirectory))
                 Directory.CreateDirectory(CacheDirectory);
 
-            Property targetFile = Process.Properties.FirstOrDefault(p => p.ID == -1);
+            Property targetFile = Process.Properties.FirstOrDefault(p => p.ID == (int)PropertyKeys.File);
 
             // The cache receives either the single process file or the separated pages, never
             // both, matching whichever form the process is in.
@@ -617,7 +617,7 @@ namespace Ixretix.Workflows.Nodes.CustomAssembly
         {
             // The property with ID -1 holds the process's single-file path. When it is empty, the
             // process is already in page form.
-            Property targetFile = Process.Properties.FirstOrDefault(p => p.ID == -1);
+            Property targetFile = Process.Properties.FirstOrDefault(p => p.ID == (int)PropertyKeys.File);
 
             /* If we don't have a target file value, and the TargetFile doesn't exist, we're already separated. */
             if (string.IsNullOrEmpty(targetFile?.Value) && Process.TargetFile == null)
@@ -689,7 +689,7 @@ namespace Ixretix.Workflows.Nodes.CustomAssembly
                 return Path.GetExtension(Process.FilePages[0].Path).ToLower();
             else
             {
-                Property targetFile = Process.Properties.FirstOrDefault(p => p.ID == -1);
+                Property targetFile = Process.Properties.FirstOrDefault(p => p.ID == (int)PropertyKeys.File);
                 if (!string.IsNullOrEmpty(targetFile?.Value))
                     return Path.GetExtension(targetFile.Value).ToLower();
                 else
