@@ -97,7 +97,7 @@ namespace DocumentWorkflowUpgradeUtility
                 connectionBuilder.Password = password;
             }
 
-            return connectionBuilder.ConnectionString.ToString();
+            return connectionBuilder.ConnectionString;
         }
         /// <summary>
         /// The stored connection string is rewritten so its server and credentials match the ones
@@ -125,7 +125,7 @@ namespace DocumentWorkflowUpgradeUtility
             }
 
             connectionBuilder.DataSource = _dataSource;
-            return connectionBuilder.ConnectionString.ToString();
+            return connectionBuilder.ConnectionString;
         }
     }
 }

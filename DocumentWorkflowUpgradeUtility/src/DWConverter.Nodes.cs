@@ -126,14 +126,14 @@ namespace DocumentWorkflowUpgradeUtility
                 Text = "Email",
                 Description = $"Converted from WorkXChange: {dw.Name} | Send Email",
                 Title = dw.Name + " | Send Email",
-                attachDocLink = (dw.Options & 0x1) == 1,
+                attachDocLink = (dw.Options & (int)Enums.EmailAttachments.AddDocument) == (int)Enums.EmailAttachments.AddDocument,
                 Body = GetBody(dw.NotifyBody),
                 CC = "",
-                convertToBW = (dw.Options & 0x4) == 4,
+                convertToBW = (dw.Options & (int)Enums.EmailAttachments.ConvertToBlackAndWhite) == (int)Enums.EmailAttachments.ConvertToBlackAndWhite,
                 From = dw.NotifyFrom,
                 Subject = dw.NotifySubject,
                 To = GetEmail(dw.NotifyTo.Email),
-                withAnnotations = (dw.Options & 0x2) == 2
+                withAnnotations = (dw.Options & (int)Enums.EmailAttachments.WithAnnotations) == (int)Enums.EmailAttachments.WithAnnotations
             };
             return email;
         }
@@ -173,10 +173,10 @@ namespace DocumentWorkflowUpgradeUtility
                 Text = "Export Data",
                 Description = "Converted from WorkXChange: " + workflowName + " | CSV Export",
                 Title = GetUniqueNodeTitle(workflowName + " | CSV Export"),
-                DestinationType = 0,
+                DestinationType = DestinationTypes.File,
                 ExportPath = csvExportPath,
-                AppendExisting = (options & 0x10) == 0x10,
-                IncludeHeaders = (options & 0x20) == 0x20,
+                AppendExisting = (options & (int)Enums.ExportOptions.Append) == (int)Enums.ExportOptions.Append,
+                IncludeHeaders = (options & (int)Enums.ExportOptions.IncludeHeaders) == (int)Enums.ExportOptions.IncludeHeaders,
                 IncludeProperties = false,
                 Edges = new System.Collections.Generic.List<WorkflowEdge>()
             };

@@ -50,7 +50,7 @@ namespace DocumentWorkflowUpgradeUtility
             _archiveSecurity = archiveSecurity.Distinct().ToList();
             GAWorkflow = new Ixretix.Workflows.Objects.Workflow
             {
-                Type = 0,
+                Type = (int)TaskType.Action,
                 Nodes = new Dictionary<string, WorkflowNode>(),
                 DBID = db.Id,
                 Published = published,
@@ -871,16 +871,16 @@ namespace DocumentWorkflowUpgradeUtility
         /// </summary>
         private List<DocumentWorkflow> SortUserActions(List<DocumentWorkflow> dws)
         {
-            var checkPointNode = new List<DocumentWorkflow>();
+            var checkPointWorkflows = new List<DocumentWorkflow>();
             //Move Document Workflows with Check Points to the front!
             dws.Sort((dw1, dw2) => dw1.Criteria.Count.CompareTo(dw2.Criteria.Count));
-            var multiConditionCheckPointNode = new List<DocumentWorkflow>();
+            var multiCriteriaWorkflows = new List<DocumentWorkflow>();
             for (int i = 0; i < dws.Count; ++i)
             {
                 var dw = dws[i];
                 if (dw.HasCheckCriteria)
                 {
-                    checkPointNode.Add(dw);
+                    checkPointWorkflows.Add(dw);
                     dws.RemoveAt(i);
                     i--;
                 }
@@ -888,7 +888,7 @@ namespace DocumentWorkflowUpgradeUtility
                 {
                     if (dw.Criteria.Count > 1)
                     {
-                        multiConditionCheckPointNode.Add(dw);
+                        multiCriteriaWorkflows.Add(dw);
                         dws.RemoveAt(i);
                         i--;
                     }
@@ -935,7 +935,7 @@ namespace DocumentWorkflowUpgradeUtility
                 return dw1.Criteria[0].FieldID.CompareTo(dw2.Criteria[0].FieldID);
             });
 
-            return checkPointNode.Concat(multiConditionCheckPointNode).Concat(dws).ToList();
+            return checkPointWorkflows.Concat(multiCriteriaWorkflows).Concat(dws).ToList();
         }
 
         /// <summary>
@@ -989,7 +989,7 @@ namespace DocumentWorkflowUpgradeUtility
             if (dw.UsedCSVExport)
             {
                 // Option bit 0x40 marks an XREF export, which has no node here and is skipped.
-                if (!(dw.Options & 0x40).Equals(0x40)) //This flag is for XREF, since in GA there is no way to export to XREF, don't add the node for it.
+                if (!(dw.Options & Constants.OPTION_QUICKBOOKS_EXPORT).Equals(Constants.OPTION_QUICKBOOKS_EXPORT)) //This flag is for XREF, since in GA there is no way to export to XREF, don't add the node for it.
                 {
                     previousNode = AddNode(previousNode, CreateExportDataNode(dw.CSVExportPath, dw.Options, dw.Name));
                     if (head == null)
@@ -1059,9 +1059,7 @@ namespace DocumentWorkflowUpgradeUtility
         {
             // This works on a snapshot, so End nodes added during the loop are not revisited.
             var values = GAWorkflow.Nodes.Values.ToArray();
-            var nodeCount = GAWorkflow.Nodes.Count;
-            /*LAZY NOTE: this for loop initializes the nodeCount and 0 which are variables that would ugly up the for-loop*/
-            for (int j = 0, i = nodeCount; j < i; ++j)
+            for (int j = 0; j < values.Length; ++j)
             {
                 var node = values[j];
                 if (int.Parse(node.Category).Equals((int) NodeCategory.Conditional))

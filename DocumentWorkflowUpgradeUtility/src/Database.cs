@@ -362,18 +362,18 @@ namespace DocumentWorkflowUpgradeUtility
             if (string.IsNullOrWhiteSpace(value)) return true;
             switch (type)
             {
-                case 1: //text
+                case (int)FieldType.Text: //text
                 {
                     return true;
                 }
                 // Numeric field: the value must fit a long. For example, "12" passes and "1.5"
                 // fails.
-                case 2:
+                case (int)FieldType.Number:
                 {
                     long dummy = 0;
                     return long.TryParse(value, out dummy);
                 }
-                case 3:
+                case (int)FieldType.Date:
                 {
                     // @TODAY, in any case, is a date token and is accepted without parsing.
                     if (value != null && value.ToUpper().Contains("@TODAY")) return true;
@@ -391,7 +391,7 @@ namespace DocumentWorkflowUpgradeUtility
                 }
                 // Decimal field: "1.5" passes and "abc" fails, using the current culture's number
                 // format.
-                case 4:
+                case (int)FieldType.Decimal:
                 {
                     decimal dummy = 0.0M;
                     return decimal.TryParse(value, out dummy);

@@ -26,7 +26,7 @@ namespace DocumentWorkflowUpgradeUtility
         #region Fields
         private bool _allowPublish;
         private ComponentResourceManager _Resources = new ComponentResourceManager(typeof(UpgradeUtilityForm));
-        private bool _isCollapsed = true;
+        private bool _isExpanded = true;
         // Messages Label
         private Label _selectedCountLbl;
         private Button _collapseBtn;
@@ -177,7 +177,7 @@ namespace DocumentWorkflowUpgradeUtility
                 _collapseBtn.Click += (object sender, EventArgs e) =>
                 {
                     int gridHeight = MainPanel.Size.Height;
-                    if (_isCollapsed)
+                    if (_isExpanded)
                     {
                         _collapseBtn.Image = (Image)_Resources.GetObject("downArrow.Image");
                         MainPanel.Hide();
@@ -189,7 +189,7 @@ namespace DocumentWorkflowUpgradeUtility
                         MainPanel.Show();
                         Card.Size = new Size(525, gridHeight + 30);
                     }
-                    _isCollapsed = !_isCollapsed;
+                    _isExpanded = !_isExpanded;
                 };
                 barPanel.Controls.Add(_collapseBtn);
             }
@@ -224,14 +224,13 @@ namespace DocumentWorkflowUpgradeUtility
         {
             int gridHeight = MainPanel.Size.Height;
 
-            // Despite the name, _isCollapsed being false means the grid is hidden. This branch
-            // shows it again and flips the flag back, so reload always ends expanded.
-            if (!_isCollapsed)
+            // A hidden grid is shown again, so a reload always ends expanded.
+            if (!_isExpanded)
             {
                 _collapseBtn.Image = (Image)_Resources.GetObject("upArrow.Image");
                 MainPanel.Show();
                 Card.Size = new Size(525, gridHeight + 30);
-                _isCollapsed = !_isCollapsed;
+                _isExpanded = !_isExpanded;
             }
 
             if (Db.DocWorkflowList.Count > 0)

@@ -791,9 +791,8 @@ namespace DocumentWorkflowUpgradeUtility
         {
             try
             {
-                string connection = ssMasterCs;
                 Admin admin = new Admin();
-                admin.DbConnectionString = connection;
+                admin.DbConnectionString = ssMasterCs;
                 return admin.GetWebServicesPath();
             }
             catch
@@ -815,9 +814,8 @@ namespace DocumentWorkflowUpgradeUtility
         {
             try
             {
-                string connection = ssMasterCs;
                 Admin admin = new Admin();
-                admin.DbConnectionString = connection;
+                admin.DbConnectionString = ssMasterCs;
                 return admin.GetRestPath();
             }
             catch
@@ -830,9 +828,8 @@ namespace DocumentWorkflowUpgradeUtility
         {
             try
             {
-                string connection = ssMasterCs;
                 Admin admin = new Admin();
-                admin.DbConnectionString = connection;
+                admin.DbConnectionString = ssMasterCs;
                 return admin.GetWebAPIPath();
             }
             catch
@@ -938,20 +935,20 @@ namespace DocumentWorkflowUpgradeUtility
         private void PopUpLogsModal(object sender, EventArgs e)
         {
             var resources = new ComponentResourceManager(typeof(UpgradeUtilityForm));
-            var modelForm = new Form();
-            modelForm.Text = "Work XChange Upgrade Utility";
-            modelForm.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
-            modelForm.Size = new Size(400, 400);
-            modelForm.MaximumSize = new Size(400, 400);
-            modelForm.MinimumSize = new Size(400, 400);
+            var modalForm = new Form();
+            modalForm.Text = "Work XChange Upgrade Utility";
+            modalForm.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
+            modalForm.Size = new Size(400, 400);
+            modalForm.MaximumSize = new Size(400, 400);
+            modalForm.MinimumSize = new Size(400, 400);
 
             Label promptLabel = new Label() {Location = new Point(20, 15), Text = "History Log:"};
-            modelForm.Controls.Add(promptLabel);
+            modalForm.Controls.Add(promptLabel);
             // A control can have only one parent, so adding the shared box here moves it into the
             // dialog. A form shown with ShowDialog is hidden, not disposed, when closed, so the
             // same box keeps receiving log lines and is moved again on the next open.
-            modelForm.Controls.Add(this.externalViewTextBox);
-            modelForm.ShowDialog();
+            modalForm.Controls.Add(this.externalViewTextBox);
+            modalForm.ShowDialog();
         }
         #endregion
 
@@ -960,7 +957,7 @@ namespace DocumentWorkflowUpgradeUtility
             try
             {
                 // Used when ApLoc has no mongo.xml.
-                string MONGOULR = "mongodb://localhost/?safe=true";
+                string mongoUrl = "mongodb://localhost/?safe=true";
                 string apLoc = GetRegistryValue("GlobalSearch", "ApLoc");
                 if (!string.IsNullOrEmpty(apLoc))
                 {
@@ -979,11 +976,11 @@ namespace DocumentWorkflowUpgradeUtility
                         {
                             apLoc = urlval.Value;
                             apLoc = apLoc.TrimEnd('/', '\\');
-                            MONGOULR = apLoc + "/?safe=true";
+                            mongoUrl = apLoc + "/?safe=true";
                         }
                     }
                 }
-                return MONGOULR;
+                return mongoUrl;
             }
 
             catch
