@@ -262,10 +262,9 @@ namespace Ixretix.Workflows.Logic
                     var propName = expression[i].Substring(expression[i].ToUpper().IndexOf("{" + WORKFLOWPROPERTY.ToUpper()), expression[i].LastIndexOf("}") - expression[i].ToUpper().IndexOf("{" + WORKFLOWPROPERTY.ToUpper()) + 1);
                     
                     toReplace = propName;
-                    // Removes the upper-case prefix anywhere in the name, then one lower-case "p_"
-                    // below, so mixed-case prefixes are handled.
-                    propName = StripBraces(propName).Replace(WORKFLOWPROPERTY.ToUpper(), "");
-                    var prefixIndex = propName.IndexOf(WORKFLOWPROPERTY.ToLower());
+                    // Removes the leading prefix in any case, so a "P_" inside the name stays.
+                    propName = StripBraces(propName);
+                    var prefixIndex = propName.ToUpper().IndexOf(WORKFLOWPROPERTY.ToUpper());
                     if (prefixIndex != -1)
                         propName = propName.Remove(prefixIndex, WORKFLOWPROPERTY.Length);
                     var row = "";
@@ -506,8 +505,8 @@ namespace Ixretix.Workflows.Logic
                     var fieldName = expression[i].Substring(expression[i].ToUpper().IndexOf("{" + SMARTSEARCHFIELD.ToUpper()), expression[i].LastIndexOf("}") - expression[i].ToUpper().IndexOf("{" + SMARTSEARCHFIELD.ToUpper()) + 1);
                     toReplace = fieldName;
                     // Prefix stripping mirrors the workflow property handling above.
-                    fieldName = StripBraces(fieldName).Replace(SMARTSEARCHFIELD.ToUpper(), "");
-                    var prefixIndex = fieldName.IndexOf(SMARTSEARCHFIELD.ToLower());
+                    fieldName = StripBraces(fieldName);
+                    var prefixIndex = fieldName.ToUpper().IndexOf(SMARTSEARCHFIELD.ToUpper());
                     if (prefixIndex != -1)
                         fieldName = fieldName.Remove(prefixIndex, SMARTSEARCHFIELD.Length);
                     var wm = new DataAccess.Workflows();
@@ -740,9 +739,9 @@ namespace Ixretix.Workflows.Logic
                                     pieces[z + 2] = pieces[z + 2] + pieces[z + 3];
                                     pieces.RemoveAt(z + 3);
                                 }
-                                // The date arithmetic always works from the raw value, not the
-                                // masked form, so the mask only affects how the result is printed.
-                                var dDate = DateTime.Parse(tokens[0]);
+                                // The date arithmetic works from the raw value, read with the
+                                // token's mask when it has one.
+                                var dDate = Validation.Dates.Validate(tokens[0], tokens.Length > 1 ? tokens[1] : "", true).GetDateTime();
                                 // A plain number after an operator is taken as a count of days;
                                 // fractions are allowed, so 1.5 adds a day and twelve hours.
                                 if (double.TryParse(pieces[z + 2].Trim(' '), out double doubleOut))
@@ -795,7 +794,7 @@ namespace Ixretix.Workflows.Logic
                                     // Date minus date yields the difference in days as text, e.g.
                                     // 2019-09-10 minus 2019-09-01 gives "9"; the result is no
                                     // longer a token, so later operators do not apply to it.
-                                    var dDate2 = DateTime.Parse(tokens2[0]);
+                                    var dDate2 = Validation.Dates.Validate(tokens2[0], tokens2.Length > 1 ? tokens2[1] : "", true).GetDateTime();
                                     folded += (dDate - dDate2).TotalDays.ToString();
                                     pieces.RemoveAt(z + 2); pieces.RemoveAt(z + 1);
                                     // No z-- here: the difference is already appended to the

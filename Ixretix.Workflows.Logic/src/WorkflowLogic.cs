@@ -18,7 +18,7 @@ namespace Ixretix.Workflows.Logic
     /// </summary>
     public class WorkflowLogic
     {
-        string AuthServer;
+        string AuthServer = string.Empty;
 
         /// <summary>
         /// The domain prefix is stored upper-cased with a trailing backslash. For example, "corp"
@@ -30,7 +30,7 @@ namespace Ixretix.Workflows.Logic
         }
 
         /// <summary>
-        /// Leaves AuthServer null, so QueueSecurityCheck has no domain prefix to work with.
+        /// Leaves the domain prefix empty, so QueueSecurityCheck matches plain user and group names.
         /// </summary>
         public WorkflowLogic()
         {
@@ -794,6 +794,11 @@ namespace Ixretix.Workflows.Logic
                         if (string.IsNullOrEmpty(RF.Title))
                         {
                             AddError(RF.Key, "ReleaseFile Requires Title");
+                        }
+
+                        if (string.IsNullOrEmpty(RF.ExportPath) || releasePathInfo == null)
+                        {
+                            AddError(RF.Key, "Export Path Invalid");
                         }
 
                         if (NodeTitles.IndexOf(RF.Title) == -1)

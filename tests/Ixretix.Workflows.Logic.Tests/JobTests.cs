@@ -66,6 +66,7 @@ namespace Ixretix.Workflows.Logic.Tests
             var queues = new WorkflowLogic("corp").GetSecuredQueueNodes(db, ops);
             Assert.That(queues[wfId].Select(q => q.Key), Is.EqualTo(new[] { "q1" }));
             Assert.That(new WorkflowLogic("corp").GetSecuredQueueNodes(db, other), Is.Empty);
+            Assert.That(new WorkflowLogic().GetSecuredQueueNodes(db, new GenericPrincipal(new GenericIdentity("ops"), new string[0]))[wfId].Select(q => q.Key), Is.EqualTo(new[] { "q1" }));
 
             var processes = new DataAccess.Processes();
             int id = processes.InsertProcess(new Process { WorkflowID = wfId, CurrentNode = "q1", Status = ProcessStatus.Queued,

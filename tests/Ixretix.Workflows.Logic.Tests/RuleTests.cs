@@ -39,6 +39,7 @@ namespace Ixretix.Workflows.Logic.Tests
             wf.Nodes["c"] = new Conditional { Key = "c", Title = "Check", Conditions = new List<Condition>(), Edges = { To("e") } };
             wf.Nodes["v"] = new ValidationNode { Key = "v", Title = "Check", Actions = new List<ValidationAction> { new ValidationAction { ValidStorage = true } } };
             wf.Nodes["f"] = new FileInputInitiator { Key = "f", Title = "Inbox", Frequency = 1, SourcePath = "/in", Edges = { To("m1") } };
+            wf.Nodes["r"] = new ReleaseToFile { Key = "r", Title = "Files", Edges = { To("e") } };
             wf.Nodes["e"] = new End { Key = "e" };
             Workflow published = new Workflow { Id = "5f1a2b3c4d5e6f7a8b9c0d1e", Published = true };
             published.Nodes["f"] = new FileInputInitiator { Key = "f", SourcePath = "/in" };
@@ -50,6 +51,7 @@ namespace Ixretix.Workflows.Logic.Tests
             Assert.That(errors["c"], Is.EqualTo("No Conditions Defined,Unlinked Node Detected,UnLinked Node Detected"));
             Assert.That(errors["v"], Does.StartWith("Unique Node Names Required,Unlinked Node Detected,Template Validation Action Requires a Classify Node."));
             Assert.That(errors["f"], Is.EqualTo("Duplicate Import Location Detected"));
+            Assert.That(errors["r"], Is.EqualTo("Export Path Invalid"));
             Assert.That(new WorkflowLogic().ValidateWorkflowData(new Workflow(), null, new List<Workflow>())["general"], Is.EqualTo("End Node Required,Initiator Node Required"));
         }
 
@@ -82,6 +84,12 @@ namespace Ixretix.Workflows.Logic.Tests
             Assert.That(ReplacementLogic.Parse("{U_" + user + "_email}", process), Is.EqualTo(user + "@example.com"));
             Assert.That(DateTime.Parse(ReplacementLogic.Parse("{NOW} + 1", process)).ToUniversalTime(), Is.EqualTo(DateTime.UtcNow.AddDays(1)).Within(TimeSpan.FromMinutes(1)));
             Assert.That(DateTime.Parse(ReplacementLogic.Parse("{TODAY}", process)).Date, Is.EqualTo(DateTime.Now.Date));
+
+            // A name holding the prefix keeps it, and date math reads the value with its field's mask.
+            int f = Fixtures.Base + 260;
+            Fixtures.Put("captureapi/field/" + f, "{'Name':'Due','Type':'Date','Format':'dd/MM/yyyy'}");
+            process.Properties.Add(new Property { ID = 4, Name = "STOP_DATE", FieldID = f, Value = "28/08/2019", Type = PropertyType.Date });
+            Assert.That(ReplacementLogic.Parse("{P_STOP_DATE} + 5", new ProcessContainer(process, new KeyValuePair<int, Ixretix.OCR.Zonal.AbbyyLoader>(), "engine", 1)), Is.EqualTo("02/09/2019"));
         }
 
         [Test]
@@ -90,7 +98,7 @@ namespace Ixretix.Workflows.Logic.Tests
             IxretixApi api = new IxretixApi(Fixtures.Url, "admin", "admin");
             string token = api.Requests.Licenses.GetLicense().Token;
             int db = api.Requests.Admin.CreateAdminDatabase(new Ixretix.Objects.AdminDatabase { Name = "Accounts" }, token).ID;
-            int field = api.Requests.Admin.CreateAdminField(db, new Ixretix.Objects.AdminField { Name = "Invoice", Type = "Character" }, token).ID;
+            int field = api.Requests.Admin.CreateAdminField(db, new Ixretix.Objects.AdminField { Name = "REF_Invoice", Type = "Character" }, token).ID;
             int archive = api.Requests.Archives.CreateOrUpdateArchive(db, new Ixretix.Objects.Archive { Name = "Invoices" }, new[] { field }, token);
             string path = Path.Combine(Fixtures.Folder(), "scan.txt");
             File.WriteAllText(path, "scan");
@@ -101,7 +109,7 @@ namespace Ixretix.Workflows.Logic.Tests
             string wfId = new DataAccess.Workflows().InsertWorkflow(new Workflow { Name = "Repository" + portal, GSPortalID = portal });
             Process process = new Process { ProcessType = 1, Username = "admin", Password = "admin", WorkflowID = wfId, SSDocument = new Document(db, archive, doc), LicenseToken = token };
 
-            Assert.That(ReplacementLogic.Parse("Invoice {F_Invoice}", process), Is.EqualTo("Invoice INV-9"));
+            Assert.That(ReplacementLogic.Parse("Invoice {F_REF_Invoice}", process), Is.EqualTo("Invoice INV-9"));
         }
 
         [Test]
