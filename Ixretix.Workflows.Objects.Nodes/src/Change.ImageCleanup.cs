@@ -229,9 +229,10 @@ namespace Ixretix.Workflows.Objects.Nodes
 
         /// <summary>
         /// Writes every page of TargetFile through the accumulated transform and returns the path
-        /// of the last page file written. It returns "-4" if a page can't be read, "-5" if a page
-        /// write produced no file, and "-2" if nothing was written. None of these codes is an
-        /// existing file path, so the caller treats them as "no enhancement".
+        /// of the page file written, or of the file the pages were merged into. It returns "-4" if
+        /// a page can't be read, "-5" if a page write produced no file or the merge failed, and
+        /// "-2" if nothing was written. None of these codes is an existing file path, so the
+        /// caller treats them as "no enhancement".
         /// </summary>
         private string cleanUpImage(Page TargetFile, ref ProcessContainer Processor)
         {
@@ -241,6 +242,7 @@ namespace Ixretix.Workflows.Objects.Nodes
             TiffDoc tiffDoc = new TiffDoc();
             PdfDoc pdfDoc = new PdfDoc();
             string resultPath = "";
+            List<string> cleanedPages = new List<string>();
 
             if (Path.GetExtension(TargetFile.Path).ToUpper() == ".PDF" )
             {
@@ -271,6 +273,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                     if (System.IO.File.Exists(writtenPage))
                     {
                         resultPath = writtenPage;
+                        cleanedPages.Add(writtenPage);
                     }
                     else
                     {
@@ -302,6 +305,7 @@ namespace Ixretix.Workflows.Objects.Nodes
                     if (System.IO.File.Exists(writtenPage))
                     {
                         resultPath = writtenPage;
+                        cleanedPages.Add(writtenPage);
                     }
                     else
                     {
@@ -311,7 +315,15 @@ namespace Ixretix.Workflows.Objects.Nodes
                 }
             }
 
-            
+            // Several cleaned pages are merged into the starting candidate's name, so the
+            // result keeps every page of the target file.
+            if (cleanedPages.Count > 1)
+            {
+                string merged = Path.GetDirectoryName(TargetFile.Path) + "\\_" + Path.GetFileNameWithoutExtension(TargetFile.Path) + Path.GetExtension(resultPath);
+                bool isMerged = Path.GetExtension(merged).ToUpper() == ".PDF" ? new Merge { ImageEncoder = Encoders.PDF }.MergeImages(cleanedPages, merged) : tiffDoc.MergeFiles(cleanedPages, merged, true);
+                cleanedPages.ForEach(File.Delete);
+                resultPath = isMerged ? merged : "-5";
+            }
 
             if (System.IO.File.Exists(resultPath))
             {

@@ -340,27 +340,16 @@ namespace Ixretix.Workflows.Objects.Nodes
                 {
                     SupportedTiffExtensions = new List<string>() { ".JPG", ".PNG", ".TIF", ".TIFF", ".PCX", ".TGA", ".BMP", ".WMF", ".EMF", ".PSD", ".WBMP", ".GIF", ".TLA", ".PDF" };
                     // TIFF conversion applies only to listed non-TIFF inputs, and files that are
-                    // already .tif or .tiff pass through unchanged. Only page 0 of the source is
-                    // rendered, so a multi-page PDF becomes a one-page TIFF.
+                    // already .tif or .tiff pass through unchanged. Every page of the source is
+                    // written, so a multi-page PDF becomes a multi-page TIFF.
                     if (Path.GetExtension(file).ToUpper() != ".TIFF" && Path.GetExtension(file).ToUpper() != ".TIF" && SupportedTiffExtensions.Contains(Path.GetExtension(file).ToUpper()))
                     {
                         OnLogHistory(new AuditArgs(Title, Category, "Starting Convert to Tiff", Processor.Process.Status, Processor.Process.ID, Processor.Process.Queue == null ? "" : Processor.Process.Queue.Name));
                         try
                         {
                             string tiff = Path.GetDirectoryName(file) + @"\" + Path.GetFileNameWithoutExtension(file) + ".tif";
-                            Bitmap bmp = null;
                             TiffDoc td = new TiffDoc();
-
-                            if (Path.GetExtension(file).ToUpper() == ".PDF")
-                            {
-                                PdfDoc pd = new PdfDoc();
-                                bmp = pd.GetBitmapPage(file, 0);
-                            }
-                            else
-                            {
-                                bmp = td.GetBitmapPage(file, 0);
-                            }
-                            td.WriteTiff(bmp, tiff);
+                            td.MergeFiles(new List<string> { file }, tiff, false);
                             File.Delete(file);
 
                             if (Processor.Process.TargetFile != null)

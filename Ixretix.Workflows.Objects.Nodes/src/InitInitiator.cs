@@ -41,14 +41,13 @@ namespace Ixretix.Workflows.Objects.Nodes
                 Time = DateTime.Now
             };
 
-            CaptureApi MyCaptureApi = new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.Process.Username, Processor.Process.Password);
-            BatchConnection MyBatchConnection = MyCaptureApi.Requests.Portals.GetPortalConnectionInformation(Processor.GSPortalID);
-            IxretixApi MyApi = new IxretixApi(MyBatchConnection);
-
             String MyToken = String.Empty;
 
             try
             {
+                CaptureApi MyCaptureApi = new CaptureApi(ConfigurationManager.AppSettings["CaptureApi"], Processor.Process.Username, Processor.Process.Password);
+                BatchConnection MyBatchConnection = MyCaptureApi.Requests.Portals.GetPortalConnectionInformation(Processor.GSPortalID);
+                IxretixApi MyApi = new IxretixApi(MyBatchConnection);
                 //Get the License Token
                 MyToken = Processor.Process.LicenseToken;
                 //Use the License Token to get a SecureID

@@ -124,8 +124,8 @@ namespace Ixretix.Workflows.Objects.Nodes
                         bool nestProcess = false;
                         bool isBlank = false;
 
-                        // Pages with any other extension are not added to any document, so they
-                        // drop out of every output process.
+                        // Pages with any other extension are never blank, so they stay in the
+                        // current document.
                         if (ext.ToUpper() == ".PDF" || ext.ToUpper() == ".TIF" || ext.ToUpper() == ".TIFF") //Blank Pages do not exist in images.
                         {
                             if (!File.Exists(p.Path))
@@ -304,14 +304,14 @@ namespace Ixretix.Workflows.Objects.Nodes
                                 if(Duplex)
                                     previousPageBlank = isBlank;
                             }
+                        }
 
-                            // Non-duplex mode never keeps blank pages. Duplex mode keeps a single
-                            // blank page, which is a possible blank back side, and drops only the
-                            // page that triggered a split.
-                            if ((Duplex==false && isBlank==false) || (Duplex==true && nestProcess==false) )
-                            {
-                                subPages.Add(new Page(p.Index, p.Path, p.Thumbnail,p.OCRData));
-                            }
+                        // Non-duplex mode never keeps blank pages. Duplex mode keeps a single
+                        // blank page, which is a possible blank back side, and drops only the
+                        // page that triggered a split.
+                        if ((Duplex==false && isBlank==false) || (Duplex==true && nestProcess==false) )
+                        {
+                            subPages.Add(new Page(p.Index, p.Path, p.Thumbnail,p.OCRData));
                         }
                     }
                     // The parent keeps only the pages after the last blank split. In non-duplex
@@ -401,8 +401,8 @@ namespace Ixretix.Workflows.Objects.Nodes
 
                                 subPages = new List<Page>();
                             }
-                            subPages.Add(new Page(p.Index, p.Path, p.Thumbnail));
                         }
+                        subPages.Add(new Page(p.Index, p.Path, p.Thumbnail));
                     }
                     Processor.Process.PageCount = subPages.Count();
                     Processor.Process.FilePages = subPages;

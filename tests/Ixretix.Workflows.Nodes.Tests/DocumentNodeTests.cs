@@ -49,6 +49,12 @@ namespace Ixretix.Workflows.Nodes.Tests
 
             Assert.That(Run(new Conversion { Key = "c", Type = 1, Edges = { To("n") } }, c), Is.EqualTo(""));
             Assert.That(c.Process.Status, Is.EqualTo(Node.Statuses.Error));
+
+            // Every page of a multi-page source reaches the TIFF pages.
+            ProcessContainer twoPages = Fixtures.Capture();
+            twoPages.Process.FilePages = new List<Page> { new Page(1, Pdf(Path.Combine(Folder(), "two.pdf"), true, true)) };
+            Run(new Conversion { Key = "c", Type = 0, Edges = { To("n") } }, twoPages);
+            Assert.That(twoPages.Process.FilePages.Count, Is.EqualTo(2));
         }
 
         [Test]
@@ -62,6 +68,10 @@ namespace Ixretix.Workflows.Nodes.Tests
             string after = c.Process.FilePages[0].Path;
             Assert.That(after, Is.Not.EqualTo(before));
             Assert.That(File.Exists(after) && !File.Exists(before), Is.True);
+
+            c.Process.FilePages = new List<Page> { new Page(1, Pdf(Path.Combine(Folder(), "two.pdf"), true, true)) };
+            Run(new ImageCleanUp { Key = "i", Rotate = 1, Edges = { To("n") } }, c);
+            Assert.That(new Ixretix.Imaging.ATK.PdfDoc().GetPageCount(c.Process.FilePages[0].Path), Is.EqualTo(2));
         }
 
         [Test]
@@ -79,6 +89,16 @@ namespace Ixretix.Workflows.Nodes.Tests
 
             Assert.That(Run(new Separation { Key = "s", Type = 1, Edges = { To("n") } }, c), Is.EqualTo(""));
             Assert.That(c.Process.Status, Is.EqualTo(Node.Statuses.NodeError));
+
+            // A blank page splits; an image page, never blank, stays in its document.
+            string folder = Folder();
+            string jpg = Path.Combine(folder, "2.jpg");
+            using (System.Drawing.Bitmap photo = new System.Drawing.Bitmap(40, 40))
+                photo.Save(jpg, System.Drawing.Imaging.ImageFormat.Jpeg);
+            c.Process.FilePages = new List<Page> { new Page(1, Pdf(Path.Combine(folder, "1.pdf"), true)), new Page(2, jpg),
+                new Page(3, Pdf(Path.Combine(folder, "3.pdf"), false)), new Page(4, Pdf(Path.Combine(folder, "4.pdf"), true)) };
+            Run(new Separation { Key = "s", Type = 0, BlankThreshold = "5", Edges = { To("n") } }, c, children);
+            Assert.That(c.Process.FilePages.Select(p => Path.GetFileName(p.Path)), Is.EqualTo(new[] { "1.pdf", "2.jpg" }));
         }
 
         [Test]

@@ -23,7 +23,10 @@ namespace Ixretix.Workflows.Nodes.Tests
         {
             Repository repo = new Repository();
             ProcessContainer c = repo.Container();
+            ProcessContainer unknownPortal = new ProcessContainer(c.Process, new KeyValuePair<int, Ixretix.OCR.Zonal.AbbyyLoader>(0, new Ixretix.OCR.Zonal.AbbyyLoader()), "engine", 1, -1);
 
+            Assert.Catch(() => Run(new Initiator { Key = "i", Edges = { To("q") } }, unknownPortal));
+            Assert.That(c.Process.Status, Is.EqualTo(Node.Statuses.Error));
             Assert.That(Run(new Initiator { Key = "i", Edges = { To("q") } }, c), Is.EqualTo("q"));
             Assert.That(c.Process.Status, Is.EqualTo(Node.Statuses.Running));
             Assert.That(Run(new Queue { Key = "q", Title = "Review", Edges = { To("a", "12") } }, c), Is.EqualTo(""));
