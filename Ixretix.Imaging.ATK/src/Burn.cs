@@ -69,8 +69,8 @@ namespace Ixretix.Imaging.ATK
 
 		/// <summary>
 		/// Returns the path of a new temporary file with the annotations burned in, or an empty
-		/// string if either input is missing or the final save fails. The source file is never
-		/// changed.
+		/// string if either input is missing, the source can't be opened or the final save fails.
+		/// The source file is never changed.
 		/// </summary>
 		public string BurnAnnotations(string DocPath, string AnnotationPath)
 		{
@@ -96,11 +96,11 @@ namespace Ixretix.Imaging.ATK
 				FileStream fs = null;
 				try
 				{
-					fs = new FileStream(DocPath, FileMode.Open, FileAccess.ReadWrite);
+					fs = new FileStream(DocPath, FileMode.Open, FileAccess.Read);
 				}
 				catch (Exception)
 				{
-					fs.Close();
+					return burnedPath;
 				}
 
 				// The decoder is picked from the stream contents, not the extension, so a PDF with

@@ -118,7 +118,7 @@ namespace Ixretix.WELVANIXDirectConnectService
 
                     string fileType = System.IO.Path.GetExtension(fileItem).Replace(".", "");
                     //if file type is not known to be in either include or exclude file extension list return
-                    if ((FilterOptions == 2 && filterValues.Contains(fileType)) || FilterOptions == 1 && !filterValues.Contains(fileType))
+                    if ((FilterOptions == 2 && filterValues.Contains(fileType, StringComparer.OrdinalIgnoreCase)) || FilterOptions == 1 && !filterValues.Contains(fileType, StringComparer.OrdinalIgnoreCase))
                         return;
 
                     historyLogger.VerboseLogging(DateTime.Now.ToString() + " Processing file: " + fileItem);
@@ -126,6 +126,7 @@ namespace Ixretix.WELVANIXDirectConnectService
                     string tempPath = Path.GetDirectoryName(fileItem) + "\\" + "_" + ReplaceBadCharacters(Path.GetFileName(fileItem));
 
                     bool skipFileImport = false;
+                    string fileBatchId = null;
 
                     try
                     {
@@ -155,7 +156,8 @@ namespace Ixretix.WELVANIXDirectConnectService
                             if (span >= TimeSpan.FromMinutes(2) || !CustomImportSettings.IdleWait)
                             {
                                 //IF SINGLE BATCH IS NOT CHECKED, SET BATCHID TO NULL
-                                if (batchId == null || singleFile) batchId = Guid.NewGuid().ToString();
+                                // The file keeps the id it was given here, even if another file's thread sets a new one.
+                                fileBatchId = batchId == null || singleFile ? (batchId = Guid.NewGuid().ToString()) : batchId;
 
                                 if (batchId == null)
                                     throw new Exception("Error creating batch");
@@ -241,7 +243,7 @@ namespace Ixretix.WELVANIXDirectConnectService
                                 workflowProperties = ExtractPropsFromIndexes(fileIndexes, workflowProperties);
                                 ExtractPropsFromFileName(fileItem, CustomImportSettings.DelimiterString, CustomImportSettings.DelimitedProperties, workflowProperties);
 
-                                ProcessWrapper pw = new ProcessWrapper(Workflow, workflowProperties, batchId, fileName, uploadedFilePath, sourcePath, "Document Picked Up by WELVANIX DirectConnect Import File: ");
+                                ProcessWrapper pw = new ProcessWrapper(Workflow, workflowProperties, fileBatchId, fileName, uploadedFilePath, sourcePath, "Document Picked Up by WELVANIX DirectConnect Import File: ");
 
                                 int processId = captureApi.Requests.Portals.PostProcess(Workflow.PortalID, pw.Process);
                                 historyLogger.VerboseLogging(DateTime.Now.ToString() + " WELVANIX DirectConnect: Process " + processId.ToString() + " for Document " + fileItem + " created successfully.");

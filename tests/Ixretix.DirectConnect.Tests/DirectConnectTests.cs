@@ -59,14 +59,17 @@ namespace Ixretix.DirectConnect.Tests
         {
             string file = Path.GetTempFileName();
             File.WriteAllText(file, "invoice 42");
+            string bare = Path.GetTempFileName();
+            File.WriteAllText(bare, "receipt");
             string xml = "<Import><Archive Connection=\"" + StandIns.Db + "\" Name=\"Invoices\"><Document><DocFile FileLoc=\"" + file + "\" /><Fields>" +
-                "<Field Name=\"Entered\" /><Field Name=\"EnteredBy\" /><Field Name=\"Extension\" /><Field Name=\"Title\">Invoice 42</Field><Field Name=\"Notes\" /></Fields></Document></Archive></Import>";
+                "<Field Name=\"Entered\" /><Field Name=\"EnteredBy\" /><Field Name=\"Extension\" /><Field Name=\"Title\">Invoice 42</Field><Field Name=\"Notes\" /></Fields></Document>" +
+                "<Document><DocFile FileLoc=\"" + bare + "\" /></Document></Archive></Import>";
             IxretixApi api = StandIns.Api();
             string token = api.Requests.Licenses.GetLicense(false).Token;
 
             new Processor(token).ProcessXml(new ImportUtility(token).LoadXmlString(xml));
 
-            Assert.That(File.Exists(file), Is.False);
+            Assert.That(File.Exists(file) || File.Exists(bare), Is.False);
             Assert.That(StandIns.Documents(StandIns.Invoices).Count(d => Value(d, StandIns.Title) == "Invoice 42" && Value(d, StandIns.Extension) == ".tmp"), Is.EqualTo(1));
         }
 

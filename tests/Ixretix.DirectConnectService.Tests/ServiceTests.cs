@@ -73,13 +73,14 @@ namespace Ixretix.DirectConnectService.Tests
             File.WriteAllText(Path.Combine(folder, "Globex_2002.eml"), "From: Ann <ann@example.com>\r\nTo: bob@example.com\r\nSubject: Invoice 77\r\n"
                 + "Date: Tue, 01 Dec 2026 10:00:00 +0000\r\n\r\nSee attached.\r\n");
             File.WriteAllText(Path.Combine(folder, "keep.tmp"), "excluded");
+            File.WriteAllText(Path.Combine(folder, "KEEP.TMP"), "excluded whatever the case");
 
             Assert.That(Import(id, folder).Error, Is.False);
             JToken[] processes = StandIns.Processes(id).OrderBy(p => (string)StandIns.Property(p, "File Name")["Value"]).ToArray();
             Assert.That(processes.Select(p => (string)StandIns.Property(p, "File Name")["Value"]), Is.EqualTo(new[] { "ACME_1001", "Globex_2002" }));
             Assert.That(processes.Select(p => (string)StandIns.Property(p, "Vendor")["Value"] + "/" + (string)StandIns.Property(p, "Number")["Value"]), Is.EqualTo(new[] { "ACME/1001", "Globex/2002" }));
             Assert.That((string)StandIns.Property(processes[1], "Subject:")["Value"], Is.EqualTo("Invoice 77"));
-            Assert.That(Directory.GetFiles(folder).Select(Path.GetFileName), Is.EqualTo(new[] { "keep.tmp" }));
+            Assert.That(Directory.GetFiles(folder).Select(Path.GetFileName), Is.EquivalentTo(new[] { "keep.tmp", "KEEP.TMP" }));
         }
 
         [Test]

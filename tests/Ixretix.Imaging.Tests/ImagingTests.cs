@@ -227,7 +227,9 @@ namespace Ixretix.Tests.Imaging
             string burnedPdf = new Burn().BurnAnnotations(pdf, pdfAnno);
             Assert.That(Pdf(burnedPdf), Is.EqualTo(new[] { "144x216", "144x216" }));
             Assert.That(new PdfDoc().GetBitmapPage(burnedPdf, 1).GetPixel(450, 650).ToArgb(), Is.EqualTo(Color.Red.ToArgb()));
-            Assert.That(Tiff(new Burn().BurnAnnotations(jpeg, Annotations("jpeg.ssa", ""))).Length, Is.EqualTo(1));
+            // A viewer holding the source open for reading does not stop the burn.
+            using (File.OpenRead(jpeg))
+                Assert.That(Tiff(new Burn().BurnAnnotations(jpeg, Annotations("jpeg.ssa", ""))).Length, Is.EqualTo(1));
         }
 
         [Test]

@@ -58,7 +58,7 @@ namespace Ixretix.Objects.XMLImport
         public FeedDocFile DocFile { get; set; }
         [XmlArray("Fields")]
         [XmlArrayItem("Field")]
-        public FeedField[] Fields { get; set; }
+        public FeedField[] Fields { get; set; } = new FeedField[0];
         [XmlAttribute]
         public string pass { get; set; }
         [XmlAttribute]
