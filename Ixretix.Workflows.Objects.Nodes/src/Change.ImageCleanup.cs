@@ -320,7 +320,7 @@ namespace Ixretix.Workflows.Objects.Nodes
             if (cleanedPages.Count > 1)
             {
                 string merged = Path.GetDirectoryName(TargetFile.Path) + "\\_" + Path.GetFileNameWithoutExtension(TargetFile.Path) + Path.GetExtension(resultPath);
-                bool isMerged = Path.GetExtension(merged).ToUpper() == ".PDF" ? new Merge { ImageEncoder = Encoders.PDF }.MergeImages(cleanedPages, merged) : tiffDoc.MergeFiles(cleanedPages, merged, true);
+                bool isMerged = Path.GetExtension(merged).ToUpper() == ".PDF" ? new Merge { ImageEncoder = Encoders.PDF }.MergeImages(cleanedPages, merged) : tiffDoc.MergeFiles(cleanedPages, merged, false);
                 cleanedPages.ForEach(File.Delete);
                 resultPath = isMerged ? merged : "-5";
             }
